@@ -106,4 +106,8 @@ namespace MELVINEX.Village.Core
             return null;
         }
     }
+
+    public enum CookSlot { Empty, Cooking, Done, Burnt }
+    public enum CookSource { Carried, Fetch, MakeStep, Missing }
+    public enum FermentState { Empty, Fermenting, Ready }
 }

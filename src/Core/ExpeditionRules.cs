@@ -82,4 +82,8 @@ namespace MELVINEX.Village.Core
         /// </summary>
         public Dictionary<string, Dictionary<string, float>> SkillGains = new Dictionary<string, Dictionary<string, float>>();
     }
+
+    public enum GatherTool { None, Hunt, Rod, Axe, Pickaxe }
+    public enum ExpeditionLength { Short = 0, Normal = 1, Long = 2 }
+    public enum ExpeditionOutcome { Great = 0, Good = 1, Poor = 2, Disaster = 3 }
 }

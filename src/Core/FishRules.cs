@@ -44,4 +44,6 @@ namespace MELVINEX.Village.Core
             return x < 0 ? 0 : x > 1 ? 1 : x;
         }
     }
+
+    public enum FishMode { Off = 0, None = Off, Keep = 1, Always = 2 }
 }

@@ -160,4 +160,6 @@ namespace MELVINEX.Village.Core
             return walked > timeout ? "took too long" : sinceSteered > MealIdleLimit ? "kept busy" : "";
         }
     }
+
+    public enum FedLevel { Hungry, Fed, WellFed, Fair = Fed }
 }

@@ -229,4 +229,6 @@ namespace MELVINEX.Village.Core
             }
         }
     }
+
+    public enum Formation { Free = 0, Column = 1, ShieldWall = 2, Ring = 3 }
 }

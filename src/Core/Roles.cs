@@ -315,4 +315,6 @@ namespace MELVINEX.Village.Core
             return string.Format("make {0} {1} ({2} made)", o.Target, name(o.Output), o.Made);
         }
     }
+
+    public enum OrderMode { None = 0, Off = None, Keep = 1, Make = 2 }
 }

@@ -94,4 +94,6 @@ namespace MELVINEX.Village.Core
             return best;
         }
     }
+
+    public enum SoldierRole { Fighter = 0, Tank, Ranger, Healer, All }
 }

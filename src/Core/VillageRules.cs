@@ -253,4 +253,6 @@ namespace MELVINEX.Village.Core
             return Math.Max(0, atStart) + Math.Max(0, perBoss) * Math.Max(0, bossesDefeated);
         }
     }
+
+    public enum BedStatus { Ready, NoRoof, TooExposed, NoFire, PlayerOwned, NotVillagerBed, Invalid = NotVillagerBed, Unusable = NotVillagerBed }
 }

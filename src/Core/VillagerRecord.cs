@@ -65,4 +65,6 @@ namespace MELVINEX.Village.Core
         /// <summary>That they are physically present among the living, so worth putting somewhere and marching about.</summary>
         public bool WantsBody => State == VillagerState.Alive || State == VillagerState.Arriving || State == VillagerState.Injured;
     }
+
+    public enum VillagerState { Home = 0, Alive = Home, Idle = Home, Arriving = 1, Travelling = 2, Away = 3, Injured = 4, Dead = 5 }
 }
