@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using BepInEx.Configuration;
+using Jotunn.Configs;
 using MELVINEX.Village.Core;
 using UnityEngine;
 

@@ -121,7 +121,7 @@ public class VillagePlugin : BaseUnityPlugin
     private void OnDestroy()
     {
         // Null when Awake failed before creating the Harmony instance.
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(ModGuid);
     }
 
     internal static void Debug(string msg)

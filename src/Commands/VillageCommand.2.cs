@@ -15,8 +15,6 @@ namespace MELVINEX.Village.Commands;
 
 internal partial class VillageCommand : ConsoleCommand
 {
-    public override string Name => "melvinex_village";
-
     public override List<string> CommandOptionList() => new()
     {
         "info", "here", "beds", "hover", "panel", "goto", "rename", "color", "mark",
@@ -37,6 +35,9 @@ internal partial class VillageCommand : ConsoleCommand
     /// Returns the first villager whose name starts with the given text, ignoring case, so a short
     /// prefix can match several and list order decides.
     /// </summary>
+    /// <summary>The command's hold on a village's roster list, passed to the lookups.</summary>
+    private struct Z { public List<VillagerRecord> list; }
+
     private static VillagerRecord Villager(string name, ref Z z) => z.list.FirstOrDefault(x => x.Name.StartsWith(name, StringComparison.OrdinalIgnoreCase));
 
     private static void LumberSetup(Console c, Player p, string[] args)

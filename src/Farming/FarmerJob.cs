@@ -418,7 +418,7 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
     /// for a Keep order, what the chests and the pack hold.</summary>
     private static int Want(MELVINEX.Village.Core.StationOrder o, Dictionary<string, int> census, Inventory pack,
         Func<string, int> inChests) =>
-        MELVINEX.Village.Core.StationOrders.ToAdd(
+        MELVINEX.Village.Core.StationOrders.Deficit(
             o.Mode, o.Target,
             o.Mode == MELVINEX.Village.Core.OrderMode.Keep ? inChests(o.Output) : 0,
             o.Made,
@@ -642,7 +642,7 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
                 // What the bed cost comes out of the pack: one seed, or the
                 // whole listed set.
                 if (_crop.Cost.Count == 0)
-                    TenderJob.RemoveExact(pack, _crop.Plan.Seed);
+                    TenderJob.RemoveExact(pack, _crop.Plan.Seed, 1);
                 else
                     foreach (var c in _crop.Cost) TenderJob.RemoveExact(pack, c.Key, c.Value);
                 // And out of the farm's seed budget for each of its crops.

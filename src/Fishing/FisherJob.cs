@@ -251,7 +251,7 @@ namespace MELVINEX.Village.Fishing
         /// 5 m out where her float would land, deep enough there. Cached per
         /// village for five minutes.
         /// </summary>
-        public static List<KeyValuePair<UnityEngine.Vector3, UnityEngine.Vector3>> ShoreSpots(Village.Village.VillageBanner v)
+        public static List<KeyValuePair<UnityEngine.Vector3, UnityEngine.Vector3>> ShoreSpots(Village.VillageBanner v)
         {
             KeyValuePair<float, List<KeyValuePair<UnityEngine.Vector3, UnityEngine.Vector3>>> cached;
             // A cached list younger than 300 s is returned as is, even if it is empty.
@@ -301,7 +301,7 @@ namespace MELVINEX.Village.Fishing
                 return;
             }
             if (_anchor != null) {HelperThink();return;}   // a helper: no chests, no errands
-            Village.Village.VillageBanner v = Village.Village.VillageBanner.ById(_body.VillageId);
+            Village.VillageBanner v = Village.VillageBanner.ById(_body.VillageId);
             Inventory pack = Pack;
             if (v == null || pack == null) {Status = "";return;}
             UnityEngine.Vector3 me = _body.transform.position;
@@ -540,7 +540,7 @@ namespace MELVINEX.Village.Fishing
                 if (fish == null) return true;
                 Catch(fish, pack, skill);
                 // Enough fish for the pantry: stop.
-                Village.Village.VillageBanner v = Village.Village.VillageBanner.ById(_body.VillageId);
+                Village.VillageBanner v = Village.VillageBanner.ById(_body.VillageId);
                 Food.Pantry pantry = v != null ? v.Pantry : null;
                 if (pantry != null && pantry.FishMode == Core.FishMode.Keep)
                 {
@@ -627,7 +627,7 @@ namespace MELVINEX.Village.Fishing
         {
             Inventory pack = Pack;
             if (pack == null) return false;
-            Village.Village.VillageBanner v = Village.Village.VillageBanner.ById(_body.VillageId);
+            Village.VillageBanner v = Village.VillageBanner.ById(_body.VillageId);
             switch (_step)
             {
                 case Step.Take:

@@ -137,4 +137,6 @@ internal static class Cooking
         return list;
     }
 }
+
+internal enum CookKind { Cauldron, Fire, Oven, Fermenter }
 }

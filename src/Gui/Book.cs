@@ -342,6 +342,8 @@ namespace MELVINEX.Village.Gui
             Clear(_tips);
             Perf.Add("ui/clear", t);
             if (_page == null) return;
+            // A page re-arms its Escape handler only while its dialogue is open.
+            OnEscape = null;
             t = Perf.Now;
             // Hidden while it is built: a Canvas rebuilds its batch every time a
             // child is added, which made the book quadratic in its own contents.

@@ -98,7 +98,7 @@ namespace MELVINEX.Village.Gui
         /// A panel sprite: filled, bordered, corners rounded to radius, 9-sliced so the mesh
         /// stays tiny whatever size it is stretched to. Cached per fill, border, width and radius.
         /// </summary>
-        public static Sprite Box(Color fill, Color border, float bw, float radius)
+        public static Sprite Box(Color fill, Color border, float bw = 1.5f, float radius = 3f)
         {
             // Key colours are stored as Color32, so two fills that differ by less than one byte
             // step share a sprite.
@@ -337,10 +337,10 @@ namespace MELVINEX.Village.Gui
         }
 
         public static Image Img(Transform parent, string name, float x, float y, float w, float h,
-            Sprite sprite, Color color, bool raycast = false)
+            Sprite sprite, Color? color = null, bool raycast = false)
         {
             Image im = Rect(parent, name, x, y, w, h).gameObject.AddComponent<Image>();
-            im.sprite = sprite; im.color = color; im.raycastTarget = raycast;
+            im.sprite = sprite; im.color = color ?? Color.white; im.raycastTarget = raycast;
             // Any sprite with a border is sliced; one without keeps the simple type.
             if (sprite != null && sprite.border != Vector4.zero) im.type = Image.Type.Sliced;
             return im;

@@ -168,7 +168,7 @@ namespace MELVINEX.Village.Gui
             // The six chests holding the most of it, each one able to be glowed.
             var holders = chests.Where(ch => Stations.Count(ch.GetInventory(), _sel) > 0).OrderByDescending(ch => Stations.Count(ch.GetInventory(), _sel)).Take(6).ToList();
             // Lights only the listed holders, at most six, not every chest holding the item.
-            W.Button(c, "hall", "Highlight all", dx + dw - 120, hy, 120, 24, W.Style.Paper, () => { foreach (var ch in holders) Glow.Show(ch, 30, 1.4f); Book.Dirty(); }, 13, right: true);
+            W.Button(c, "hall", "Highlight all", dx + dw - 120, hy, 120, 24, W.Style.Paper, () => { foreach (var ch in holders) Glow.Show(ch, 30, 1.4f); Book.Dirty(); }, 13);
             hy += 32;
             foreach (var ch in holders)
             {
@@ -181,8 +181,8 @@ namespace MELVINEX.Village.Gui
                 // button.
                 var left = Glow.Left(ch);
                 if (left > 0)
-                    W.Button(c, "glow", $"Glowing · {Mathf.CeilToInt(left)} s", dx + dw - 150, hy + 3, 150, 30, W.Style.Gold, null, 13, right: true);
-                else W.Button(c, "hl", "Highlight", dx + dw - 150, hy + 3, 150, 30, W.Style.Paper, () => { Glow.Show(target, 30, 1.4f); Book.Dirty(); }, 13, right: true);
+                    W.Button(c, "glow", $"Glowing · {Mathf.CeilToInt(left)} s", dx + dw - 150, hy + 3, 150, 30, W.Style.Gold, null, 13);
+                else W.Button(c, "hl", "Highlight", dx + dw - 150, hy + 3, 150, 30, W.Style.Paper, () => { Glow.Show(target, 30, 1.4f); Book.Dirty(); }, 13);
                 hy += 38;
             }
 

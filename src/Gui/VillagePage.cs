@@ -468,18 +468,18 @@ namespace MELVINEX.Village.Gui
                 List<string> names = g.Select(x => x.Name.Split(' ')[0]).ToList();
                 // Example: Ana and Bo hungry for "no food" read "Ana and Bo are hungry (no food)."
                 // The text must match the FoodNotes entry exactly.
-                string note = "<b><color=" + Kit.Rich(Kit.Orange) + ">" + Expeditions.JoinNames(names) + "</color></b> " + (names.Count == 1 ? "is" : "are") + " hungry" + (g.Key.Length > 0 ? " (" + g.Key + ")" : "") + ".";
+                string note = "<b><color=" + Kit.Rich(Kit.Orange) + ">" + Core.Expeditions.JoinNames(names) + "</color></b> " + (names.Count == 1 ? "is" : "are") + " hungry" + (g.Key.Length > 0 ? " (" + g.Key + ")" : "") + ".";
                 FoodNotes.Add(note);
                 notices.Add(new KeyValuePair<string, Color>(note, Kit.Orange));
             }
-            if (sullen.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Red) + ">" + Expeditions.JoinNames(sullen) + "</color></b> too unhappy to work.", Kit.Red));
-            if (unhappy.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Red) + ">" + Expeditions.JoinNames(unhappy) + "</color></b> " + (unhappy.Count == 1 ? "needs" : "need") + " something (in red below).", Kit.Red));
-            if (ill.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Red) + ">" + Expeditions.JoinNames(ill) + " " + (ill.Count == 1 ? "is" : "are") + " down,</color></b> recovering in bed.", Kit.Red));
-            if (abroad.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Blue) + ">" + Expeditions.JoinNames(abroad) + "</color></b> " + (abroad.Count == 1 ? "is" : "are") + " on an expedition.", Kit.Blue));
-            if (road.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Blue) + ">" + Expeditions.JoinNames(road) + "</color></b> on the road.", Kit.Blue));
+            if (sullen.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Red) + ">" + Core.Expeditions.JoinNames(sullen) + "</color></b> too unhappy to work.", Kit.Red));
+            if (unhappy.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Red) + ">" + Core.Expeditions.JoinNames(unhappy) + "</color></b> " + (unhappy.Count == 1 ? "needs" : "need") + " something (in red below).", Kit.Red));
+            if (ill.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Red) + ">" + Core.Expeditions.JoinNames(ill) + " " + (ill.Count == 1 ? "is" : "are") + " down,</color></b> recovering in bed.", Kit.Red));
+            if (abroad.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Blue) + ">" + Core.Expeditions.JoinNames(abroad) + "</color></b> " + (abroad.Count == 1 ? "is" : "are") + " on an expedition.", Kit.Blue));
+            if (road.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Blue) + ">" + Core.Expeditions.JoinNames(road) + "</color></b> on the road.", Kit.Blue));
             foreach (VillagerRecord a in pregnant)
                 notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Orange) + ">" + a.Name + "</color></b> is pregnant, due " + DueText(a.DueAt - now, day) + ".", Kit.Orange));
-            if (homeless.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Orange) + ">" + Expeditions.JoinNames(homeless) + "</color></b> " + (homeless.Count == 1 ? "has" : "have") + " no bed.", Kit.Orange));
+            if (homeless.Count > 0) notices.Add(new KeyValuePair<string, Color>("<b><color=" + Kit.Rich(Kit.Orange) + ">" + Core.Expeditions.JoinNames(homeless) + "</color></b> " + (homeless.Count == 1 ? "has" : "have") + " no bed.", Kit.Orange));
             return notices;
         }
 
@@ -935,7 +935,7 @@ namespace MELVINEX.Village.Gui
             // gives the damage for the rating.
             float gearScore = worn.Where(i => !VillagerPack.WeaponTypes.Contains(i.m_shared.m_itemType)).Sum(i => i.GetArmor());
             ItemDrop.ItemData weapon = worn.FirstOrDefault(i => VillagerPack.WeaponTypes.Contains(i.m_shared.m_itemType));
-            float rating = Expeditions.GearTier(gearScore, weapon != null ? VillagerPack.CombatDamage(weapon) : 0f);
+            float rating = Core.Expeditions.GearTier(gearScore, weapon != null ? VillagerPack.CombatDamage(weapon) : 0f);
             W.Seal(r, rating.ToString("0.0", CultureInfo.InvariantCulture), left, cy, 88f, 36);
 
             Kit.Text(r, "gs", Kit.Spaced("GEAR SCORE"), left + 102, cy + 24, 130, 20, 15, Kit.Red, Kit.Bold);

@@ -11,7 +11,7 @@ namespace MELVINEX.Village.Gui
     // ============================================================
     internal static class W
     {
-        public enum Style { Paper, Red, Outline, Dark, Gold }
+        public enum Style { Paper, Red, Outline, Dark, Gold, Green }
 
         /// <summary>A parchment-and-ink button. [Style] decides the palette.</summary>
         public static RectTransform Button(Transform parent, string name, string label,
@@ -32,6 +32,9 @@ namespace MELVINEX.Village.Gui
                     break;
                 case Style.Gold:
                     fill = Kit.GoldFill; edge = Kit.GoldBorder; text = Kit.GoldText; hover = Kit.GoldFill;
+                    break;
+                case Style.Green:
+                    fill = Kit.Green; edge = Kit.Ink; text = Kit.Cream; hover = Kit.A(Kit.Green, 0.85f);
                     break;
                 default:
                     fill = Kit.Paper; edge = Kit.Brown; text = Kit.Ink; hover = Kit.PaperLight;
@@ -335,7 +338,7 @@ namespace MELVINEX.Village.Gui
 
         /// <summary>A sprite icon, or a stitched glyph when there is none, on a bordered square.</summary>
         public static Image Slot(Transform parent, string name, float x, float y, float size,
-            Sprite icon, string stitch, Color stitchColor, bool selected = false, bool faded = false)
+            Sprite icon, string stitch, Color? stitchColor = null, bool selected = false, bool faded = false)
         {
             var cell = Kit.Img(parent, "TXCV_" + name, x, y, size, size,
                 Kit.Box(Kit.Paper, selected ? Kit.Red : Kit.Brown, selected ? 2f : 1.5f, 3f), Color.white, true);
@@ -346,7 +349,7 @@ namespace MELVINEX.Village.Gui
                 Kit.Img(cell.transform, "icon", pad, pad, size - pad * 2f, size - pad * 2f, icon,
                         faded ? new Color(1, 1, 1, 0.35f) : Color.white).preserveAspect = true;
             else if (stitch != null)
-                Icons.Draw(cell.transform, stitch, pad, pad, size - pad * 2f, faded ? Kit.A(stitchColor, 0.35f) : stitchColor);
+                Icons.Draw(cell.transform, stitch, pad, pad, size - pad * 2f, faded ? Kit.A(stitchColor ?? Kit.Ink, 0.35f) : stitchColor ?? Kit.Ink);
             return cell;
         }
 

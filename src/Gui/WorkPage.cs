@@ -32,6 +32,7 @@ namespace MELVINEX.Village.Gui
 
         /// The amount the fisher keeps in stock, once read from the pantry.
         int _fishKeep = -1;
+        Pantry _fishPantry;
 
         /// <summary>A banner opens directly on the place it was clicked on.</summary>
         public override void OnShow(object select)
@@ -584,8 +585,8 @@ namespace MELVINEX.Village.Gui
             Action add, bool exists, string keepLabel = "Keep in stock")
         {
             var n = (NewOrder)state;
-            W.Segments(d, name + "_mode", new[] { keepLabel, "Make" }, n.Mode == OrderMode.Make ? 1 : 0, 0, y, width: 40,
-                set: i => { n.Mode = i == 1 ? OrderMode.Make : OrderMode.Keep; Book.Dirty(); });
+            W.Segments(d, name + "_mode", new[] { keepLabel, "Make" }, n.Mode == OrderMode.Make ? 1 : 0, 0, y, h: 40,
+                pick: i => { n.Mode = i == 1 ? OrderMode.Make : OrderMode.Keep; Book.Dirty(); });
             // The amount's label starts where the switch ends, at whatever
             // size the words draw at.
             float ax = Kit.Measure(keepLabel, Kit.Bold, 15) + Kit.Measure("Make", Kit.Bold, 15) + 56 + 18;
@@ -836,9 +837,9 @@ namespace MELVINEX.Village.Gui
         /// <summary>The fisher's mode and stock, stored on the pantry, and who fishes.</summary>
         void Fisher(Transform d, float y, Village.VillageBanner v, Pantry pantry)
         {
-            // -1 means not read yet. The stock is read from the pantry once, and from then on the
-            // page's own value is what it sends.
-            if (_fishKeep < 0) _fishKeep = pantry.FishKeep;
+            // -1 means not read yet. The stock is read from each pantry once it is shown, and from
+            // then on the page's own value is what it sends to that pantry.
+            if (_fishKeep < 0 || _fishPantry != pantry) { _fishKeep = pantry.FishKeep; _fishPantry = pantry; }
             var mode = pantry.FishMode;
             y = Section(d, "The fisher", y);
             // The segment index is cast straight to FishMode, so the labels' order follows the

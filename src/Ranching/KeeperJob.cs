@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using MELVINEX.Village.Core;
-using MELVINEX.Village.Investigation;
 using MELVINEX.Village.Jobs;
 using MELVINEX.Village.Villagers;
 using UnityEngine;

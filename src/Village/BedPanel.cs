@@ -183,7 +183,7 @@ namespace MELVINEX.Village.Village
                         ? $"Sleeps in a bed {VillageRules.DistanceXZ(Current.transform.position.x, Current.transform.position.z, bed.x, bed.z):0} m away."
                         : "Has a bed.";
 
-            VillagerRecord? spouse = v.PartnerState == PairState.Paired
+            VillagerRecord? spouse = v.PartnerState == SocialRules.StateMarried
                 ? village.FirstOrDefault(x => x.Id == v.Partner && x.IsAlive) : null;
             string who = (v.Female ? "A woman" : "A man")
                          + (spouse != null ? $", married to {spouse.Name.Split(' ')[0]} (comes along if there is a free bed in this room)" : "")

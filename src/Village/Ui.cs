@@ -30,7 +30,7 @@ namespace MELVINEX.Village.Village
 
         /// <summary>A text inside a panel (Valheim's own serif face with an outline).</summary>
         public static Text Label(Transform parent, string text, float x, float y, float w, float h,
-            int size, Color color, TextAnchor anchor)
+            int size, Color color, TextAnchor anchor = TextAnchor.MiddleLeft)
         {
             GameObject go = GUIManager.Instance.CreateText(text, parent,
                 new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(x, y),

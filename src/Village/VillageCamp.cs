@@ -47,14 +47,15 @@ namespace MELVINEX.Village.Village
         private static readonly string[] Strings = {
             "txcv_id", "txcv_name", "txcv_villagers",
             "txcv_trips", "txcv_deliveries", "txcv_reports",
-            "txcv_foods", "txcv_orders"
+            "txcv_foods", "txcv_orders", "txcv_saga", "txcv_crops", "txcv_reinvest",
+            "txcv_seedbudget", "txcv_bosskeys", "txcv_feastnext"
         };
         private static readonly string[] Ints = {
             "txcv_c1", "txcv_c2", "txcv_level", "txcv_wanderers",
-            "txcv_fishmode", "txcv_fishkeep"
+            "txcv_fishmode", "txcv_fishkeep", "txcv_courtday", "txcv_social_migrated"
         };
 
-        private static readonly string[] Longs = { "txcv_lastarrival" };
+        private static readonly string[] Longs = { "txcv_lastarrival", "txcv_simat" };
 
         /// <summary>
         /// These sentinels tell "never set" apart from real values such as an empty string or zero,
@@ -68,6 +69,8 @@ namespace MELVINEX.Village.Village
             foreach (string k in Strings) { string v = from.GetString(k, NoString); if (v != NoString) to.Set(k, v); }
             foreach (string k in Ints) { int v = from.GetInt(k, NoInt); if (v != NoInt) to.Set(k, v); }
             foreach (string k in Longs) { long v = from.GetLong(k, NoLong); if (v != NoLong) to.Set(k, v); }
+            // The rally point is unset while zero (VillageBanner.HasRally).
+            Vector3 rally = from.GetVec3(VillageBanner.KeyRally, Vector3.zero); if (rally != Vector3.zero) to.Set(VillageBanner.KeyRally, rally);
         }
 
         public static void Disband(VillageBanner b)

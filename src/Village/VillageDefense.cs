@@ -3,6 +3,7 @@ using System.Linq;
 using MELVINEX.Village.Ranching;
 using MELVINEX.Village.Village;
 using MELVINEX.Village.Core;
+using MELVINEX.Village.Villagers;
 using UnityEngine;
 using static MELVINEX.Village.Village.VillageBanner;
 

@@ -1,6 +1,5 @@
 using MELVINEX.Village.Core;
 using MELVINEX.Village.Jobs;
-using MELVINEX.Village.UI;
 using UnityEngine;
 
 namespace MELVINEX.Village.Village

@@ -353,7 +353,7 @@ namespace MELVINEX.Village.Village
             }
             // The perf counters are reset after each log, so every log covers only its own
             // interval.
-            MELVINEX.Village.Core.Perf.Reset();
+            MELVINEX.Village.Perf.Reset();
         }
 
         /// <summary>Record each village's state and position, and let go of the ones that are gone.</summary>
@@ -673,7 +673,7 @@ namespace MELVINEX.Village.Village
             }
             float min = VillageConfig.KeepAliveMinFps.Value;
             lines.Add(min > 0f ? "Lowest FPS while running a village " + Load.EffectiveLimit.ToString("0") + " (at least " + min.ToString("0") + ", at most " + VillageConfig.KeepAliveMaxDrop.Value.ToString("0") + "% below idle; rest " + VillageConfig.KeepAliveRestMinutes.Value.ToString("0") + " min)." : "No FPS limit while running a village.");
-            lines.AddRange(MELVINEX.Village.Core.Perf.PerFrame(8));
+            lines.AddRange(MELVINEX.Village.Perf.PerFrame(8));
 
             int nviews = ZNetScene.instance != null ? ZNetScene.instance.NrOfInstances() : 0;
             int bodies = 0;
@@ -792,7 +792,7 @@ namespace MELVINEX.Village.Village
             double now = ZNet.instance.GetTimeSeconds();
             if (verb == "statreset")
             {
-                MELVINEX.Village.Core.Perf.Reset();
+                MELVINEX.Village.Perf.Reset();
                 reply.Add("The server's perf counters are reset.");
             }
             else if (verb == "fakefps")

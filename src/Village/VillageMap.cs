@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using MELVINEX.Village.Core;
-using MELVINEX.Village.UI;
 using UnityEngine;
 
 namespace MELVINEX.Village.Village

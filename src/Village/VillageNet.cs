@@ -222,7 +222,7 @@ namespace MELVINEX.Village.Village
             StringBuilder sb = new StringBuilder();
             foreach (VillageInfo info in Known)
             {
-                sb.Append(info.Id).Append('|').Append(info.Name).Append('|').Append(info.Color1).Append(info.Color2)
+                sb.Append(info.Id).Append('|').Append(info.Name).Append('|').Append(info.Color1).Append(info.Color2).Append(info.Level)
                     .Append('|').Append(Mathf.RoundToInt(info.Pos.x)).Append(',').Append(Mathf.RoundToInt(info.Pos.z)).Append(';');
             }
             return sb.ToString();
@@ -233,7 +233,7 @@ namespace MELVINEX.Village.Village
         private static ZPackage Pack()
         {
             ZPackage pkg = new ZPackage();
-            pkg.Write(1);
+            pkg.Write(2);
             pkg.Write(Known.Count);
             foreach (VillageInfo info in Known)
             {
@@ -242,6 +242,7 @@ namespace MELVINEX.Village.Village
                 pkg.Write(info.Pos);
                 pkg.Write(info.Color1);
                 pkg.Write(info.Color2);
+                pkg.Write(info.Level);
             }
             return pkg;
         }
@@ -267,7 +268,7 @@ namespace MELVINEX.Village.Village
         private static void OnList(long sender, ZPackage pkg)
         {
             if (ZNet.instance != null && ZNet.instance.IsServer()) return;
-            if (pkg.ReadInt() != 1) return;
+            if (pkg.ReadInt() != 2) return;
 
             int count = pkg.ReadInt();
             Known.Clear();
@@ -279,7 +280,8 @@ namespace MELVINEX.Village.Village
                     Name = pkg.ReadString(),
                     Pos = pkg.ReadVector3(),
                     Color1 = pkg.ReadInt(),
-                    Color2 = pkg.ReadInt()
+                    Color2 = pkg.ReadInt(),
+                    Level = pkg.ReadInt()
                 });
             }
             HaveList = true;

@@ -483,7 +483,7 @@ namespace MELVINEX.Village.Villagers
                 {
                     // A missing cart is recorded under id 0.
                     _avoid[_cart != null ? _cart.GetInstanceID() : 0] = Time.time;
-                    _cart = null; Cancel("the cart is taken");
+                    _cart = null; _homeAfterHitch = false; Cancel("the cart is taken");
                     return false;
                 }
                 Vector3 spot = Carts.HitchSpot(_cart);
@@ -496,7 +496,7 @@ namespace MELVINEX.Village.Villagers
                 if (dist > 0.5f)
                 {
                     _body.Mover.Toward(ai, spot);
-                    if (_body.Mover.GaveUp) { _avoid[_cart.GetInstanceID()] = Time.time; _cart = null; Cancel("stuck"); return false; }
+                    if (_body.Mover.GaveUp) { _avoid[_cart.GetInstanceID()] = Time.time; _cart = null; _homeAfterHitch = false; Cancel("stuck"); return false; }
                     _body.Branch = "help-hitch";
                     return true;
                 }
@@ -508,7 +508,7 @@ namespace MELVINEX.Village.Villagers
                 {
                     // About 40 nudges toward the hitch spot are allowed before the cart is avoided
                     // for 120 s.
-                    if (++_tries > 40) { _avoid[_cart.GetInstanceID()] = Time.time; _cart = null; Cancel("can't hitch the cart"); return false; }
+                    if (++_tries > 40) { _avoid[_cart.GetInstanceID()] = Time.time; _cart = null; _homeAfterHitch = false; Cancel("can't hitch the cart"); return false; }
                     ai.MoveTowards((spot - p).normalized, false);
                     return true;
                 }
@@ -758,4 +758,6 @@ namespace MELVINEX.Village.Villagers
 
             #endregion
         }
+
+    internal enum HelpActivity { None = 0, Mine, Chop, Fish }
 }

@@ -3,6 +3,7 @@ using System.Linq;
 using HarmonyLib;
 using MELVINEX.Village.Core;
 using MELVINEX.Village.Jobs;
+using MELVINEX.Village.Village;
 using UnityEngine;
 
 namespace MELVINEX.Village.Villagers

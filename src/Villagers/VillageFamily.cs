@@ -15,7 +15,7 @@ internal static class VillageFamily
     public static bool ForceNext;
 
     private static readonly Dictionary<string, bool> WasNight = new Dictionary<string, bool>();
-    private static readonly Random Rng = new Random();
+    private static readonly System.Random Rng = new System.Random();
 
     public static bool Tick(VillageBanner b, List<VillagerRecord> list, Dictionary<string, VillageBeds.BedInfo> beds)
     {

@@ -762,7 +762,7 @@ namespace MELVINEX.Village.Villagers
             string note = v.Name + " sleeps here now" + (taker != null
                 ? "; " + taker.Name + " " + (old.Length > 0 ? "takes " + v.Name.Split(' ')[0] + "'s old bed" : "looks for another bed") : "");
 
-            VillagerRecord partner = v.PartnerState == PartnerState.Accepted
+            VillagerRecord partner = v.PartnerState == SocialRules.StateMarried
                 ? list.FirstOrDefault(x => x.Id == v.Partner && x.IsAlive)
                 : null;
             if (partner != null)

@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using MELVINEX.Village.Core;
-using MELVINEX.Village.Home;
 using MELVINEX.Village.Village;
 using MELVINEX.Village.Jobs;
 

@@ -2351,7 +2351,7 @@ namespace MELVINEX.Village.Villagers
             // were written; a missing or bad field reads as 0.
             _bornAt = parts.Length > 0 && double.TryParse(parts[0], NumberStyles.Float, inv, out double born) ? born : 0d;
             _dueAt = parts.Length > 1 && double.TryParse(parts[1], NumberStyles.Float, inv, out double due) ? due : 0d;
-            _talents = parts.Length > 2 ? parts[2] : "";
+            _talents = parts.Length > 2 ? string.Join(";", parts.Skip(2)) : "";
         }
 
         /// <summary>A child for their first 30 days.</summary>

@@ -111,7 +111,7 @@ namespace MELVINEX.Village.Villagers
                 else s.Armour += it.GetArmor();
             }
             // Food counts whole stacks, worn or not; e.g. 3 berries and 2 meat make 5.
-            s.Tier = Expeditions.GearTier(s.Armour, s.Damage);
+            s.Tier = Core.Expeditions.GearTier(s.Armour, s.Damage);
             s.Food = inv.GetAllItems().Where(IsFood).Sum(i => i.m_stack);
             return s;
         }
