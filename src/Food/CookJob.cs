@@ -1064,7 +1064,7 @@ internal class CookJob : IVillagerJob
     {
         var input = d.Inputs[0].Key;
         var fermenting = d.Kind == CookKind.Fermenter;
-        string why;
+        string why = null;
         CookingStation station = null;
         var jars = fermenting ? EmptyFermenters(input, out why) : null;
         if (fermenting)
