@@ -1,4 +1,4 @@
-// Stand-in for Unity (Debug, SystemInfo, attributes): log lines to the console; no graphics device (headless).
+// Stand-in for Unity (Debug, SystemInfo, SerializeField): log lines to the console; the stand-in plays a game client with a screen, so it reports a graphics device.
 using System;
 
 namespace UnityEngine
@@ -13,7 +13,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Direct3D11;
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -26,6 +26,7 @@ namespace UnityEngine.Rendering
 {
     public enum GraphicsDeviceType
     {
+        Direct3D11 = 2,
         Null = 4
     }
 }

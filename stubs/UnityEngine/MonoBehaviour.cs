@@ -31,7 +31,7 @@ namespace UnityEngine
                 Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
                 return null;
             }
-            Coroutine co = new Coroutine(this, routine);
+            Coroutine co = new Coroutine(routine);
             if (!co.Step())
             {
                 u_coroutines.Add(co);
@@ -83,16 +83,14 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         private static readonly object s_nextFrame = new object();
-        private readonly MonoBehaviour u_owner;
         private readonly Stack<IEnumerator> u_stack = new Stack<IEnumerator>();
         private object u_wait;
         private int u_waitFrame;
         private float u_waitUntil;
         internal bool u_done;
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        internal Coroutine(IEnumerator routine)
         {
-            u_owner = owner;
             u_stack.Push(routine);
         }
 

@@ -145,11 +145,3 @@ namespace UnityEngine.UI
         }
     }
 }
-
-namespace TMPro
-{
-    public class TMP_Text : UnityEngine.UI.MaskableGraphic
-    {
-        public string text { get; set; } = "";
-    }
-}

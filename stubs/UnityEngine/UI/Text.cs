@@ -30,10 +30,6 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public Font()
-        {
-        }
-
         public Font(string name)
         {
             this.name = name;

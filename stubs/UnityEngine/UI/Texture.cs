@@ -90,8 +90,6 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D texture => u_texture;
-        public Rect rect => u_rect;
         public Vector4 border => u_border;
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)

@@ -33,6 +33,18 @@ public class BaseAI : MonoBehaviour
         m_spawnPoint = transform.position;
     }
 
+    protected virtual void Start()
+    {
+        if (m_character == null)
+        {
+            m_character = GetComponent<Character>();
+        }
+        if (m_nview == null)
+        {
+            m_nview = GetComponent<ZNetView>();
+        }
+    }
+
     protected virtual void FixedUpdate()
     {
         if (m_nview != null && (!m_nview.IsValid() || !m_nview.IsOwner()))
@@ -47,6 +59,7 @@ public class BaseAI : MonoBehaviour
         return m_character != null && !m_character.IsDead() && dt > 0f;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b)

@@ -52,7 +52,14 @@ public class Character : MonoBehaviour
     {
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>();
-        m_baseAI = GetComponent<BaseAI>();
+    }
+
+    protected virtual void Start()
+    {
+        if (m_nview == null)
+        {
+            m_nview = GetComponent<ZNetView>();
+        }
     }
 
     protected virtual void OnDestroy()
@@ -72,12 +79,10 @@ public class Character : MonoBehaviour
         dir.y = 0f;
         float speed = m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed;
         Vector3 step = dir * speed * dt;
-        Vector3 pos = transform.position + step;
-        if (ZoneSystem.instance != null)
+        if (step.sqrMagnitude > 0f)
         {
-            pos.y = ZoneSystem.instance.GetGroundHeight(pos);
+            transform.position = transform.position + step;
         }
-        transform.position = pos;
         m_currentVel = step / dt;
     }
 
@@ -93,6 +98,10 @@ public class Character : MonoBehaviour
 
     public BaseAI GetBaseAI()
     {
+        if (m_baseAI == null)
+        {
+            m_baseAI = GetComponent<BaseAI>();
+        }
         return m_baseAI;
     }
 
@@ -353,7 +362,7 @@ public class Character : MonoBehaviour
             return;
         }
         m_lastHit = hit;
-        if (m_baseAI != null)
+        if (GetBaseAI() != null)
         {
             m_baseAI.OnDamaged(total, hit.GetAttacker());
         }

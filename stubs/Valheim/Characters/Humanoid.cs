@@ -43,8 +43,9 @@ public class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4);
     }
 
-    protected virtual void Start()
+    protected override void Start()
     {
+        base.Start();
         if (IsPlayer() || (m_nview != null && (!m_nview.IsValid() || !m_nview.IsOwner())))
         {
             return;
@@ -201,12 +202,30 @@ public class Humanoid : Character
         {
             return;
         }
-        if (m_rightItem == item) m_rightItem = null;
-        if (m_leftItem == item) m_leftItem = null;
-        if (m_helmetItem == item) m_helmetItem = null;
-        if (m_chestItem == item) m_chestItem = null;
-        if (m_legItem == item) m_legItem = null;
-        if (m_shoulderItem == item) m_shoulderItem = null;
+        if (m_rightItem == item)
+        {
+            m_rightItem = null;
+        }
+        if (m_leftItem == item)
+        {
+            m_leftItem = null;
+        }
+        if (m_helmetItem == item)
+        {
+            m_helmetItem = null;
+        }
+        if (m_chestItem == item)
+        {
+            m_chestItem = null;
+        }
+        if (m_legItem == item)
+        {
+            m_legItem = null;
+        }
+        if (m_shoulderItem == item)
+        {
+            m_shoulderItem = null;
+        }
         item.m_equipped = false;
     }
 

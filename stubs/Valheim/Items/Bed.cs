@@ -5,7 +5,6 @@ using UnityEngine;
 public class Bed : MonoBehaviour, Hoverable, Interactable
 {
     public Transform m_spawnPoint;
-    public float m_monsterCheckRadius = 20f;
 
     private ZNetView m_nview;
 

@@ -60,6 +60,10 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         {
             CheckForChanges();
         }
+        if (m_inUse && !InventoryGui.IsVisible())
+        {
+            SetInUse(false);
+        }
     }
 
     private void CheckForChanges()
@@ -96,15 +100,18 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public void SetInUse(bool inUse)
     {
         m_inUse = inUse;
+        if (m_open != null)
+        {
+            m_open.SetActive(inUse);
+        }
+        if (m_closed != null)
+        {
+            m_closed.SetActive(!inUse);
+        }
         if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner())
         {
             m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
         }
-    }
-
-    public bool IsOwner()
-    {
-        return m_nview != null && m_nview.IsOwner();
     }
 
     public bool CheckAccess(long playerID)
@@ -180,6 +187,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         if (!granted)
         {
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, "$msg_inuse");
+            return;
+        }
+        if (InventoryGui.instance != null)
+        {
+            SetInUse(true);
+            InventoryGui.instance.Show(this);
         }
     }
 

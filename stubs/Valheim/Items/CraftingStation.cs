@@ -8,11 +8,7 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
 
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
-    public bool m_craftRequireRoof = true;
     public bool m_craftRequireFire = true;
-    public float m_useDistance = 2f;
     public GameObject m_inUseObject;
 
     private float m_useTimer = 10f;
@@ -34,11 +30,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
         {
             m_inUseObject.SetActive(InUse());
         }
-    }
-
-    public static List<CraftingStation> GetAllStations()
-    {
-        return m_allStations;
     }
 
     public int GetLevel(bool checkExtensions = true)

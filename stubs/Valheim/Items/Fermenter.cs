@@ -25,7 +25,6 @@ public class Fermenter : MonoBehaviour, Interactable, Hoverable
     public float m_fermentationDuration = 2400f;
     public GameObject m_fermentingObject;
     public GameObject m_readyObject;
-    public GameObject m_topObject;
     public Transform m_outputPoint;
     public Transform m_roofCheckPoint;
     public float m_tapDelay = 1.5f;

@@ -39,11 +39,6 @@ public class Fish : MonoBehaviour, Hoverable
         return m_hooked;
     }
 
-    public void SetHooked(bool hooked)
-    {
-        m_hooked = hooked;
-    }
-
     public bool IsOutOfWater()
     {
         return ZoneSystem.instance != null && transform.position.y > ZoneSystem.instance.m_waterLevel + 0.5f;

@@ -23,11 +23,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName()
-    {
-        return m_name;
-    }
-
     public int GetWidth()
     {
         return m_width;
@@ -51,11 +46,6 @@ public class Inventory
     public int GetEmptySlots()
     {
         return m_width * m_height - m_inventory.Count;
-    }
-
-    public bool HaveEmptySlot()
-    {
-        return GetEmptySlots() > 0;
     }
 
     public ItemDrop.ItemData GetItemAt(int x, int y)
@@ -196,25 +186,6 @@ public class Inventory
         return all;
     }
 
-    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName)
-    {
-        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null)
-        {
-            return null;
-        }
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
-        item.m_dropPrefab = prefab;
-        item.m_stack = stack;
-        item.m_quality = quality;
-        item.m_variant = variant;
-        item.m_crafterID = crafterID;
-        item.m_crafterName = crafterName;
-        item.m_durability = item.GetMaxDurability();
-        return AddItem(item) ? item : null;
-    }
-
     public bool RemoveItem(ItemDrop.ItemData item)
     {
         if (!m_inventory.Remove(item))
@@ -263,12 +234,6 @@ public class Inventory
         Changed();
     }
 
-    public void RemoveAll()
-    {
-        m_inventory.Clear();
-        Changed();
-    }
-
     public int CountItems(string name, int quality = -1)
     {
         int n = 0;
@@ -285,28 +250,6 @@ public class Inventory
     public bool HaveItem(string name)
     {
         return CountItems(name) > 0;
-    }
-
-    public ItemDrop.ItemData GetItem(string name)
-    {
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            if (item.m_shared.m_name == name)
-            {
-                return item;
-            }
-        }
-        return null;
-    }
-
-    public float GetTotalWeight()
-    {
-        float w = 0f;
-        foreach (ItemDrop.ItemData item in m_inventory)
-        {
-            w += item.GetWeight();
-        }
-        return w;
     }
 
     private void Changed()

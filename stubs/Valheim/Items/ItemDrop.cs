@@ -125,13 +125,20 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public float m_durability = 100f;
         public int m_quality = 1;
         public int m_variant;
+        [NonSerialized]
         public int m_worldLevel;
+        [NonSerialized]
         public long m_crafterID;
+        [NonSerialized]
         public string m_crafterName = "";
+        [NonSerialized]
         public bool m_equipped;
+        [NonSerialized]
         public bool m_pickedUp;
+        [NonSerialized]
         public Vector2i m_gridPos;
         public SharedData m_shared = new SharedData();
+        [NonSerialized]
         public GameObject m_dropPrefab;
 
         public ItemData Clone()
@@ -187,11 +194,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return m_shared.m_maxDurability + Mathf.Max(0, m_quality - 1) * m_shared.m_durabilityPerLevel;
         }
 
-        public float GetWeight()
-        {
-            return m_shared.m_weight * m_stack;
-        }
-
         public Sprite GetIcon()
         {
             if (m_shared.m_icons == null || m_shared.m_icons.Length == 0)
@@ -236,7 +238,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public Sprite[] m_icons = new Sprite[0];
             public ItemType m_itemType = ItemType.Misc;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
             public bool m_teleportable = true;
@@ -244,8 +245,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
-            public float m_foodBurnTime;
-            public float m_foodRegen;
             public bool m_useDurability;
             public float m_useDurabilityDrain = 1f;
             public bool m_canBeReparied = true;

@@ -16,9 +16,4 @@ public class ItemStand : MonoBehaviour
     {
         return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString("item", "") != "";
     }
-
-    public string GetAttachedItem()
-    {
-        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString("item", "") : "";
-    }
 }

@@ -33,11 +33,6 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         }
     }
 
-    public bool GetPicked()
-    {
-        return m_picked;
-    }
-
     private void UpdateRespawn()
     {
         if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || !m_picked || ZNet.instance == null)

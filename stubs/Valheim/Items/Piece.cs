@@ -31,7 +31,6 @@ public class Piece : StaticTarget
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
     }
 
@@ -45,7 +44,6 @@ public class Piece : StaticTarget
     public string m_dlc = "";
     public int m_comfort;
     public ComfortGroup m_comfortGroup;
-    public bool m_groundOnly;
     public bool m_cultivatedGroundOnly;
     public Heightmap.Biome m_onlyInBiome;
     public float m_spaceRequirement;
@@ -86,16 +84,6 @@ public class Piece : StaticTarget
         {
             m_nview.GetZDO().Set("creator", uid);
         }
-    }
-
-    public bool IsCreator()
-    {
-        return Player.m_localPlayer != null && GetCreator() == Player.m_localPlayer.GetPlayerID();
-    }
-
-    public bool IsPlacedByPlayer()
-    {
-        return GetCreator() != 0L;
     }
 
     public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)

@@ -64,11 +64,6 @@ public class PrivateArea : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set("permitted", n + 1);
     }
 
-    public bool IsInside(Vector3 point, float radius)
-    {
-        return Vector3.Distance(transform.position, point) < m_radius + radius;
-    }
-
     public bool Interact(Humanoid human, bool hold, bool alt)
     {
         Player player = human as Player;

@@ -65,11 +65,6 @@ public class Ship : MonoBehaviour
         m_players.RemoveAll(p => p == null);
         return m_players.Count > 0;
     }
-
-    public bool IsPlayerInBoat(Player player)
-    {
-        return m_players.Contains(player);
-    }
 }
 
 public class Chair : MonoBehaviour

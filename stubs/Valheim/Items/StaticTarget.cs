@@ -3,11 +3,4 @@ using UnityEngine;
 
 public class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
-
-    public virtual bool IsPriorityTarget()
-    {
-        return m_primaryTarget;
-    }
 }

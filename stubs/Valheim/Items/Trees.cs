@@ -46,7 +46,6 @@ public class TreeBase : MonoBehaviour, IDestructible
 {
     public float m_health = 100f;
     public int m_minToolTier;
-    public GameObject m_trunk;
     public GameObject m_stubPrefab;
     public GameObject m_logPrefab;
     public Transform m_logSpawnPoint;
@@ -158,15 +157,6 @@ public class TreeLog : MonoBehaviour, IDestructible
 
 public class Destructible : MonoBehaviour, IDestructible
 {
-    public enum DestructibleType
-    {
-        None = 0,
-        Default = 1,
-        Tree = 2,
-        Character = 4
-    }
-
-    public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
     public HitData.DamageModifiers m_damages;
     public int m_minToolTier;

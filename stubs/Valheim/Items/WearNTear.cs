@@ -6,24 +6,11 @@ using UnityEngine;
 
 public class WearNTear : MonoBehaviour, IDestructible
 {
-    public enum MaterialType
-    {
-        Wood,
-        Stone,
-        Iron,
-        HardWood,
-        Marble,
-        Ashstone,
-        Ancient
-    }
-
     private static readonly List<WearNTear> s_allInstances = new List<WearNTear>();
 
     public GameObject m_new;
     public GameObject m_worn;
     public GameObject m_broken;
-    public bool m_noRoofWear = true;
-    public MaterialType m_materialType;
     public float m_health = 100f;
     public Action m_onDestroyed;
 
@@ -45,11 +32,6 @@ public class WearNTear : MonoBehaviour, IDestructible
     private void OnDestroy()
     {
         s_allInstances.Remove(this);
-    }
-
-    public static List<WearNTear> GetAllInstances()
-    {
-        return s_allInstances;
     }
 
     private float Health()
@@ -110,14 +92,6 @@ public class WearNTear : MonoBehaviour, IDestructible
         }
         m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
         UpdateVisual();
-    }
-
-    public void Remove()
-    {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            Destroy();
-        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

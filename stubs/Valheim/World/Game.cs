@@ -171,16 +171,6 @@ public static class ZLog
     {
         System.Console.WriteLine(o);
     }
-
-    public static void LogWarning(object o)
-    {
-        System.Console.WriteLine("Warning: " + o);
-    }
-
-    public static void LogError(object o)
-    {
-        System.Console.WriteLine("Error: " + o);
-    }
 }
 
 public class Localization

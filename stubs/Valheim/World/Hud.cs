@@ -107,8 +107,6 @@ public class Minimap : MonoBehaviour
         public PinType m_type;
         public Sprite m_icon;
         public Vector3 m_pos;
-        public bool m_save;
-        public bool m_checked;
         public RectTransform m_uiElement;
         public Image m_iconElement;
     }
@@ -134,7 +132,7 @@ public class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
     {
-        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos, m_save = save, m_checked = isChecked };
+        PinData pin = new PinData { m_name = name, m_type = type, m_pos = pos };
         m_pins.Add(pin);
         return pin;
     }

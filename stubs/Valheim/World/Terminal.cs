@@ -20,16 +20,6 @@ public class Terminal : MonoBehaviour
             Context = context;
             Args = line.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
         }
-
-        public int Length
-        {
-            get { return Args.Length; }
-        }
-
-        public string this[int i]
-        {
-            get { return Args[i]; }
-        }
     }
 
     public class ConsoleCommand
@@ -39,7 +29,6 @@ public class Terminal : MonoBehaviour
         public bool IsCheat;
         public bool IsNetwork;
         public bool OnlyServer;
-        public bool IsSecret;
         public ConsoleOptionsFetcher m_tabOptionsFetcher;
         private ConsoleEvent m_action;
 
@@ -50,7 +39,6 @@ public class Terminal : MonoBehaviour
             IsCheat = isCheat;
             IsNetwork = isNetwork;
             OnlyServer = onlyServer;
-            IsSecret = isSecret;
             m_tabOptionsFetcher = optionsFetcher;
             m_action = action;
             commands[Command] = this;

@@ -107,12 +107,9 @@ public class TerrainOp : MonoBehaviour
         public float m_levelRadius = 2f;
         public bool m_raise;
         public float m_raiseRadius = 2f;
-        public float m_raiseDelta;
         public bool m_smooth;
         public float m_smoothRadius = 2f;
-        public float m_smoothPower = 3f;
         public bool m_paintCleared = true;
-        public bool m_paintHeightCheck;
         public TerrainModifier.PaintType m_paintType;
         public float m_paintRadius = 2f;
         public float m_paintStrength = 1f;

@@ -116,12 +116,10 @@ public class ZDO
 
     private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
     private readonly Dictionary<int, Vector3> m_vec3 = new Dictionary<int, Vector3>();
-    private readonly Dictionary<int, Quaternion> m_quats = new Dictionary<int, Quaternion>();
     private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
     private readonly Dictionary<int, long> m_longs = new Dictionary<int, long>();
     private readonly Dictionary<int, string> m_strings = new Dictionary<int, string>();
     private readonly Dictionary<int, byte[]> m_byteArrays = new Dictionary<int, byte[]>();
-    private readonly Dictionary<int, ZDOID> m_zdoids = new Dictionary<int, ZDOID>();
 
     public bool IsValid()
     {
@@ -207,8 +205,6 @@ public class ZDO
     public void Set(int hash, float value) { Store(m_floats, hash, value); }
     public void Set(string name, Vector3 value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, Vector3 value) { Store(m_vec3, hash, value); }
-    public void Set(string name, Quaternion value) { Set(name.GetStableHashCode(), value); }
-    public void Set(int hash, Quaternion value) { Store(m_quats, hash, value); }
     public void Set(string name, int value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, int value) { Store(m_ints, hash, value); }
     public void Set(string name, bool value) { Set(name.GetStableHashCode(), value); }
@@ -218,8 +214,6 @@ public class ZDO
     public void Set(string name, string value) { Set(name.GetStableHashCode(), value); }
     public void Set(int hash, string value) { Store(m_strings, hash, value ?? ""); }
     public void Set(string name, byte[] bytes) { Set(name.GetStableHashCode(), bytes); }
-    public void Set(string name, ZDOID id) { Set(name.GetStableHashCode(), id); }
-    public void Set(int hash, ZDOID id) { Store(m_zdoids, hash, id); }
 
     public void Set(int hash, byte[] bytes)
     {
@@ -231,8 +225,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) { return m_floats.TryGetValue(hash, out float v) ? v : defaultValue; }
     public Vector3 GetVec3(string name, Vector3 defaultValue) { return GetVec3(name.GetStableHashCode(), defaultValue); }
     public Vector3 GetVec3(int hash, Vector3 defaultValue) { return m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue; }
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) { return GetQuaternion(name.GetStableHashCode(), defaultValue); }
-    public Quaternion GetQuaternion(int hash, Quaternion defaultValue) { return m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue; }
     public int GetInt(string name, int defaultValue = 0) { return GetInt(name.GetStableHashCode(), defaultValue); }
     public int GetInt(int hash, int defaultValue = 0) { return m_ints.TryGetValue(hash, out int v) ? v : defaultValue; }
     public bool GetBool(string name, bool defaultValue = false) { return GetBool(name.GetStableHashCode(), defaultValue); }
@@ -243,8 +235,6 @@ public class ZDO
     public string GetString(int hash, string defaultValue = "") { return m_strings.TryGetValue(hash, out string v) ? v : defaultValue; }
     public byte[] GetByteArray(string name, byte[] defaultValue = null) { return GetByteArray(name.GetStableHashCode(), defaultValue); }
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) { return m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue; }
-    public ZDOID GetZDOID(string name) { return GetZDOID(name.GetStableHashCode()); }
-    public ZDOID GetZDOID(int hash) { return m_zdoids.TryGetValue(hash, out ZDOID v) ? v : ZDOID.None; }
 
     // The object's kind, place and stored values; the id and the owner stay with the ZDO.
     public void Serialize(ZPackage pkg)
@@ -258,8 +248,6 @@ public class ZDO
         foreach (KeyValuePair<int, float> kv in m_floats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_vec3.Count);
         foreach (KeyValuePair<int, Vector3> kv in m_vec3) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
-        pkg.Write(m_quats.Count);
-        foreach (KeyValuePair<int, Quaternion> kv in m_quats) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_ints.Count);
         foreach (KeyValuePair<int, int> kv in m_ints) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_longs.Count);
@@ -268,8 +256,6 @@ public class ZDO
         foreach (KeyValuePair<int, string> kv in m_strings) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
         pkg.Write(m_byteArrays.Count);
         foreach (KeyValuePair<int, byte[]> kv in m_byteArrays) { pkg.Write(kv.Key); pkg.Write(kv.Value ?? new byte[0]); }
-        pkg.Write(m_zdoids.Count);
-        foreach (KeyValuePair<int, ZDOID> kv in m_zdoids) { pkg.Write(kv.Key); pkg.Write(kv.Value); }
     }
 
     public void Deserialize(ZPackage pkg)
@@ -281,12 +267,10 @@ public class ZDO
         m_rotation = pkg.ReadQuaternion();
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_floats[k] = pkg.ReadSingle(); }
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_vec3[k] = pkg.ReadVector3(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_quats[k] = pkg.ReadQuaternion(); }
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_ints[k] = pkg.ReadInt(); }
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_longs[k] = pkg.ReadLong(); }
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_strings[k] = pkg.ReadString(); }
         for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_byteArrays[k] = pkg.ReadByteArray(); }
-        for (int n = pkg.ReadInt(); n > 0; n--) { int k = pkg.ReadInt(); m_zdoids[k] = pkg.ReadZDOID(); }
         DataRevision++;
     }
 
@@ -297,12 +281,10 @@ public class ZDO
         m_owner = 0L;
         m_floats.Clear();
         m_vec3.Clear();
-        m_quats.Clear();
         m_ints.Clear();
         m_longs.Clear();
         m_strings.Clear();
         m_byteArrays.Clear();
-        m_zdoids.Clear();
     }
 
     public override string ToString()

@@ -78,7 +78,6 @@ public class ZNet : MonoBehaviour
     private Vector3 m_referencePosition = Vector3.zero;
     private ZDOMan m_zdoMan;
     private ZRoutedRpc m_routedRpc;
-    public int SaveCount;
 
     private void Awake()
     {
@@ -202,7 +201,6 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false)
     {
-        SaveCount++;
-        ZLog.Log("World saved (" + SaveCount + ").");
+        ZLog.Log("World saved.");
     }
 }

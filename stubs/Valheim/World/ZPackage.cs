@@ -48,7 +48,6 @@ public class ZPackage
     public void Write(long data) { m_writer.Write(data); }
     public void Write(float data) { m_writer.Write(data); }
     public void Write(string data) { m_writer.Write(data ?? ""); }
-    public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(Vector3 v3) { m_writer.Write(v3.x); m_writer.Write(v3.y); m_writer.Write(v3.z); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
 
@@ -58,7 +57,6 @@ public class ZPackage
     public long ReadLong() { return m_reader.ReadInt64(); }
     public float ReadSingle() { return m_reader.ReadSingle(); }
     public string ReadString() { return m_reader.ReadString(); }
-    public ZDOID ReadZDOID() { long user = m_reader.ReadInt64(); return new ZDOID(user, m_reader.ReadUInt32()); }
 
     public Vector3 ReadVector3()
     {

@@ -97,11 +97,6 @@ public class ZRoutedRpc
         m_functions.Add(name, (s, a) => f(s, RpcTable.Arg<T>(a, 0), RpcTable.Arg<U>(a, 1), RpcTable.Arg<V>(a, 2), RpcTable.Arg<B>(a, 3), RpcTable.Arg<K>(a, 4)));
     }
 
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name);
-    }
-
     // To the server, which is this machine.
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
     {

@@ -31,19 +31,9 @@ public class ZoneSystem : MonoBehaviour
         return new Vector2i(Mathf.FloorToInt((point.x + c_ZoneSize / 2f) / c_ZoneSize), Mathf.FloorToInt((point.z + c_ZoneSize / 2f) / c_ZoneSize));
     }
 
-    public static Vector3 GetZonePos(Vector2i id)
-    {
-        return new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
-    }
-
     public bool IsZoneLoaded(Vector3 point)
     {
         return ZNet.instance != null && ZNetScene.InActiveArea(point, ZNet.instance.GetReferencePosition());
-    }
-
-    public bool IsZoneLoaded(Vector2i zoneID)
-    {
-        return IsZoneLoaded(GetZonePos(zoneID));
     }
 
     public float GetGroundHeight(Vector3 p)

@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+
+namespace Example
+{
+    /// <summary>
+    /// The game with the mod installed: starts the world (add --server for a dedicated server with
+    /// no local player), then reads lines from standard input, one thing the player does or one
+    /// line typed into the game console each, running frames between them.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            bool server = Array.IndexOf(args, "--server") >= 0;
+            string root = Path.Combine(Path.GetTempPath(), "hearth-and-village");
+            var world = new World(root, server);
+            string line;
+            while ((line = System.Console.ReadLine()) != null)
+            {
+                if (line.TrimStart().StartsWith("#")) continue;
+                System.Console.WriteLine("$ " + line);
+                try { world.Do(line); }
+                catch (Exception e) { System.Console.WriteLine("! " + e.GetBaseException().Message); }
+            }
+            return 0;
+        }
+    }
+}
