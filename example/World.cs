@@ -78,8 +78,11 @@ namespace Example
             string rest = string.Join(" ", w.Skip(1));
             switch (w[0].ToLowerInvariant())
             {
-                case "build": Say(Build(w[1], F(w[2]), F(w[3])) ? "Built " + w[1] + "." : "Could not build " + w[1] + "."); break;
-                case "at": Player.transform.position = new Vector3(F(w[1]), 0f, F(w[2])); Say("You stand at " + F(w[1]) + ", " + F(w[2]) + "."); break;
+                case "build":
+                    Say(Build(w[1], new Vector3(F(w[2]), w.Length > 4 ? F(w[4]) : 0f, F(w[3])), w.Length > 5 ? F(w[5]) : 0f)
+                        ? "Built " + w[1] + "." : "Could not build " + w[1] + ".");
+                    break;
+                case "at": MoveTo(new Vector3(F(w[1]), 0f, F(w[2]))); Say("You stand at " + F(w[1]) + ", " + F(w[2]) + "."); break;
                 case "look": Say(Look(rest)); break;
                 case "use": Say(Use(false) ? "Used." : "Nothing to use."); break;
                 case "altuse": Say(Use(true) ? "Used (alt)." : "Nothing to use."); break;
@@ -105,7 +108,7 @@ namespace Example
         // ---- the player's verbs ----
 
         /// <summary>Places a hammer piece through the game's placement path, paying its cost as the game does.</summary>
-        public bool Build(string name, float x, float z)
+        public bool Build(string name, Vector3 at, float yaw = 0f)
         {
             PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             GameObject prefab = table.m_pieces.FirstOrDefault(g => g.name.Equals(name, StringComparison.OrdinalIgnoreCase)
@@ -119,9 +122,17 @@ namespace Example
                     Player.Message(MessageHud.MessageType.Center, "Missing " + r.m_amount + " " + r.m_resItem.name);
                     return false;
                 }
-            if (!Player.PlaceAt(piece, new Vector3(x, 0f, z))) return false;
+            Player.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+            if (!Player.PlaceAt(piece, at)) return false;
             foreach (Piece.Requirement r in piece.m_resources) inv.RemoveItem(r.m_resItem.m_itemData.m_shared.m_name, r.m_amount);
             return true;
+        }
+
+        /// <summary>Walks the player there at once, its stored place with it.</summary>
+        public void MoveTo(Vector3 at)
+        {
+            Player.transform.position = at;
+            Player.GetComponent<ZNetView>().GetZDO().SetPosition(at);
         }
 
         /// <summary>Looks at the nearest thing that can be hovered or used (its name containing text, when given) and shows its hover text.</summary>
@@ -223,7 +234,28 @@ namespace Example
             Prefab("Dverger", typeof(ZNetView), typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
 
             Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_workbench";
-            Piece("piece_chest_wood", typeof(Container));
+            // The hammer's own pieces for a house: 2 m walls and floors (a floor at y 2 is a roof),
+            // a door, a bed, a fire and a chest.
+            hammerTable.m_pieces.Add(Piece("woodwall", new Vector3(2f, 2f, 0.2f), new Vector3(0f, 1f, 0f)));
+            hammerTable.m_pieces.Add(Piece("wood_floor", new Vector3(2f, 0.2f, 2f), Vector3.zero));
+            GameObject door = Piece("wood_door", new Vector3(2f, 2f, 0.2f), new Vector3(0f, 1f, 0f), typeof(Door));
+            door.GetComponent<Door>().m_doorObject = door;
+            hammerTable.m_pieces.Add(door);
+            GameObject bed = Piece("bed", new Vector3(1f, 0.5f, 2f), new Vector3(0f, 0.25f, 0f), typeof(Bed));
+            GameObject spawn = new GameObject("spawnpoint");
+            spawn.transform.SetParent(bed.transform, false);
+            spawn.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+            bed.GetComponent<Bed>().m_spawnPoint = spawn.transform;
+            hammerTable.m_pieces.Add(bed);
+            GameObject fire = Piece("fire_pit", new Vector3(1f, 0.3f, 1f), Vector3.zero, typeof(Fireplace));
+            GameObject heat = new GameObject("heat");
+            heat.transform.SetParent(fire.transform, false);
+            heat.AddComponent<SphereCollider>().radius = 3f;
+            heat.GetComponent<SphereCollider>().isTrigger = true;
+            heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
+            fire.GetComponent<Fireplace>().m_infiniteFuel = true;
+            hammerTable.m_pieces.Add(fire);
+            hammerTable.m_pieces.Add(Piece("piece_chest_wood", new Vector3(1.5f, 1f, 1f), new Vector3(0f, 0.5f, 0f), typeof(Container)));
             Piece("piece_banner01");
             Piece("piece_scarecrow");
             GameObject guard = Piece("guard_stone", typeof(PrivateArea));
@@ -243,8 +275,17 @@ namespace Example
 
         private GameObject Piece(string name, params Type[] components)
         {
+            return Piece(name, Vector3.one, new Vector3(0f, 0.5f, 0f), components);
+        }
+
+        private GameObject Piece(string name, Vector3 size, Vector3 centre, params Type[] components)
+        {
             GameObject go = Prefab(name, new[] { typeof(ZNetView), typeof(BoxCollider), typeof(Piece), typeof(WearNTear) }.Concat(components).ToArray());
             go.GetComponent<Piece>().m_name = "$" + name;
+            go.GetComponent<ZNetView>().m_persistent = true;
+            go.GetComponent<BoxCollider>().size = size;
+            go.GetComponent<BoxCollider>().center = centre;
+            go.layer = LayerMask.NameToLayer("piece");
             return go;
         }
 
