@@ -17,7 +17,7 @@ namespace Example
     /// plugin added the way BepInEx adds it, the events Jotunn raises, the game started, a local
     /// player, and what that player does, one line at a time.
     /// </summary>
-    public sealed class World
+    public sealed partial class World
     {
         public const float Step = 0.1f;
 
@@ -256,6 +256,13 @@ namespace Example
             fire.GetComponent<Fireplace>().m_infiniteFuel = true;
             hammerTable.m_pieces.Add(fire);
             hammerTable.m_pieces.Add(Piece("piece_chest_wood", new Vector3(1.5f, 1f, 1f), new Vector3(0f, 0.5f, 0f), typeof(Container)));
+            // What each part of the mod needs besides, in World.<part>.cs.
+            VanillaFounding(hammerTable);
+            VanillaLife(hammerTable);
+            VanillaWork(hammerTable);
+            VanillaDefence(hammerTable);
+            VanillaExpeditions(hammerTable);
+            VanillaBook(hammerTable);
             Piece("piece_banner01");
             Piece("piece_scarecrow");
             GameObject guard = Piece("guard_stone", typeof(PrivateArea));
@@ -263,6 +270,13 @@ namespace Example
             marker.transform.SetParent(guard.transform, false);
             guard.GetComponent<PrivateArea>().m_areaMarker = marker.AddComponent<CircleProjector>();
         }
+
+        partial void VanillaFounding(PieceTable hammer);
+        partial void VanillaLife(PieceTable hammer);
+        partial void VanillaWork(PieceTable hammer);
+        partial void VanillaDefence(PieceTable hammer);
+        partial void VanillaExpeditions(PieceTable hammer);
+        partial void VanillaBook(PieceTable hammer);
 
         private GameObject Prefab(string name, params Type[] components)
         {
