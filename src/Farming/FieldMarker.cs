@@ -530,7 +530,8 @@ namespace MELVINEX.Village.Farming
                 var noOwner = owner == null ? string.Format("\n<color=#ffb060>No village within {0:0} m. No lumberjack works here.</color>", FieldMarker.OwnerRange) : "";
                 return Localization.instance.Localize("<b>Forest</b>" + (owner != null ? " of " + owner.VillageName : "")
                     + $" ({Radius:0} m) · {trees}{(Replant ? " · replanting" : "")}{noOwner}\n"
-                    + "[<color=yellow><b>$KEY_Use</b></color>] Trees and wood");
+                    + "[<color=yellow><b>$KEY_Use</b></color>] Trees and wood\n"
+                    + "[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Make it a field");
             }
 
             var orders = Orders;
@@ -540,7 +541,8 @@ namespace MELVINEX.Village.Farming
                     Jobs.Stations.ItemName)).ToArray());
             var noVillage = Village == null ? "\n<color=#ffb060>Not inside a village. Farmers only work fields in their village.</color>" : "";
             return Localization.instance.Localize($"<b>Field</b> ({Radius:0} m) · {grows}{noVillage}\n"
-                + "[<color=yellow><b>$KEY_Use</b></color>] What to grow");
+                + "[<color=yellow><b>$KEY_Use</b></color>] What to grow\n"
+                + "[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Make it a forest");
         }
 
         public string GetHoverName()
@@ -565,6 +567,12 @@ namespace MELVINEX.Village.Farming
             if (hold || !IsValid || user != Player.m_localPlayer)
             {
                 return false;
+            }
+            // Alt-use turns a forest into a field and back.
+            if (alt)
+            {
+                RequestKind(!IsForest);
+                return true;
             }
             if (IsForest)
             {

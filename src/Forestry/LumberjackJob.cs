@@ -219,7 +219,9 @@ namespace MELVINEX.Village.Forestry
         // The village's forest zones.
         public static List<FieldMarker> ZonesOf(VillageBanner v, string villagerId)
         {
-            return FieldWork.Forests(v);
+            var forests = FieldWork.Forests(v);
+            bool named = forests.Any(f => f.Workers.Count > 0);
+            return forests.Where(f => ForestRules.Works(villagerId, f.Workers, named)).ToList();
         }
 
         public LumberjackJob(VillagerBody body) { _body = body; }

@@ -272,7 +272,13 @@ namespace MELVINEX.Village.Ranching
             VillagePlugin.Log.LogInfo($"[keeper] {_body.VillagerName}: {status}.");
         }
 
-        private List<Pasture> Mine(MELVINEX.Village.Village.VillageBanner v) => Pasture.In(v).Where(p => p.Kind != null).ToList();
+        private List<Pasture> Mine(MELVINEX.Village.Village.VillageBanner v)
+        {
+            // The keepers named in the Book, or anyone while nobody is named (the forests' rule).
+            var all = Pasture.In(v).Where(p => p.Kind != null).ToList();
+            bool named = all.Any(p => p.Keepers.Count > 0);
+            return all.Where(p => ForestRules.Works(_body.VillagerId, p.Keepers, named)).ToList();
+        }
 
         // The beehives within the village's radius.
         public static List<Beehive> Hives(MELVINEX.Village.Village.VillageBanner v) =>
