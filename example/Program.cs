@@ -6,7 +6,7 @@ namespace Example
     /// <summary>
     /// The game with the mod installed: starts the world (add --server for a dedicated server with
     /// no local player), then reads lines from standard input, one thing the player does or one
-    /// line typed into the game console each, running frames between them.
+    /// line typed into the game console each, running frames between them; when the input ends, the world unloads.
     /// </summary>
     public static class Program
     {
@@ -23,6 +23,9 @@ namespace Example
                 try { world.Do(line); }
                 catch (Exception e) { System.Console.WriteLine("! " + e.GetBaseException().Message); }
             }
+            // The input is over: the game is left and the world unloads.
+            UnityEngine.Object.Destroy(ZNetScene.instance.gameObject);
+            World.Frames(1);
             return 0;
         }
     }

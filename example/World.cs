@@ -87,7 +87,10 @@ namespace Example
                 case "use": Say(Use(false) ? "Used." : "Nothing to use."); break;
                 case "altuse": Say(Use(true) ? "Used (alt)." : "Nothing to use."); break;
                 case "useitem": Say(UseItem(rest) ? "Used " + rest + " on it." : "Could not use " + rest + "."); break;
+                case "hit": Say(Hit() ? "You hit it." : "Nothing to hit."); break;
                 case "give": Give(w[1], w.Length > 2 ? (int)F(w[2]) : 1); break;
+                case "drop": Drop(w[1], w.Length > 2 ? (int)F(w[2]) : 1); break;
+                case "put": Put(w[1], w.Length > 2 ? (int)F(w[2]) : 1); break;
                 case "type": Say(Type(rest) ? "Typed." : "No text input is open."); break;
                 case "key": Key(w[1], true, true); break;
                 case "hold": Key(w[1], true, false); break;
@@ -107,14 +110,17 @@ namespace Example
 
         // ---- the player's verbs ----
 
-        /// <summary>Places a hammer piece through the game's placement path, paying its cost as the game does.</summary>
+        /// <summary>Places a hammer piece (or a piece of another building tool the player carries) through the game's placement path, paying its cost as the game does.</summary>
         public bool Build(string name, Vector3 at, float yaw = 0f)
         {
-            PieceTable table = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
-            GameObject prefab = table.m_pieces.FirstOrDefault(g => g.name.Equals(name, StringComparison.OrdinalIgnoreCase)
+            // The hammer's pieces, or those of another building tool the player carries (the cultivator's crops and hoeing).
+            GameObject prefab = new[] { ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData }.Concat(Player != null ? Player.GetInventory().GetAllItems() : new List<ItemDrop.ItemData>())
+                .Where(i => i.m_shared.m_buildPieces != null).SelectMany(i => i.m_shared.m_buildPieces.m_pieces).FirstOrDefault(g => g.name.Equals(name, StringComparison.OrdinalIgnoreCase)
                 || g.GetComponent<Piece>().m_name.Replace(" ", "").Equals(name, StringComparison.OrdinalIgnoreCase));
             if (prefab == null) return false;
             Piece piece = prefab.GetComponent<Piece>();
+            // A dedicated server has no player of its own: the piece a connected player placed arrives as an object.
+            if (Player == null) { Object.Instantiate(prefab, at, Quaternion.Euler(0f, yaw, 0f)); return true; }
             Inventory inv = Player.GetInventory();
             foreach (Piece.Requirement r in piece.m_resources)
                 if (inv.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount)
@@ -196,11 +202,13 @@ namespace Example
             if (release) { Input.Release(key); Frames(1); }
         }
 
-        /// <summary>Clicks the first button on screen whose label contains the text.</summary>
+        /// <summary>Clicks the first button on screen whose label contains the text (letter spacing aside), or else, for a
+        /// button drawn without a label (a seal, a quill), whose name does.</summary>
         public static bool Click(string label)
         {
-            Button b = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).FirstOrDefault(x => x.gameObject.activeInHierarchy
-                && x.GetComponentsInChildren<Text>().Any(t => t.text.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0));
+            List<Button> open = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).ToList();
+            Button b = open.FirstOrDefault(x => x.GetComponentsInChildren<Text>().Any(t => t.text.Replace("\u200A", "").IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0))
+                ?? open.FirstOrDefault(x => x.gameObject.name.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
             b?.onClick.Invoke();
             return b != null;
         }
@@ -209,7 +217,7 @@ namespace Example
         public static List<string> Screen()
         {
             return Object.FindObjectsByType<Text>(FindObjectsSortMode.None).Where(t => t.gameObject.activeInHierarchy && t.GetComponentInParent<Canvas>() != null
-                && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text).ToList();
+                && !string.IsNullOrWhiteSpace(t.text)).Select(t => t.text.Replace("\u200A", "")).ToList();
         }
 
         // ---- the vanilla prefabs the mod names ----
@@ -231,6 +239,7 @@ namespace Example
             GameObject player = Prefab("Player", typeof(ZNetView), typeof(CapsuleCollider), typeof(Player), typeof(PlayerController),
                 typeof(Talker), typeof(Skills), typeof(VisEquipment), typeof(ZSyncAnimation));
             player.GetComponent<Player>().m_name = "Player";
+            player.layer = LayerMask.NameToLayer("character");
             Prefab("Dverger", typeof(ZNetView), typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
 
             Piece("piece_workbench", typeof(CraftingStation)).GetComponent<CraftingStation>().m_name = "$piece_workbench";
@@ -263,6 +272,7 @@ namespace Example
             VanillaDefence(hammerTable);
             VanillaExpeditions(hammerTable);
             VanillaBook(hammerTable);
+            VanillaServer(hammerTable);
             Piece("piece_banner01");
             Piece("piece_scarecrow");
             GameObject guard = Piece("guard_stone", typeof(PrivateArea));
@@ -277,6 +287,7 @@ namespace Example
         partial void VanillaDefence(PieceTable hammer);
         partial void VanillaExpeditions(PieceTable hammer);
         partial void VanillaBook(PieceTable hammer);
+        partial void VanillaServer(PieceTable hammer);
 
         private GameObject Prefab(string name, params Type[] components)
         {
@@ -305,7 +316,10 @@ namespace Example
 
         private ItemDrop.ItemData.SharedData Item(string name, ItemDrop.ItemData.ItemType type, int stack)
         {
-            GameObject go = Prefab(name, typeof(ZNetView), typeof(ItemDrop));
+            // A drop lies in the world with a small collider on the game's item layer.
+            GameObject go = Prefab(name, typeof(ZNetView), typeof(ItemDrop), typeof(BoxCollider));
+            go.GetComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
+            go.layer = LayerMask.NameToLayer("item");
             ItemDrop drop = go.GetComponent<ItemDrop>();
             drop.m_itemData.m_dropPrefab = go;
             drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + name.ToLowerInvariant(), m_itemType = type, m_maxStackSize = stack };

@@ -341,6 +341,8 @@ namespace MELVINEX.Village.Village
         public bool Interact(Humanoid user, bool hold, bool alt)
         {
             if (hold || !IsValid || user != Player.m_localPlayer) return false;
+            // Alt-use opens the text input at the stand (the TextReceiver below), as a sign does.
+            if (alt) { TextInput.instance.RequestText(this, "$piece_sign_input", VillageRules.MaxNameLength); return true; }
             if (!Gui.Pages.Open(this, "village"))
                 VillagePanel.Open(this);
             return true;

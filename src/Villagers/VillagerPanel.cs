@@ -145,11 +145,11 @@ namespace MELVINEX.Village.Villagers
             // Going home also drops any cart, before the follow order is cleared.
             if (to == 0) body.RequestWantCart(false);
             body.RequestFollow(to);
-            VillagerRemote.Send(body.VillageId, body.VillagerId, "follow",
-                to.ToString(CultureInfo.InvariantCulture), body.transform.position);
             p.Message(MessageHud.MessageType.Center, to != 0
                 ? body.VillagerName + " follows you."
                 : body.VillagerName + " goes back home.");
+            VillagerRemote.Send(body.VillageId, body.VillagerId, "follow",
+                to.ToString(CultureInfo.InvariantCulture), body.transform.position);
             Refresh();
         }
 
@@ -210,7 +210,8 @@ namespace MELVINEX.Village.Villagers
 
         private static void Refresh()
         {
-            if (Current == null) return;
+            // A body sent home from afar is gone at once (its ZDO with it); Tick then closes the panel.
+            if (Current == null || Current.Zdo == null) return;
             _title.text = Current.VillagerName;
             string traits = Current.Zdo.GetString("txcv_traits", "");
             Humanoid h = Current.Humanoid;

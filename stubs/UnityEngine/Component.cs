@@ -62,7 +62,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => u_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => u_gameObject.GetComponent(type);
-        public T[] GetComponents<T>() => u_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => u_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => u_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => u_gameObject.GetComponentsInChildren<T>(false);

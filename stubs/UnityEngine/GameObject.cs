@@ -148,19 +148,6 @@ namespace UnityEngine
             return null;
         }
 
-        public T[] GetComponents<T>()
-        {
-            List<T> found = new List<T>();
-            foreach (Component c in u_components)
-            {
-                if (!c.u_destroyed && c is T t)
-                {
-                    found.Add(t);
-                }
-            }
-            return found.ToArray();
-        }
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
 
         public T GetComponentInChildren<T>(bool includeInactive)

@@ -106,7 +106,6 @@ namespace UnityEngine
         public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
     }
 
     public static class Screen

@@ -39,15 +39,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.u_done = true;
-                u_coroutines.Remove(routine);
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in u_coroutines)

@@ -1,4 +1,4 @@
-// Stand-in for Unity (physics queries): Physics over the colliders that exist (spheres, boxes, capsules, mesh bounds), Collider shapes, Rigidbody data, LayerMask names.
+// Stand-in for Unity (physics queries): Physics over the colliders that exist (spheres, boxes, capsules), Collider shapes, Rigidbody data, LayerMask names.
 using System;
 using System.Collections.Generic;
 
@@ -34,8 +34,10 @@ namespace UnityEngine
         static LayerMask()
         {
             s_names[0] = "Default";
+            s_names[9] = "character";
             s_names[10] = "piece";
             s_names[11] = "terrain";
+            s_names[12] = "item";
             s_names[14] = "character_trigger";
             s_names[15] = "static_solid";
             s_names[16] = "piece_nonsolid";
@@ -77,16 +79,23 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         private static readonly HashSet<long> s_ignored = new HashSet<long>();
 
-        public static bool queriesHitTriggers { get; set; } = true;
+        private static int s_queries;
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
-            Collider.u_all.RemoveAll(c => c.u_destroyed);
-            foreach (Collider c in Collider.u_all.ToArray())
+            bool triggers = q != QueryTriggerInteraction.Ignore;
+            // A query only reads, so the list is walked in place; destroyed colliders are dropped
+            // now and then rather than on every query (a fence scan asks thousands of times a frame).
+            if (++s_queries % 256 == 0)
             {
-                if (!c.u_destroyed && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0
-                    && (triggers || !c.isTrigger))
+                Collider.u_all.RemoveAll(c => c.u_destroyed);
+            }
+            List<Collider> all = Collider.u_all;
+            for (int i = 0; i < all.Count; i++)
+            {
+                Collider c = all[i];
+                if (!c.u_destroyed && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger)
+                    && c.enabled && c.gameObject.activeInHierarchy)
                 {
                     yield return c;
                 }
@@ -158,8 +167,16 @@ namespace UnityEngine
 
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
+            Bounds box = Shapes.BoxBounds(center, orientation, halfExtents);
             foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
             {
+                Bounds cb = c.bounds;
+                if (Mathf.Abs(cb.center.x - box.center.x) > cb.extents.x + box.extents.x
+                    || Mathf.Abs(cb.center.y - box.center.y) > cb.extents.y + box.extents.y
+                    || Mathf.Abs(cb.center.z - box.center.z) > cb.extents.z + box.extents.z)
+                {
+                    continue;
+                }
                 Vector3 s = center;
                 for (int i = 0; i < 4; i++)
                 {
@@ -387,8 +404,7 @@ namespace UnityEngine
     [Flags]
     public enum RigidbodyConstraints
     {
-        None = 0,
-        FreezeRotation = 112
+        None = 0
     }
 
     public class Rigidbody : Component
@@ -402,8 +418,6 @@ namespace UnityEngine
         public bool isKinematic { get; set; }
 
         public bool useGravity { get; set; } = true;
-
-        public float mass { get; set; } = 1f;
 
         public Vector3 position
         {

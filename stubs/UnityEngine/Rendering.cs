@@ -9,15 +9,6 @@ namespace UnityEngine
 
         public Material[] sharedMaterials { get; set; } = new Material[0];
 
-        public Material sharedMaterial
-        {
-            get { return sharedMaterials.Length > 0 ? sharedMaterials[0] : null; }
-            set { sharedMaterials = new[] { value }; }
-        }
-    }
-
-    public class MeshRenderer : Renderer
-    {
     }
 
     public class MeshFilter : Component
@@ -41,16 +32,12 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
         Point = 2
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     public class Light : Behaviour
@@ -72,17 +59,13 @@ namespace UnityEngine
 
     public enum AnimatorControllerParameterType
     {
-        Float = 1,
-        Int = 3,
         Bool = 4,
         Trigger = 9
     }
 
     public enum AnimatorCullingMode
     {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
+        AlwaysAnimate = 0
     }
 
     public class AnimatorControllerParameter

@@ -1,29 +1,24 @@
 // Stand-in for Unity (Time, Random): the frame clock that Runner.Frame advances, and a seeded random source.
 using System;
-using System.Diagnostics;
 
 namespace UnityEngine
 {
     public static class Time
     {
-        private static readonly Stopwatch s_clock = Stopwatch.StartNew();
-
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
+        // The frames carry the time here, so real time is the frames' unscaled time (a frame of 0.1 s is 10 FPS).
+        public static float realtimeSinceStartup => unscaledTime;
 
         internal static void u_Advance(float dt)
         {
             unscaledDeltaTime = dt;
             unscaledTime += dt;
-            deltaTime = dt * timeScale;
-            time += deltaTime;
-            fixedDeltaTime = deltaTime;
+            deltaTime = dt;
+            time += dt;
             frameCount++;
         }
     }

@@ -54,12 +54,6 @@ namespace UnityEngine
             set { u_localScale = value; }
         }
 
-        public Vector3 localEulerAngles
-        {
-            get { return u_localRotation.eulerAngles; }
-            set { u_localRotation = Quaternion.Euler(value); }
-        }
-
         public Vector3 position
         {
             get { return u_parent == null ? u_localPosition : u_parent.TransformPoint(u_localPosition); }
@@ -112,10 +106,6 @@ namespace UnityEngine
         }
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
-
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public Transform parent
         {

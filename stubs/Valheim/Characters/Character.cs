@@ -352,7 +352,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
     {
-        if (IsDead())
+        if (IsDead() || (this is Player p && p.InGodMode()))
         {
             return;
         }

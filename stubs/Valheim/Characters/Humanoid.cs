@@ -66,6 +66,10 @@ public class Humanoid : Character
     {
         base.FixedUpdate();
         m_blockTimer += Time.deltaTime;
+        if (m_swingTarget != null && Time.time >= m_swingLandsAt)
+        {
+            LandSwing();
+        }
     }
 
     private void GiveDefaultItems()
@@ -235,18 +239,33 @@ public class Humanoid : Character
             || m_chestItem == item || m_legItem == item || m_shoulderItem == item);
     }
 
+    // The swing under way: its blow lands a moment after it starts, on a target still in reach.
+    private Character m_swingTarget;
+    private float m_swingLandsAt;
+
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         if (InAttack() || IsDead())
         {
             return false;
         }
+        MarkAttack(0.6f);
+        m_swingTarget = target;
+        m_swingLandsAt = Time.time + 0.3f;
+        return true;
+    }
+
+    private void LandSwing()
+    {
+        Character target = m_swingTarget;
+        m_swingTarget = null;
         ItemDrop.ItemData weapon = GetCurrentWeapon();
         float range = weapon != null ? weapon.m_shared.m_aiAttackRange : 1.5f;
-        MarkAttack(0.6f);
-        if (target == null || target.IsDead() || Vector3.Distance(target.transform.position, transform.position) > range + target.GetRadius() + 0.5f)
+        // A creature's blow lands only on its enemies (a player's on anyone).
+        if (target == null || target.IsDead() || IsDead() || (!IsPlayer() && !BaseAI.IsEnemy(this, target))
+            || Vector3.Distance(target.transform.position, transform.position) > range + target.GetRadius() + 0.5f)
         {
-            return true;
+            return;
         }
         HitData hit = new HitData();
         if (weapon != null)
@@ -264,7 +283,6 @@ public class Humanoid : Character
         hit.m_attacker = GetZDOID();
         hit.m_hitType = IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
         target.Damage(hit);
-        return true;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -27,6 +27,7 @@ public class Player : Humanoid
     protected override void Awake()
     {
         base.Awake();
+        m_faction = Faction.Players;
         s_players.Add(this);
         m_skills = GetComponent<Skills>();
     }
@@ -43,6 +44,7 @@ public class Player : Humanoid
 
     private void Update()
     {
+        m_standingOnShip = ShipUnder();
         if (!m_teleporting)
         {
             return;
@@ -92,6 +94,11 @@ public class Player : Humanoid
         return m_godMode;
     }
 
+    public void SetGodMode(bool godMode)
+    {
+        m_godMode = godMode;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool insertFront = false)
     {
@@ -133,6 +140,26 @@ public class Player : Humanoid
     public Ship GetStandingOnShip()
     {
         return m_standingOnShip;
+    }
+
+    // The ship whose hull is the ground under the player's feet: within its solid collider's
+    // outline, at most a little above its deck.
+    private Ship ShipUnder()
+    {
+        Vector3 feet = transform.position;
+        foreach (Ship ship in Ship.Instances)
+        {
+            foreach (Collider c in ship.GetComponentsInChildren<Collider>())
+            {
+                Bounds b = c.bounds;
+                if (!c.isTrigger && feet.x >= b.min.x && feet.x <= b.max.x && feet.z >= b.min.z && feet.z <= b.max.z
+                    && feet.y >= b.min.y - 0.1f && feet.y <= b.max.y + 0.3f)
+                {
+                    return ship;
+                }
+            }
+        }
+        return null;
     }
 
     public GameObject GetHoverObject()

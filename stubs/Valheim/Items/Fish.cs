@@ -34,6 +34,22 @@ public class Fish : MonoBehaviour, Hoverable
         Instances.Remove(this);
     }
 
+    // Where the water is deep enough, a fish swims just under its surface.
+    private void Update()
+    {
+        ZoneSystem zones = ZoneSystem.instance;
+        if (zones == null)
+        {
+            return;
+        }
+        Vector3 p = transform.position;
+        float swim = zones.m_waterLevel - 0.5f;
+        if (p.y > swim && zones.GetGroundHeight(p) < swim)
+        {
+            transform.position = new Vector3(p.x, swim, p.z);
+        }
+    }
+
     public bool IsHooked()
     {
         return m_hooked;

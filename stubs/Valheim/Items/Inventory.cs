@@ -131,24 +131,28 @@ public class Inventory
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
         if (max > 1)
         {
+            // As the game does, a stack merged whole into others keeps its own count; only what is
+            // left for a new slot is written back.
+            int left = item.m_stack;
             foreach (ItemDrop.ItemData other in m_inventory)
             {
-                if (item.m_stack <= 0)
+                if (left <= 0)
                 {
                     break;
                 }
                 if (other != item && SameKind(other, item) && other.m_stack < max)
                 {
-                    int add = Mathf.Min(max - other.m_stack, item.m_stack);
+                    int add = Mathf.Min(max - other.m_stack, left);
                     other.m_stack += add;
-                    item.m_stack -= add;
+                    left -= add;
                 }
             }
-            if (item.m_stack <= 0)
+            if (left <= 0)
             {
                 Changed();
                 return true;
             }
+            item.m_stack = left;
         }
         if (!FindEmptySlot(out int x, out int y))
         {

@@ -174,6 +174,16 @@ public class InventoryGui : MonoBehaviour
         return instance != null && instance.m_visible;
     }
 
+    // As the game does: walking more than 4 m from the open chest closes it (Escape is the Menu's).
+    private void Update()
+    {
+        if (m_visible && m_currentContainer != null && Player.m_localPlayer != null
+            && Vector3.Distance(m_currentContainer.transform.position, Player.m_localPlayer.transform.position) > 4f)
+        {
+            Hide();
+        }
+    }
+
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;

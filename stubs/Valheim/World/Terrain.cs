@@ -1,4 +1,4 @@
-// Stand-in for Valheim: Heightmap (flat ground, one biome, painted cultivated spots), TerrainOp and TerrainModifier.
+// Stand-in for Valheim: Heightmap (flat ground at y = 0 but where levelled, one biome, painted cultivated spots), TerrainOp and TerrainModifier.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -33,6 +33,9 @@ public class Heightmap : MonoBehaviour
 
     private readonly List<Paint> m_paints = new List<Paint>();
 
+    // Circles of ground levelled to a height (a TerrainOp's level); the last one covering a point wins.
+    private readonly List<Vector4> m_levels = new List<Vector4>();
+
     // The world has one heightmap, made when first asked for.
     public static Heightmap FindHeightmap(Vector3 point)
     {
@@ -46,6 +49,25 @@ public class Heightmap : MonoBehaviour
     public Biome GetBiome(Vector3 point)
     {
         return m_biome;
+    }
+
+    public void LevelCircle(Vector3 center, float radius)
+    {
+        m_levels.Add(new Vector4(center.x, center.y, center.z, radius));
+    }
+
+    // The ground's height at a point: 0, or the last levelled circle covering it.
+    public float GetHeight(Vector3 worldPos)
+    {
+        float h = 0f;
+        foreach (Vector4 l in m_levels)
+        {
+            if (Utils.DistanceXZ(new Vector3(l.x, 0f, l.z), worldPos) <= l.w)
+            {
+                h = l.y;
+            }
+        }
+        return h;
     }
 
     public void PaintCircle(Vector3 center, float radius, TerrainModifier.PaintType type)
@@ -123,6 +145,10 @@ public class TerrainOp : MonoBehaviour
         if (!gameObject.activeInHierarchy)
         {
             return;
+        }
+        if (m_settings.m_level)
+        {
+            Heightmap.FindHeightmap(transform.position).LevelCircle(transform.position, m_settings.m_levelRadius);
         }
         if (m_settings.m_paintCleared)
         {

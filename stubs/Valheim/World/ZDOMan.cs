@@ -32,6 +32,48 @@ public class ZDOMan
         return zdo;
     }
 
+    private float m_releaseTimer;
+
+    // Every 2 s the server hands out the persistent objects as the game's ZDOMan does: one in a machine's active
+    // area (its own reference position's, or a connected player's) that has no owner, or whose owner is not near
+    // it, goes to that machine.
+    internal void Update(float dt)
+    {
+        m_releaseTimer += dt;
+        if (m_releaseTimer < 2f || ZNet.instance == null)
+        {
+            return;
+        }
+        m_releaseTimer = 0f;
+        ReleaseNearbyZDOS(ZNet.instance.GetReferencePosition(), s_sessionID);
+        foreach (ZNetPeer peer in ZNet.instance.GetConnectedPeers())
+        {
+            ReleaseNearbyZDOS(peer.m_refPos, peer.m_uid);
+        }
+    }
+
+    private void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
+    {
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            if (zdo.Persistent && zdo.GetOwner() != uid && ZNetScene.InActiveArea(zdo.GetPosition(), refPosition)
+                && (!zdo.HasOwner() || !IsInPeerActiveArea(zdo.GetPosition(), zdo.GetOwner())))
+            {
+                zdo.SetOwner(uid);
+            }
+        }
+    }
+
+    private static bool IsInPeerActiveArea(Vector3 point, long uid)
+    {
+        if (uid == s_sessionID)
+        {
+            return ZNetScene.InActiveArea(point, ZNet.instance.GetReferencePosition());
+        }
+        ZNetPeer peer = ZNet.instance.GetPeer(uid);
+        return peer != null && ZNetScene.InActiveArea(point, peer.m_refPos);
+    }
+
     public ZDO GetZDO(ZDOID id)
     {
         if (id.IsNone())

@@ -93,6 +93,7 @@ public class ZNet : MonoBehaviour
         {
             m_referencePosition = Player.m_localPlayer.transform.position;
         }
+        m_zdoMan.Update(Time.deltaTime);
     }
 
     private void OnDestroy()

@@ -103,12 +103,20 @@ public class ZRoutedRpc
         InvokeRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
     }
 
-    // Everybody and this machine run it here; a player elsewhere has no process here, so a call to one goes nowhere.
+    // Everybody and this machine run it here; a player elsewhere has no process here, so what reaches one is shown.
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         if (targetPeerID == Everybody || targetPeerID == ZDOMan.GetSessionID())
         {
             m_functions.Call(ZDOMan.GetSessionID(), methodName, parameters);
+        }
+        foreach (ZNetPeer peer in ZNet.instance != null ? ZNet.instance.GetConnectedPeers() : new List<ZNetPeer>())
+        {
+            if (targetPeerID == Everybody || targetPeerID == peer.m_uid)
+            {
+                System.Console.WriteLine("[net] " + peer.m_playerName + " gets " + methodName + " (" + string.Join(", ", Array.ConvertAll(parameters ?? new object[0],
+                    p => p is ZPackage pkg ? "a package of " + pkg.GetArray().Length + " bytes" : Convert.ToString(p, CultureInfo.InvariantCulture))) + ")");
+            }
         }
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for Valheim: ZoneSystem, a flat world (ground at y = 0) cut into 64 m zones, with the global keys.
+// Stand-in for Valheim: ZoneSystem, a flat world (ground at y = 0 but where the heightmap is levelled) cut into 64 m zones, with the global keys.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -38,7 +38,7 @@ public class ZoneSystem : MonoBehaviour
 
     public float GetGroundHeight(Vector3 p)
     {
-        return 0f;
+        return Heightmap.FindHeightmap(p).GetHeight(p);
     }
 
     // The top of whatever solid stands under the point (floors, rocks), else the ground.
@@ -65,6 +65,11 @@ public class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name)
     {
         m_globalKeys.Add(name.ToLowerInvariant());
+    }
+
+    public void RemoveGlobalKey(string name)
+    {
+        m_globalKeys.Remove(name.ToLowerInvariant());
     }
 
 }

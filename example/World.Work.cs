@@ -1,0 +1,189 @@
+using System.Linq;
+using UnityEngine;
+
+namespace Example
+{
+    /// <summary>The vanilla prefabs the villagers' work needs (trees, crops, stations, animals, tools), and the player dropping an item.</summary>
+    public sealed partial class World
+    {
+        partial void VanillaWork(PieceTable hammer)
+        {
+            // The lumberjack's: a stone axe, beech trees that fall into a log and a stump, and the beech sapling grown from seeds.
+            ItemDrop.ItemData.SharedData axe = Item("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+            axe.m_skillType = Skills.SkillType.Axes;
+            axe.m_damages.m_chop = 20f;
+            axe.m_useDurability = true;
+            axe.m_maxDurability = 100f;
+            Item("BeechSeeds", ItemDrop.ItemData.ItemType.Material, 100);
+            GameObject wood = ObjectDB.instance.GetItemPrefab("Wood");
+            GameObject log = Solid("beech_log", new Vector3(0.5f, 0.5f, 4f), typeof(TreeLog));
+            log.GetComponent<TreeLog>().m_dropWhenDestroyed = Drops(wood, 4);
+            GameObject stub = Solid("Beech_Stub", new Vector3(0.6f, 0.5f, 0.6f), typeof(Destructible), typeof(DropOnDestroyed));
+            stub.GetComponent<Destructible>().m_health = 20f;
+            stub.GetComponent<DropOnDestroyed>().m_dropWhenDestroyed = Drops(wood, 1);
+            GameObject tree = Solid("Beech1", new Vector3(0.6f, 8f, 0.6f), typeof(TreeBase));
+            TreeBase tb = tree.GetComponent<TreeBase>();
+            tb.m_health = 40f;
+            tb.m_logPrefab = log;
+            tb.m_stubPrefab = stub;
+            tb.m_dropWhenDestroyed = Drops(ObjectDB.instance.GetItemPrefab("BeechSeeds"), 1);
+            GameObject sapling = Piece("Beech_Sapling", new Vector3(0.3f, 0.5f, 0.3f), new Vector3(0f, 0.25f, 0f), typeof(Plant));
+            sapling.GetComponent<Plant>().m_grownPrefabs = new[] { tree };
+            sapling.GetComponent<Plant>().m_growTime = sapling.GetComponent<Plant>().m_growTimeMax = 3000f;
+            sapling.GetComponent<Piece>().m_resources = Cost("BeechSeeds");
+
+            // The farmer's: the cultivator, whose table hoes the ground and plants carrots from carrot seeds.
+            Item("CarrotSeeds", ItemDrop.ItemData.ItemType.Material, 100);
+            if (ObjectDB.instance.GetItemPrefab("Carrot") == null) Item("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 10f;
+            GameObject carrot = Solid("Pickable_Carrot", new Vector3(0.3f, 0.4f, 0.3f), typeof(Pickable));
+            carrot.GetComponent<Pickable>().m_itemPrefab = ObjectDB.instance.GetItemPrefab("Carrot");
+            GameObject seedling = Piece("sapling_carrot", new Vector3(0.3f, 0.3f, 0.3f), new Vector3(0f, 0.15f, 0f), typeof(Plant));
+            Plant plant = seedling.GetComponent<Plant>();
+            plant.m_grownPrefabs = new[] { carrot };
+            plant.m_growTime = plant.m_growTimeMax = 120f;
+            plant.m_growRadius = 0.5f;
+            plant.m_needCultivatedGround = true;
+            seedling.GetComponent<Piece>().m_cultivatedGroundOnly = true;
+            seedling.GetComponent<Piece>().m_resources = Cost("CarrotSeeds");
+            GameObject hoe = Prefab("cultivate", typeof(ZNetView), typeof(Piece), typeof(TerrainOp));
+            hoe.GetComponent<Piece>().m_name = "$piece_cultivate";
+            TerrainOp.Settings paint = hoe.GetComponent<TerrainOp>().m_settings;
+            paint.m_paintType = TerrainModifier.PaintType.Cultivate;
+            paint.m_paintRadius = 2f;
+            PieceTable cultivator = Prefab("_CultivatorPieceTable").AddComponent<PieceTable>();
+            cultivator.m_pieces.AddRange(new[] { hoe, seedling, sapling });
+            ItemDrop.ItemData.SharedData tool = Item("Cultivator", ItemDrop.ItemData.ItemType.Tool, 1);
+            tool.m_name = "$item_cultivator";
+            tool.m_buildPieces = cultivator;
+            tool.m_useDurability = true;
+
+            VanillaKitchen(hammer);
+            VanillaRanch(hammer);
+            VanillaFishing();
+        }
+
+        /// <summary>The cook's: raw meat roasted on a cooking station over a fire pit (whose flames burn, as the game's do), or burnt to coal.</summary>
+        private void VanillaKitchen(PieceTable hammer)
+        {
+            if (ObjectDB.instance.GetItemPrefab("Coal") == null) Item("Coal", ItemDrop.ItemData.ItemType.Material, 50);
+            Item("RawMeat", ItemDrop.ItemData.ItemType.Material, 20);
+            if (ObjectDB.instance.GetItemPrefab("CookedMeat") == null) Item("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, 20).m_food = 30f;
+            GameObject flames = new GameObject("burning");
+            flames.transform.SetParent(ZNetScene.instance.GetPrefab("fire_pit").transform, false);
+            flames.AddComponent<SphereCollider>().radius = 0.5f;
+            flames.GetComponent<SphereCollider>().isTrigger = true;
+            flames.AddComponent<EffectArea>().m_type = EffectArea.Type.Burning;
+            GameObject grill = Piece("piece_cookingstation", new Vector3(1.5f, 0.2f, 0.4f), new Vector3(0f, 1f, 0f), typeof(CookingStation));
+            CookingStation cs = grill.GetComponent<CookingStation>();
+            cs.m_name = "$piece_cookingstation";
+            cs.m_conversion.Add(new CookingStation.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>(),
+                m_to = ObjectDB.instance.GetItemPrefab("CookedMeat").GetComponent<ItemDrop>(), m_cookTime = 25f });
+            cs.m_overCookedItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
+            cs.m_slots = new[] { -0.4f, 0f, 0.4f }.Select(x =>
+            {
+                GameObject slot = new GameObject("slot");
+                slot.transform.SetParent(grill.transform, false);
+                slot.transform.localPosition = new Vector3(x, 1f, 0f);
+                return slot.transform;
+            }).ToArray();
+            hammer.m_pieces.Add(grill);
+
+            // The alchemist's: a fermenter that turns a tasty mead base into six tasty meads in 2400 s, under a roof.
+            Item("MeadBaseTasty", ItemDrop.ItemData.ItemType.Material, 10);
+            Item("MeadTasty", ItemDrop.ItemData.ItemType.Consumable, 10);
+            GameObject barrel = Piece("fermenter", new Vector3(1f, 1.5f, 1f), new Vector3(0f, 0.75f, 0f), typeof(Fermenter));
+            Fermenter f = barrel.GetComponent<Fermenter>();
+            f.m_name = "$piece_fermenter";
+            f.m_fermentationDuration = 2400f;
+            f.m_conversion.Add(new Fermenter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("MeadBaseTasty").GetComponent<ItemDrop>(),
+                m_to = ObjectDB.instance.GetItemPrefab("MeadTasty").GetComponent<ItemDrop>(), m_producedItems = 6 });
+            hammer.m_pieces.Add(barrel);
+        }
+
+        /// <summary>The keeper's: boars that eat berries and carrots and breed (tamed by staying fed), and a beehive that makes honey.</summary>
+        private void VanillaRanch(PieceTable hammer)
+        {
+            GameObject boar = Prefab("Boar", typeof(ZNetView), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation));
+            boar.layer = LayerMask.NameToLayer("character");
+            boar.GetComponent<Character>().m_name = "$enemy_boar";
+            boar.GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
+            Localization.instance.AddWord("enemy_boar", "Boar");
+            boar.GetComponent<Procreation>().m_maxCreatures = 8;
+            boar.GetComponent<Procreation>().m_totalCheckRange = 10f;
+            foreach (string food in new[] { "Raspberry", "Blueberries", "Carrot" })
+                if (ObjectDB.instance.GetItemPrefab(food) != null) boar.GetComponent<MonsterAI>().m_consumeItems.Add(ObjectDB.instance.GetItemPrefab(food).GetComponent<ItemDrop>());
+            // A 4 m gate that swings on a hinge at its end, as the game's does.
+            GameObject gate = Piece("wood_gate", new Vector3(0.2f, 2f, 0.2f), new Vector3(-2f, 1f, 0f), typeof(Door));
+            GameObject hinge = new GameObject("door");
+            hinge.transform.SetParent(gate.transform, false);
+            hinge.transform.localPosition = new Vector3(-2f, 0f, 0f);
+            GameObject panel = new GameObject("panel");
+            panel.transform.SetParent(hinge.transform, false);
+            panel.transform.localPosition = new Vector3(2f, 0f, 0f);
+            panel.layer = gate.layer;
+            panel.AddComponent<BoxCollider>().size = new Vector3(4f, 2f, 0.2f);
+            panel.GetComponent<BoxCollider>().center = new Vector3(0f, 1f, 0f);
+            gate.GetComponent<Door>().m_doorObject = hinge;
+            hammer.m_pieces.Add(gate);
+            if (ObjectDB.instance.GetItemPrefab("Honey") == null) Item("Honey", ItemDrop.ItemData.ItemType.Consumable, 50).m_food = 8f;
+            GameObject hive = Piece("piece_beehive", new Vector3(1f, 1.5f, 1f), new Vector3(0f, 0.75f, 0f), typeof(Beehive));
+            Beehive bees = hive.GetComponent<Beehive>();
+            bees.m_name = "$piece_beehive";
+            bees.m_secPerUnit = 1200f;
+            bees.m_honeyItem = ObjectDB.instance.GetItemPrefab("Honey").GetComponent<ItemDrop>();
+            hammer.m_pieces.Add(hive);
+        }
+
+        /// <summary>The fisher's: a rod, bait, the perch that takes it, and a lake north of (0, 7200): a shelf 1 m above the water
+        /// (the world's water level is -30) round a pool 2 m deep.</summary>
+        private void VanillaFishing()
+        {
+            ItemDrop.ItemData.SharedData rod = Item("FishingRod", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+            rod.m_skillType = Skills.SkillType.Fishing;
+            rod.m_useDurability = true;
+            Item("FishingBait", ItemDrop.ItemData.ItemType.Ammo, 100);
+            Item("Fish1", ItemDrop.ItemData.ItemType.Fish, 20);
+            Fish perch = ObjectDB.instance.GetItemPrefab("Fish1").AddComponent<Fish>();
+            perch.m_name = "$animal_fish1";
+            perch.m_baits.Add(new Fish.BaitSetting { m_bait = ObjectDB.instance.GetItemPrefab("FishingBait").GetComponent<ItemDrop>(), m_chance = 1f });
+            foreach ((float radius, float height) in new[] { (14f, -29f), (10f, -32f) })
+            {
+                TerrainOp lake = new GameObject("lake").AddComponent<TerrainOp>();
+                lake.transform.position = new Vector3(0f, height, 7235f);
+                lake.m_settings.m_level = true;
+                lake.m_settings.m_levelRadius = radius;
+                lake.m_settings.m_paintCleared = false;
+            }
+        }
+
+        private static Piece.Requirement[] Cost(string item)
+        {
+            return new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>(), m_amount = 1 } };
+        }
+
+        /// <summary>A world object with a box collider standing on the ground.</summary>
+        private GameObject Solid(string name, Vector3 size, params System.Type[] components)
+        {
+            GameObject go = Prefab(name, new[] { typeof(ZNetView), typeof(BoxCollider) }.Concat(components).ToArray());
+            go.GetComponent<BoxCollider>().size = size;
+            go.GetComponent<BoxCollider>().center = new Vector3(0f, size.y / 2f, 0f);
+            return go;
+        }
+
+        private static DropTable Drops(GameObject item, int n)
+        {
+            return new DropTable { m_drops = { new DropTable.DropData { m_item = item, m_stackMin = n, m_stackMax = n, m_weight = 1f } } };
+        }
+
+        /// <summary>Drops items from the player's inventory at the feet, as the game's drop does.</summary>
+        public void Drop(string item, int amount)
+        {
+            ItemDrop.ItemData data = Player.GetInventory().GetAllItems().FirstOrDefault(d => d.m_dropPrefab != null && d.m_dropPrefab.name == item);
+            if (data == null) { Say("You have no " + item + "."); return; }
+            int n = Mathf.Min(amount, data.m_stack);
+            ItemDrop.DropItem(data, n, Player.transform.position + Player.transform.forward + Vector3.up * 0.5f, Quaternion.identity);
+            Player.GetInventory().RemoveItem(data, n);
+            Say("Dropped " + n + " " + item + ".");
+        }
+    }
+}
