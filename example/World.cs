@@ -33,6 +33,8 @@ namespace Example
         {
             Paths.SetRoot(Path.Combine(root, "BepInEx"));
             ConfigFile = Path.Combine(Paths.ConfigPath, VillagePlugin.ModGuid + ".cfg");
+            // One seed, so a run with the same input plays the same way.
+            UnityEngine.Random.InitState(1);
             StandInWorld.Create(dedicated);
             _prefabs = new GameObject("_VanillaPrefabs");
             _prefabs.SetActive(false);
