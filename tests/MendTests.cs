@@ -44,6 +44,18 @@ namespace MELVINEX.Village.Tests
         }
 
         [Fact]
+        public void TheFishingPageSendsEachPantryItsOwnKeepAmount()
+        {
+            var a = Play.Village(600f, 16000f);
+            a.Pantry.RequestFish(Core.FishMode.Keep, 7);
+            Play.Do("look Banner", "use", "click WORK", "click Fishing", "key Escape");
+            var b = Play.Village(800f, 16000f);
+            Play.Do("look Banner", "use", "click WORK", "click Fishing", "click Always fish", "wait 1", "key Escape");
+            Assert.Equal(Core.FishMode.Always, b.Pantry.FishMode);
+            Assert.Equal(20, b.Pantry.FishKeep);
+        }
+
+        [Fact]
         public void AltUseTurnsAMarkerIntoAFieldAndLumberjacksKeepToTheirNamedZones()
         {
             var b = Play.Village(400f, 16000f);
