@@ -67,6 +67,8 @@ namespace MELVINEX.Village.Tests
             }
             Assert.True(engaged && soldier.IsFighter);
             Assert.True(other.Hiding);
+            // One strolling far off when the bell rang may still be on the way to the door: give him up to 10 s more.
+            for (int k = 0; k < 20 && !VillagerDoors.Indoors(other.transform.position); k++) Play.Do("wait 0.5");
             Assert.True(VillagerDoors.Indoors(other.transform.position), "the one who does not fight hides in the house, not at " + other.transform.position);
 
             soldier.Humanoid.SetHealth(soldier.Humanoid.GetMaxHealth() * 0.1f);
@@ -105,8 +107,8 @@ namespace MELVINEX.Village.Tests
                 Play.Do("give " + item, "put " + item);
             Play.Do("key Escape", "at 1 8601");
 
-            // Villagers fetch gear by day only.
-            while (EnvMan.IsNight()) Play.Do("wait 30");
+            // Villagers fetch gear by day only: start with two minutes of daylight left for the minute given.
+            while (EnvMan.IsNight() || EnvMan.instance.GetDayFraction() > 0.65f) Play.Do("wait 30");
             string took = Soldier(v) + Play.Do("wait 60");
             Assert.Contains("[armory] " + v.VillagerName + ": took SwordBronze, ArmorBronzeChest, HelmetLeather.", took);
             Assert.Equal(SoldierRole.Fighter, v.SoldierRole);   // a fighter leaves the shield: it is a tank's

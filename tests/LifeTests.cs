@@ -65,7 +65,8 @@ namespace MELVINEX.Village.Tests
             Assert.NotEqual("", first);
 
             // Night: they go to the bed and lie in it; in the morning they are up.
-            Until(() => !VillageHome.BedTime, 1300f);
+            // Day, and up from any earlier night (the wake-up can trail the end of bed time by a tick).
+            Until(() => !VillageHome.BedTime && !body.Lying, 1300f);
             Until(() => body.Lying, 1300f);
             Assert.True(body.Lying);
             Play.Do("wait 3");

@@ -44,10 +44,15 @@ namespace MELVINEX.Village.Tests
         [Fact]
         public void DedicatedServerRunsTheVillagesNoPlayerIsNearOneAtATimeAndLeavesOneTooHeavyForIt()
         {
-            string shown = Server("[5 - Server]\nRun villages while players are away = true\nLowest server FPS while running a village = 5\nLog server stats every (minutes) = 1\n",
-                "connect Bob 0 0", "build MELVINEX_VillageBanner 1000 1000", "build MELVINEX_VillageBanner 2000 1000", "build MELVINEX_VillageBanner 100 0",
-                "wait 5", "melvinex_village keepalive", "wait 60", "wait 60", "wait 60", "wait 20",
-                "melvinex_village keepalive fakefps 3", "wait 50", "melvinex_village serverstat");
+            // A new banner draws its name from 30 by a random id, so two of the three may share one (1 run in 10); the
+            // villages are told apart by name below, so such a world is played again (a new process, new ids).
+            string shown = null;
+            for (int attempt = 0; attempt < 5 && (shown == null || Regex.IsMatch(Status(shown), @"^  (\S+)\. [\s\S]*^  \1\. ", RegexOptions.Multiline)); attempt++)
+                shown = Server("[5 - Server]\nRun villages while players are away = true\nLowest server FPS while running a village = 5\nLog server stats every (minutes) = 1\n",
+                    "connect Bob 0 0", "build MELVINEX_VillageBanner 1000 1000", "build MELVINEX_VillageBanner 2000 1000", "build MELVINEX_VillageBanner 100 0",
+                    "wait 5", "melvinex_village keepalive", "wait 60", "wait 60", "wait 60", "wait 20",
+                    "melvinex_village keepalive fakefps 3", "wait 50", "melvinex_village serverstat");
+            Assert.Equal(3, Regex.Matches(Status(shown), @"^  (\S+)\. ", RegexOptions.Multiline).Select(m => m.Groups[1].Value).Distinct().Count());
 
             // The two villages far from Bob get a turn each, one after the other; the one by him never does.
             string[] ran = Regex.Matches(shown, @"\[keepalive\] Running (\S+) \(no player near, a check\)\.").Select(m => m.Groups[1].Value).ToArray();
@@ -62,6 +67,14 @@ namespace MELVINEX.Village.Tests
             Assert.Contains(ran[1] + " rests after being too heavy, 30 min left.", shown.Substring(shown.IndexOf("$ melvinex_village serverstat", StringComparison.Ordinal)));
             // The stats go to the log once a minute.
             Assert.Equal(4, Regex.Matches(shown, @"\[serverstat\] Server FPS \d+ average").Count);
+        }
+
+        /// <summary>The first keep-alive status: a line "  Name. ..." for each village.</summary>
+        private static string Status(string shown)
+        {
+            int from = shown.IndexOf("$ melvinex_village keepalive\n", StringComparison.Ordinal);
+            int to = from < 0 ? -1 : shown.IndexOf("$ wait", from, StringComparison.Ordinal);
+            return to < 0 ? "" : shown.Substring(from, to - from);
         }
 
         [Fact]

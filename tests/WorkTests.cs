@@ -16,8 +16,13 @@ namespace MELVINEX.Village.Tests
         {
             var b = Play.Village(x, z);
             Play.Do("wait 25", "melvinex_village arrive", "wait 5");
+            // The newcomer walks in from a random spot on the village edge; the Book offers their job only once they are home.
+            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Play.Do("wait 5");
             if (job != null)
+            {
                 Play.Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click " + job, "key Escape");
+                Assert.Contains(VillagerBody.All, v => v.VillageId == b.Id && Core.Roles.Name(v.Role) == job);
+            }
             return b;
         }
 
