@@ -92,7 +92,11 @@ namespace MELVINEX.Village.Tests
         public void VillageCatchesUpOnceOnTheLumberAndMealsOfTheTimeAwayWhenItsBannerIsOwnedAgain()
         {
             VillageBanner b = Play.Village(0f, 12000f);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5", "look banner", "use", "click Caretaker", "click Lumberjack", "key Escape");
+            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
+            // The Book offers the newcomer's job once they have walked home from the village edge.
+            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Play.Do("wait 5");
+            Play.Do("look banner", "use", "click Caretaker", "click Lumberjack", "key Escape");
+            Assert.Contains(VillagerBody.All, v => v.VillageId == b.Id && Core.Roles.Name(v.Role) == "Lumberjack");
             string name = VillageHome.Load(b).Single().Name;
             Play.Do("build piece_chest_wood 4 12008", "at -10 12015", "build MELVINEX_FieldMarker -10 12015", "at -14 12012", "spawn Beech1 5",
                 "at 1 12002", "give CookedMeat 10", "look pantry", "use", "put CookedMeat 10", "key Escape",
@@ -104,9 +108,9 @@ namespace MELVINEX.Village.Tests
             Play.Do("at -600 12000", "wait 600", "at 2 12002");
             string back = Play.Do("wait 30", "wait 60");
             // Settled once: the lumberjack's wood of the time away, into the chest, and the meals, from the pantry.
-            MatchCollection wood = Regex.Matches(back, name + @" brought (\d+) \S*[Ww]ood while nobody was near \(1\d\.\d h\)");
+            MatchCollection wood = Regex.Matches(back, name + @" brought (\d+) \S*[Ww]ood while nobody was near \(1\d(?:\.\d)? h\)");
             Assert.Single(wood);
-            MatchCollection meals = Regex.Matches(back, @"While nobody was near \(1\d\.\d h\) the village ate (\d+) meals?");
+            MatchCollection meals = Regex.Matches(back, @"While nobody was near \(1\d(?:\.\d)? h\) the village ate (\d+) meals?");
             Assert.Single(meals);
             Container chest = UnityEngine.Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, new Vector3(4f, 0f, 12008f)) < 0.1f);
             Assert.True(Count(chest, "Wood") >= int.Parse(wood[0].Groups[1].Value));
