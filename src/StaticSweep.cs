@@ -39,6 +39,7 @@ internal static class StaticSweep
     private static void Each(bool reset)
     {
         Run("VillagerDoors", reset, VillagerDoors.Sweep);
+        Run("VillagerHouses", reset, VillagerHouses.Sweep);
         Run("CookJob", reset, CookJob.Sweep);
         Run("TenderJob", reset, TenderJob.Sweep);
         Run("Stations", reset, Stations.Sweep);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using MELVINEX.Village.Core;
 using MELVINEX.Village.Jobs;
 using UnityEngine;
@@ -203,6 +204,20 @@ namespace MELVINEX.Village.Villagers
             {
                 Outside.Clear();
             }
+        }
+
+        /// <summary>StaticSweep's pass: a reset empties the caches; otherwise gates of doors gone are dropped.</summary>
+        internal static void Sweep(bool reset)
+        {
+            if (reset)
+            {
+                Rooms.Clear();
+                ByCell.Clear();
+                Outside.Clear();
+                Gates.Clear();
+                return;
+            }
+            foreach (Door d in Gates.Keys.Where(d => d == null).ToList()) Gates.Remove(d);
         }
 
         /// <summary>A fresh cached room holding p: the room of the nearest cell around p whose centre p
