@@ -4,11 +4,14 @@ using UnityEngine;
 
 namespace Example
 {
-    /// <summary>What the villagers' life needs: the foods they eat from the pantry (with the game's health and stamina), and the player putting items into the chest they opened.</summary>
+    /// <summary>What the villagers' life needs: the foods they eat from the pantry (with the game's health and stamina), what a follower helps with (a pickaxe, a copper deposit, a lake), and the player putting items into the chest they opened.</summary>
     public sealed partial class World
     {
         partial void VanillaLife(PieceTable hammer)
         {
+            // The game's console "save": the world is written to its file (which the next start on this root loads).
+            new Terminal.ConsoleCommand("save", "force saving of player profile and world", a => ZNet.instance.Save(false, true), onlyServer: true);
+
             // name, health, stamina, eitr
             (string, float, float, float)[] foods =
             {
@@ -31,6 +34,25 @@ namespace Example
                 deer.m_name = "$enemy_deer";
                 deer.m_faction = Character.Faction.AnimalsVeg;
                 deer.m_health = 10f;
+            }
+
+            // A follower's help with mining: an antler pickaxe and a copper deposit that breaks into copper ore.
+            ItemDrop.ItemData.SharedData pick = Item("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1);
+            pick.m_skillType = Skills.SkillType.Pickaxes;
+            pick.m_damages.m_pickaxe = 20f;
+            if (ObjectDB.instance.GetItemPrefab("CopperOre") == null) Item("CopperOre", ItemDrop.ItemData.ItemType.Material, 50);
+            MineRock5 copper = Solid("rock4_copper", new Vector3(3f, 2f, 3f), typeof(MineRock5)).GetComponent<MineRock5>();
+            copper.m_name = "$piece_deposit_copper";
+            copper.m_health = 150f;
+            copper.m_dropItems = Drops(ObjectDB.instance.GetItemPrefab("CopperOre"), 2);
+            // And with fishing: a second lake as World.Work's, north of (0, 24400).
+            foreach ((float radius, float height) in new[] { (14f, -29f), (10f, -32f) })
+            {
+                TerrainOp lake = new GameObject("lake").AddComponent<TerrainOp>();
+                lake.transform.position = new Vector3(0f, height, 24435f);
+                lake.m_settings.m_level = true;
+                lake.m_settings.m_levelRadius = radius;
+                lake.m_settings.m_paintCleared = false;
             }
         }
 

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Example
 {
-    /// <summary>The vanilla prefabs the villagers' work needs (trees, crops, stations, animals, tools), and the player dropping an item.</summary>
+    /// <summary>The vanilla prefabs the villagers' work needs (trees, crops, stations, smelter and kiln, animals, tools), and the player dropping an item.</summary>
     public sealed partial class World
     {
         partial void VanillaWork(PieceTable hammer)
@@ -60,6 +60,55 @@ namespace Example
             VanillaKitchen(hammer);
             VanillaRanch(hammer);
             VanillaFishing();
+            VanillaSmeltery(hammer);
+            VanillaMending(hammer);
+        }
+
+        /// <summary>The mender's: the workbench in the hammer, and the stone axe's recipe, which names the workbench where it is made and repaired.</summary>
+        private void VanillaMending(PieceTable hammer)
+        {
+            GameObject bench = ZNetScene.instance.GetPrefab("piece_workbench");
+            hammer.m_pieces.Add(bench);
+            Localization.instance.AddWord("piece_workbench", "Workbench");
+            ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_AxeStone", m_item = ObjectDB.instance.GetItemPrefab("AxeStone").GetComponent<ItemDrop>(),
+                m_craftingStation = bench.GetComponent<CraftingStation>(), m_resources = Cost("Wood") });
+        }
+
+        /// <summary>The tender's, with the game's values: a smelter that turns copper ore into copper, 30 s a bar burning two coal,
+        /// its ore and fuel switches and output point; and a charcoal kiln that turns wood into coal, 15 s a piece, with no fuel.</summary>
+        private void VanillaSmeltery(PieceTable hammer)
+        {
+            foreach (string m in new[] { "CopperOre", "Copper" })
+                if (ObjectDB.instance.GetItemPrefab(m) == null) Item(m, ItemDrop.ItemData.ItemType.Material, 50);
+            GameObject smelter = Piece("smelter", new Vector3(2f, 3f, 2f), new Vector3(0f, 1.5f, 0f), typeof(Smelter));
+            Smelter s = smelter.GetComponent<Smelter>();
+            s.m_name = "$piece_smelter";
+            s.m_fuelItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
+            (s.m_maxOre, s.m_maxFuel, s.m_fuelPerProduct, s.m_secPerProduct) = (10, 20, 2, 30f);
+            s.m_conversion.Add(new Smelter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>(),
+                m_to = ObjectDB.instance.GetItemPrefab("Copper").GetComponent<ItemDrop>() });
+            s.m_addOreSwitch = BookPart(smelter, "add_ore", new Vector3(1f, 1f, 0f)).AddComponent<Switch>();
+            s.m_addWoodSwitch = BookPart(smelter, "add_wood", new Vector3(-1f, 0.5f, 0f)).AddComponent<Switch>();
+            s.m_outputPoint = BookPart(smelter, "output", new Vector3(0f, 0.5f, 1.5f)).transform;
+            hammer.m_pieces.Add(smelter);
+            GameObject kiln = Piece("charcoal_kiln", new Vector3(2f, 2.5f, 2f), new Vector3(0f, 1.25f, 0f), typeof(Smelter));
+            Smelter k = kiln.GetComponent<Smelter>();
+            k.m_name = "$piece_charcoalkiln";
+            (k.m_maxOre, k.m_maxFuel, k.m_secPerProduct) = (25, 0, 15f);
+            k.m_conversion.Add(new Smelter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(),
+                m_to = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>() });
+            k.m_addOreSwitch = BookPart(kiln, "add_wood", new Vector3(1f, 1f, 0f)).AddComponent<Switch>();
+            k.m_outputPoint = BookPart(kiln, "output", new Vector3(0f, 0.5f, 1.5f)).transform;
+            hammer.m_pieces.Add(kiln);
+        }
+
+        private static GameObject BookPart(GameObject owner, string name, Vector3 at)
+        {
+            GameObject go = new GameObject(name);
+            go.transform.SetParent(owner.transform, false);
+            go.transform.localPosition = at;
+            go.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.4f, 0.4f);
+            return go;
         }
 
         /// <summary>The cook's: raw meat roasted on a cooking station over a fire pit (whose flames burn, as the game's do), or burnt to coal.</summary>
@@ -98,6 +147,63 @@ namespace Example
             f.m_conversion.Add(new Fermenter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("MeadBaseTasty").GetComponent<ItemDrop>(),
                 m_to = ObjectDB.instance.GetItemPrefab("MeadTasty").GetComponent<ItemDrop>(), m_producedItems = 6 });
             hammer.m_pieces.Add(barrel);
+            VanillaBakery(hammer);
+        }
+
+        /// <summary>The cook's other stations: an oven that bakes bread dough into bread in 50 s (burnt to coal past twice that), burning
+        /// wood, not a fire; and a cauldron, over a fire, where bread dough (10 barley flour make 4), queens jam (8 raspberries and
+        /// 6 blueberries make 4) and the tasty mead base (10 honey and 10 raspberries) are made. And the cart the lumberjack and a
+        /// follower pull: an 18-slot box on wheels, hitched at its shafts in front.</summary>
+        private void VanillaBakery(PieceTable hammer)
+        {
+            Item("BarleyFlour", ItemDrop.ItemData.ItemType.Material, 20);
+            Item("BreadDough", ItemDrop.ItemData.ItemType.Material, 20);
+            GameObject oven = Piece("piece_oven", new Vector3(2f, 2f, 2f), new Vector3(0f, 1f, 0f), typeof(CookingStation));
+            CookingStation o = oven.GetComponent<CookingStation>();
+            o.m_name = "$piece_oven";
+            (o.m_useFuel, o.m_requireFire, o.m_maxFuel, o.m_secPerFuel) = (true, false, 10, 5000);
+            o.m_fuelItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>();
+            o.m_conversion.Add(new CookingStation.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab("BreadDough").GetComponent<ItemDrop>(),
+                m_to = ObjectDB.instance.GetItemPrefab("Bread").GetComponent<ItemDrop>(), m_cookTime = 50f });
+            o.m_overCookedItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
+            o.m_slots = new[] { -0.6f, -0.2f, 0.2f, 0.6f }.Select(x =>
+            {
+                GameObject slot = new GameObject("slot");
+                slot.transform.SetParent(oven.transform, false);
+                slot.transform.localPosition = new Vector3(x, 1f, 0.5f);
+                return slot.transform;
+            }).ToArray();
+            hammer.m_pieces.Add(oven);
+
+            GameObject kettle = Piece("piece_cauldron", new Vector3(1f, 1f, 1f), new Vector3(0f, 0.5f, 0f), typeof(CraftingStation));
+            CraftingStation cauldron = kettle.GetComponent<CraftingStation>();
+            cauldron.m_name = "$piece_cauldron";
+            cauldron.m_craftRequireFire = true;
+            hammer.m_pieces.Add(kettle);
+            Piece.Requirement Need(string item, int n) => new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>(), m_amount = n };
+            ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_BreadDough", m_item = ObjectDB.instance.GetItemPrefab("BreadDough").GetComponent<ItemDrop>(),
+                m_amount = 4, m_craftingStation = cauldron, m_resources = new[] { Need("BarleyFlour", 10) } });
+            ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_QueensJam", m_item = ObjectDB.instance.GetItemPrefab("QueensJam").GetComponent<ItemDrop>(),
+                m_amount = 4, m_craftingStation = cauldron, m_resources = new[] { Need("Raspberry", 8), Need("Blueberries", 6) } });
+            ObjectDB.instance.m_recipes.Add(new Recipe { name = "Recipe_MeadBaseTasty", m_item = ObjectDB.instance.GetItemPrefab("MeadBaseTasty").GetComponent<ItemDrop>(),
+                m_craftingStation = cauldron, m_resources = new[] { Need("Honey", 10), Need("Raspberry", 10) } });
+
+            GameObject cart = Piece("Cart", new Vector3(1.6f, 1f, 2.4f), new Vector3(0f, 0.5f, 0f), typeof(Vagon));
+            Vagon wagon = cart.GetComponent<Vagon>();
+            wagon.m_name = "$piece_cart";
+            GameObject shafts = new GameObject("AttachPoint");
+            shafts.transform.SetParent(cart.transform, false);
+            shafts.transform.localPosition = new Vector3(0f, 0.8f, 2.2f);
+            wagon.m_attachPoint = shafts.transform;
+            // The box sits in the cart's bed, behind the middle where it is hitched from.
+            GameObject box = new GameObject("Container");
+            box.transform.SetParent(cart.transform, false);
+            box.transform.localPosition = new Vector3(0f, 0.5f, -0.6f);
+            wagon.m_container = box.AddComponent<Container>();
+            (wagon.m_container.m_name, wagon.m_container.m_width, wagon.m_container.m_height) = ("$piece_cart", 6, 3);
+            wagon.m_container.m_rootObjectOverride = cart.GetComponent<ZNetView>();
+            wagon.m_container.m_wagon = wagon;
+            hammer.m_pieces.Add(cart);
         }
 
         /// <summary>The keeper's: boars that eat berries and carrots and breed (tamed by staying fed), and a beehive that makes honey.</summary>

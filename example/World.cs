@@ -91,6 +91,7 @@ namespace Example
                 case "useitem": Say(UseItem(rest) ? "Used " + rest + " on it." : "Could not use " + rest + "."); break;
                 case "hit": Say(Hit() ? "You hit it." : "Nothing to hit."); break;
                 case "give": Give(w[1], w.Length > 2 ? (int)F(w[2]) : 1); break;
+                case "equip": Say(Player.EquipItem(Player.GetInventory().GetAllItems().FirstOrDefault(d => d.m_dropPrefab != null && d.m_dropPrefab.name.Equals(rest, StringComparison.OrdinalIgnoreCase))) ? "You hold " + rest + "." : "You have no " + rest + " to hold."); break;
                 case "drop": Drop(w[1], w.Length > 2 ? (int)F(w[2]) : 1); break;
                 case "put": Put(w[1], w.Length > 2 ? (int)F(w[2]) : 1); break;
                 case "type": Say(Type(rest) ? "Typed." : "No text input is open."); break;
@@ -152,6 +153,9 @@ namespace Example
                     && (text.Length == 0 || m.gameObject.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0
                         || (m is Hoverable h && h.GetHoverName().IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)))
                 .OrderBy(m => Vector3.Distance(me, m.transform.position)).FirstOrDefault();
+            // Else, as the crosshair falls on any object, the nearest named one that can be struck (a tree, a rock).
+            if (best == null && text.Length > 0) best = Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Where(m => m is IDestructible
+                && m.gameObject != Player.gameObject && m.gameObject.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(m => Vector3.Distance(me, m.transform.position)).FirstOrDefault();
             Player.SetHoverObject(best != null ? best.gameObject : null);
             if (best == null) return "Nothing there.";
             Hoverable hover = best.GetComponentInParent<Hoverable>() ?? best as Hoverable;
@@ -249,8 +253,18 @@ namespace Example
             // a door, a bed, a fire and a chest.
             hammerTable.m_pieces.Add(Piece("woodwall", new Vector3(2f, 2f, 0.2f), new Vector3(0f, 1f, 0f)));
             hammerTable.m_pieces.Add(Piece("wood_floor", new Vector3(2f, 0.2f, 2f), Vector3.zero));
-            GameObject door = Piece("wood_door", new Vector3(2f, 2f, 0.2f), new Vector3(0f, 1f, 0f), typeof(Door));
-            door.GetComponent<Door>().m_doorObject = door;
+            // The door's leaf swings on a hinge at its edge, as the game's does (away from who opens it), so the placed door keeps its own yaw.
+            GameObject door = Piece("wood_door", new Vector3(0.2f, 2f, 0.2f), new Vector3(1f, 1f, 0f), typeof(Door));
+            GameObject doorHinge = new GameObject("door");
+            doorHinge.transform.SetParent(door.transform, false);
+            doorHinge.transform.localPosition = new Vector3(1f, 0f, 0f);
+            GameObject leaf = new GameObject("leaf");
+            leaf.transform.SetParent(doorHinge.transform, false);
+            leaf.transform.localPosition = new Vector3(-1f, 0f, 0f);
+            leaf.layer = door.layer;
+            leaf.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
+            leaf.GetComponent<BoxCollider>().center = new Vector3(0f, 1f, 0f);
+            door.GetComponent<Door>().m_doorObject = doorHinge;
             hammerTable.m_pieces.Add(door);
             GameObject bed = Piece("bed", new Vector3(1f, 0.5f, 2f), new Vector3(0f, 0.25f, 0f), typeof(Bed));
             GameObject spawn = new GameObject("spawnpoint");
@@ -273,7 +287,6 @@ namespace Example
             VanillaWork(hammerTable);
             VanillaDefence(hammerTable);
             VanillaExpeditions(hammerTable);
-            VanillaBook(hammerTable);
             VanillaServer(hammerTable);
             Piece("piece_banner01");
             Piece("piece_scarecrow");
@@ -288,7 +301,6 @@ namespace Example
         partial void VanillaWork(PieceTable hammer);
         partial void VanillaDefence(PieceTable hammer);
         partial void VanillaExpeditions(PieceTable hammer);
-        partial void VanillaBook(PieceTable hammer);
         partial void VanillaServer(PieceTable hammer);
 
         private GameObject Prefab(string name, params Type[] components)

@@ -320,6 +320,8 @@ namespace MELVINEX.Village.Tests
             VillageBanner b = Play.Village(300f, 4800f);
             VillagerBody body = Arrive(b);
             string id = body.VillagerId, name = body.VillagerName, village = b.VillageName;
+            // The newcomer walks in from a random spot on the village edge; only once home can they follow.
+            Until(() => Rec(b, id).State == VillagerState.Home, 120f);
             string hover = Near(body);
             Assert.Contains(name + ": <b>" + name + "</b>", hover);
             Assert.Contains("Health ", hover);

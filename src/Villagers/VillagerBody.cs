@@ -2576,8 +2576,8 @@ namespace MELVINEX.Village.Villagers
                 : Mustering ? (Threat != null ? "Keeping away from a monster (alarm bell)" : "At the banner. The alarm bell rings")
                 : Meal != null && Meal.Showing ? Meal.Status
                 : Spare != null && Spare.Active ? "Tidying (nothing to do as " + Roles.Name(Role).ToLowerInvariant() + " now)"
+                : Following ? (Helper != null && Helper.Status.Length > 0 ? Helper.Status : "Out with " + (Leader != null ? Leader.GetPlayerName() : "a player"))
                 : Job != null && Job.Status.Length > 0 ? Job.Status
-                : Following ? "Out with " + (Leader != null ? Leader.GetPlayerName() : "a player")
                 : "Nothing to do";
             if (doing.Length > 0) doing = char.ToUpperInvariant(doing[0]) + doing.Substring(1);
             // The ZDO is written only when the line changes.

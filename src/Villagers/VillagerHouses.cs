@@ -33,6 +33,7 @@ namespace MELVINEX.Village.Villagers
             public float Built;
             public List<long> Cells;
             public List<Door> Doors;
+            public List<Opening> Openings;
         }
 
         private struct Opening
@@ -221,7 +222,8 @@ namespace MELVINEX.Village.Villagers
         }
 
         /// <summary>A fresh cached room holding p: the room of the nearest cell around p whose centre p
-        /// can see, so a point just outside a wall is not taken for the room behind it.</summary>
+        /// can see, not through a doorway, so a point just outside a wall or an open door is not taken
+        /// for the room behind it.</summary>
         private static Room Cached(Vector3 p, int ix, int iz)
         {
             Room best = null;
@@ -245,7 +247,7 @@ namespace MELVINEX.Village.Villagers
 
                         Vector3 c = Centre(k, r.Floor + WallHeight);
                         float dist = VillageRules.DistanceXZ(p.x, p.z, c.x, c.z);
-                        if (dist < bestDist && !Wall(new Vector3(p.x, c.y, p.z), c))
+                        if (dist < bestDist && !Wall(new Vector3(p.x, c.y, p.z), c) && DoorBetween(r.Openings, p, c) == null)
                         {
                             best = r;
                             bestDist = dist;
@@ -384,7 +386,7 @@ namespace MELVINEX.Village.Villagers
                 id = 1;
             }
 
-            Room room = new Room { Id = id, Floor = floor, Built = Time.time, Cells = new List<long>(seen.Keys), Doors = doors };
+            Room room = new Room { Id = id, Floor = floor, Built = Time.time, Cells = new List<long>(seen.Keys), Doors = doors, Openings = openings };
             if (Rooms.TryGetValue(id, out Room old))
             {
                 Drop(old);

@@ -74,6 +74,41 @@ public class ZDOMan
         return peer != null && ZNetScene.InActiveArea(point, peer.m_refPos);
     }
 
+    // The world file's part: the persistent ZDOs with their ids. Loaded ones have no owner until a machine takes them.
+    internal void Save(ZPackage pkg)
+    {
+        List<ZDO> kept = new List<ZDO>();
+        foreach (ZDO zdo in m_objectsByID.Values)
+        {
+            if (zdo.Persistent)
+            {
+                kept.Add(zdo);
+            }
+        }
+        pkg.Write(kept.Count);
+        foreach (ZDO zdo in kept)
+        {
+            pkg.Write(zdo.m_uid.UserID);
+            pkg.Write((int)zdo.m_uid.ID);
+            zdo.Serialize(pkg);
+        }
+    }
+
+    internal void Load(ZPackage pkg)
+    {
+        for (int n = pkg.ReadInt(); n > 0; n--)
+        {
+            ZDO zdo = new ZDO();
+            zdo.m_uid = new ZDOID(pkg.ReadLong(), (uint)pkg.ReadInt());
+            zdo.Deserialize(pkg);
+            m_objectsByID[zdo.m_uid] = zdo;
+            if (zdo.m_uid.UserID == s_sessionID && zdo.m_uid.ID >= m_nextUid)
+            {
+                m_nextUid = zdo.m_uid.ID + 1u;
+            }
+        }
+    }
+
     public ZDO GetZDO(ZDOID id)
     {
         if (id.IsNone())

@@ -1,6 +1,7 @@
 // Stand-in for Valheim: ZNet, one machine that is the server (network clock, peers, reference position, save).
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -84,7 +85,18 @@ public class ZNet : MonoBehaviour
         instance = this;
         m_zdoMan = new ZDOMan(SessionID);
         m_routedRpc = new ZRoutedRpc(true);
+        // The server loads the world file a save left: its time and its persistent objects.
+        if (File.Exists(WorldFile))
+        {
+            ZPackage pkg = new ZPackage(File.ReadAllBytes(WorldFile));
+            m_netTime = BitConverter.Int64BitsToDouble(pkg.ReadLong());
+            m_zdoMan.Load(pkg);
+            ZLog.Log("World loaded.");
+        }
     }
+
+    // Stand-in only: the world file, in worlds_local beside the game's BepInEx folder.
+    public static string WorldFile => Path.Combine(Path.GetDirectoryName(BepInEx.Paths.BepInExRootPath), "worlds_local", "World.db");
 
     private void Update()
     {
@@ -198,10 +210,15 @@ public class ZNet : MonoBehaviour
         return m_adminList.Contains(hostName);
     }
 
-    // There is no world file here: a save only counts.
+    // Writes the world file: the time and the persistent objects.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(bool sync, bool saveOtherPlayerProfiles = false, bool waitForNextFrame = false)
     {
+        ZPackage pkg = new ZPackage();
+        pkg.Write(BitConverter.DoubleToInt64Bits(m_netTime));
+        m_zdoMan.Save(pkg);
+        Directory.CreateDirectory(Path.GetDirectoryName(WorldFile));
+        File.WriteAllBytes(WorldFile, pkg.GetArray());
         ZLog.Log("World saved.");
     }
 }
