@@ -65,7 +65,7 @@ namespace MELVINEX.Village.Villagers
             private void Begin(Step s, GameObject obj, Vector3 target, string status)
             {
                 _step = s; _object = obj; _target = target; _stepStarted = Time.time;
-                _tries = 0; _bestLeft = float.MaxValue; _bestAt = Time.time; _wedged = 0;
+                _tries = 0; _bestLeft = float.MaxValue; _bestAt = Time.time; _wedged = 0; _homeAfterHitch = false;
                 if (status != Status) VillagePlugin.Debug("[helper] " + _body.VillagerName + ": " + status + ".");
                 Status = status;
             }
