@@ -45,13 +45,18 @@ namespace Example
             plant.m_needCultivatedGround = true;
             seedling.GetComponent<Piece>().m_cultivatedGroundOnly = true;
             seedling.GetComponent<Piece>().m_resources = Cost("CarrotSeeds");
+            // Turnips from turnip seeds, and the seed turnip sown from a turnip that yields three seeds, as the game's (grown in 120 s and 600 s).
+            if (ObjectDB.instance.GetItemPrefab("TurnipSeeds") == null) Item("TurnipSeeds", ItemDrop.ItemData.ItemType.Material, 100);
+            Item("Turnip", ItemDrop.ItemData.ItemType.Material, 50);
+            GameObject turnip = Sown("sapling_turnip", "Pickable_Turnip", "Turnip", 1, "TurnipSeeds", 120f);
+            GameObject seedTurnip = Sown("sapling_seedturnip", "Pickable_SeedTurnip", "TurnipSeeds", 3, "Turnip", 600f);
             GameObject hoe = Prefab("cultivate", typeof(ZNetView), typeof(Piece), typeof(TerrainOp));
             hoe.GetComponent<Piece>().m_name = "$piece_cultivate";
             TerrainOp.Settings paint = hoe.GetComponent<TerrainOp>().m_settings;
             paint.m_paintType = TerrainModifier.PaintType.Cultivate;
             paint.m_paintRadius = 2f;
             PieceTable cultivator = Prefab("_CultivatorPieceTable").AddComponent<PieceTable>();
-            cultivator.m_pieces.AddRange(new[] { hoe, seedling, sapling });
+            cultivator.m_pieces.AddRange(new[] { hoe, seedling, sapling, turnip, seedTurnip });
             ItemDrop.ItemData.SharedData tool = Item("Cultivator", ItemDrop.ItemData.ItemType.Tool, 1);
             tool.m_name = "$item_cultivator";
             tool.m_buildPieces = cultivator;
@@ -216,6 +221,10 @@ namespace Example
             Localization.instance.AddWord("enemy_boar", "Boar");
             boar.GetComponent<Procreation>().m_maxCreatures = 8;
             boar.GetComponent<Procreation>().m_totalCheckRange = 10f;
+            // A killed boar leaves meat and leather; the devcommand "tame" tames the creatures around you.
+            boar.AddComponent<CharacterDrop>().m_drops.AddRange(new[] { new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("RawMeat"), m_amountMax = 2 },
+                new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("LeatherScraps"), m_amountMax = 2 } });
+            new Terminal.ConsoleCommand("tame", "tame the creatures around you", a => Tameable.TameAllInArea(Player.m_localPlayer.transform.position, 20f), isCheat: true);
             foreach (string food in new[] { "Raspberry", "Blueberries", "Carrot" })
                 if (ObjectDB.instance.GetItemPrefab(food) != null) boar.GetComponent<MonsterAI>().m_consumeItems.Add(ObjectDB.instance.GetItemPrefab(food).GetComponent<ItemDrop>());
             // A 4 m gate that swings on a hinge at its end, as the game's does.
@@ -260,6 +269,23 @@ namespace Example
                 lake.m_settings.m_levelRadius = radius;
                 lake.m_settings.m_paintCleared = false;
             }
+        }
+
+        /// <summary>A seedling sown on hoed ground from one of an item, grown in the given seconds into a pickable that yields n of a product.</summary>
+        private GameObject Sown(string name, string pickable, string product, int n, string seed, float grow)
+        {
+            GameObject ripe = Solid(pickable, new Vector3(0.3f, 0.4f, 0.3f), typeof(Pickable));
+            ripe.GetComponent<Pickable>().m_itemPrefab = ObjectDB.instance.GetItemPrefab(product);
+            ripe.GetComponent<Pickable>().m_amount = n;
+            GameObject go = Piece(name, new Vector3(0.3f, 0.3f, 0.3f), new Vector3(0f, 0.15f, 0f), typeof(Plant));
+            Plant plant = go.GetComponent<Plant>();
+            plant.m_grownPrefabs = new[] { ripe };
+            plant.m_growTime = plant.m_growTimeMax = grow;
+            plant.m_growRadius = 0.5f;
+            plant.m_needCultivatedGround = true;
+            go.GetComponent<Piece>().m_cultivatedGroundOnly = true;
+            go.GetComponent<Piece>().m_resources = Cost(seed);
+            return go;
         }
 
         private static Piece.Requirement[] Cost(string item)

@@ -31,6 +31,7 @@ public class Character : MonoBehaviour
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
     public float m_runSpeed = 7f;
+    public System.Action m_onDeath;
 
     protected ZNetView m_nview;
     protected BaseAI m_baseAI;
@@ -377,6 +378,7 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected virtual void OnDeath()
     {
+        m_onDeath?.Invoke();
         if (ZNetScene.instance != null)
         {
             ZNetScene.instance.Destroy(gameObject);

@@ -247,6 +247,14 @@ public class MonsterAI : BaseAI
         return m_targetCreature;
     }
 
+    public void MakeTame()
+    {
+        m_character.SetTamed(true);
+        SetAlerted(false);
+        m_targetCreature = null;
+        m_targetStatic = null;
+    }
+
     public void SetFollowTarget(GameObject go)
     {
         m_follow = go;

@@ -52,13 +52,32 @@ public class Tameable : MonoBehaviour
         m_lastFed = Time.time;
     }
 
+    public static void TameAllInArea(Vector3 point, float radius)
+    {
+        foreach (Character c in Character.GetAllCharacters().ToArray())
+        {
+            Tameable t = c != null && Vector3.Distance(c.transform.position, point) <= radius ? c.GetComponent<Tameable>() : null;
+            if (t != null)
+            {
+                t.Tame();
+            }
+        }
+    }
+
     private void Tame()
     {
         if (m_character == null || m_character.IsTamed())
         {
             return;
         }
-        m_character.SetTamed(true);
+        if (m_character.GetBaseAI() is MonsterAI ai)
+        {
+            ai.MakeTame();
+        }
+        else
+        {
+            m_character.SetTamed(true);
+        }
         if (m_nview != null && m_nview.IsValid())
         {
             m_nview.GetZDO().Set(ZDOVars.s_tameTimeLeft, 0f);
