@@ -163,8 +163,17 @@ namespace MELVINEX.Village.Tests
                 foreach (float dz in new[] { 11f, 13f, 15f, 17f }) Play.Do("build woodwall " + F(x) + " " + F(z + dz) + " 0 90");
             string page = Play.Do("look gate", "altuse", "click Change", "click Boar", "screen", "key Escape");
             Assert.Contains("Area <b>49 m²</b>", page);
-            Assert.Contains("brought a wild boar into the pasture", Play.Do("at -5 " + F(z + 25), "spawn Boar", "at 2 " + F(z + 2), "wait 300"));
-            Assert.True(Count(Chest(4f, z + 8).GetInventory(), "Raspberry") < 10);
+            // Watched as it happens, within the same 300 s: a boar that wanders off before eating leaves its raspberry
+            // lying, and the keeper, tidying when free, puts it back into the chest.
+            string led = Play.Do("at -5 " + F(z + 25), "spawn Boar", "at 2 " + F(z + 2));
+            bool fed = false;
+            for (int i = 0; i < 30 && !(fed && led.Contains("brought a wild boar into the pasture")); i++)
+            {
+                led += Play.Do("wait 10");
+                fed |= Count(Chest(4f, z + 8).GetInventory(), "Raspberry") < 10;
+            }
+            Assert.Contains("brought a wild boar into the pasture", led);
+            Assert.True(fed);
             // A plain gate again, so the fence is no longer measured for the rest of the game.
             Assert.Contains("Clicked Not a pasture", Play.Do("at -16 " + F(z + 8), "look gate", "altuse", "click Not a pasture", "key Escape"));
         }
