@@ -10,6 +10,7 @@ using MELVINEX.Village.Village;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
@@ -21,8 +22,6 @@ namespace MELVINEX.Village.Tests
         {
             if (Menu.IsVisible()) Play.Do("key Escape");
         }
-
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
 
         private static string Screen() => Play.Do("screen");
 

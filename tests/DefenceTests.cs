@@ -6,6 +6,7 @@ using MELVINEX.Village.Village;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
@@ -17,8 +18,6 @@ namespace MELVINEX.Village.Tests
         {
             if (Play.World.Player.InGodMode()) Play.Do("god");
         }
-
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>A village at x z with <paramref name="n"/> marked beds (the house holds up to three) and a villager in each; the player stands by the banner in god mode, so the raiders cannot kill them.</summary>
         private static (VillageBanner, List<VillagerBody>) Settled(float x, float z, int n)

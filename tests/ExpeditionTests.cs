@@ -6,14 +6,13 @@ using MELVINEX.Village.Village;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>Expeditions (issue 13), through the start: the board, a trip planned in the Book, and its return.</summary>
     public class ExpeditionTests
     {
-        private static string F(float v) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
-
         /// <summary>A village at x z with one villager come to live in it; the villager's name.</summary>
         private static string Villager(float x, float z, out VillageBanner b)
         {

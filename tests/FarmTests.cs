@@ -3,22 +3,17 @@ using System.Linq;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>The farmer growing turnips and the seed turnips that make their seed, with the share kept for seed set in the Book; villages in the band z 32000..33900.</summary>
     public class FarmTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
         /// <summary>A village at x z with a farmer, a cultivator in the armory, a chest holding the given item, and hoed ground west of the banner.</summary>
         private static void Farm(float x, float z, string item, int n)
         {
-            var b = Play.Village(x, z);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Play.Do("wait 5");
-            Play.Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click Farmer", "key Escape");
-            Assert.Contains(VillagerBody.All, v => v.VillageId == b.Id && Core.Roles.Name(v.Role) == "Farmer");
+            Villager(x, z, "Farmer");
             Play.Do("build piece_chest_wood " + F(x + 4) + " " + F(z + 8), "build piece_chest_wood " + F(x + 6) + " " + F(z + 11), "give Cultivator 2", "give " + item + " " + n,
                 "at " + F(x + 4) + " " + F(z + 7), "look chest", "altuse", "use", "put Cultivator 1", "key Escape",
                 "at " + F(x + 6) + " " + F(z + 10), "look chest", "use", "put " + item + " " + n, "key Escape",
@@ -34,13 +29,6 @@ namespace MELVINEX.Village.Tests
 
         /// <summary>Sets the share of each turnip harvest kept for seed on the Book's farm page (the page is open).</summary>
         private static string Share(int pct) => Play.Do("click TXCV_reinvest_Turnip_" + pct, "screen", "key Escape");
-
-        /// <summary>Lets the game run on to the morning (6:15 to 8:30), so a day's work fits before the evening.</summary>
-        private static void Morning()
-        {
-            float f = EnvMan.instance.GetDayFraction();
-            if (f < 0.26f || f > 0.35f) Play.Do("wait " + F((0.26f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec + 1f));
-        }
 
         private static int Turnips(float x, float z) =>
             Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, new Vector3(x + 6, 0f, z + 11)) < 0.1f)

@@ -6,14 +6,13 @@ using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>Founding and running a village, done as a player does it (issue 9). Villages sit at z 2100, 300 m apart in x.</summary>
     public class FoundingTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
         private static int Count(string item) =>
             Play.World.Player.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 

@@ -6,6 +6,7 @@ using MELVINEX.Village.Village;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
@@ -15,8 +16,6 @@ namespace MELVINEX.Village.Tests
     {
         /// <summary>After each test the player holds the hammer again, as the other tests expect (a rod in hand reads as fishing to every follower).</summary>
         public void Dispose() => Play.Do("equip Hammer");
-
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
 
         /// <summary>A villager of a new village at x z, home, given the items ("name" or "name count") and food into their pack, then asked to follow.</summary>
         private static VillagerBody Follower(float x, float z, params string[] items)

@@ -5,14 +5,13 @@ using MELVINEX.Village.Village;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>The rooms of village houses and the doors between them, on houses built in the start. Houses in z 18000..19900.</summary>
     public class HouseTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
         /// <summary>A closed house of 4 m rooms in a row east from x (z-2..z+2, roofed at 2 m): a door in its west wall and one in each wall between two rooms, each at z+1.</summary>
         private static void House(float x, float z, int rooms)
         {

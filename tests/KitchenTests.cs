@@ -3,6 +3,7 @@ using System.Linq;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
@@ -10,23 +11,11 @@ namespace MELVINEX.Village.Tests
     /// villages in the band z 28000..29900.</summary>
     public class KitchenTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
-        /// <summary>A village at x z with one villager who has arrived, given the job through the Book's job picker.</summary>
+        /// <summary>Play.Villager's villager.</summary>
         private static VillagerBody Villager(float x, float z, string job = null)
         {
-            var b = Play.Village(x, z);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Play.Do("wait 5");
-            if (job != null) Play.Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click " + job, "key Escape");
+            var b = Play.Villager(x, z, job);
             return VillagerBody.All.Single(v => v.VillageId == b.Id);
-        }
-
-        /// <summary>Lets the game run on to the morning (6:15 to 8:30), so a day's work fits before the evening.</summary>
-        private static void Morning()
-        {
-            float f = EnvMan.instance.GetDayFraction();
-            if (f < 0.26f || f > 0.35f) Play.Do("wait " + F((0.26f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec + 1f));
         }
 
         /// <summary>The player opens the chest at x z and puts the items into it.</summary>
@@ -36,12 +25,6 @@ namespace MELVINEX.Village.Tests
             foreach (var (item, n) in items) Play.Do("give " + item + " " + n, "put " + item + " " + n);
             Play.Do("key Escape");
         }
-
-        private static Container Chest(float x, float z) =>
-            Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, new Vector3(x, 0f, z)) < 0.1f);
-
-        private static int Count(Inventory inv, string prefab) =>
-            inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         [Fact]
         public void CookMakesDoughAtTheCauldronFuelsTheOvenBakesBreadAndFillsThePantry()

@@ -8,14 +8,13 @@ using MELVINEX.Village.Village;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>Villager life, played in the start: beds, meals, mood and talk, family and age, harm, and the villager itself. Villages in z 4000..5900.</summary>
     public class LifeTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
         /// <summary>A villager arrives (the admin word) and has walked into the village.</summary>
         private static VillagerBody Arrive(VillageBanner b)
         {
@@ -79,8 +78,8 @@ namespace MELVINEX.Village.Tests
             string other = VillageHome.IdOf(VillageBeds.BedsIn(b).Select(x => x.Bed).First(x => VillageHome.IdOf(x) != first));
             Vector3 at = VillageBeds.BedsIn(b).Select(x => x.Bed).First(x => VillageHome.IdOf(x) == other).transform.position;
             Play.Do("at " + F(at.x) + " " + F(at.z), "look bed", "use");
-            Assert.Contains("Free villager bed", World.Screen());
-            Assert.Contains(body.VillagerName, World.Screen());
+            Assert.Contains("Free villager bed", Example.World.Screen());
+            Assert.Contains(body.VillagerName, Example.World.Screen());
             Assert.Contains("sleeps here now", Play.Do("click Sleeps here", "wait 3"));
             Assert.Equal(other, Rec(b, body.VillagerId).BedId);
             Assert.Contains(body.VillagerName + "'s bed", Play.Do("look bed"));
@@ -153,7 +152,7 @@ namespace MELVINEX.Village.Tests
             // The card's mood, with its reasons.
             Near(a);
             Play.Do("altuse", "click Mood");
-            List<string> screen = World.Screen();
+            List<string> screen = Example.World.Screen();
             Assert.Contains(a.VillagerName + "'s mood", screen);
             Assert.Contains("Given things by Player", screen);
             Play.Do("key Escape");
@@ -333,7 +332,7 @@ namespace MELVINEX.Village.Tests
             Play.Do("at 300 4830");
             Near(body);
             Assert.Contains("[say] " + name + ": ", Play.Do("altuse"));
-            Assert.Contains(name, World.Screen());
+            Assert.Contains(name, Example.World.Screen());
 
             // The role picker.
             Play.Do("click Caretaker", "click Farmer", "key Escape", "wait 3");

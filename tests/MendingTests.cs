@@ -3,29 +3,18 @@ using System.Linq;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>Villagers mending gear at the workbench and repairing the village's pieces, each on its own village in the band z 26000..27900.</summary>
     public class MendingTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
-        /// <summary>A village at x z with one villager who has arrived and is home, given the job through the Book's job picker.</summary>
+        /// <summary>Play.Villager's villager.</summary>
         private static VillagerBody Villager(float x, float z, string job = null)
         {
-            var b = Play.Village(x, z);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Play.Do("wait 5");
-            if (job != null) Play.Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click " + job, "key Escape");
+            var b = Play.Villager(x, z, job);
             return VillagerBody.All.Single(v => v.VillageId == b.Id);
-        }
-
-        /// <summary>Lets the game run on to the morning, so a day's work fits before the evening.</summary>
-        private static void Morning()
-        {
-            float f = EnvMan.instance.GetDayFraction();
-            if (f < 0.26f || f > 0.35f) Play.Do("wait " + F((0.26f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec + 1f));
         }
 
         private static ItemDrop.ItemData Axe(Inventory inv) =>
@@ -33,9 +22,6 @@ namespace MELVINEX.Village.Tests
 
         private static WearNTear Wall(float x, float z) =>
             Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None).Single(w => w.name.StartsWith("woodwall") && Vector3.Distance(w.transform.position, new Vector3(x, 0f, z)) < 0.1f);
-
-        private static Container Chest(float x, float z) =>
-            Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, new Vector3(x, 0f, z)) < 0.1f);
 
         /// <summary>A stone axe the player has worn down to 30 of 100, put into a new chest at x z.</summary>
         private static void WornAxeInAChest(float x, float z)

@@ -3,22 +3,19 @@ using System.Linq;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>The animal keeper's pasture, on a village in the band z 30000..31900.</summary>
     public class RanchTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
         [Fact]
         public void KeeperCullsTheBoarsBeyondTheBestPairAndStoresWhatTheyDrop()
         {
             const float z = 30000f;
-            var b = Play.Village(0f, z);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Play.Do("wait 5");
-            Play.Do("at 2 " + F(z + 2), "look banner", "use", "click Caretaker", "click Animal keeper", "key Escape", "build piece_chest_wood 4 " + F(z + 8));
+            Villager(0f, z, "Animal keeper");
+            Play.Do("build piece_chest_wood 4 " + F(z + 8));
             // A 12 m pen west of the banner, its gate in the middle of the south side, made a boar pasture in the Book.
             Play.Do("at -16 " + F(z + 8), "build wood_gate -16 " + F(z + 10));
             foreach (float x in new[] { -21f, -19f, -13f, -11f }) Play.Do("build woodwall " + F(x) + " " + F(z + 10));
@@ -30,9 +27,8 @@ namespace MELVINEX.Village.Tests
             Play.Do("at -16 " + F(z + 16), "spawn Boar", "spawn Boar", "spawn Boar", "tame", "at 2 " + F(z + 2));
             Assert.Equal(3, Boars(z));
 
-            float f = EnvMan.instance.GetDayFraction();
-            if (f < 0.26f || f > 0.35f) Play.Do("wait " + F((0.26f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec + 1f));
-            var chest = Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, new Vector3(4f, 0f, z + 8)) < 0.1f).GetInventory();
+            Morning();
+            var chest = Chest(4f, z + 8).GetInventory();
             for (int i = 0; i < 8 && (Count(chest, "RawMeat") == 0 || Count(chest, "LeatherScraps") == 0); i++) Play.Do("wait 60");
             Assert.Equal(2, Boars(z));
             // What it left, meat and leather, is picked up in the pasture and stored.
@@ -42,8 +38,5 @@ namespace MELVINEX.Village.Tests
 
         private static int Boars(float z) =>
             Character.GetAllCharacters().Count(c => !c.IsDead() && c.IsTamed() && c.name.StartsWith("Boar") && Vector3.Distance(c.transform.position, new Vector3(-16f, 0f, z + 16)) < 40f);
-
-        private static int Count(Inventory inv, string prefab) =>
-            inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
     }
 }

@@ -10,6 +10,7 @@ using MELVINEX.Village.Village;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
@@ -20,15 +21,10 @@ namespace MELVINEX.Village.Tests
     /// </summary>
     public class SaveTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
-        /// <summary>A village at x z with one villager who has come home, given the job through the Book's job picker.</summary>
+        /// <summary>Play.Villager's villager.</summary>
         private static VillagerBody Villager(float x, float z, string job = null)
         {
-            VillageBanner b = Play.Village(x, z);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == VillagerState.Home); i++) Play.Do("wait 5");
-            if (job != null) Play.Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click " + job, "key Escape");
+            VillageBanner b = Play.Villager(x, z, job);
             return VillagerBody.All.Single(v => v != null && v.VillageId == b.Id);
         }
 
@@ -159,7 +155,7 @@ namespace MELVINEX.Village.Tests
                 Play.Do("melvinex_village skills " + body.VillagerName + " Farming 20");
                 for (int i = 0; i < 400 && !pending; i++)
                 {
-                    World.Frames(1);
+                    Example.World.Frames(1);
                     pending = VillageHome.LoadWork(b).Single(v => v.Id == id).Skills.Contains("Farming")
                         && !VillageHome.Load(b).Single(v => v.Id == id).Skills.Contains("Farming");
                 }

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using Example;
 using MELVINEX.Village.Village;
+using MELVINEX.Village.Villagers;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -44,7 +46,6 @@ namespace MELVINEX.Village.Tests
         /// <summary>A banner at x z, and east of it a closed 4 m house with a door and a bed marked for villagers; the player stands by the banner.</summary>
         public static VillageBanner Village(float x, float z)
         {
-            string F(float v) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
             float hx = x + 10f;
             Do("at " + F(x + 2) + " " + F(z + 2), "give Wood 10", "give LeatherScraps 4", "give Resin 2", "build MELVINEX_VillageBanner " + F(x) + " " + F(z));
             Do("build woodwall " + F(hx - 1) + " " + F(z - 2), "build woodwall " + F(hx + 1) + " " + F(z - 2),
@@ -57,6 +58,36 @@ namespace MELVINEX.Village.Tests
             Do("build bed " + F(hx) + " " + F(z), "at " + F(hx) + " " + F(z), "look bed", "altuse", "at " + F(x + 2) + " " + F(z + 2));
             return VillageBanner.FindAt(new UnityEngine.Vector3(x, 0f, z));
         }
+
+        public static string F(float v) => v.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>Play.Village with one villager who has arrived and is home, given the job through the Book's job picker.</summary>
+        public static VillageBanner Villager(float x, float z, string job = null)
+        {
+            VillageBanner b = Village(x, z);
+            Do("wait 25", "melvinex_village arrive", "wait 5");
+            // The newcomer walks in from a random spot on the village edge; the Book offers their job only once they are home.
+            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Do("wait 5");
+            if (job != null)
+            {
+                Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click " + job, "key Escape");
+                Assert.Contains(VillagerBody.All, v => v.VillageId == b.Id && Core.Roles.Name(v.Role) == job);
+            }
+            return b;
+        }
+
+        /// <summary>Lets the game run on to the morning (6:15 to 8:30), so a day's work fits before the evening.</summary>
+        public static void Morning()
+        {
+            float f = EnvMan.instance.GetDayFraction();
+            if (f < 0.26f || f > 0.35f) Do("wait " + F((0.26f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec + 1f));
+        }
+
+        public static Container Chest(float x, float z) => UnityEngine.Object.FindObjectsByType<Container>(UnityEngine.FindObjectsSortMode.None)
+            .Single(c => UnityEngine.Vector3.Distance(c.transform.position, new UnityEngine.Vector3(x, 0f, z)) < 0.1f);
+
+        public static int Count(Inventory inv, string prefab) =>
+            inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         public static string Capture(Action a)
         {

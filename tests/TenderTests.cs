@@ -5,43 +5,18 @@ using MELVINEX.Village.Jobs;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>The station tender, on villages in the band z 22000..23900: the orders set on a smelter or kiln through its switch.</summary>
     public class TenderTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
-        /// <summary>A village at x z with one villager at home, made the station tender in the Book's job picker.</summary>
-        private static Village.VillageBanner Tender(float x, float z)
-        {
-            var b = Play.Village(x, z);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == VillagerState.Home); i++) Play.Do("wait 5");
-            Play.Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click Station tender", "key Escape");
-            Assert.Contains(VillagerBody.All, v => v.VillageId == b.Id && v.Role == Roles.Tender);
-            return b;
-        }
-
-        /// <summary>Lets the game run on to the morning (6:15 to 8:30), so the work fits before the evening.</summary>
-        private static void Morning()
-        {
-            float f = EnvMan.instance.GetDayFraction();
-            if (f < 0.26f || f > 0.35f) Play.Do("wait " + F((0.26f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec + 1f));
-        }
-
-        private static Container Chest(float x, float z) =>
-            Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, new Vector3(x, 0f, z)) < 0.1f);
-
-        private static int Count(Inventory inv, string prefab) =>
-            inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
         [Fact]
         public void TenderSmeltsTheOreAMakeOrderOnTheSmelterAsksWithCoalFromTheChestsAndStoresTheBars()
         {
             const float z = 22000f;
-            Tender(0f, z);
+            Villager(0f, z, "Station tender");
             Play.Do("build piece_chest_wood 4 " + F(z + 8), "give CopperOre 8", "give Coal 20", "at 4 " + F(z + 7), "look chest", "use",
                 "put CopperOre 8", "put Coal 20", "key Escape", "build smelter -6 " + F(z + 10));
             Morning();
@@ -64,7 +39,7 @@ namespace MELVINEX.Village.Tests
         public void TenderKeepsTheCoalAKeepOrderOnTheKilnAsksBurningNoMoreWoodThanThat()
         {
             const float z = 22200f;
-            Tender(0f, z);
+            Villager(0f, z, "Station tender");
             Play.Do("build piece_chest_wood 4 " + F(z + 8), "give Wood 30", "at 4 " + F(z + 7), "look chest", "use",
                 "put Wood 30", "key Escape", "build charcoal_kiln -6 " + F(z + 10));
             Morning();

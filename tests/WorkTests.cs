@@ -3,42 +3,13 @@ using System.Linq;
 using MELVINEX.Village.Villagers;
 using UnityEngine;
 using Xunit;
+using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
     /// <summary>The villagers' jobs, each on its own village in the band z 6000..7900, given the world objects it needs.</summary>
     public class WorkTests
     {
-        private static string F(float v) => v.ToString(CultureInfo.InvariantCulture);
-
-        /// <summary>A village at x z with one villager who has arrived, given the job through the Book's job picker.</summary>
-        private static Village.VillageBanner Villager(float x, float z, string job = null)
-        {
-            var b = Play.Village(x, z);
-            Play.Do("wait 25", "melvinex_village arrive", "wait 5");
-            // The newcomer walks in from a random spot on the village edge; the Book offers their job only once they are home.
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Play.Do("wait 5");
-            if (job != null)
-            {
-                Play.Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click " + job, "key Escape");
-                Assert.Contains(VillagerBody.All, v => v.VillageId == b.Id && Core.Roles.Name(v.Role) == job);
-            }
-            return b;
-        }
-
-        /// <summary>Lets the game run on to the morning (6:15 to 8:30), so a day's work fits before the evening.</summary>
-        private static void Morning()
-        {
-            float f = EnvMan.instance.GetDayFraction();
-            if (f < 0.26f || f > 0.35f) Play.Do("wait " + F((0.26f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec + 1f));
-        }
-
-        private static Container Chest(float x, float z) =>
-            Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Single(c => Vector3.Distance(c.transform.position, new Vector3(x, 0f, z)) < 0.1f);
-
-        private static int Count(Inventory inv, string prefab) =>
-            inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
-
         [Fact]
         public void CaretakerTidiesLooseItemsIntoAChestAndBringsThemBackFromTheStoragePage()
         {
