@@ -110,12 +110,15 @@ namespace MELVINEX.Village.Tests
             try
             {
                 Vector3 p = body.transform.position;
-                Play.Do("give AxeStone", "at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName, "use", "put AxeStone 1", "key Escape",
-                    "look " + body.VillagerName, "altuse", "click FOLLOW", "key Escape");
+                Play.Do("give AxeStone", "at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName, "use", "put AxeStone 1");
+                // A pack left open closes by itself once the villager strolls off; Escape then would open the pause menu.
+                if (InventoryGui.IsVisible()) Play.Do("key Escape");
+                Play.Do("look " + body.VillagerName, "altuse", "click FOLLOW", "key Escape");
                 // A cart with 17 of its 18 slots full of stone, outside the village.
                 Walk(body, z, near);
-                Play.Do("build Cart 2 " + F(near), "give Stone 850", "at 2 " + F(near - 2), "look Container", "use");
-                for (int i = 0; i < 17; i++) Play.Do("put Stone 50");
+                // The stone is handed over a stack at a time: the player's pack may be near full with what earlier tests left in it.
+                Play.Do("build Cart 2 " + F(near), "at 2 " + F(near - 2), "look Container", "use");
+                for (int i = 0; i < 17; i++) Play.Do("give Stone 50", "put Stone 50");
                 Play.Do("key Escape");
                 // Where the village's banner is not loaded, E on the follower opens the villager panel: take a cart. Back at the cart, they take it.
                 Walk(body, near, z + 300f);

@@ -253,7 +253,8 @@ namespace MELVINEX.Village.Tests
                 Assert.True(Rec(b, m).IsAlive);
             }
             finally { VillageConfig.OldAgeDeath.Value = true; }
-            Assert.Contains("died peacefully in their sleep", Until(() => !Rec(b, m).IsAlive, 300f));
+            // He dies at the next check while it is bed time and he is in bed; the night may be near its end by now, so the wait runs on into the next one.
+            Assert.Contains("died peacefully in their sleep", Until(() => !Rec(b, m).IsAlive, 1300f));
             Assert.Contains("Mourning", Rec(b, w).Memories);
         }
 
