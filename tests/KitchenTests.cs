@@ -11,13 +11,6 @@ namespace MELVINEX.Village.Tests
     /// villages in the band z 28000..29900.</summary>
     public class KitchenTests
     {
-        /// <summary>Play.Villager's villager.</summary>
-        private static VillagerBody Villager(float x, float z, string job = null)
-        {
-            var b = Play.Villager(x, z, job);
-            return VillagerBody.All.Single(v => v.VillageId == b.Id);
-        }
-
         /// <summary>The player opens the chest at x z and puts the items into it.</summary>
         private static void Stock(float x, float z, params (string item, int n)[] items)
         {
@@ -30,7 +23,7 @@ namespace MELVINEX.Village.Tests
         public void CookMakesDoughAtTheCauldronFuelsTheOvenBakesBreadAndFillsThePantry()
         {
             const float z = 28000f;
-            var body = Villager(0f, z, "Cook");
+            var body = Body(Villager(0f, z, "Cook"));
             Morning();
             Play.Do("build piece_chest_wood 4 " + F(z + 8));
             Stock(4f, z + 8, ("BarleyFlour", 10), ("Wood", 5));
@@ -105,7 +98,7 @@ namespace MELVINEX.Village.Tests
         public void FollowerLoadsTheCartAndWhenTheFullOneIsTakenPullsAnotherAlongNotHome()
         {
             const float z = 28600f, near = z + 70f;
-            var body = Villager(0f, z);
+            var body = Body(Villager(0f, z));
             Morning();
             try
             {

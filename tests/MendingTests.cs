@@ -10,13 +10,6 @@ namespace MELVINEX.Village.Tests
     /// <summary>Villagers mending gear at the workbench and repairing the village's pieces, each on its own village in the band z 26000..27900.</summary>
     public class MendingTests
     {
-        /// <summary>Play.Villager's villager.</summary>
-        private static VillagerBody Villager(float x, float z, string job = null)
-        {
-            var b = Play.Villager(x, z, job);
-            return VillagerBody.All.Single(v => v.VillageId == b.Id);
-        }
-
         private static ItemDrop.ItemData Axe(Inventory inv) =>
             inv.GetAllItems().Single(i => i.m_dropPrefab != null && i.m_dropPrefab.name == "AxeStone");
 
@@ -58,7 +51,7 @@ namespace MELVINEX.Village.Tests
         [Fact]
         public void LumberjackMendsHisWornAxeAtTheWorkbench()
         {
-            var body = Villager(0f, 26400f, "Lumberjack");
+            var body = Body(Villager(0f, 26400f, "Lumberjack"));
             Play.Do("at -10 26419", "build MELVINEX_FieldMarker -10 26419", "at 2 26402",
                 "melvinex_village forest axe " + body.VillagerName + " AxeStone 0.3");
             Morning();
@@ -84,7 +77,7 @@ namespace MELVINEX.Village.Tests
         [Fact]
         public void ACaretakerCarryingAWornAxeWhenTheVillageUnloadsStillMendsItAndPutsItBack()
         {
-            var body = Villager(0f, 26800f);
+            var body = Body(Villager(0f, 26800f));
             Play.Do("build piece_workbench -25 26800");
             Morning();
             WornAxeInAChest(4f, 26808f);

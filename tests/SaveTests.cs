@@ -21,13 +21,6 @@ namespace MELVINEX.Village.Tests
     /// </summary>
     public class SaveTests
     {
-        /// <summary>Play.Villager's villager.</summary>
-        private static VillagerBody Villager(float x, float z, string job = null)
-        {
-            VillageBanner b = Play.Villager(x, z, job);
-            return VillagerBody.All.Single(v => v != null && v.VillageId == b.Id);
-        }
-
         /// <summary>The player walks up to the villager, opens the pack and puts the items in (and closes it, unless the
         /// villager has walked off with it meanwhile).</summary>
         private static string IntoPack(VillagerBody body, string item, int n)
@@ -47,23 +40,14 @@ namespace MELVINEX.Village.Tests
             string worlds = Path.Combine(root, "hearth-and-village", "worlds_local");
             Directory.CreateDirectory(worlds);
             File.Copy(ZNet.WorldFile, Path.Combine(worlds, Path.GetFileName(ZNet.WorldFile)));
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            start.ArgumentList.Add(typeof(World).Assembly.Location);
-            foreach (string v in new[] { "TMPDIR", "TMP", "TEMP" }) start.Environment[v] = root;
-            using Process p = Process.Start(start);
-            var output = p.StandardOutput.ReadToEndAsync();
-            var errors = p.StandardError.ReadToEndAsync();
-            foreach (string line in lines) p.StandardInput.WriteLine(line);
-            p.StandardInput.Close();
-            if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException("The game did not end: " + output.Result); }
-            return output.Result + errors.Result;
+            return Play.Run(root, new string[0], lines);
         }
 
         [Fact]
         public void SkillGrowsWithTheTendersWorkAndTheSmelterSheTendsRunsFasterForIt()
         {
             const float z = 20000f;
-            VillagerBody body = Villager(0f, z, "Station tender");
+            VillagerBody body = Body(Villager(0f, z, "Station tender"));
             Play.Do("build piece_chest_wood 4 " + F(z + 8), "give CopperOre 10", "give Coal 30", "at 4 " + F(z + 7), "look chest", "use", "put CopperOre 10", "put Coal 30", "key Escape",
                 "build smelter -6 " + F(z + 10), "at -6 " + F(z + 8), "look add_ore", "altuse", "click ADD ORDER", "key Escape", "at 2 " + F(z + 2));
             Assert.DoesNotContain("Smelting", Play.Do("melvinex_village skills"));
@@ -89,7 +73,7 @@ namespace MELVINEX.Village.Tests
         public void PackWithWornGearAndFoodSurvivesTheWorldSaveAndLoad()
         {
             const float z = 20400f;
-            VillagerBody body = Villager(0f, z);
+            VillagerBody body = Body(Villager(0f, z));
             string name = body.VillagerName;
             Assert.Contains("Put 1 ArmorRagsChest into " + name + "'s pack.", IntoPack(body, "ArmorRagsChest", 1));
             Assert.Contains("Put 5 Raspberry into " + name + "'s pack.", IntoPack(body, "Raspberry", 5));
@@ -110,7 +94,7 @@ namespace MELVINEX.Village.Tests
         public void AVillagerLeftFarAwayIsBroughtHomeAsTheOneBodyTheyHave()
         {
             const float z = 20800f;
-            VillagerBody body = Villager(0f, z);
+            VillagerBody body = Body(Villager(0f, z));
             string id = body.VillagerId, name = body.VillagerName;
 
             // She follows the player far away; the player goes straight back and gives her another job in the Book,
@@ -143,7 +127,7 @@ namespace MELVINEX.Village.Tests
         public void RostersAreWrittenBeforeTheWorldIsSaved()
         {
             const float z = 21200f;
-            VillagerBody body = Villager(0f, z);
+            VillagerBody body = Body(Villager(0f, z));
             VillageBanner b = VillageBanner.FindAt(new Vector3(0f, 0f, z));
             string id = body.VillagerId;
 

@@ -28,17 +28,7 @@ namespace MELVINEX.Village.Tests
             string config = Path.Combine(root, "hearth-and-village", "BepInEx", "config");
             Directory.CreateDirectory(config);
             File.WriteAllText(Path.Combine(config, VillagePlugin.ModGuid + ".cfg"), settings);
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            start.ArgumentList.Add(typeof(World).Assembly.Location);
-            start.ArgumentList.Add("--server");
-            foreach (string v in new[] { "TMPDIR", "TMP", "TEMP" }) start.Environment[v] = root;
-            using Process p = Process.Start(start);
-            var output = p.StandardOutput.ReadToEndAsync();
-            var errors = p.StandardError.ReadToEndAsync();
-            foreach (string line in lines) p.StandardInput.WriteLine(line);
-            p.StandardInput.Close();
-            if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException("The server did not end: " + output.Result); }
-            return output.Result + errors.Result;
+            return Play.Run(root, new[] { "--server" }, lines);
         }
 
         [Fact]

@@ -89,6 +89,24 @@ namespace MELVINEX.Village.Tests
         public static int Count(Inventory inv, string prefab) =>
             inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
+        public static VillagerBody Body(VillageBanner b) => VillagerBody.All.Single(v => v != null && v.VillageId == b.Id);
+
+        /// <summary>The example started as its own process in root (its temp folder), with these arguments and lines; what it printed.</summary>
+        public static string Run(string root, string[] args, params string[] lines)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            start.ArgumentList.Add(typeof(World).Assembly.Location);
+            foreach (string a in args) start.ArgumentList.Add(a);
+            foreach (string v in new[] { "TMPDIR", "TMP", "TEMP" }) start.Environment[v] = root;
+            using var p = System.Diagnostics.Process.Start(start);
+            var output = p.StandardOutput.ReadToEndAsync();
+            var errors = p.StandardError.ReadToEndAsync();
+            foreach (string line in lines) p.StandardInput.WriteLine(line);
+            p.StandardInput.Close();
+            if (!p.WaitForExit(120000)) { p.Kill(true); throw new TimeoutException("The game did not end: " + output.Result); }
+            return output.Result + errors.Result;
+        }
+
         public static string Capture(Action a)
         {
             TextWriter old = System.Console.Out;
