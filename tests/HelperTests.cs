@@ -31,7 +31,15 @@ namespace MELVINEX.Village.Tests
             foreach (string[] it in items.Append("CookedMeat 5").Select(i => (i + " 1").Split(' ')))
             {
                 Play.Do("give " + it[0] + " " + it[1]);
-                for (int t = 0; t < 3 && Has(body, it[0]) == 0; t++) { Near(body); Play.Do("use", "put " + it[0] + " " + it[1]); }
+                for (int t = 0; t < 6 && Has(body, it[0]) == 0; t++)
+                {
+                    // Wait (bounded) until they stand still, open the pack, and step up to them again before putting the item in.
+                    for (int s = 0; s < 15; s++) { Vector3 was = body.transform.position; Play.Do("wait 1"); if (Vector3.Distance(was, body.transform.position) < 0.3f) break; }
+                    Near(body);
+                    Play.Do("use");
+                    Vector3 p = body.transform.position;
+                    Play.Do("at " + F(p.x + 0.5f) + " " + F(p.z), "put " + it[0] + " " + it[1]);
+                }
                 Assert.True(Has(body, it[0]) > 0, it[0] + " is not in the pack");
             }
             // The pack closes when the player walks off.
@@ -52,7 +60,9 @@ namespace MELVINEX.Village.Tests
         /// <summary>The player walks up to the follower and sees the text in their hover (else it fails with the hover and the pack).</summary>
         private static void Shows(VillagerBody body, string text)
         {
+            // The hover shows what they were doing at their last think (every 2 s), so give it a few seconds to catch up.
             string hover = Near(body);
+            for (int t = 0; t < 4 && !hover.Contains(text); t++) { Play.Do("wait 2"); hover = Near(body); }
             Assert.True(hover.Contains(text), hover + "\npack: " + string.Join(", ", body.Pack.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " " + i.m_stack)));
         }
 
