@@ -28,6 +28,10 @@ namespace MELVINEX.Village.Tests
             for (int t = 0; t < 12 && VillageHome.Load(b).First(r => r.Id == body.VillagerId).State != VillagerState.Home; t++) Play.Do("wait 10");
             // With food for the trip, so hunger is not what they talk of. A pack open more than 4 m away closes: a villager who
             // strolled off is walked up to again.
+            // Room in the player's own pack for what is handed over: earlier tests leave their tools and spoils in it.
+            Inventory mine = Play.World.Player.GetInventory();
+            foreach (ItemDrop.ItemData left in mine.GetAllItems().Where(i => i.m_dropPrefab == null || i.m_dropPrefab.name != "Hammer").ToList())
+                if (mine.GetEmptySlots() < items.Length + 2) mine.RemoveItem(left);
             foreach (string[] it in items.Append("CookedMeat 5").Select(i => (i + " 1").Split(' ')))
             {
                 Play.Do("give " + it[0] + " " + it[1]);
