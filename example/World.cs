@@ -33,7 +33,8 @@ namespace Example
         {
             Paths.SetRoot(Path.Combine(root, "BepInEx"));
             ConfigFile = Path.Combine(Paths.ConfigPath, VillagePlugin.ModGuid + ".cfg");
-            // One seed, so a run with the same input plays the same way.
+            // One seed for the stand-in engine's random; the mod's own unseeded sources (VillageHome, VillageSocial,
+            // VillageFamily, ExpeditionHome) still make two runs with the same input play differently.
             UnityEngine.Random.InitState(1);
             StandInWorld.Create(dedicated);
             _prefabs = new GameObject("_VanillaPrefabs");

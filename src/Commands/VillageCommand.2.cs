@@ -387,6 +387,7 @@ internal partial class VillageCommand : ConsoleCommand
             if (!Enum.TryParse(args[2], true, out ExpeditionOutcome outcome)) { c.Print("Usage. melvinex_village wear <villager> [great|good|poor|disaster]"); return; }
             Own(body);
             VillagerPack.Wear(pack, outcome, new System.Random());
+            Farming.FarmerJob.InventoryChanged(pack);
         }
         c.Print(body.VillagerName + " wears " + string.Join(", ", VillagerPack.Worn(pack).Select(Jobs.Stations.PrefabOf)) + ". Pack: " + PackItems(body));
     }
@@ -638,7 +639,7 @@ internal partial class VillageCommand : ConsoleCommand
             // The new axe is taken to be the last axe stack after adding; the durability is only
             // set when a fifth argument parses.
             var it = pack.GetAllItems().LastOrDefault(i => i.m_shared.m_skillType == Skills.SkillType.Axes);
-            if (it != null && args.Length > 4 && float.TryParse(args[4], NumberStyles.Float, inv, out var dura)) it.m_durability = dura;
+            if (it != null && args.Length > 4 && float.TryParse(args[4], NumberStyles.Float, inv, out var dura)) { it.m_durability = dura; Farming.FarmerJob.InventoryChanged(pack); }
         }
         c.Print(v.VillagerName + " now has " + (args.Length > 3 ? args[3] : "none")
             + (args.Length > 4 ? " at " + args[4] : "") + ".");

@@ -663,6 +663,10 @@ namespace MELVINEX.Village.Villagers
             Perf.Add("villager/sleep", sub);
             SyncBeard();                          // no beard while a child
 
+            sub = Perf.Now;
+            SyncDoing();
+            Perf.Add("villager/doing", sub);
+
             if (Downed)
             {
                 // Unconscious: no work, no following, resting until they recover.
@@ -684,9 +688,6 @@ namespace MELVINEX.Village.Villagers
                 return;
             }
 
-            sub = Perf.Now;
-            SyncDoing();
-            Perf.Add("villager/doing", sub);
             string role = Role;
             // A new role stops whatever the old one was doing.
             if (role != _jobRole && Job != null)
@@ -1427,7 +1428,7 @@ namespace MELVINEX.Village.Villagers
         {
             string branch = _branch ?? "";
             // These states are still on purpose, so every stuck counter is reset.
-            if (branch == "talking" || branch == "evening-fire" || branch == "cook-wait" || branch == "work-pause" || branch == "asleep" || branch == "down")
+            if (branch == "talking" || branch == "evening-fire" || branch == "cook-wait" || branch == "work-pause" || branch == "asleep" || branch == "down" || branch == "line")
             {
                 _jobStillFor = 0f;
                 _jobLastPos = Vector3.zero;

@@ -129,7 +129,8 @@ public class BaseAI : MonoBehaviour
         Vector3 d = point - transform.position;
         d.y = 0f;
         float left = d.magnitude - Mathf.Max(dist, 0.05f);
-        if (left <= 0f)
+        // A last step that lands on the stop distance counts as arrived, float error and all.
+        if (left <= 0.01f)
         {
             StopMoving();
             return true;
