@@ -75,6 +75,24 @@ namespace MELVINEX.Village.Tests
         }
 
         [Fact]
+        public void WornGearSetFromTheConsoleIsKeptWhenTheVillageReloads()
+        {
+            var body = Body(Villager(0f, 27200f));
+            string name = body.VillagerName;
+            Play.Do("at 2 27202", "melvinex_village forest axe " + name + " AxeStone 81");
+            // The player walks off, so the village is put away from the pack's stored copy, and comes back.
+            Play.Do("at 2 27900", "wait 10", "at 2 27202", "wait 5");
+            body = Body(Village.VillageBanner.FindAt(new Vector3(0f, 0f, 27200f)));
+            Assert.Equal(81f, Axe(body.Pack.GetInventory()).m_durability);
+            Play.Do("melvinex_village wear " + name + " poor");
+            float worn = Axe(body.Pack.GetInventory()).m_durability;
+            Assert.True(worn < 81f);
+            Play.Do("at 2 27900", "wait 10", "at 2 27202", "wait 5");
+            body = Body(Village.VillageBanner.FindAt(new Vector3(0f, 0f, 27200f)));
+            Assert.Equal(worn, Axe(body.Pack.GetInventory()).m_durability);
+        }
+
+        [Fact]
         public void ACaretakerCarryingAWornAxeWhenTheVillageUnloadsStillMendsItAndPutsItBack()
         {
             var body = Body(Villager(0f, 26800f));

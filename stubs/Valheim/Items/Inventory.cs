@@ -256,7 +256,8 @@ public class Inventory
         return CountItems(name) > 0;
     }
 
-    private void Changed()
+    // The mod raises it by reflection with two flags (as the game's takes them); the stand-in only notifies.
+    private void Changed(bool first = true, bool second = false)
     {
         m_onChanged?.Invoke();
     }
