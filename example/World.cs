@@ -214,7 +214,9 @@ namespace Example
         public static bool Click(string label)
         {
             List<Button> open = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).ToList();
-            Button b = open.FirstOrDefault(x => x.GetComponentsInChildren<Text>().Any(t => t.text.Replace("\u200A", "").IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0))
+            // A label that is a button's whole text wins (villager Ulf's row, not the village Ulfheim's name).
+            Button b = open.FirstOrDefault(x => x.GetComponentsInChildren<Text>().Any(t => string.Equals(t.text.Replace("\u200A", ""), label, StringComparison.OrdinalIgnoreCase)))
+                ?? open.FirstOrDefault(x => x.GetComponentsInChildren<Text>().Any(t => t.text.Replace("\u200A", "").IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0))
                 ?? open.FirstOrDefault(x => x.gameObject.name.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
             b?.onClick.Invoke();
             return b != null;
@@ -272,7 +274,7 @@ namespace Example
             spawn.transform.SetParent(bed.transform, false);
             spawn.transform.localPosition = new Vector3(0f, 0.5f, 0f);
             bed.GetComponent<Bed>().m_spawnPoint = spawn.transform;
-            hammerTable.m_pieces.Add(bed);
+            hammerTable.m_pieces.Add(Comfort(bed, global::Piece.ComfortGroup.Bed));
             GameObject fire = Piece("fire_pit", new Vector3(1f, 0.3f, 1f), Vector3.zero, typeof(Fireplace));
             GameObject heat = new GameObject("heat");
             heat.transform.SetParent(fire.transform, false);
@@ -280,8 +282,21 @@ namespace Example
             heat.GetComponent<SphereCollider>().isTrigger = true;
             heat.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
             fire.GetComponent<Fireplace>().m_infiniteFuel = true;
-            hammerTable.m_pieces.Add(fire);
+            hammerTable.m_pieces.Add(Comfort(fire, global::Piece.ComfortGroup.Fire));
             hammerTable.m_pieces.Add(Piece("piece_chest_wood", new Vector3(1.5f, 1f, 1f), new Vector3(0f, 0.5f, 0f), typeof(Container)));
+            // Furnishings with the game's comfort, a group counting once by its best piece (SE_Rested): with the bed and the fire
+            // a home reaches 8, the comfort a child needs.
+            hammerTable.m_pieces.Add(Comfort(Piece("piece_chair", new Vector3(0.6f, 1f, 0.6f), new Vector3(0f, 0.5f, 0f)), global::Piece.ComfortGroup.Chair));
+            hammerTable.m_pieces.Add(Comfort(Piece("piece_table", new Vector3(1.5f, 0.8f, 1f), new Vector3(0f, 0.4f, 0f)), global::Piece.ComfortGroup.Table));
+            hammerTable.m_pieces.Add(Comfort(Piece("rug_deer", new Vector3(1.5f, 0.05f, 2f), new Vector3(0f, 0.025f, 0f)), global::Piece.ComfortGroup.Carpet));
+            hammerTable.m_pieces.Add(Comfort(Piece("piece_banner01"), global::Piece.ComfortGroup.Banner));
+            hammerTable.m_pieces.Add(Comfort(Piece("piece_maypole"), global::Piece.ComfortGroup.None));
+            static GameObject Comfort(GameObject piece, global::Piece.ComfortGroup group)
+            {
+                piece.GetComponent<Piece>().m_comfort = 1;
+                piece.GetComponent<Piece>().m_comfortGroup = group;
+                return piece;
+            }
             // What each part of the mod needs besides, in World.<part>.cs.
             VanillaFounding(hammerTable);
             VanillaLife(hammerTable);
@@ -289,7 +304,6 @@ namespace Example
             VanillaDefence(hammerTable);
             VanillaExpeditions(hammerTable);
             VanillaServer(hammerTable);
-            Piece("piece_banner01");
             Piece("piece_scarecrow");
             GameObject guard = Piece("guard_stone", typeof(PrivateArea));
             GameObject marker = new GameObject("AreaMarker");

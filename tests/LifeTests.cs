@@ -258,6 +258,45 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Mourning", Rec(b, w).Memories);
         }
 
+        [Fact]
+        public void WedCoupleInAFurnishedHouseHaveAChildOfTheirOwn()
+        {
+            // Two beds side by side in the house (TwoBeds' second, by the east wall, is lain in from outside it), and the
+            // furnishings: bed, fire, table, chair, rug, banner and maypole make comfort 8.
+            VillageBanner b = Play.Village(0f, 5100f);
+            Play.Do("give Wood 10", "build bed 11 5100", "at 11 5100", "look bed", "altuse",
+                "build fire_pit 8.8 5098.7", "build piece_table 8.8 5100.4", "build piece_chair 9.1 5101.5", "build rug_deer 10.5 5098.6 0 90",
+                "build piece_banner01 12.6 5097", "build piece_maypole 15 5100",
+                "give CookedMeat 20", "at 1 5102", "look pantry", "use", "put CookedMeat 20", "at 2 5110");
+            VillagerBody she = Arrive(b), he = Arrive(b);
+            string w = she.VillagerId, m = he.VillagerId;
+            double day = VillageHome.DayLength;
+            Roster(b, l =>
+            {
+                VillagerRecord a = l.First(x => x.Id == w), c = l.First(x => x.Id == m);
+                a.Female = true; c.Female = false;
+                SocialRules.StartCourting(a, c, VillageHome.Now - 2.1 * day);
+            });
+
+            // Wed, they sleep at home; each morning a child may be started (15% a night, more when happy): 90 nights leave it to luck
+            // less than once in a million runs. A plain house is said the first morning.
+            string shown = "";
+            for (int i = 0; i < 90 * 12 && !FamilyRules.IsPregnant(Rec(b, w)) && !shown.Contains("too plain"); i++) shown += Play.Do("wait 100");
+            Assert.DoesNotContain("too plain", shown);
+            Assert.Contains(she.VillagerName + " is pregnant", shown);
+            Assert.Equal(m, Rec(b, w).PregnantBy);
+
+            // Born three days on, and grown up in thirty.
+            string born = Until(() => VillageHome.Load(b).Any(x => x.MotherId == w), 4 * 1200f);
+            Assert.Matches("have a (son|daughter)|Twins!", born);
+            VillagerRecord child = VillageHome.Load(b).First(x => x.MotherId == w);
+            Assert.Equal(m, child.FatherId);
+            Until(() => Rec(b, child.Id).Role == FamilyRules.ChildRole, 30f);
+            Assert.Equal(FamilyRules.ChildRole, Rec(b, child.Id).Role);
+            Roster(b, l => l.First(x => x.Id == child.Id).BornAt = VillageHome.Now - 30.1 * day);
+            Assert.Contains(child.Name + " has grown up", Until(() => Rec(b, child.Id).Role != FamilyRules.ChildRole, 60f));
+        }
+
         // ---- 5. harm ----
 
         [Fact]
@@ -294,6 +333,27 @@ namespace MELVINEX.Village.Tests
                 VillageConfig.InjuryDaysMultiplier.Value = 1f;
                 VillageConfig.Permadeath.Value = false;
             }
+        }
+
+        [Fact]
+        public void PlayersBlowIsRememberedByTheVillagerAndTheirFamily()
+        {
+            VillageBanner b = TwoBeds(600f, 5000f);
+            VillagerBody a = Arrive(b), c = Arrive(b);
+            Roster(b, l =>
+            {
+                VillagerRecord x = l.First(v => v.Id == a.VillagerId), y = l.First(v => v.Id == c.VillagerId);
+                x.Female = true; y.Female = false;
+                SocialRules.StartCourting(x, y, VillageHome.Now);
+                SocialRules.Wed(x, y, VillageHome.Now);
+            });
+            // Struck with a sword: the villager remembers who did it, and so does the family.
+            Play.Do("give SwordBronze", "equip SwordBronze");
+            Near(a);
+            Assert.Contains("You hit it", Play.Do("hit", "equip Hammer"));
+            Until(() => Rec(b, a.VillagerId).Memories.Contains("Hit by"), 30f);
+            Assert.Contains("Hit by Player", Rec(b, a.VillagerId).Memories);
+            Assert.Contains("Player hit " + a.VillagerName.Split(' ')[0], Rec(b, c.VillagerId).Memories);
         }
 
         [Fact]
