@@ -5,8 +5,8 @@ using Object = UnityEngine.Object;
 namespace Example
 {
     // The vanilla things the village's defence and its soldiers need: weapons, shields, arrows and
-    // armour; the monster weapons the soldiers' proxies copy; hostile creatures; and the game's own
-    // devcommands a player uses to bring them (spawn, event, stopevent, god).
+    // armour; the monster weapons the soldiers' proxies copy; hostile creatures and a nest; and the
+    // game's own devcommands a player uses to bring them (spawn, event, stopevent, god).
     public sealed partial class World
     {
         partial void VanillaDefence(PieceTable hammer)
@@ -36,6 +36,9 @@ namespace Example
             Creature("Greyling", "$enemy_greyling", Character.Faction.ForestMonsters, 20f, "Greyling_attack");
             Weapon("skeleton_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, slash: 12f);
             Creature("Skeleton", "$enemy_skeleton", Character.Faction.Undead, 40f, "skeleton_sword");
+            // The greydwarf nest, one of the game's SpawnAreas, which `melvinex_village clearnests`
+            // removes; here it only stands where it is put.
+            Prefab("Spawner_GreydwarfNest", typeof(ZNetView), typeof(SpawnArea)).GetComponent<ZNetView>().m_persistent = true;
             RandEventSystem.instance.m_events.Add(new RandomEvent { m_name = "army_eikthyr", m_duration = 90f,
                 m_startMessage = "$event_eikthyr_start", m_endMessage = "$event_eikthyr_end" });
 

@@ -65,5 +65,14 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Server FPS", Play.Do("melvinex_village serverstat"));
             Assert.Contains("info | here | beds", Play.Do("melvinex_village nonsense"));
         }
+
+        [Fact]
+        public void ClearNestsRemovesTheNestsInTheVillage()
+        {
+            var b = Play.Village(2000f, 0f);
+            Play.Do("spawn Spawner_GreydwarfNest");
+            Assert.Contains("Removed 1 nest(s) from " + b.VillageName + ".", Play.Do("melvinex_village clearnests"));
+            Assert.Contains("Removed 0 nest(s)", Play.Do("wait 3", "melvinex_village clearnests"));
+        }
     }
 }

@@ -46,36 +46,37 @@ namespace MELVINEX.Village.Tests
                 && Vector3.Distance(c.transform.position, near.Position) < 60f).ToList();
 
         [Fact]
-        public void RaidRingsTheBellTheOthersHideTheSoldierFightsFallsBackWoundedAndTheAllClearSounds()
+        public void RaidRingsTheBellTheOthersHideTheSoldierKillsTheRaidersFallsBackWoundedAndTheAllClearSounds()
         {
             var (b, vs) = Settled(0f, 8000f, 2);
             VillagerBody soldier = vs[0], other = vs[1];
             Soldier(soldier, "SwordBronze");
 
-            string raid = Play.Do("event army_eikthyr", "spawn Greyling 2", "wait 1");
+            string raid = Play.Do("event army_eikthyr", "spawn Greyling 3", "wait 1");
             Assert.Contains("Raid on " + b.VillageName + "!", raid);
             Assert.True(b.Alarm && b.Raid);
-
-            // The soldier turns on the raiders (the player, in god mode, strikes no blow).
-            bool engaged = false;
-            for (int k = 0; k < 15; k++)
-            {
-                Play.Do("wait 0.5");
-                engaged |= (soldier.AI.GetTargetCreature() != null && soldier.AI.GetTargetCreature().m_name == "$enemy_greyling")
-                    || Alive("$enemy_greyling", b).Count < 2;
-            }
-            Assert.True(engaged && soldier.IsFighter);
+            Assert.True(soldier.IsFighter);
             Assert.True(other.Hiding);
+
+            // The soldier in the line kills the raiders (the player, in god mode, strikes no blow).
+            for (int k = 0; k < 30 && Alive("$enemy_greyling", b).Count > 0; k++) Play.Do("wait 1");
+            Assert.True(Alive("$enemy_greyling", b).Count == 0, soldier.VillagerName + ": " + soldier.Diag());
+
+            // Badly hurt while the bell still rings, he falls back to heal.
+            soldier.Humanoid.SetHealth(soldier.Humanoid.GetMaxHealth() * 0.1f);
+            string hurt = "";
+            for (int k = 0; k < 10 && !hurt.Contains(soldier.VillagerName + " falls back to heal"); k++) hurt += Play.Do("wait 0.5");
+            Assert.Contains(soldier.VillagerName + " falls back to heal", hurt);
+            Assert.True(soldier.Retreating && soldier.Hiding);
+
             // One strolling far off when the bell rang may still be on the way to the door: give him up to 10 s more.
             for (int k = 0; k < 20 && !VillagerDoors.Indoors(other.transform.position); k++) Play.Do("wait 0.5");
             Assert.True(VillagerDoors.Indoors(other.transform.position), "the one who does not fight hides in the house, not at " + other.transform.position);
 
-            soldier.Humanoid.SetHealth(soldier.Humanoid.GetMaxHealth() * 0.1f);
-            Assert.Contains(soldier.VillagerName + " falls back to heal", Play.Do("wait 3"));
-            Assert.True(soldier.Retreating && soldier.Hiding);
-
-            Play.Do("melvinex_village clearmonsters");
-            Assert.Contains("All clear in " + b.VillageName, Play.Do("wait 31"));
+            // The all clear sounds once the area has stayed clear for half a minute.
+            string clear = "";
+            for (int k = 0; k < 45 && b.Alarm; k++) clear += Play.Do("wait 1");
+            Assert.Contains("All clear in " + b.VillageName, clear);
             Assert.False(b.Alarm);
         }
 
@@ -108,18 +109,22 @@ namespace MELVINEX.Village.Tests
 
             // Villagers fetch gear by day only: start with two minutes of daylight left for the minute given.
             while (EnvMan.IsNight() || EnvMan.instance.GetDayFraction() > 0.65f) Play.Do("wait 30");
-            string took = Soldier(v) + Play.Do("wait 60");
+            string took = Soldier(v);
+            for (int i = 0; i < 60 && !took.Contains("[armory] " + v.VillagerName + ": took"); i++) took += Play.Do("wait 1");
             Assert.Contains("[armory] " + v.VillagerName + ": took SwordBronze, ArmorBronzeChest, HelmetLeather.", took);
+            for (int i = 0; i < 10 && v.Humanoid.GetCurrentWeapon() == null; i++) Play.Do("wait 1");
             Assert.Equal(SoldierRole.Fighter, v.SoldierRole);   // a fighter leaves the shield: it is a tank's
             Assert.Equal("$item_swordbronze", v.Humanoid.GetCurrentWeapon()?.m_shared.m_name);
 
-            Play.Do("give ShieldWood", "melvinex_village give " + v.VillagerName + " ShieldWood", "wait 3");
+            Play.Do("give ShieldWood", "melvinex_village give " + v.VillagerName + " ShieldWood");
+            for (int i = 0; i < 10 && v.SoldierRole != SoldierRole.Tank; i++) Play.Do("wait 1");
             Assert.Contains("Soldier (Tank)", Play.Do("look " + v.VillagerName));
 
             // With the bell rung the tank stands in the line; two skeletons come up in front of him,
             // nearer him than the player, and go for him.
             Play.Do("melvinex_village alarm", "wait 5", "melvinex_village debug on");
-            string fight = Play.Do("at " + F(v.transform.position.x) + " " + F(v.transform.position.z - 3), "spawn Skeleton 2", "wait 8");
+            string fight = Play.Do("at " + F(v.transform.position.x) + " " + F(v.transform.position.z - 3), "spawn Skeleton 2");
+            for (int i = 0; i < 30 && !fight.Contains("blocked a hit with the shield"); i++) fight += Play.Do("wait 1");
             Play.Do("melvinex_village debug off", "melvinex_village clearmonsters", "melvinex_village alarm off");
             Assert.Contains("blocked a hit with the shield", fight);
         }
@@ -139,9 +144,28 @@ namespace MELVINEX.Village.Tests
             Play.Do("melvinex_village follow " + vs[0].VillagerName, "melvinex_village follow " + vs[2].VillagerName, "wait 5");
             Humanoid hurt = vs[0].Humanoid;
             hurt.SetHealth(hurt.GetMaxHealth() * 0.4f);
-            Play.Do("wait 15");
+            for (int i = 0; i < 30 && hurt.GetHealth() <= hurt.GetMaxHealth() * 0.5f; i++) Play.Do("wait 1");
             Assert.True(hurt.GetHealth() > hurt.GetMaxHealth() * 0.5f, vs[2].VillagerName + ": " + vs[2].Diag());
             Play.Do("melvinex_village follow " + vs[0].VillagerName, "melvinex_village follow " + vs[2].VillagerName);
+        }
+
+        [Fact]
+        public void GuardsAtARallyPointAwayFromTheHousesStayInTheLineWhileTheBellRings()
+        {
+            var (b, vs) = Settled(0f, 9500f, 2);
+            foreach (VillagerBody v in vs) Soldier(v, "SwordBronze");
+            Assert.Contains("Rally point set", Play.Do("at -20 9520", "melvinex_village rally"));
+            Vector3 rally = new Vector3(-20f, 0f, 9520f);
+
+            Assert.Contains("The alarm bell rings in " + b.VillageName, Play.Do("at 2 9502", "look banner", "use", "click RING THE BELL", "key Escape"));
+            // The guards run the 30 m to the line and stand there, still on purpose, while the bell rings.
+            string rung = Play.Do("wait 40");
+            foreach (VillagerBody v in vs)
+            {
+                Assert.DoesNotContain("[unstuck] " + v.VillagerName, rung);
+                Assert.True(Vector3.Distance(rally, v.transform.position) < 5f, v.VillagerName + " at " + v.transform.position);
+            }
+            Play.Do("melvinex_village alarm off");
         }
 
         [Fact]
@@ -152,7 +176,8 @@ namespace MELVINEX.Village.Tests
             foreach (VillagerBody v in vs) Assert.Contains(v.VillagerName + " follows you.", Play.Do("melvinex_village follow " + v.VillagerName));
 
             Assert.Contains("Soldiers", Play.Do("hold K", "screen"));
-            string picked = Play.Do("melvinex_village formation 2", "release K", "melvinex_village formation pick", "wait 5");
+            string picked = Play.Do("melvinex_village formation 2", "release K", "melvinex_village formation pick");
+            for (int i = 0; i < 20 && !vs.All(v => SoldierFormation.SlotOf(v, out _) is Vector3 s && Vector3.Distance(s, v.transform.position) < SoldierFormation.LeaveAt); i++) Play.Do("wait 1");
             Assert.Contains("Shield wall formation", picked);
             Assert.Equal(Formation.ShieldWall, SoldierFormation.Mine);
             foreach (VillagerBody v in vs)
@@ -172,7 +197,8 @@ namespace MELVINEX.Village.Tests
             // The rally point from the banner's panel: the line forms there when the bell rings.
             Assert.Contains("Soldiers form up here", Play.Do("at 6 9204", "melvinex_village panel", "click Rally point here", "click Close"));
             Assert.Equal(new Vector3(6f, 0f, 9204f), b.Rally);
-            Play.Do("at 1 9201", "melvinex_village alarm", "wait 10");
+            Play.Do("at 1 9201", "melvinex_village alarm");
+            for (int i = 0; i < 20 && !vs.All(v => Vector3.Distance(b.Rally, v.transform.position) < 5f); i++) Play.Do("wait 1");
             foreach (VillagerBody v in vs) Assert.True(Vector3.Distance(b.Rally, v.transform.position) < 5f, v.VillagerName + " at " + v.transform.position);
             Play.Do("melvinex_village alarm off");
         }

@@ -23,9 +23,11 @@ namespace MELVINEX.Village.Tests
             foreach (float x in new[] { -22f, -10f })
                 foreach (float dz in new[] { 11f, 13f, 15f, 17f, 19f, 21f }) Play.Do("build woodwall " + F(x) + " " + F(z + dz) + " 0 90");
             Assert.Contains("culls the other adults", Play.Do("look gate", "altuse", "click Change", "click Boar", "screen", "key Escape"));
-            // Three boars in the middle of the pen, tamed: one more than the breeding pair.
-            Play.Do("at -16 " + F(z + 16), "spawn Boar", "spawn Boar", "spawn Boar", "tame", "at 2 " + F(z + 2));
-            Assert.Equal(3, Boars(z));
+            // Three boars in the middle of the pen, tamed: one more than the breeding pair. They appear 2 m
+            // ahead of the player, who faces east from the last wall, and wander within 4 m of where they
+            // appeared, so they stay in the pen the keeper counts (walls do not hold them here).
+            Play.Do("at -18 " + F(z + 16), "spawn Boar", "spawn Boar", "spawn Boar", "tame", "at 2 " + F(z + 2));
+            Assert.Equal(3, Boars(z, 1f));
 
             Morning();
             var chest = Chest(4f, z + 8).GetInventory();
@@ -36,7 +38,8 @@ namespace MELVINEX.Village.Tests
             Assert.InRange(Count(chest, "LeatherScraps"), 1, 2);
         }
 
-        private static int Boars(float z) =>
-            Character.GetAllCharacters().Count(c => !c.IsDead() && c.IsTamed() && c.name.StartsWith("Boar") && Vector3.Distance(c.transform.position, new Vector3(-16f, 0f, z + 16)) < 40f);
+        /// <summary>The tamed boars alive within the given distance of the pen's middle.</summary>
+        private static int Boars(float z, float within = 40f) =>
+            Character.GetAllCharacters().Count(c => !c.IsDead() && c.IsTamed() && c.name.StartsWith("Boar") && Vector3.Distance(c.transform.position, new Vector3(-16f, 0f, z + 16)) < within);
     }
 }
