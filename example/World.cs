@@ -209,12 +209,12 @@ namespace Example
             if (release) { Input.Release(key); Frames(1); }
         }
 
-        /// <summary>Clicks the first button on screen whose label contains the text (letter spacing aside), or else, for a
+        /// <summary>Clicks the first button on screen whose label is, or else contains, the text (letter spacing aside), or else, for a
         /// button drawn without a label (a seal, a quill), whose name does.</summary>
         public static bool Click(string label)
         {
             List<Button> open = Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).ToList();
-            // A label that is a button's whole text wins (villager Ulf's row, not the village Ulfheim's name).
+            // Villager Ulf's row, not the village Ulfheim's name.
             Button b = open.FirstOrDefault(x => x.GetComponentsInChildren<Text>().Any(t => string.Equals(t.text.Replace("\u200A", ""), label, StringComparison.OrdinalIgnoreCase)))
                 ?? open.FirstOrDefault(x => x.GetComponentsInChildren<Text>().Any(t => t.text.Replace("\u200A", "").IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0))
                 ?? open.FirstOrDefault(x => x.gameObject.name.IndexOf(label, StringComparison.OrdinalIgnoreCase) >= 0);
