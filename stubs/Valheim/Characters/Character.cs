@@ -82,7 +82,10 @@ public class Character : MonoBehaviour, IDestructible
         Vector3 step = dir * speed * dt;
         if (step.sqrMagnitude > 0f)
         {
-            transform.position = transform.position + step;
+            // No collision, but no walking under the ground either: up a bank it climbs onto the ground.
+            Vector3 p = transform.position + step;
+            if (ZoneSystem.instance != null) p.y = Mathf.Max(p.y, ZoneSystem.instance.GetGroundHeight(p));
+            transform.position = p;
         }
         m_currentVel = step / dt;
     }
