@@ -38,7 +38,7 @@ namespace MELVINEX.Village.Tests
                 for (int t = 0; t < 6 && Has(body, it[0]) == 0; t++)
                 {
                     // Wait (bounded) until they stand still, open the pack, and step up to them again before putting the item in.
-                    for (int s = 0; s < 15; s++) { Vector3 was = body.transform.position; Play.Do("wait 1"); if (Vector3.Distance(was, body.transform.position) < 0.3f) break; }
+                    Still(body);
                     Near(body);
                     Play.Do("use");
                     Vector3 p = body.transform.position;

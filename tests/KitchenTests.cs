@@ -102,6 +102,7 @@ namespace MELVINEX.Village.Tests
             Morning();
             try
             {
+                Still(body);
                 Vector3 p = body.transform.position;
                 Play.Do("give AxeStone", "at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName, "use", "put AxeStone 1");
                 // A pack left open closes by itself once the villager strolls off; Escape then would open the pause menu.

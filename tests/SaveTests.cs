@@ -25,6 +25,7 @@ namespace MELVINEX.Village.Tests
         /// villager has walked off with it meanwhile).</summary>
         private static string IntoPack(VillagerBody body, string item, int n)
         {
+            Still(body);
             Vector3 at = body.transform.position;
             string shown = Play.Do("give " + item + " " + n, "at " + F(at.x + 1f) + " " + F(at.z), "look " + body.VillagerName, "use", "put " + item + " " + n);
             if (InventoryGui.IsVisible()) Play.Do("key Escape");

@@ -89,6 +89,12 @@ namespace MELVINEX.Village.Tests
         public static int Count(Inventory inv, string prefab) =>
             inv.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
+        /// <summary>Lets the game run (15 s at most) until the villager stands still, so one walked up to is still there a moment later.</summary>
+        public static void Still(VillagerBody body)
+        {
+            for (int s = 0; s < 15; s++) { UnityEngine.Vector3 was = body.transform.position; Do("wait 1"); if (UnityEngine.Vector3.Distance(was, body.transform.position) < 0.3f) break; }
+        }
+
         public static VillagerBody Body(VillageBanner b) => VillagerBody.All.Single(v => v != null && v.VillageId == b.Id);
 
         /// <summary>The example started as its own process in root (its temp folder), with these arguments and lines; what it printed.</summary>
