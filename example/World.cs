@@ -153,7 +153,9 @@ namespace Example
                 .Where(m => (m is Hoverable || m is Interactable) && m.gameObject != Player.gameObject
                     && (text.Length == 0 || m.gameObject.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0
                         || (m is Hoverable h && h.GetHoverName().IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0)))
-                .OrderBy(m => Vector3.Distance(me, m.transform.position)).FirstOrDefault();
+                // A thing so named before one whose name only holds the text (villager Bjorn, not the village Bjornsby's banner).
+                .OrderBy(m => m is Hoverable h && string.Equals(h.GetHoverName(), text, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+                .ThenBy(m => Vector3.Distance(me, m.transform.position)).FirstOrDefault();
             // Else, as the crosshair falls on any object, the nearest named one that can be struck (a tree, a rock).
             if (best == null && text.Length > 0) best = Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Where(m => m is IDestructible
                 && m.gameObject != Player.gameObject && m.gameObject.name.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).OrderBy(m => Vector3.Distance(me, m.transform.position)).FirstOrDefault();

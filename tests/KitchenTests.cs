@@ -119,8 +119,8 @@ namespace MELVINEX.Village.Tests
                 p = body.transform.position;
                 Assert.Contains("takes the nearest free cart", Play.Do("at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName, "altuse", "click Take a cart", "click Close"));
                 Walk(body, z + 300f, near - 10f);
-                Play.Do("wait 20");
                 Vagon a = Object.FindObjectsByType<Vagon>(FindObjectsSortMode.None).Single(c => Mathf.Abs(c.transform.position.z - near) < 30f);
+                for (int i = 0; i < 60 && !(body.Helper.PullingCart && a.IsAttached(body.Humanoid)); i++) Play.Do("wait 1");
                 Assert.True(body.Helper.PullingCart && a.IsAttached(body.Humanoid));
 
                 // The player fells a tree behind the cart, which the follower leaves standing; a second, empty cart stands by.
