@@ -86,12 +86,16 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Cart empty", Play.Do("look banner", "use", "click Work", "click Forest", "screen", "key Escape"));
         }
 
-        /// <summary>The player walks along x 0 to z, the follower behind, and waits for them to come up.</summary>
-        private static void Walk(VillagerBody body, float from, float to)
+        /// <summary>The player walks along x 0 to z, the follower behind, and waits for them to come up; their body then
+        /// (one left behind is put away and made again by the player).</summary>
+        private static VillagerBody Walk(VillagerBody body, float from, float to)
         {
+            string id = body.VillagerId;
+            VillagerBody Now() => VillagerBody.All.FirstOrDefault(v => v != null && v.VillagerId == id);
             for (float d = from; d != to; Play.Do("at 0 " + F(d), "wait 3"))
                 d = to > d ? Mathf.Min(d + 10f, to) : Mathf.Max(d - 10f, to);
-            for (int i = 0; i < 30 && Vector3.Distance(body.transform.position, Play.World.Player.transform.position) > 6f; i++) Play.Do("wait 1");
+            for (int i = 0; i < 30 && (Now() == null || Vector3.Distance(Now().transform.position, Play.World.Player.transform.position) > 6f); i++) Play.Do("wait 1");
+            return Now();
         }
 
         [Fact]
@@ -109,16 +113,16 @@ namespace MELVINEX.Village.Tests
                 if (InventoryGui.IsVisible()) Play.Do("key Escape");
                 Play.Do("look " + body.VillagerName, "altuse", "click FOLLOW", "key Escape");
                 // A cart with 17 of its 18 slots full of stone, outside the village.
-                Walk(body, z, near);
+                body = Walk(body, z, near);
                 // The stone is handed over a stack at a time: the player's pack may be near full with what earlier tests left in it.
                 Play.Do("build Cart 2 " + F(near), "at 2 " + F(near - 2), "look Container", "use");
                 for (int i = 0; i < 17; i++) Play.Do("give Stone 50", "put Stone 50");
                 Play.Do("key Escape");
                 // Where the village's banner is not loaded, E on the follower opens the villager panel: take a cart. Back at the cart, they take it.
-                Walk(body, near, z + 300f);
+                body = Walk(body, near, z + 300f);
                 p = body.transform.position;
                 Assert.Contains("takes the nearest free cart", Play.Do("at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName, "altuse", "click Take a cart", "click Close"));
-                Walk(body, z + 300f, near - 10f);
+                body = Walk(body, z + 300f, near - 10f);
                 Vagon a = Object.FindObjectsByType<Vagon>(FindObjectsSortMode.None).Single(c => Mathf.Abs(c.transform.position.z - near) < 30f);
                 for (int i = 0; i < 60 && !(body.Helper.PullingCart && a.IsAttached(body.Humanoid)); i++) Play.Do("wait 1");
                 Assert.True(body.Helper.PullingCart && a.IsAttached(body.Humanoid));
@@ -145,8 +149,7 @@ namespace MELVINEX.Village.Tests
             finally
             {
                 // The follower goes home and the player, away from the cart, holds the hammer again, whatever happened, so none of it trails into other tests.
-                body.RequestWantCart(false);
-                body.RequestFollow(0L);
+                if (body != null) { body.RequestWantCart(false); body.RequestFollow(0L); }
                 Play.Do("at 0 " + F(z + 2), "wait 1", "equip Hammer");
             }
         }
