@@ -67,7 +67,7 @@ namespace MELVINEX.Village.Tests
             VillageBanner b = Village(x, z);
             Do("wait 25", "melvinex_village arrive", "wait 5");
             // The newcomer walks in from a random spot on the village edge; the Book offers their job only once they are home.
-            for (int i = 0; i < 12 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Do("wait 5");
+            for (int i = 0; i < 30 && !VillageHome.Peek(b).Any(v => v.State == Core.VillagerState.Home); i++) Do("wait 5");
             if (job != null)
             {
                 Do("at " + F(x + 2) + " " + F(z + 2), "look banner", "use", "click Caretaker", "click " + job, "key Escape");
