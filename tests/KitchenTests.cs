@@ -86,8 +86,8 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Cart empty", Play.Do("look banner", "use", "click Work", "click Forest", "screen", "key Escape"));
         }
 
-        /// <summary>The player walks along x 0 to z, the follower behind, and waits for them to come up; their body then
-        /// (one left behind is put away and made again by the player).</summary>
+        /// <summary>The player walks along x 0 to z, the follower behind, waits for them to come up and returns their body
+        /// (one left behind is put away and made again).</summary>
         private static VillagerBody Walk(VillagerBody body, float from, float to)
         {
             string id = body.VillagerId;

@@ -212,6 +212,14 @@ namespace MELVINEX.Village.Tests
             VillageHome.Save(b, list);
         }
 
+        /// <summary>She (w) and he (m) have been courting for a little over two days, so they wed in the evening.</summary>
+        private static void Courting(VillageBanner b, string w, string m) => Roster(b, l =>
+        {
+            VillagerRecord a = l.First(x => x.Id == w), c = l.First(x => x.Id == m);
+            a.Female = true; c.Female = false;
+            SocialRules.StartCourting(a, c, VillageHome.Now - 2.1 * VillageHome.DayLength);
+        });
+
         private static bool Saga(VillageBanner b, string text) => VillageSaga.Of(b).Any(e => e.Text.Contains(text));
 
         [Fact]
@@ -223,12 +231,7 @@ namespace MELVINEX.Village.Tests
             double day = VillageHome.DayLength;
 
             // Courting for two days: they wed in the evening.
-            Roster(b, l =>
-            {
-                VillagerRecord a = l.First(x => x.Id == w), c = l.First(x => x.Id == m);
-                a.Female = true; c.Female = false;
-                SocialRules.StartCourting(a, c, VillageHome.Now - 2.1 * day);
-            });
+            Courting(b, w, m);
             Until(() => Rec(b, w).PartnerState == SocialRules.StateMarried, 1300f);
             Assert.True(SocialRules.Married(Rec(b, w), Rec(b, m)));
             Assert.True(Saga(b, " were married."));
@@ -271,13 +274,7 @@ namespace MELVINEX.Village.Tests
                 "give CookedMeat 20", "at 1 5102", "look pantry", "use", "put CookedMeat 20", "at 2 5110");
             VillagerBody she = Arrive(b), he = Arrive(b);
             string w = she.VillagerId, m = he.VillagerId;
-            double day = VillageHome.DayLength;
-            Roster(b, l =>
-            {
-                VillagerRecord a = l.First(x => x.Id == w), c = l.First(x => x.Id == m);
-                a.Female = true; c.Female = false;
-                SocialRules.StartCourting(a, c, VillageHome.Now - 2.1 * day);
-            });
+            Courting(b, w, m);
 
             // Wed, they sleep at home; each morning a child may be started (15% a night, more when happy): 90 nights leave it to luck
             // less than once in a million runs. A plain house is said the first morning.
@@ -287,15 +284,8 @@ namespace MELVINEX.Village.Tests
             Assert.Contains(she.VillagerName + " is pregnant", shown);
             Assert.Equal(m, Rec(b, w).PregnantBy);
 
-            // Born three days on, and grown up in thirty.
-            string born = Until(() => VillageHome.Load(b).Any(x => x.MotherId == w), 4 * 1200f);
-            Assert.Matches("have a (son|daughter)|Twins!", born);
-            VillagerRecord child = VillageHome.Load(b).First(x => x.MotherId == w);
-            Assert.Equal(m, child.FatherId);
-            Until(() => Rec(b, child.Id).Role == FamilyRules.ChildRole, 30f);
-            Assert.Equal(FamilyRules.ChildRole, Rec(b, child.Id).Role);
-            Roster(b, l => l.First(x => x.Id == child.Id).BornAt = VillageHome.Now - 30.1 * day);
-            Assert.Contains(child.Name + " has grown up", Until(() => Rec(b, child.Id).Role != FamilyRules.ChildRole, 60f));
+            // Born three days on (growing up is the courting couple's test).
+            Assert.Matches("have a (son|daughter)|Twins!", Until(() => VillageHome.Load(b).Any(x => x.MotherId == w), 4 * 1200f));
         }
 
         // ---- 5. harm ----
