@@ -27,8 +27,10 @@ namespace MELVINEX.Village.Tests
         public void CaretakerRepairsAWallThePlayerDamaged()
         {
             Villager(0f, 26000f);
-            // Struck with the bare hands (the hammer is no weapon), 2 a blow.
-            Play.Do("equip Hammer", "at 9 25996", "look woodwall");
+            // Struck at night, while the caretaker is in bed, so he mends nothing between the blows;
+            // with the bare hands (the hammer is no weapon), 2 a blow.
+            float f = EnvMan.instance.GetDayFraction();
+            Play.Do("wait " + F((0.9f - f + 1f) % 1f * EnvMan.instance.m_dayLengthSec), "equip Hammer", "at 9 25996", "look woodwall");
             for (int i = 0; i < 15; i++) Play.Do("hit");
             Assert.Equal(0.7f, Wall(9f, 25998f).GetHealthPercentage(), 3);
             Morning();
