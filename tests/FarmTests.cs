@@ -68,11 +68,11 @@ namespace MELVINEX.Village.Tests
             PickTurnip();
             Assert.Contains("<b>60%</b>", Share(60));
             // Five turnips sown from the seeds grow in 120 s; of the five harvested, 60% (three) are sown again as
-            // seed turnips (600 s to grow), the other two (or three, with the farmer's bonus one) go to the chest.
-            Play.Do("wait 300");
+            // seed turnips (600 s to grow), the other two, and each extra one the farmer's skill won at a pick, go to the chest.
+            string said = Play.Do("melvinex_village debug on", "wait 300", "melvinex_village debug off");
             Assert.Equal(0, Sown("sapling_turnip", z));
             Assert.Equal(3, Sown("sapling_seedturnip", z));
-            Assert.InRange(Turnips(0f, z), 2, 3);
+            Assert.Equal(2 + System.Text.RegularExpressions.Regex.Matches(said, "one more Turnip").Count, Turnips(0f, z));
         }
     }
 }
