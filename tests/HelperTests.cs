@@ -26,47 +26,29 @@ namespace MELVINEX.Village.Tests
             VillagerBody body = VillagerBody.All.Last(v => v != null && v.VillageId == b.Id && !before.Contains(v));
             // Only a villager at home can be asked to follow.
             for (int t = 0; t < 12 && VillageHome.Load(b).First(r => r.Id == body.VillagerId).State != VillagerState.Home; t++) Play.Do("wait 10");
-            // With food for the trip, so hunger is not what they talk of. A pack open more than 4 m away closes: a villager who
-            // strolled off is walked up to again.
+            // With food for the trip, so hunger is not what they talk of.
             // Room in the player's own pack for what is handed over: earlier tests leave their tools and spoils in it.
             Inventory mine = Play.World.Player.GetInventory();
             foreach (ItemDrop.ItemData left in mine.GetAllItems().Where(i => i.m_dropPrefab == null || i.m_dropPrefab.name != "Hammer").ToList())
                 if (mine.GetEmptySlots() < items.Length + 2) mine.RemoveItem(left);
             foreach (string[] it in items.Append("CookedMeat 5").Select(i => (i + " 1").Split(' ')))
             {
-                Play.Do("give " + it[0] + " " + it[1]);
-                for (int t = 0; t < 6 && Has(body, it[0]) == 0; t++)
-                {
-                    // Wait (bounded) until they stand still, open the pack, and step up to them again before putting the item in.
-                    Still(body);
-                    Near(body);
-                    Play.Do("use");
-                    Vector3 p = body.transform.position;
-                    Play.Do("at " + F(p.x + 0.5f) + " " + F(p.z), "put " + it[0] + " " + it[1]);
-                }
+                IntoPack(body, it[0], int.Parse(it[1]));
                 Assert.True(Has(body, it[0]) > 0, it[0] + " is not in the pack");
             }
-            // The pack closes when the player walks off.
-            Play.Do("at " + F(x - 30f) + " " + F(z), "wait 3");
-            Near(body);
+            Play.Near(body);
             Assert.Contains(body.VillagerName + " follows you", Play.Do("altuse", "click Follow", "key Escape"));
             // They eat from the pack before they go, and what the meal said has passed.
             Play.Do("wait 40");
             return body;
         }
 
-        private static string Near(VillagerBody body)
-        {
-            Vector3 p = body.transform.position;
-            return Play.Do("at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName);
-        }
-
         /// <summary>The player walks up to the follower and sees the text in their hover (else it fails with the hover and the pack).</summary>
         private static void Shows(VillagerBody body, string text)
         {
             // The hover shows what they were doing at their last think (every 2 s), so give it a few seconds to catch up.
-            string hover = Near(body);
-            for (int t = 0; t < 4 && !hover.Contains(text); t++) { Play.Do("wait 2"); hover = Near(body); }
+            string hover = Play.Near(body);
+            for (int t = 0; t < 4 && !hover.Contains(text); t++) { Play.Do("wait 2"); hover = Play.Near(body); }
             Assert.True(hover.Contains(text), hover + "\npack: " + string.Join(", ", body.Pack.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " " + i.m_stack)));
         }
 
@@ -104,7 +86,7 @@ namespace MELVINEX.Village.Tests
 
             // Given one, the follower mines the rock out and picks up the ore.
             Play.Do("give PickaxeAntler");
-            Near(body);
+            Play.Near(body);
             Play.Do("use", "put PickaxeAntler 1", "at 300 24040", "look rock4", "hit", "wait 5");
             Shows(body, "Mining with you");
             for (int t = 0; t < 12 && (Near<MineRock5>(300f, 24042f) || Has(body, "CopperOre") < 2); t++) Play.Do("wait 5");

@@ -106,11 +106,7 @@ namespace MELVINEX.Village.Tests
             Morning();
             try
             {
-                Still(body);
-                Vector3 p = body.transform.position;
-                Play.Do("give AxeStone", "at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName, "use", "put AxeStone 1");
-                // A pack left open closes by itself once the villager strolls off; Escape then would open the pause menu.
-                if (InventoryGui.IsVisible()) Play.Do("key Escape");
+                Assert.Contains("Put 1 AxeStone into", IntoPack(body, "AxeStone", 1));
                 Play.Do("look " + body.VillagerName, "altuse", "click FOLLOW", "key Escape");
                 // A cart with 17 of its 18 slots full of stone, outside the village.
                 body = Walk(body, z, near);
@@ -120,7 +116,7 @@ namespace MELVINEX.Village.Tests
                 Play.Do("key Escape");
                 // Where the village's banner is not loaded, E on the follower opens the villager panel: take a cart. Back at the cart, they take it.
                 body = Walk(body, near, z + 300f);
-                p = body.transform.position;
+                Vector3 p = body.transform.position;
                 Assert.Contains("takes the nearest free cart", Play.Do("at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName, "altuse", "click Take a cart", "click Close"));
                 body = Walk(body, z + 300f, near - 10f);
                 Vagon a = Object.FindObjectsByType<Vagon>(FindObjectsSortMode.None).Single(c => Mathf.Abs(c.transform.position.z - near) < 30f);

@@ -31,12 +31,6 @@ namespace MELVINEX.Village.Tests
             return b;
         }
 
-        /// <summary>The player walks up to the villager and looks at them.</summary>
-        private static string Near(VillagerBody body)
-        {
-            Vector3 p = body.transform.position;
-            return Play.Do("at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName);
-        }
 
         private static VillagerRecord Rec(VillageBanner b, string id) => VillageHome.Load(b).First(v => v.Id == id);
 

@@ -21,17 +21,6 @@ namespace MELVINEX.Village.Tests
     /// </summary>
     public class SaveTests
     {
-        /// <summary>The player walks up to the villager, opens the pack and puts the items in (and closes it, unless the
-        /// villager has walked off with it meanwhile).</summary>
-        private static string IntoPack(VillagerBody body, string item, int n)
-        {
-            Still(body);
-            Vector3 at = body.transform.position;
-            string shown = Play.Do("give " + item + " " + n, "at " + F(at.x + 1f) + " " + F(at.z), "look " + body.VillagerName, "use", "put " + item + " " + n);
-            if (InventoryGui.IsVisible()) Play.Do("key Escape");
-            return shown;
-        }
-
         /// <summary>The shared game's world, saved by the console's "save" and started again as the example's own process
         /// (its own folder, the world file copied in), these lines done in it; what it printed.</summary>
         private static string SaveAndLoad(params string[] lines)

@@ -95,6 +95,28 @@ namespace MELVINEX.Village.Tests
             for (int s = 0; s < 15; s++) { UnityEngine.Vector3 was = body.transform.position; Do("wait 1"); if (UnityEngine.Vector3.Distance(was, body.transform.position) < 0.3f) break; }
         }
 
+        /// <summary>The player walks up to the villager and looks at them.</summary>
+        public static string Near(VillagerBody body)
+        {
+            UnityEngine.Vector3 p = body.transform.position;
+            return Do("at " + F(p.x + 1f) + " " + F(p.z), "look " + body.VillagerName);
+        }
+
+        /// <summary>The player gives himself the items, walks up to the villager once they stand still, opens the pack and puts the
+        /// items in, again (six tries at most) while the villager walked off and the pack closed 4 m off; what the last try showed.</summary>
+        public static string IntoPack(VillagerBody body, string item, int n)
+        {
+            string shown = Do("give " + item + " " + n);
+            for (int t = 0; t < 6 && !shown.Contains("Put " + n + " " + item + " into"); t++)
+            {
+                Still(body);
+                shown = Near(body) + Do("use", "put " + item + " " + n);
+            }
+            // A pack the villager walked off with has closed by itself; Escape then would open the pause menu.
+            if (InventoryGui.IsVisible()) Do("key Escape");
+            return shown;
+        }
+
         public static VillagerBody Body(VillageBanner b) => VillagerBody.All.Single(v => v != null && v.VillageId == b.Id);
 
         /// <summary>The example started as its own process in root (its temp folder), with these arguments and lines; what it printed.</summary>

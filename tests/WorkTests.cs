@@ -41,10 +41,7 @@ namespace MELVINEX.Village.Tests
             // Replanting is set in the Book, and the lumberjack is handed a cultivator into the pack.
             Assert.Contains("Clicked Replant", Play.Do("at 2 6202", "look banner", "use", "click Work", "click Forest", "click Replant", "key Escape"));
             var body = VillagerBody.All.Single(x => x.VillageId == b.Id);
-            Still(body);
-            Assert.Contains("Put 1 Cultivator into", Play.Do("give Cultivator", "at " + F(body.transform.position.x + 1f) + " " + F(body.transform.position.z), "look " + body.VillagerName, "use", "put Cultivator 1"));
-            // A pack closes by itself once its owner walks off (over 4 m); Escape with nothing open would open the pause menu, and the next Book would not stay open.
-            if (InventoryGui.IsVisible()) Play.Do("key Escape");
+            Assert.Contains("Put 1 Cultivator into", IntoPack(body, "Cultivator", 1));
             Play.Do("at 2 6202");
             Morning();
             Play.Do("wait 500");
