@@ -107,7 +107,7 @@ namespace MELVINEX.Village.Tests
             try
             {
                 Assert.Contains("Put 1 AxeStone into", IntoPack(body, "AxeStone", 1));
-                Play.Do("look " + body.VillagerName, "altuse", "click FOLLOW", "key Escape");
+                Assert.Contains(body.VillagerName + " follows you", Play.Do("look " + body.VillagerName, "altuse", "click FOLLOW", "key Escape"));
                 // A cart with 17 of its 18 slots full of stone, outside the village.
                 body = Walk(body, z, near);
                 // The stone is handed over a stack at a time: the player's pack may be near full with what earlier tests left in it.
