@@ -139,7 +139,7 @@ public class BaseAI : MonoBehaviour
         m_path.Add(point);
         m_lastFindPathResult = true;
         MoveTowards(d, run);
-        float speed = run ? m_character.m_runSpeed : m_character.GetWalk() ? m_character.m_walkSpeed : m_character.m_speed;
+        float speed = m_character.GetWalk() ? m_character.m_walkSpeed : run ? m_character.m_runSpeed : m_character.m_speed;
         if (speed * dt > left)
         {
             m_character.SetMoveDir(d.normalized * (left / (speed * dt)));

@@ -78,8 +78,7 @@ public class Character : MonoBehaviour, IDestructible
         }
         Vector3 dir = m_moveDir;
         dir.y = 0f;
-        // An AI that runs (a follower far behind its leader) runs, though it was last told to walk.
-        float speed = m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_speed;
+        float speed = m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed;
         Vector3 step = dir * speed * dt;
         if (step.sqrMagnitude > 0f)
         {
