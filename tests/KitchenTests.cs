@@ -86,15 +86,20 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Cart empty", Play.Do("look banner", "use", "click Work", "click Forest", "screen", "key Escape"));
         }
 
-        /// <summary>The player walks along x 0 to z, the follower behind, waits for them to come up and returns their body
-        /// (one left behind is put away and made again).</summary>
+        /// <summary>The player walks along x 0 to z, 10 m at a time, each time waiting (30 s at most) for the follower to come up, and
+        /// returns their body (one whose area was put away meanwhile is made again).</summary>
         private static VillagerBody Walk(VillagerBody body, float from, float to)
         {
             string id = body.VillagerId;
             VillagerBody Now() => VillagerBody.All.FirstOrDefault(v => v != null && v.VillagerId == id);
-            for (float d = from; d != to; Play.Do("at 0 " + F(d), "wait 3"))
+            bool Behind(float gap) => Now() == null || Vector3.Distance(Now().transform.position, Play.World.Player.transform.position) > gap;
+            for (float d = from; d != to; )
+            {
                 d = to > d ? Mathf.Min(d + 10f, to) : Mathf.Max(d - 10f, to);
-            for (int i = 0; i < 30 && (Now() == null || Vector3.Distance(Now().transform.position, Play.World.Player.transform.position) > 6f); i++) Play.Do("wait 1");
+                Play.Do("at 0 " + F(d));
+                for (int i = 0; i < 30 && Behind(12f); i++) Play.Do("wait 1");
+            }
+            for (int i = 0; i < 30 && Behind(6f); i++) Play.Do("wait 1");
             return Now();
         }
 
