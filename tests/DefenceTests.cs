@@ -58,8 +58,10 @@ namespace MELVINEX.Village.Tests
             Assert.True(soldier.IsFighter);
             Assert.True(other.Hiding);
 
-            // The soldier in the line kills the raiders (the player, in god mode, strikes no blow).
-            for (int k = 0; k < 30 && Alive("$enemy_greyling", b).Count > 0; k++) Play.Do("wait 1");
+            // The soldier in the line kills the raiders (the player, in god mode, strikes no blow; he keeps beside the soldier, so
+            // the raiders that go for him come within the reach of the soldier's place in the line).
+            for (int k = 0; k < 30 && Alive("$enemy_greyling", b).Count > 0; k++)
+                Play.Do("at " + F(soldier.transform.position.x + 1.5f) + " " + F(soldier.transform.position.z), "wait 1");
             Assert.True(Alive("$enemy_greyling", b).Count == 0, soldier.VillagerName + ": " + soldier.Diag());
 
             // Badly hurt while the bell still rings, he falls back to heal.
