@@ -153,7 +153,8 @@ namespace MELVINEX.Village.Tests
             Play.Do("key Escape");
 
             // Monsters in the village: everyone at home is shaken by the raid.
-            Play.Do("god", "at 5 4395", "spawn Skeleton 3", "wait 5");
+            Play.Do("god", "at 5 4395", "spawn Skeleton 3");
+            for (int k = 0; k < 20 && !b.Alarm; k++) Play.Do("wait 1");
             foreach (Character sk in Character.GetAllCharacters().Where(x => x.m_name == "$enemy_skeleton").ToList()) ZNetScene.instance.Destroy(sk.gameObject);
             Play.Do("god");
             Assert.Contains("Monsters attacked the village", Rec(b, c.VillagerId).Memories);
