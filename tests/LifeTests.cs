@@ -152,11 +152,14 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Given things by Player", screen);
             Play.Do("key Escape");
 
-            // Monsters in the village: everyone at home is shaken by the raid.
-            Play.Do("god", "at 5 4395", "spawn Skeleton 3");
+            // Monsters in the village: everyone at home is shaken by the raid. The player is in god mode meanwhile (the defence
+            // tests leave it on).
+            bool god = Play.World.Player.InGodMode();
+            if (!god) Play.Do("god");
+            Play.Do("at 5 4395", "spawn Skeleton 3");
             for (int k = 0; k < 20 && !b.Alarm; k++) Play.Do("wait 1");
             foreach (Character sk in Character.GetAllCharacters().Where(x => x.m_name == "$enemy_skeleton").ToList()) ZNetScene.instance.Destroy(sk.gameObject);
-            Play.Do("god");
+            if (!god) Play.Do("god");
             Assert.Contains("Monsters attacked the village", Rec(b, c.VillagerId).Memories);
         }
 
