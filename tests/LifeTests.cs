@@ -156,8 +156,8 @@ namespace MELVINEX.Village.Tests
             // tests leave it on).
             bool god = Play.World.Player.InGodMode();
             if (!god) Play.Do("god");
-            Play.Do("at 5 4395", "spawn Skeleton 3");
-            for (int k = 0; k < 20 && !b.Alarm; k++) Play.Do("wait 1");
+            Play.Do("at 5 4395", "spawn Skeleton 3", "wait 5");
+            for (int k = 0; k < 15 && !b.Alarm; k++) Play.Do("wait 1");
             foreach (Character sk in Character.GetAllCharacters().Where(x => x.m_name == "$enemy_skeleton").ToList()) ZNetScene.instance.Destroy(sk.gameObject);
             if (!god) Play.Do("god");
             Assert.Contains("Monsters attacked the village", Rec(b, c.VillagerId).Memories);
