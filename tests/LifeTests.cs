@@ -31,7 +31,6 @@ namespace MELVINEX.Village.Tests
             return b;
         }
 
-
         private static VillagerRecord Rec(VillageBanner b, string id) => VillageHome.Load(b).First(v => v.Id == id);
 
         /// <summary>Lets game time pass, ten seconds at a time, until the thing is so (or the time is up); what the game showed.</summary>
@@ -152,8 +151,8 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Given things by Player", screen);
             Play.Do("key Escape");
 
-            // Monsters in the village: everyone at home is shaken by the raid. The player is in god mode meanwhile (the defence
-            // tests leave it on).
+            // Monsters in the village: everyone at home is shaken by the raid. The player is in god mode meanwhile, and after
+            // as before.
             bool god = Play.World.Player.InGodMode();
             if (!god) Play.Do("god");
             Play.Do("at 5 4395", "spawn Skeleton 3", "wait 5");
