@@ -88,6 +88,8 @@ namespace MELVINEX.Village.Tests
             Play.Do("look banner", "use", "click Caretaker", "click Lumberjack", "key Escape");
             Assert.Contains(VillagerBody.All, v => v.VillageId == b.Id && Core.Roles.Name(v.Role) == "Lumberjack");
             string name = VillageHome.Load(b).Single().Name;
+            // Set up in the morning, so the half day away holds the lumberjack's work and the evening meal.
+            Play.Morning();
             Play.Do("build piece_chest_wood 4 12008", "at -10 12015", "build MELVINEX_FieldMarker -10 12015", "at -14 12012", "spawn Beech1 5",
                 "at 1 12002", "give CookedMeat 10", "look pantry", "use", "put CookedMeat 10", "key Escape",
                 "give AxeStone", "melvinex_village give " + name + " AxeStone", "wait 10");
