@@ -103,6 +103,8 @@ namespace MELVINEX.Village.Tests
         public void VillagersEatFromThePantryAndWhileNobodyIsNear()
         {
             VillageBanner b = Play.Village(0f, 4200f);
+            // In the morning, so the newcomer is up, hungry, and comes to a meal.
+            Morning();
             VillagerBody body = Arrive(b);
             Assert.Contains("Hungry", Near(body));
             Container pantry = b.GetComponentInChildren<Food.Pantry>().Container;

@@ -73,11 +73,12 @@ namespace MELVINEX.Village.Tests
         public void CookRoastsWhatThePantryOrderAsksOverTheFireAndFillsThePantry()
         {
             var b = Villager(0f, 6600f, "Cook");
+            // The order is put in the morning, so the meals the cook may eat of the roast are the day's first ones.
+            Morning();
             Play.Do("build piece_chest_wood 4 6608", "give RawMeat 6", "at 4 6607", "look chest", "use", "put RawMeat 6", "key Escape",
                 "build fire_pit -6 6608", "build piece_cookingstation -6 6608");
             string order = Play.Do("at 2 6602", "look banner", "use", "click Work", "click Kitchen", "click $item_cookedmeat", "click Add order", "screen", "key Escape");
             Assert.Contains("Keep in stock 10", order);
-            Morning();
             Play.Do("wait 200");
             var pantry = Food.Pantry.In(b).Single().Container.GetInventory();
             // Six roasted and taken off the grill, less what the cook may have eaten at meals (a glutton eats twice); none burnt.
