@@ -136,12 +136,8 @@ namespace MELVINEX.Village.Tests
             Until(() => Rec(b, a.VillagerId).Memories.Contains("A good talk"), 1300f);
             Assert.Contains("A good talk with " + c.VillagerName.Split(' ')[0], Rec(b, a.VillagerId).Memories);
 
-            // A gift into their pack: glad of it, and remembered. Walked up to when they stand still (the pack closes 4 m off).
-            Play.Do("give CookedMeat 2");
-            Still(a);
-            Near(a);
-            // Closed by walking off.
-            Assert.Contains("is glad of it", Play.Do("use", "put CookedMeat 2", "at -25 4400", "wait 3"));
+            // A gift into their pack: glad of it once the pack is closed, and remembered.
+            Assert.Contains("is glad of it", IntoPack(a, "CookedMeat", 2) + Play.Do("at -25 4400", "wait 3"));
             Until(() => Rec(b, a.VillagerId).Memories.Contains("Given things by"), 60f);
             Assert.Contains("Given things by", Rec(b, a.VillagerId).Memories);
 

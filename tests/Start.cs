@@ -103,7 +103,7 @@ namespace MELVINEX.Village.Tests
         }
 
         /// <summary>The player gives himself the items, walks up to the villager once they stand still, opens the pack and puts the
-        /// items in, again (six tries at most) while the villager walked off and the pack closed 4 m off; what the last try showed.</summary>
+        /// items in, again (six tries at most) while the villager walked off and the pack closed 4 m off; what the last try and the pack's closing showed.</summary>
         public static string IntoPack(VillagerBody body, string item, int n)
         {
             string shown = Do("give " + item + " " + n);
@@ -113,7 +113,7 @@ namespace MELVINEX.Village.Tests
                 shown = Near(body) + Do("use", "put " + item + " " + n);
             }
             // A pack the villager walked off with has closed by itself; Escape then would open the pause menu.
-            if (InventoryGui.IsVisible()) Do("key Escape");
+            if (InventoryGui.IsVisible()) shown += Do("key Escape");
             return shown;
         }
 
