@@ -9,8 +9,6 @@ namespace BepInEx
 
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
 
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-
         // Stand-in only: points BepInEx at a folder (the BepInEx root itself); call before adding a plugin.
         public static void SetRoot(string dir)
         {

@@ -364,26 +364,6 @@ namespace UnityEngine
             return new Quaternion(c.x, c.y, c.z, 1f + d).Normalized();
         }
 
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            float d = Dot(a, b);
-            if (d < 0f)
-            {
-                b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-                d = -d;
-            }
-            if (d > 0.9995f)
-            {
-                return Lerp(a, b, t);
-            }
-            double th = Math.Acos(d);
-            double sn = Math.Sin(th);
-            float wa = (float)(Math.Sin((1 - t) * th) / sn);
-            float wb = (float)(Math.Sin(t * th) / sn);
-            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
-        }
-
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t);

@@ -57,14 +57,6 @@ namespace UnityEngine
         {
             u_invokes.Add(new InvokeTimer { Method = methodName, At = Time.time + time, Repeat = Math.Max(repeatRate, 0.0001f) });
         }
-
-        public void CancelInvoke() => u_invokes.Clear();
-
-        public void CancelInvoke(string methodName) => u_invokes.RemoveAll(i => i.Method == methodName);
-
-        public bool IsInvoking() => u_invokes.Count > 0;
-
-        public bool IsInvoking(string methodName) => u_invokes.Exists(i => i.Method == methodName);
     }
 
     public class YieldInstruction

@@ -54,8 +54,6 @@ namespace UnityEngine
 
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
-
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
 
         public static int GetMask(params string[] layerNames)

@@ -170,14 +170,6 @@ namespace UnityEngine
             }
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform child in u_children.ToArray())
-            {
-                child.SetParent(null, true);
-            }
-        }
-
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; t != null; t = t.u_parent)

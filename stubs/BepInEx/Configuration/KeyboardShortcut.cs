@@ -23,8 +23,6 @@ namespace BepInEx.Configuration
 
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
 
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
         public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
 
         private bool ModifiersHeld() => Modifiers.All(k => Input.GetKey(k));

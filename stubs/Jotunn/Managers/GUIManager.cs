@@ -34,9 +34,6 @@ namespace Jotunn.Managers
             }
         }
 
-        // Stand-in only: true while any window has asked to block the game's input.
-        public static bool InputBlocked => _blockCount > 0;
-
         public static void BlockInput(bool block)
         {
             _blockCount = Math.Max(0, _blockCount + (block ? 1 : -1));

@@ -16,10 +16,6 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => u_listeners.Add(call);
 
-        public void RemoveListener(UnityAction call) => u_listeners.Remove(call);
-
-        public void RemoveAllListeners() => u_listeners.Clear();
-
         public void Invoke()
         {
             foreach (UnityAction call in u_listeners.ToArray())
@@ -36,10 +32,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> u_listeners = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => u_listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => u_listeners.Remove(call);
-
-        public void RemoveAllListeners() => u_listeners.Clear();
 
         public void Invoke(T0 arg0)
         {

@@ -57,13 +57,6 @@ namespace UnityEngine
             }
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Math.Max(0, Math.Min(u_width - 1, x));
-            y = Math.Max(0, Math.Min(u_height - 1, y));
-            return u_pixels[y * u_width + x];
-        }
-
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != u_pixels.Length)

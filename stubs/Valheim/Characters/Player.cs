@@ -226,14 +226,6 @@ public class Player : Humanoid
         return m_knownRecipes.Contains(name);
     }
 
-    public void AddKnownRecipe(Recipe recipe)
-    {
-        if (recipe != null && recipe.m_item != null)
-        {
-            m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
-        }
-    }
-
     public override void RaiseSkill(Skills.SkillType skill, float value = 1f)
     {
         if (m_skills != null)

@@ -13,11 +13,6 @@ public class ZSyncAnimation : MonoBehaviour
         m_bools[name] = value;
     }
 
-    public void SetFloat(string name, float value)
-    {
-        m_floats[name] = value;
-    }
-
     public void SetTrigger(string name)
     {
         m_triggers.Add(name);

@@ -21,11 +21,6 @@ public class DropTable
     public float m_dropChance = 1f;
     public bool m_oneOfEach;
 
-    public bool IsEmpty()
-    {
-        return m_drops.Count == 0;
-    }
-
     public List<GameObject> GetDropList()
     {
         return GetDropList(UnityEngine.Random.Range(m_dropMin, m_dropMax + 1));

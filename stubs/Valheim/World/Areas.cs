@@ -35,11 +35,6 @@ public class EffectArea : MonoBehaviour
         s_allAreas.Remove(this);
     }
 
-    public static List<EffectArea> GetAllEffectAreas()
-    {
-        return s_allAreas;
-    }
-
     // The area is its collider; radius widens the point into a ball.
     private bool Covers(Vector3 point, float radius)
     {

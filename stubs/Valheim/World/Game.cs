@@ -9,9 +9,6 @@ public class Game : MonoBehaviour
     public static Game instance;
     public static int m_worldLevel;
 
-    public bool m_shuttingDown;
-    private static bool s_paused;
-
     private void Awake()
     {
         instance = this;
@@ -35,11 +32,6 @@ public class Game : MonoBehaviour
             instance = null;
         }
     }
-
-    public static bool IsPaused()
-    {
-        return s_paused;
-    }
 }
 
 public class EnvMan : MonoBehaviour
@@ -47,8 +39,6 @@ public class EnvMan : MonoBehaviour
     public static EnvMan instance;
 
     public long m_dayLengthSec = 1200L;
-
-    private string m_forceEnv = "";
 
     private void Awake()
     {
@@ -74,11 +64,6 @@ public class EnvMan : MonoBehaviour
         return (float)(Seconds() % m_dayLengthSec / m_dayLengthSec);
     }
 
-    public int GetCurrentDay()
-    {
-        return (int)(Seconds() / m_dayLengthSec);
-    }
-
     public static bool IsNight()
     {
         if (instance == null)
@@ -89,24 +74,10 @@ public class EnvMan : MonoBehaviour
         return f < 0.25f || f > 0.75f;
     }
 
-    public static bool IsDay()
-    {
-        return instance != null && !IsNight();
-    }
-
-    public void SetForceEnvironment(string env)
-    {
-        m_forceEnv = env ?? "";
-    }
-
+    // The stand-in has no weather: it is never wet.
     public static bool IsWet()
     {
-        if (instance == null)
-        {
-            return false;
-        }
-        string env = instance.m_forceEnv.ToLowerInvariant();
-        return env.Contains("rain") || env.Contains("storm");
+        return false;
     }
 }
 

@@ -62,16 +62,6 @@ public class Hud : MonoBehaviour
             instance = null;
         }
     }
-
-    public static bool IsPieceSelectionVisible()
-    {
-        return false;
-    }
-
-    public static bool InRadial()
-    {
-        return false;
-    }
 }
 
 public class Minimap : MonoBehaviour

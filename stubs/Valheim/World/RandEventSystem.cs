@@ -64,11 +64,6 @@ public class RandEventSystem : MonoBehaviour
         return m_randomEvent != null && m_randomEvent.m_active ? m_randomEvent : null;
     }
 
-    public bool HaveActiveEvent()
-    {
-        return GetActiveEvent() != null;
-    }
-
     public void SetRandomEventByName(string name, Vector3 pos)
     {
         RandomEvent known = m_events.Find(e => e.m_name == name);

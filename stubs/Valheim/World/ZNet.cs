@@ -128,11 +128,6 @@ public class ZNet : MonoBehaviour
         return Dedicated;
     }
 
-    public long GetUID()
-    {
-        return ZDOMan.GetSessionID();
-    }
-
     public double GetTimeSeconds()
     {
         return m_netTime;
@@ -141,11 +136,6 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime()
     {
         return new DateTime((long)(m_netTime * 10000000.0));
-    }
-
-    public void SetNetTime(double time)
-    {
-        m_netTime = time;
     }
 
     public Vector3 GetReferencePosition()
@@ -173,11 +163,6 @@ public class ZNet : MonoBehaviour
     public void RemovePeer(ZNetPeer peer)
     {
         m_peers.Remove(peer);
-    }
-
-    public List<ZNetPeer> GetPeers()
-    {
-        return m_peers;
     }
 
     public List<ZNetPeer> GetConnectedPeers()

@@ -145,11 +145,6 @@ public class ZNetView : MonoBehaviour
         m_functions.Add(name, (s, a) => f(s, RpcTable.Arg<T>(a, 0), RpcTable.Arg<U>(a, 1), RpcTable.Arg<V>(a, 2), RpcTable.Arg<B>(a, 3)));
     }
 
-    public void Unregister(string name)
-    {
-        m_functions.Remove(name);
-    }
-
     // To the owner: every copy of this object lives in this process, so the call runs here.
     public void InvokeRPC(string method, params object[] parameters)
     {

@@ -89,9 +89,4 @@ public class ZPackage
         m_writer.Flush();
         return (int)m_stream.Length;
     }
-
-    public void SetPos(int pos)
-    {
-        m_stream.Position = pos;
-    }
 }
