@@ -75,7 +75,7 @@ namespace MELVINEX.Village.Core
 
         /// Non-fighters hide during a raid, and anyone retreating hides.
         public static bool Hides(bool fights, bool raid, bool retreating)
-            => !fights && (raid || retreating);
+            => retreating || (!fights && raid);
 
         /// Below RetreatAt a villager goes home; he goes back out at ReturnAt,
         /// not before, so he does not oscillate.
