@@ -232,7 +232,7 @@ namespace MELVINEX.Village.Core
             var most = new Dictionary<string, PantryFood>();
             // If a prefab appears twice, the last entry is used to look up food values.
             foreach (var f in pantry ?? new List<PantryFood>())
-                if (f != null && f.Prefab.Length > 0) most[f.Prefab] = f;
+                if (f != null) most[f.Prefab] = f;
 
             var outcome = new Dictionary<string, KeyValuePair<MealEater, EaterOutcome>>();
             var all = new List<OfflineMeal>();
