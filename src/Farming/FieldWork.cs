@@ -41,7 +41,7 @@ namespace MELVINEX.Village.Farming
         private static int _blockMask;
 
         public static List<Farm> Fields(MELVINEX.Village.Village.VillageBanner v)
-            => v != null ? new List<Farm> { Farm.Of(v) } : new List<Farm>() ;
+            => v != null ? new[] { Farm.Of(v) }.Where(f => f != null).ToList() : new List<Farm>() ;
 
         /// <summary>
         /// Only forest markers that belong to this village and are still valid; null gives an empty
