@@ -126,7 +126,7 @@ internal class CookJob : IVillagerJob
             // is not avoided.
             if (why == "took too long" || why == "stuck")
             {
-                _avoid[Key(_target)] = Time.time;
+                _avoid[Key(_object != null ? _object.transform.position : _target)] = Time.time;
             }
         }
 
