@@ -86,6 +86,28 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Cart empty", Play.Do("look banner", "use", "click Work", "click Forest", "screen", "key Escape"));
         }
 
+        [Fact]
+        public void LumberjackPullsTheCartToAFarForestInOneHaul()
+        {
+            const float z = 29200f;
+            VillagerBody body = Body(Villager(0f, z, "Lumberjack"));
+            Morning();
+            // He has his morning meal first, so no meal puts the haul down.
+            string ate = Play.Do("give CookedMeat 2", "at 1 " + F(z + 2), "look pantry", "use", "put CookedMeat 2", "key Escape");
+            for (int i = 0; i < 30 && !ate.Contains("[meal] " + body.VillagerName + " ate"); i++) ate += Play.Do("wait 2");
+            Play.Do("build piece_chest_wood 4 " + F(z + 8), "build piece_chest_wood 6 " + F(z + 11), "give AxeStone",
+                "at 4 " + F(z + 7), "look chest", "altuse", "use", "put AxeStone 1", "key Escape", "build Cart 20 " + F(z + 20),
+                "at -110 " + F(z + 19), "build MELVINEX_FieldMarker -110 " + F(z + 19), "spawn Beech1");
+            // The player stands halfway, so both ends of the 130 m haul stay loaded; at a walk it takes more than a minute.
+            string log = Play.Do("at -55 " + F(z + 10), "melvinex_village debug on");
+            Vagon cart = Object.FindObjectsByType<Vagon>(FindObjectsSortMode.None).Single(c => Mathf.Abs(c.transform.position.z - z) < 40f);
+            for (int i = 0; i < 60 && cart.transform.position.x > -95f; i++) log += Play.Do("wait 5");
+            Play.Do("melvinex_village debug off");
+            Assert.Contains("hitched the cart", log);
+            Assert.DoesNotContain("stopped Haul (took too long)", log);
+            Assert.True(cart.transform.position.x < -95f, "the cart stands at " + cart.transform.position);
+        }
+
         /// <summary>The player walks along x 0 to z, 10 m at a time, each time waiting (30 s at most) for the follower to come up, and
         /// returns their body (one whose area was put away meanwhile is made again).</summary>
         private static VillagerBody Walk(VillagerBody body, float from, float to)

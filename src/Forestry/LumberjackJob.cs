@@ -121,6 +121,8 @@ namespace MELVINEX.Village.Forestry
         /// stands.
         /// </summary>
         private int _haulWedged;            // times caught before reaching his goal
+        private int _loose;                 // times the cart came loose during this haul
+        private float _haulSince;           // when this haul first got under way
         private float _repathAt;            // when to find the way again
         private float _haulCheckAt;
         /// <summary>
@@ -412,7 +414,7 @@ namespace MELVINEX.Village.Forestry
         // Starts pulling the cart to a spot, unloading it there if asked.
         private void HaulStep(Vector3 to, bool unload, string status)
         {
-            _haulTo = to; _unloadAfter = unload;
+            _haulTo = to; _unloadAfter = unload; _loose = 0;
             // The cart object is the step's target, but SteerCart handles the walk up to it, not
             // the generic reach check.
             Begin(Step.Hitch, HitchSpot(), _cart.gameObject, status); // walking to the tongue, then hitching up
@@ -521,8 +523,8 @@ namespace MELVINEX.Village.Forestry
             CountWork();
             if (Active)
             {
-                // Clear runs on its own short timer. Every other step gets StepTimeout.
-                if (_step != Step.Clear && Time.time - _stepStarted > StepTimeout) { Cancel("took too long"); return; }
+                // Clear and Haul run on their own timers. Every other step gets StepTimeout.
+                if (_step != Step.Clear && _step != Step.Haul && Time.time - _stepStarted > StepTimeout) { Cancel("took too long"); return; }
                 if (_step == Step.Clear && Time.time - _stepStarted > _clearFor + 1f) { Cancel(""); return; }
                 // No return here: it falls through to the return below, so a new job is chosen
                 // only on the next Think.
@@ -1086,8 +1088,9 @@ namespace MELVINEX.Village.Forestry
                     return true;
                 }
                 AttachTo(_cart, _body.gameObject);
-                // _tries is reset so the re-hitch count below starts from zero for this haul.
+                // The haul's clock starts at the first hitch; re-hitches keep it and the loose count.
                 _step = Step.Haul; _stepStarted = Time.time; _target = _haulTo; _tries = 0;
+                if (_loose == 0) { _haulSince = Time.time; }
                 _haulPath.Clear(); _haulWedged = 0;
                 _haulCheck = _body.transform.position; _haulCheckAt = Time.time;
                 VillagePlugin.Debug(string.Format("[lumberjack] {0}: hitched the cart; pulling it to ({1:0.0}, {2:0.0}).", _body.VillagerName, _haulTo.x, _haulTo.z));
@@ -1097,12 +1100,12 @@ namespace MELVINEX.Village.Forestry
             if (!Hitched)
             {
                 // Losing the hitch more than five times in one haul ends the step.
-                if (++_tries > 5) { Cancel("the cart keeps coming loose"); return false; }
+                if (++_loose > 5) { Cancel("the cart keeps coming loose"); return false; }
                 _step = Step.Hitch; _stepStarted = Time.time;
                 return true;
             }
             // Hauls get 120 seconds, not StepTimeout.
-            if (Time.time - _stepStarted > 120f) { Cancel("took too long"); return false; }
+            if (Time.time - _haulSince > 120f) { Cancel("took too long"); return false; }
             float left = VillageRules.DistanceXZ(p.x, p.z, _haulTo.x, _haulTo.z);
             // Close to the goal and already caught once: near enough, leave it here.
             bool wedged = left < 4f && _haulWedged > 0;
