@@ -153,7 +153,7 @@ namespace MELVINEX.Village.Ranching
         private void RefillWithoutRemovedRooms(Vector3 centre, Vector3 n, Vector3 origin, int w, int h, bool[] blocked, ref List<int> best, ref int bestSign)
         {
             // Points that are in no room (id 0) are dropped, so they remove nothing.
-            HashSet<int> rooms = new HashSet<int>(RemovedRooms.Select(p => VillagerHouses.Locate(p)).Where(r => r != 0));
+            HashSet<int> rooms = new HashSet<int>(RemovedRooms.Select(p => VillagerHouses.Locate(new Vector3(p.x, centre.y, p.z))).Where(r => r != 0));
             // With no closed fill or no removed rooms the first result stands as it is.
             if (best == null || rooms.Count == 0) return;
             bool removed = false;
