@@ -83,6 +83,19 @@ namespace MELVINEX.Village.Tests
         }
 
         [Fact]
+        public void ARaidAlarmRingsOnWhileRaidersStayInTheVillageFartherThan25MFromTheBanner()
+        {
+            VillageBanner b = Play.Village(0f, 9800f);
+            if (!Play.World.Player.InGodMode()) Play.Do("god");
+            Assert.Contains("Raid on " + b.VillageName + "!", Play.Do("event army_eikthyr", "spawn Greyling 3", "wait 1"));
+            // The raiders go after the player 35 m from the banner: inside the village's 40 m, past the 25 m that rang the bell.
+            string after = Play.Do("at 35 9800", "wait 45");
+            Assert.DoesNotContain("All clear in " + b.VillageName, after);
+            Assert.True(b.Alarm && Alive("$enemy_greyling", b).Count == 3);
+            Play.Do("melvinex_village clearmonsters", "stopevent", "melvinex_village alarm off");
+        }
+
+        [Fact]
         public void TheBellRungByHandFromTheBookKeepsARaidFromRingingAgainForAMinute()
         {
             var (b, _) = Settled(0f, 8300f, 1);

@@ -84,8 +84,9 @@ namespace MELVINEX.Village.Village
 
         public static void Tick(VillageBanner b)
         {
-            // One sweep of the area feeds both of the questions below.
-            int hostile = EnemiesIn(b) > 0 ? EnemiesNear(b) : 0;
+            // The sweep of the area keeps a raid alarm ringing; the count near the banner rings it.
+            int inside = EnemiesIn(b);
+            int hostile = inside > 0 ? EnemiesNear(b) : 0;
             bool ev = EventAt(b);
 
             // Only a quiet banner can ring; a raid alarm clears on its own once the
@@ -99,7 +100,7 @@ namespace MELVINEX.Village.Village
             }
             // An alarm that is not a raid never clears here; only a raid alarm times out.
             if (!b.Raid) return;
-            if (hostile > 0) { LastEnemy[b.Id] = Time.time; return; }
+            if (inside > 0) { LastEnemy[b.Id] = Time.time; return; }
             // With no record yet, the clock starts now rather than clearing at once.
             if (!LastEnemy.TryGetValue(b.Id, out float t)) LastEnemy[b.Id] = t = Time.time;
             if (Time.time - t >= AllClearAfter) SetAlarm(b, false);
