@@ -81,6 +81,11 @@ internal static class VillagerRemote
         ZDO banner = ZDOMan.instance != null && !string.IsNullOrEmpty(villageId) ? FindBanner(villageId) : null;
         if (banner != null && banner.IsOwner())
         {
+            if (what == Move && !(arg ?? "").Contains("|"))
+            {
+                arg = MoveCheck(villageId, villagerId, arg, where);
+                if (arg == null) return;
+            }
             Apply(banner, villageId, villagerId, what, arg ?? "", where);
             return;
         }
@@ -231,6 +236,11 @@ internal static class VillagerRemote
                         bool ready;
                         string skills;
                         far = RemoveFarBodies(villagerId, banner.GetPosition(), out pack, out ready, out skills);
+                        if (far > 0f)
+                        {
+                            if (ready || string.IsNullOrEmpty(who.Pack)) who.Pack = pack;
+                            if (skills.Length > 0) who.Skills = skills;
+                        }
                     }
                     if (far > 0f && a.Length >= 5)
                     {
