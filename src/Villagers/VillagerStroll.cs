@@ -254,7 +254,8 @@ namespace MELVINEX.Village.Villagers
             // random stop.
             if (dist > __instance.m_randomMoveRange * 2f)
             {
-                body.Mover.Toward(__instance, centerPoint);      // walk home, mover-driven
+                if (body.Mover != null) body.Mover.Toward(__instance, centerPoint); // walk home, mover-driven
+                else { self.SetWalk(dist < 14f); MoveTo(__instance, dt, centerPoint, 0.4f, false); }
                 body.Branch = "home";
                 return false;
             }
