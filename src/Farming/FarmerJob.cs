@@ -57,7 +57,7 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
             // Something failed there: the next pass passes that place over.
             // Only a failure closes a place off; an ordinary interruption
             // says nothing about the ground.
-            if (why == "took too long" || why == "stuck") _avoid[Key(_target)] = Time.time;
+            if (why == "took too long" || why == "stuck") _avoid[Key(_object != null ? _object.transform.position : _target)] = Time.time;
         }
         _step = Step.None;
         _object = null;

@@ -158,7 +158,7 @@ namespace MELVINEX.Village.Fishing
                 VillagePlugin.Debug("[fisher] " + _body.VillagerName + ": stopped " + _step + " (" + why + ").");
                 // Only these two reasons mark the target as avoided; a plain Cancel() after a
                 // finished chest step leaves it open.
-                if (why == "took too long" || why == "stuck") _avoid[Key(_target)] = UnityEngine.Time.time;
+                if (why == "took too long" || why == "stuck") _avoid[Key(_object != null ? _object.transform.position : _target)] = UnityEngine.Time.time;
             }
             _step = Step.None; _object = null; _chest = null; _arrivedAt = -1; _castAt = -1; _tries = 0;
         }

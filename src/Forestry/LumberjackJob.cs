@@ -239,7 +239,7 @@ namespace MELVINEX.Village.Forestry
                 // retried at once.
                 if (why == "took too long" || why == "stuck")
                 {
-                    _avoid[Key(_target)] = Time.time; // give up on this spot for a while
+                    _avoid[Key(_object != null ? _object.transform.position : _target)] = Time.time; // give up on this spot for a while
                 }
             }
             // Any cancel during a hitch or haul lets go of the cart, so he never walks off still
