@@ -10,7 +10,7 @@ using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
-    /// <summary>Expeditions (issue 13), through the start: the board, a trip planned in the Book, and its return.</summary>
+    /// <summary>Expeditions, through the start: the board, a trip planned in the Book, and its return.</summary>
     public class ExpeditionTests
     {
         /// <summary>A village at x z with one villager come to live in it; the villager's name.</summary>

@@ -10,7 +10,7 @@ using static MELVINEX.Village.Tests.Play;
 
 namespace MELVINEX.Village.Tests
 {
-    /// <summary>Founding and running a village, done as a player does it (issue 9). Villages sit at z 2100, 300 m apart in x.</summary>
+    /// <summary>Founding and running a village, done as a player does it. Villages sit at z 2100, 300 m apart in x.</summary>
     public class FoundingTests
     {
         private static int Count(string item) =>

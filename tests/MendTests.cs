@@ -7,7 +7,7 @@ using Xunit;
 
 namespace MELVINEX.Village.Tests
 {
-    /// <summary>Parts that compiled but did not meet at run time (issue 8), each through the start.</summary>
+    /// <summary>Parts that compiled but did not meet at run time, each through the start.</summary>
     public class MendTests
     {
         private static VillagerBody Arrive(Village.VillageBanner b)
