@@ -163,28 +163,28 @@ namespace MELVINEX.Village.Villagers
                     if (_step == Step.Work || _step == Step.Pick) Cancel();
                     _fisher?.Cancel("");
                 }
-                bool felling = now == HelpActivity.Mine || now == HelpActivity.Chop;          // while mining or felling, the cart stands parked.
-                Inventory cart = _cart != null ? Carts.Inv(_cart) : null;
+                bool mineOrChop = now == HelpActivity.Mine || now == HelpActivity.Chop;          // while mining or felling, the cart stands parked.
+                Inventory cartInv = _cart != null ? Carts.Inv(_cart) : null;
                 int carried = Gathered(pack);
                 if (_cart != null && _step == Step.None)
                 {
                     float toMe = Vector3.Distance(_cart.transform.position, player.transform.position);
                     // A full cart sends it home; at least one free slot keeps it in use.
-                    bool carryFull = cart != null && TenderJob.FreeSlots(cart) <= 0;          // the cart itself is full.
-                    if (_parked && carried > 0 && cart != null && !carryFull)
+                    bool cartFull = cartInv != null && TenderJob.FreeSlots(cartInv) <= 0;          // the cart itself is full.
+                    if (_parked && carried > 0 && cartInv != null && !cartFull)
                     {
                         // what it gathered goes into the parked cart when the pack runs low, the work moves on, or there is nothing left here.
-                        if (TenderJob.FreeSlots(pack) <= 2 || !felling || toMe > 18f || _idleHere)
+                        if (TenderJob.FreeSlots(pack) <= 2 || !mineOrChop || toMe > 18f || _idleHere)
                         {
                             Begin(Step.Load, _cart.gameObject, _cart.transform.position, "loading the cart");
                             return;
                         }
                     }
-                    if (carryFull)
+                    if (cartFull)
                     {
                         // the cart is full: it does not carry on following. It comes home, once.
-                        VillageBanner havn = VillageBanner.ById(_body.VillageId);
-                        if (havn != null)
+                        VillageBanner village = VillageBanner.ById(_body.VillageId);
+                        if (village != null)
                         {
                             if (!Hitched)
                             {
@@ -194,15 +194,15 @@ namespace MELVINEX.Village.Villagers
                             else
                             {
                                 _path.Clear(); _repathAt = 0f;
-                                Begin(Step.Return, null, CartSpot(havn), "the cart is full. Taking it home");
-                                VillageNet.NoticeSmall(_body.VillagerName + "'s cart is full. Taking it home to " + havn.VillageName + ".", me);
+                                Begin(Step.Return, null, CartSpot(village), "the cart is full. Taking it home");
+                                VillageNet.NoticeSmall(_body.VillagerName + "'s cart is full. Taking it home to " + village.VillageName + ".", me);
                             }
                             return;
                         }
                     }
                     // while the work happens, the cart stands where it was found rather than being dragged about after them.
-                    if (felling && Hitched && toMe < 15f) { Carts.Detach(_cart); _parked = true; VillagePlugin.Debug("[helper] " + _body.VillagerName + ": left the cart here while working."); }
-                    else if (_parked && (!felling || toMe > 18f) && carried == 0) { Begin(Step.Hitch, _cart.gameObject, Carts.HitchSpot(_cart), "taking the cart along"); return; }
+                    if (mineOrChop && Hitched && toMe < 15f) { Carts.Detach(_cart); _parked = true; VillagePlugin.Debug("[helper] " + _body.VillagerName + ": left the cart here while working."); }
+                    else if (_parked && (!mineOrChop || toMe > 18f) && carried == 0) { Begin(Step.Hitch, _cart.gameObject, Carts.HitchSpot(_cart), "taking the cart along"); return; }
                 }
                 Held = null;
                 switch (now)
@@ -258,11 +258,11 @@ namespace MELVINEX.Village.Villagers
                 Inventory pack = Pack;
                 if (village == null || pack == null) return;
                 // a cart this one left to be unloaded.
-                Vagon mine = SceneCache.All<Vagon>(2f).FirstOrDefault(x => Carts.Ok(x) && !x.InUse()
+                Vagon myCart = SceneCache.All<Vagon>(2f).FirstOrDefault(x => Carts.Ok(x) && !x.InUse()
                     && Carts.View(x).GetZDO().GetString("txcv_unloadby", "") == _body.VillagerId);
-                if (mine == null) return;
-                Inventory have = Carts.Inv(mine);
-                if (have == null) return;
+                if (myCart == null) return;
+                Inventory cartInv = Carts.Inv(myCart);
+                if (cartInv == null) return;
                 List<Container> chests = Stations.Chests(village);
                 // store first: what came off the cart and is still in the pack goes into a chest, by what it is.
                 List<ItemDrop.ItemData> fromCart = pack.GetAllItems().Where(i => _fromCart.Contains(Stations.PrefabOf(i))).ToList();
@@ -276,9 +276,9 @@ namespace MELVINEX.Village.Villagers
                     return;
                 }
                 // an empty cart is done with: the mark on it goes.
-                if (have.GetAllItems().Count == 0) { Carts.View(mine).ClaimOwnership(); Carts.View(mine).GetZDO().Set("txcv_unloadby", ""); _fromCart.Clear(); VillagePlugin.Debug("[helper] " + _body.VillagerName + ": the cart is empty."); return; }
-                _cart = mine;
-                Begin(Step.Unload, mine.gameObject, mine.transform.position, "unloading the cart");
+                if (cartInv.GetAllItems().Count == 0) { Carts.View(myCart).ClaimOwnership(); Carts.View(myCart).GetZDO().Set("txcv_unloadby", ""); _fromCart.Clear(); VillagePlugin.Debug("[helper] " + _body.VillagerName + ": the cart is empty."); return; }
+                _cart = myCart;
+                Begin(Step.Unload, myCart.gameObject, myCart.transform.position, "unloading the cart");
             }
             private readonly HashSet<string> _fromCart = new HashSet<string>();
             private readonly Dictionary<string, int> _gathered = new Dictionary<string, int>();   // what this one has picked up, as it counted it.
@@ -375,10 +375,10 @@ namespace MELVINEX.Village.Villagers
                     GameObject obj = null; int t = 99;
                     TreeLog log = col.GetComponentInParent<TreeLog>();
                     TreeBase big = log == null ? col.GetComponentInParent<TreeBase>() : null;
-                    Destructible rock = log == null && big == null ? col.GetComponentInParent<Destructible>() : null;
+                    Destructible stump = log == null && big == null ? col.GetComponentInParent<Destructible>() : null;
                     if (log != null) { obj = log.gameObject; t = log.m_minToolTier; }
                     else if (big != null) { obj = big.gameObject; t = big.m_minToolTier; }
-                    else if (rock != null && Forestry.Trees.Of(rock.gameObject) != null) { obj = rock.gameObject; t = rock.m_minToolTier; }
+                    else if (stump != null && Forestry.Trees.Of(stump.gameObject) != null) { obj = stump.gameObject; t = stump.m_minToolTier; }
                     if (obj == null || t > tier || Avoided(obj)) continue;
                     float d = (obj.transform.position - me).sqrMagnitude;
                     // The squared distance is halved for logs: a log at 10 m (100 becomes 50)
@@ -518,7 +518,7 @@ namespace MELVINEX.Village.Villagers
                 Cancel();
                 // A full cart sets _homeAfterHitch, so hitching it leads straight into the trip
                 // home.
-                if (_homeAfterHitch) { _homeAfterHitch = false; VillageBanner hvn = VillageBanner.ById(_body.VillageId); if (hvn != null) { _path.Clear(); _repathAt = 0f; Begin(Step.Return, null, CartSpot(hvn), "the cart is full. Taking it home"); VillageNet.NoticeSmall(_body.VillagerName + "'s cart is full. Taking it home to " + hvn.VillageName + ".", _body.transform.position); } }
+                if (_homeAfterHitch) { _homeAfterHitch = false; VillageBanner village = VillageBanner.ById(_body.VillageId); if (village != null) { _path.Clear(); _repathAt = 0f; Begin(Step.Return, null, CartSpot(village), "the cart is full. Taking it home"); VillageNet.NoticeSmall(_body.VillagerName + "'s cart is full. Taking it home to " + village.VillageName + ".", _body.transform.position); } }
                 return true;
             }
 
@@ -536,14 +536,14 @@ namespace MELVINEX.Village.Villagers
                     Cancel("the cart came loose"); _cart = null; return false;
                 }
                 float distHome = VillageRules.DistanceXZ(p.x, p.z, village.Position.x, village.Position.z);
-                float arriveDist = village.Radius + 40f;
+                float giveUpDist = village.Radius + 40f;
 
                 float leaderDist = _body.Leader != null ? Vector3.Distance(p, _body.Leader.transform.position) : 999f;
                 // Going home only gives up on the cart when it is both well outside the village
                 // (its radius plus 40 m; a 30 m radius gives 70 m) and more than 70 m from the
                 // leader. The cart is then moved ahead to the target with this villager's mark, so
                 // it can still be unloaded at home.
-                if (distHome > arriveDist && leaderDist > 70f)
+                if (distHome > giveUpDist && leaderDist > 70f)
                 {
                     Carts.Detach(_cart);
                     var spot = _target;
@@ -721,19 +721,19 @@ namespace MELVINEX.Village.Villagers
             /// </summary>
             private void UnloadSome()
             {
-                Inventory have = Carts.Inv(_cart);
+                Inventory cartInv = Carts.Inv(_cart);
                 Inventory pack = Pack;
-                if (have == null || pack == null) { Cancel(); return; }
+                if (cartInv == null || pack == null) { Cancel(); return; }
                 ZNetView view = Carts.View(_cart);
                 // It waits for ownership with no retry limit; the 60 s step limit ends it.
                 if (!view.IsOwner()) { view.ClaimOwnership(); return; }   // gives it a moment to claim, items don't move on unowned objects!
-                foreach (var item in have.GetAllItems().ToList())
+                foreach (var item in cartInv.GetAllItems().ToList())
                 {
                     // It stops once the pack has no free slot, so the rest stays in the cart for
                     // the next round.
                     if (TenderJob.FreeSlots(pack) <= 0) break;
                     string prefab = Stations.PrefabOf(item);
-                    if (TenderJob.Move(have, pack, prefab, item.m_stack) > 0) _fromCart.Add(prefab);
+                    if (TenderJob.Move(cartInv, pack, prefab, item.m_stack) > 0) _fromCart.Add(prefab);
                 }
                 Cancel();
             }

@@ -40,7 +40,7 @@ namespace MELVINEX.Village.Villagers
             /// Snapshots of the mover's detour count and door-open count at first sample; Stats
             /// reports the difference, so only what happened while recording counts.
             /// </summary>
-            public int Detours0, Doors0;            // read at the end
+            public int DetoursAtStart, DoorsAtStart;            // read at the end
             public float StuckSeconds;
             public float LastAt = -1f, StuckSince = -1f;
             /// <summary>
@@ -105,7 +105,7 @@ namespace MELVINEX.Village.Villagers
             int id = b.GetInstanceID();
             if (!Tracks.TryGetValue(id, out Track tr))
                 Tracks[id] = tr = new Track { Name = b.VillagerName,
-                    Detours0 = b.Mover != null ? b.Mover.Detours : 0, Doors0 = b.DoorOpens };
+                    DetoursAtStart = b.Mover != null ? b.Mover.Detours : 0, DoorsAtStart = b.DoorOpens };
             // The first sample (LastAt < 0) always passes; after that one row per villager per
             // Every seconds.
             if (tr.LastAt >= 0 && Time.time - tr.LastAt < Every) return;
@@ -208,8 +208,8 @@ namespace MELVINEX.Village.Villagers
             if (above > 2.5f) { tr.High++; flags.Add("high"); }
 
             tr.Samples++; tr.Seconds += dt;
-            string b2 = string.IsNullOrEmpty(branch) ? "?" : branch;
-            tr.Branches[b2] = (tr.Branches.TryGetValue(b2, out int bc) ? bc : 0) + 1;
+            string branchKey = string.IsNullOrEmpty(branch) ? "?" : branch;
+            tr.Branches[branchKey] = (tr.Branches.TryGetValue(branchKey, out int bc) ? bc : 0) + 1;
             tr.Last = pos; tr.LastAt = Time.time;
 
             var inv = CultureInfo.InvariantCulture;
@@ -219,7 +219,7 @@ namespace MELVINEX.Village.Villagers
             // any locale; path -1 means no MonsterAI.
             Rows.Append(string.Format(inv,
                 "{0:0.0},{1},{2:0.00},{3:0.00},{4:0.00},{5},{6:0.00},{7:0.00},{8},{9},{10:0.0},{11:0.0},{12:0.0},{13:0.0},{14},{15},{16},{17}\n",
-                Time.time - _startedAt, b.VillagerName, pos.x, pos.y, pos.z, b2,
+                Time.time - _startedAt, b.VillagerName, pos.x, pos.y, pos.z, branchKey,
                 speed, vel, b.Humanoid.GetWalk() ? 1 : 0, alerted ? 1 : 0,
                 dest.x, dest.z, tDist, above, string.Join(" ", flags.ToArray()),
                 steering ? b.Mover.Mode : "", path != null ? path.Count : -1, pathOk ? 1 : 0));
@@ -238,8 +238,8 @@ namespace MELVINEX.Village.Villagers
                 // A villager gone since its first sample is not found, and its detours and doors
                 // show as 0.
                 var who = VillagerBody.All.FirstOrDefault(x => x != null && x.GetInstanceID() == kv.Key);
-                int detours = who != null && who.Mover != null ? who.Mover.Detours - tr.Detours0 : 0;
-                int doors = who != null ? who.DoorOpens - tr.Doors0 : 0;
+                int detours = who != null && who.Mover != null ? who.Mover.Detours - tr.DetoursAtStart : 0;
+                int doors = who != null ? who.DoorOpens - tr.DoorsAtStart : 0;
                 // Branch shares are per sample, most used first; 3 of 4 samples in one branch
                 // shows 75%.
                 string mix = string.Join(" ", tr.Branches.OrderByDescending(x => x.Value)

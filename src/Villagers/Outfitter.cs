@@ -199,18 +199,18 @@ namespace MELVINEX.Village.Villagers
             // An archer tops up the ammo they carry when there's some here.
             if (_body.IsSoldier && _body.SoldierRole == SoldierRole.Ranger)
             {
-                var rng = pack.GetAllItems().Where(x => SoldierKit.IsRanged(x) && !SoldierKit.IsAttackStaff(x))
+                var rangedWeapon = pack.GetAllItems().Where(x => SoldierKit.IsRanged(x) && !SoldierKit.IsAttackStaff(x))
                     .OrderByDescending(VillagerPack.CombatDamage).FirstOrDefault();
-                if (rng != null)
+                if (rangedWeapon != null)
                 {
-                    string ammo = rng.m_shared.m_ammoType;
+                    string ammo = rangedWeapon.m_shared.m_ammoType;
                     // Ammo is topped up only below 40 matching arrows, and up to 100; with 25 it
                     // asks for 75.
-                    int have2 = pack.GetAllItems().Where(x => T(x) == ItemDrop.ItemData.ItemType.Ammo && x.m_shared.m_ammoType == ammo).Sum(x => x.m_stack);
-                    var don = chest.GetAllItems().Where(x => T(x) == ItemDrop.ItemData.ItemType.Ammo && x.m_shared.m_ammoType == ammo)
+                    int ammoHeld = pack.GetAllItems().Where(x => T(x) == ItemDrop.ItemData.ItemType.Ammo && x.m_shared.m_ammoType == ammo).Sum(x => x.m_stack);
+                    var chestAmmo = chest.GetAllItems().Where(x => T(x) == ItemDrop.ItemData.ItemType.Ammo && x.m_shared.m_ammoType == ammo)
                         .OrderByDescending(VillagerPack.CombatDamage).FirstOrDefault();
-                    if (have2 < 40 && don != null)
-                        best["ammo"] = new Want { Kind = "ammo", Prefab = Stations.PrefabOf(don), Amount = 100 - have2 };
+                    if (ammoHeld < 40 && chestAmmo != null)
+                        best["ammo"] = new Want { Kind = "ammo", Prefab = Stations.PrefabOf(chestAmmo), Amount = 100 - ammoHeld };
                 }
             }
             return best.Values.ToList();

@@ -133,10 +133,10 @@ namespace MELVINEX.Village.Villagers
             Humanoid h = b.Humanoid;
             Vector3 here = b.transform.position;
             // A foe this close would spoil a cast: step away from it first.
-            Character wantsEvac = b.FindEnemy(here, 4f);
-            if (wantsEvac != null)
+            Character closeFoe = b.FindEnemy(here, 4f);
+            if (closeFoe != null)
             {
-                Vector3 away = here - wantsEvac.transform.position;
+                Vector3 away = here - closeFoe.transform.position;
                 away.y = 0;
                 h.SetWalk(false);
                 // Running, not walking, so the healer outpaces the foe that is closing in.

@@ -242,8 +242,8 @@ namespace MELVINEX.Village.Villagers
                     if (!hold) return L;      // nothing to give back
                     // Where it found them, for as long as the hold lasts.
                     foreach (VillagerBody b in squad)
-                    { if (!L.FreeSpots.TryGetValue(b, out Vector3 at2)) L.FreeSpots[b] = at2 = b.transform.position;
-                      L.Slots[b] = at2; }
+                    { if (!L.FreeSpots.TryGetValue(b, out Vector3 spot)) L.FreeSpots[b] = spot = b.transform.position;
+                      L.Slots[b] = spot; }
                     return L;
                 }
 
@@ -356,21 +356,21 @@ namespace MELVINEX.Village.Villagers
             Vector3 pos = b.transform.position;
 
             bool hold = HoldsOf(b.Leader, out Vector3 holdAt, out float holdYaw);
-            Character target2 = ai.GetTargetCreature();
-            if (target2 != null && target2.IsDead()) target2 = null;
-            float s2 = VillageRules.DistanceXZ(pos.x, pos.z, slot.x, slot.z);
+            Character foe = ai.GetTargetCreature();
+            if (foe != null && foe.IsDead()) foe = null;
+            float fromSlot = VillageRules.DistanceXZ(pos.x, pos.z, slot.x, slot.z);
 
             switch (b.SoldierRole)
             {
                 case SoldierRole.Ranger:
-                    if (Shoot(b, ai, target2, s2)) { b.Branch = "formation-shoot"; return false; }
+                    if (Shoot(b, ai, foe, fromSlot)) { b.Branch = "formation-shoot"; return false; }
                     break;
                 case SoldierRole.Healer:
                     // A healer keeps its place in the line with nothing to hit.
                     return Hold(b, ai, slot, f);
                 default:
                     // Only what is close to the body's own slot.
-                    if (Engage(b, ai, target2, slot, f == Formation.Free ? 10f : 6f))
+                    if (Engage(b, ai, foe, slot, f == Formation.Free ? 10f : 6f))
                     { b.Branch = hold ? "hold-fight" : "formation-fight"; return false; }
                     break;
             }
@@ -474,12 +474,12 @@ namespace MELVINEX.Village.Villagers
             Vector3 pos = b.transform.position;
             Humanoid self = b.Humanoid;
             int id = b.GetInstanceID();
-            float s2 = VillageRules.DistanceXZ(pos.x, pos.z, slot.x, slot.z);
+            float fromSlot = VillageRules.DistanceXZ(pos.x, pos.z, slot.x, slot.z);
 
             // Worked example: a body comes to rest once it is under 0.6 m from its slot and only
             // starts moving again past 1.3 m, so a slot drifting by a few tenths does not make him
             // step back and forth.
-            if (AtSlot.Contains(id) ? s2 < LeaveAt : s2 < ArriveAt)
+            if (AtSlot.Contains(id) ? fromSlot < LeaveAt : fromSlot < ArriveAt)
             {
                 // At his own spot: face the line's way, or the target if he has one.
                 AtSlot.Add(id);
@@ -496,16 +496,16 @@ namespace MELVINEX.Village.Villagers
 
             float pace2 = pace;
             // Runs when far from the slot or when the leader is running.
-            bool run = s2 > 3f || pace2 > 5f;
+            bool run = fromSlot > 3f || pace2 > 5f;
             Vector3 toSlot = slot - pos;
             toSlot.y = 0f;
             // Within 8 m and with nothing between him and the slot he walks straight at it;
             // otherwise he uses pathfinding.
-            if (s2 < 8f && !TenderJob.Blocked(pos, slot))
+            if (fromSlot < 8f && !TenderJob.Blocked(pos, slot))
             {
                 // He walks slowly only in the last 1.5 m when not running and the leader is nearly
                 // standing still (pace under 1).
-                self.SetWalk(!run && s2 < 1.5f && pace2 < 1f);
+                self.SetWalk(!run && fromSlot < 1.5f && pace2 < 1f);
                 ai.MoveTowards(toSlot.normalized, run);
                 b.Branch = branch + "-go";
             }
@@ -635,11 +635,11 @@ namespace MELVINEX.Village.Villagers
             Character t = ai.GetTargetCreature();
             if (t != null && t.IsDead()) t = null;
             Vector3 pos = b.transform.position;
-            float s2 = VillageRules.DistanceXZ(pos.x, pos.z, slot.x, slot.z);
+            float fromSlot = VillageRules.DistanceXZ(pos.x, pos.z, slot.x, slot.z);
             if (b.SoldierRole == SoldierRole.Ranger)
             {
                 // Shooting only from close to his own place in the line.
-                if (Shoot(b, ai, t, s2)) { b.Branch = "line-shoot"; return false; }
+                if (Shoot(b, ai, t, fromSlot)) { b.Branch = "line-shoot"; return false; }
             }
             else if (b.SoldierRole != SoldierRole.Healer
                      && Engage(b, ai, t, slot, 9f))

@@ -141,9 +141,9 @@ namespace MELVINEX.Village.Villagers
                 case SoldierRole.Tank:
                     // Two-handed weapons are skipped so the tank can still carry a shield
                     // alongside.
-                    ItemDrop.ItemData axe = all.Where(i => IsMelee(i) && i.m_shared.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeapon &&
+                    ItemDrop.ItemData oneHander = all.Where(i => IsMelee(i) && i.m_shared.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeapon &&
                         i.m_shared.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft).OrderByDescending(Damage).FirstOrDefault();
-                    if (axe != null) worn.Add(axe);
+                    if (oneHander != null) worn.Add(oneHander);
                     // The shield with the highest base block power wins, whatever its other stats.
                     ItemDrop.ItemData shield = all.Where(IsShield).OrderByDescending(s => s.GetBaseBlockPower()).FirstOrDefault();
                     if (shield != null) worn.Add(shield);

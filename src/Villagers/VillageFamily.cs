@@ -139,12 +139,12 @@ internal static class VillageFamily
             // and CanConceive still apply.
             if (!ForceNext && !SocialRules.Married(woman, man)) continue;
             if (!ForceNext && !SocialRules.Fertile(AgeRules.Age(woman.AgeFrom, now, day))) continue;
-            var loaded1 = Body(woman.Id);
-            var loaded2 = Body(man.Id);
-            var both = loaded1 != null && loaded2 != null && loaded1.SleptLastNight && loaded2.SleptLastNight;
+            var herBody = Body(woman.Id);
+            var hisBody = Body(man.Id);
+            var both = herBody != null && hisBody != null && herBody.SleptLastNight && hisBody.SleptLastNight;
             if (!ForceNext && !both) // both bodies must be loaded and confirmed in bed
             {
-                VillagePlugin.Log.LogInfo($"[family] {b.VillageName}: {woman.Name} and {man.Name} share a house but didn't both sleep there ({(loaded1 == null || loaded2 == null ? "not loaded" : "not in bed")}).");
+                VillagePlugin.Log.LogInfo($"[family] {b.VillageName}: {woman.Name} and {man.Name} share a house but didn't both sleep there ({(herBody == null || hisBody == null ? "not loaded" : "not in bed")}).");
                 continue;
             }
             // Only the more comfortable partner's value counts. Comfort 7 and 9 passes, while 7

@@ -101,12 +101,12 @@ namespace MELVINEX.Village.Villagers
             double day = DayLength;
 
             // Wanderers counted so far; a newcomer added any other way never raises it.
-            int home = b.Zdo.GetInt(KeyWanderers, 0);
+            int wanderers = b.Zdo.GetInt(KeyWanderers, 0);
             int limit = WandererLimit(b);
             // Days between wanderers at this village level, turned into seconds; 0 or less means
             // wanderers are switched off.
-            double wait0 = VillageTiers.WandererDays(b.Level, VillageConfig.WandererDays.Value) * day;
-            if (wait0 <= 0)
+            double baseWait = VillageTiers.WandererDays(b.Level, VillageConfig.WandererDays.Value) * day;
+            if (baseWait <= 0)
             {
                 return "No wanderers. They are off in the settings.";
             }
@@ -114,7 +114,7 @@ namespace MELVINEX.Village.Villagers
             {
                 return "No wanderers. The village is full.";
             }
-            if (home >= limit)
+            if (wanderers >= limit)
             {
                 // What the limit can still grow on: an upgrade of the hall, a boss, or neither.
                 bool moreUpgrade = b.Level < VillageTiers.MaxLevel &&
@@ -132,28 +132,28 @@ namespace MELVINEX.Village.Villagers
             List<VillagerRecord> grown = list.Where(x => x.IsAlive && !FamilyRules.IsChild(x, now, day)).ToList();
             // With no grown villager the mood counts as 100 and the factor as 1, so an empty
             // village or one of only children still draws wanderers.
-            double mood0 = grown.Count > 0 ? grown.Average(x => (double)x.Mood) : 100;
-            double factor = grown.Count > 0 ? MoodRules.ArrivalFactor(mood0) : 1;
+            double averageMood = grown.Count > 0 ? grown.Average(x => (double)x.Mood) : 100;
+            double factor = grown.Count > 0 ? MoodRules.ArrivalFactor(averageMood) : 1;
             if (factor <= 0)
             {
                 // Below that line nobody wants to live here, so nobody comes. Say it and say
                 // how to mend it: "No wanderers" on its own just sends the player looking.
-                string line = "No wanderers. The village is unhappy (mood " + Math.Round(mood0) + ", needs 30).";
-                int near = grown.Count(x => x.State != VillagerState.Away && VillageMood.IsHungry(x, now, day));
-                if (near > 0)
+                string line = "No wanderers. The village is unhappy (mood " + Math.Round(averageMood) + ", needs 30).";
+                int hungry = grown.Count(x => x.State != VillagerState.Away && VillageMood.IsHungry(x, now, day));
+                if (hungry > 0)
                 {
-                    return line + " " + near + (near == 1 ? " is" : " are") + " hungry. Allow foods in the pantry.";
+                    return line + " " + hungry + (hungry == 1 ? " is" : " are") + " hungry. Allow foods in the pantry.";
                 }
                 // Otherwise the most common reason that pulls the mood down.
                 try {
                     // Gathers the negative reasons of every grown villager, with any " (...)"
                     // detail cut off so that the same cause counts once per villager, then picks
                     // the cause shared by the most of them.
-                    var moods = grown.SelectMany(x => VillageMood.Explain(b, x).Reasons
+                    var commonReason = grown.SelectMany(x => VillageMood.Explain(b, x).Reasons
                             .Where(r => r.Key < 0).Select(r => { int s = r.Value.IndexOf(" ("); return s > 0 ? r.Value.Substring(0, s) : r.Value; }).Distinct())
                         .GroupBy(t => t).OrderByDescending(g => g.Count()).FirstOrDefault();
-                    if (moods != null) {
-                        return line + " " + moods.Key.TrimEnd('.') + " (" + moods.Count() + " of them).";
+                    if (commonReason != null) {
+                        return line + " " + commonReason.Key.TrimEnd('.') + " (" + commonReason.Count() + " of them).";
                     }
                 } catch {}
                 return line;
@@ -168,13 +168,13 @@ namespace MELVINEX.Village.Villagers
             // With no arrival stamp yet, the whole (mood-scaled) wait lies ahead. Example: 2 days
             // of 1200 s at factor 1.5 gives 3600 s; 1000 s after the last arrival, 2600 s remain,
             // about 2.2 days, shown as "in about 2 days".
-            double wait = last == 0 ? wait0 * factor : wait0 * factor - (now - last);
+            double wait = last == 0 ? baseWait * factor : baseWait * factor - (now - last);
             // Clamped at zero, so an overdue arrival reads "soon" and never a negative number of
             // days.
             double days = Math.Max(0, wait / day);
             string when = days < 0.15 ? "soon" : days < 0.75 ? "in about half a day"
                 : days < 1.5 ? "in about a day" : "in about " + Math.Round(days) + " days";
-            return "Wanderers " + home + " of " + limit + ". Next " + when + ".";
+            return "Wanderers " + wanderers + " of " + limit + ". Next " + when + ".";
         }
 
         public static List<VillagerRecord> Load(VillageBanner b)
@@ -347,10 +347,10 @@ namespace MELVINEX.Village.Villagers
                 {
                     return;
                 }
-                string now = w.Zdo.GetString(KeyVillagers, "");
+                string stored = w.Zdo.GetString(KeyVillagers, "");
                 // When the stored string changed since the decode, the work list is stale, and
                 // writing it would undo that other write.
-                if (!ReferenceEquals(w.Raw, now) && w.Raw != now)
+                if (!ReferenceEquals(w.Raw, stored) && w.Raw != stored)
                 {
                     return;
                 }
@@ -776,12 +776,12 @@ namespace MELVINEX.Village.Villagers
                     // already count as taken.
                     var taken = new HashSet<string>(
                         list.Where(x => x.IsAlive && x.BedId.Length > 0).Select(x => x.BedId));
-                    string spot = beds
+                    string freeBed = beds
                         .Where(kv => kv.Value.Status == BedStatus.Ready && !taken.Contains(kv.Key) && roomOf(kv.Key) == room)
                         .Select(kv => kv.Key).FirstOrDefault();
-                    if (spot != null)
+                    if (freeBed != null)
                     {
-                        partner.BedId = spot;
+                        partner.BedId = freeBed;
                         BedChosenAt[partner.Id] = Now;
                         note += "; " + partner.Name.Split(' ')[0] + " moves in too";
                     }
@@ -1239,9 +1239,9 @@ namespace MELVINEX.Village.Villagers
                 }
             }
 
-            VillagerList readable = list as VillagerList;
-            HashSet<string> unreadable = readable != null
-                ? new HashSet<string>(readable.UnreadableIds) : new HashSet<string>();
+            VillagerList villagerList = list as VillagerList;
+            HashSet<string> unreadable = villagerList != null
+                ? new HashSet<string>(villagerList.UnreadableIds) : new HashSet<string>();
             // Bodies of unreadable records are kept; their villager may still exist.
             foreach (VillagerBody stray in bodies.Where(x => list.All(r => r.Id != x.VillagerId) && !unreadable.Contains(x.VillagerId)))
             {

@@ -114,10 +114,10 @@ namespace MELVINEX.Village.Villagers
         {
             // With no meal yet, joining or birth starts the clock; all three at zero means never
             // hungry.
-            double ref_ = Math.Max(lastMeal, Math.Max(v.JoinedAt, v.BornAt));
+            double clockFrom = Math.Max(lastMeal, Math.Max(v.JoinedAt, v.BornAt));
             // A Glutton gets hungry after 0.7 of a day instead of a whole one, e.g. 1680 instead
             // of 2400 when a day is 2400.
-            return ref_ > 0d && now - ref_ > day * (v.Traits.Contains("Glutton") ? 0.7 : 1d);
+            return clockFrom > 0d && now - clockFrom > day * (v.Traits.Contains("Glutton") ? 0.7 : 1d);
         }
 
         /// <summary>Why someone is hungry, as their body reports it; "injured" when it says nothing and they are.</summary>

@@ -160,26 +160,26 @@ namespace MELVINEX.Village.Villagers
             double now = VillageHome.Now;
             double day = VillageHome.DayLength;
             List<VillagerRecord> living = list.Where(x => x.IsAlive).ToList();
-            void Marry(VillagerRecord m, VillagerRecord h, bool parents)
+            void Marry(VillagerRecord man, VillagerRecord woman, bool parents)
             {
-                if (m == null || h == null || m.PartnerState != 0 || h.PartnerState != 0) return;
-                if (SocialRules.Related(m, h)) return;
+                if (man == null || woman == null || man.PartnerState != 0 || woman.PartnerState != 0) return;
+                if (SocialRules.Related(man, woman)) return;
                 // Parents are married as they are; a pair that only shares
                 // a house must also be suited to each other.
-                if (!parents && !SocialRules.Suited(h, m,
-                    AgeRules.Age(h.AgeFrom, now, day), AgeRules.Age(m.AgeFrom, now, day),
-                    FamilyRules.IsChild(h, now, day), FamilyRules.IsChild(m, now, day), now, day))
+                if (!parents && !SocialRules.Suited(woman, man,
+                    AgeRules.Age(woman.AgeFrom, now, day), AgeRules.Age(man.AgeFrom, now, day),
+                    FamilyRules.IsChild(woman, now, day), FamilyRules.IsChild(man, now, day), now, day))
                 {
                     return;
                 }
-                m.Partner = h.Id;
-                h.Partner = m.Id;
-                m.PartnerState = h.PartnerState = 2;
-                m.PartnerSince = h.PartnerSince = now;
-                SocialRules.Grow(m, h, 60);
+                man.Partner = woman.Id;
+                woman.Partner = man.Id;
+                man.PartnerState = woman.PartnerState = 2;
+                man.PartnerSince = woman.PartnerSince = now;
+                SocialRules.Grow(man, woman, 60);
                 changed = true;
                 VillagePlugin.Log.LogInfo("[social] " + b.VillageName + ": " +
-                    m.Name + " and " + h.Name + " already share a home: married.");
+                    man.Name + " and " + woman.Name + " already share a home: married.");
             }
             foreach (VillagerRecord c in list.Where(x => x.MotherId.Length > 0 && x.FatherId.Length > 0))
             {
@@ -283,22 +283,22 @@ namespace MELVINEX.Village.Villagers
             }
             // A pair has begun talking, so the next begins from this point.
             NextTalk[b.Id] = Time.time + UnityEngine.Random.Range(TalkGapMin, TalkGapMax);
-            VillagerRecord a2 = Rec(living, bodyA.VillagerId), b2 = Rec(living, bodyB.VillagerId);
-            TalkFacts facts = Facts(b, a2, b2, bodyA, living, now, day);
+            VillagerRecord recA = Rec(living, bodyA.VillagerId), recB = Rec(living, bodyB.VillagerId);
+            TalkFacts facts = Facts(b, recA, recB, bodyA, living, now, day);
             List<KeyValuePair<bool, string>> conv = Idle(bodyA) && Idle(bodyB)
-                ? TalkRules.Conversation(facts, Facts(b, b2, a2, bodyB, living, now, day), Rng.Next(), 2 + Rng.Next(3))
+                ? TalkRules.Conversation(facts, Facts(b, recB, recA, bodyB, living, now, day), Rng.Next(), 2 + Rng.Next(3))
                 : TalkRules.Lines(facts, Rng.Next()).Select((x, i) => new KeyValuePair<bool, string>(i % 2 == 0, x)).ToList();
             if (conv.Count == 0)
             {
                 return false;
             }
-            TalkedAt[a2.Id] = TalkedAt[b2.Id] = Time.time;
+            TalkedAt[recA.Id] = TalkedAt[recB.Id] = Time.time;
             if (TalkedAt.Count > 500)
             {
                 TalkedAt.Clear();
             }
             List<string> lines = conv.Select(x => x.Value).ToList();
-            string payload = string.Join("\u001F", new[] { b.Id, a2.Id, b2.Id }
+            string payload = string.Join("\u001F", new[] { b.Id, recA.Id, recB.Id }
                 .Concat(conv.Select(x => (x.Key ? "A" : "B") + x.Value)).ToArray());
             // When both bodies are owned here and no peer is within 40 m of either, nobody else
             // could see the talk, so it plays locally and no RPC is sent.
@@ -313,11 +313,11 @@ namespace MELVINEX.Village.Villagers
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcTalk, payload);
             }
             // The ids are ordered so that A-with-B and B-with-A share one cooldown key.
-            string pair = string.CompareOrdinal(a2.Id, b2.Id) < 0 ? a2.Id + "|" + b2.Id : b2.Id + "|" + a2.Id;
+            string pair = string.CompareOrdinal(recA.Id, recB.Id) < 0 ? recA.Id + "|" + recB.Id : recB.Id + "|" + recA.Id;
             if (!PairGrewAt.TryGetValue(pair, out float seen) || Time.time - seen >= 600f)
             {
                 PairGrewAt[pair] = Time.time;
-                SocialRules.Grow(a2, b2, 4);
+                SocialRules.Grow(recA, recB, 4);
             }
             if (PairGrewAt.Count > 2000)
             {
@@ -325,9 +325,9 @@ namespace MELVINEX.Village.Villagers
             }
             // A good talk is one feeling among others, remembered like any
             // other mood.
-            VillageMood.Remember(a2, "talk", b2.Id, 2, 0.25, "A good talk with " + First(b2));
-            VillageMood.Remember(b2, "talk", a2.Id, 2, 0.25, "A good talk with " + First(a2));
-            VillagePlugin.Debug("[social] " + b.VillageName + ": " + a2.Name + " and " + b2.Name +
+            VillageMood.Remember(recA, "talk", recB.Id, 2, 0.25, "A good talk with " + First(recB));
+            VillageMood.Remember(recB, "talk", recA.Id, 2, 0.25, "A good talk with " + First(recA));
+            VillagePlugin.Debug("[social] " + b.VillageName + ": " + recA.Name + " and " + recB.Name +
                 " talk (" + string.Join(" / ", lines.ToArray()) + ").");
             return true;
         }
@@ -381,13 +381,13 @@ namespace MELVINEX.Village.Villagers
             List<string> lines = p.Skip(3).ToList();
             // Each line shows for 3.2 s, matching the wait in SayLines, plus 1.5 s of slack. E.g.
             // 4 lines: 4 × 3.2 + 1.5 = 14.3 s.
-            float how = lines.Count * 3.2f + 1.5f;
+            float talkSeconds = lines.Count * 3.2f + 1.5f;
             // The lines still show when one of them is busy here; only the stopping to face each
             // other is skipped.
             if (!BusyHere(bodyA) && !BusyHere(bodyB))
             {
-                bodyA.StartTalk(bodyB, how);
-                bodyB.StartTalk(bodyA, how);
+                bodyA.StartTalk(bodyB, talkSeconds);
+                bodyB.StartTalk(bodyA, talkSeconds);
             }
             if (Player.m_localPlayer == null || !VillageConfig.ShowBubbles.Value)
             {
@@ -484,14 +484,14 @@ namespace MELVINEX.Village.Villagers
                         changed = true;
                     }
                 }
-                List<VillagerRecord> drawN = living.Where(x => (int)x.State == 0 && x.PartnerState == 0).ToList();
+                List<VillagerRecord> single = living.Where(x => (int)x.State == 0 && x.PartnerState == 0).ToList();
                 // Women go in random order, so no one gets first pick every day. Each takes the
                 // suitable man she is closest to, with a 50% chance of starting.
-                foreach (VillagerRecord w in drawN.Where(x => x.Female).OrderBy(x => Rng.Next()))
+                foreach (VillagerRecord w in single.Where(x => x.Female).OrderBy(x => Rng.Next()))
                 {
                     // The man's PartnerState is read fresh, so a man taken earlier in this loop is
                     // skipped.
-                    VillagerRecord m = drawN.Where(x => !x.Female && x.PartnerState == 0
+                    VillagerRecord m = single.Where(x => !x.Female && x.PartnerState == 0
                         && SocialRules.CanCourt(w, x,
                             AgeRules.Age(w.AgeFrom, now, day), AgeRules.Age(x.AgeFrom, now, day),
                             FamilyRules.IsChild(w, now, day), FamilyRules.IsChild(x, now, day), now, day))
@@ -713,12 +713,12 @@ namespace MELVINEX.Village.Villagers
                 Schedule(b, "level", b.Tier.Name.ToLowerInvariant());
             }
             // A feast that has run out: remembered and cleared.
-            string now0 = o.GetString(KeyFeastNow, "");
+            string storedFeast = o.GetString(KeyFeastNow, "");
             // A stored feast that FeastNow rejects has ended, or can't be read. Either way it is
             // closed out here exactly once, since both keys are cleared next.
-            if (now0.Length > 0 && !FeastNow(b, out _, out _, out _))
+            if (storedFeast.Length > 0 && !FeastNow(b, out _, out _, out _))
             {
-                string[] f = now0.Split('|');
+                string[] f = storedFeast.Split('|');
                 string kind = f[0], subject = f.Length > 1 ? f[1] : "";
                 HashSet<string> ids = new HashSet<string>(
                     f.Length > 6 ? f[6].Split(',').Where(x => x.Length > 0) : Enumerable.Empty<string>());
@@ -834,23 +834,23 @@ namespace MELVINEX.Village.Villagers
             Vector3 v = b.Position;
             Fireplace best = null;
             // Only fires closer than 15 m count; each nearer one shrinks the limit.
-            float bd = 15f;
+            float bestDist = 15f;
             foreach (Fireplace f in Jobs.SceneCache.All<Fireplace>(5f))
             {
                 if (f == null || !f.IsBurning()) continue;
-                string fn = Utils.GetPrefabName(f.gameObject).ToLowerInvariant();
+                string name = Utils.GetPrefabName(f.gameObject).ToLowerInvariant();
                 // The name must hold "fire" or "hearth", and torches and ovens are left out even
                 // when they match.
-                if ((!fn.Contains("fire") && !fn.Contains("hearth")) || fn.Contains("torch") || fn.Contains("oven")) continue;
+                if ((!name.Contains("fire") && !name.Contains("hearth")) || name.Contains("torch") || name.Contains("oven")) continue;
                 float d = VillageRules.DistanceXZ(f.transform.position.x, f.transform.position.z, v.x, v.z);
-                if (d >= bd) continue;
-                int pl = VillagerHouses.Locate(f.transform.position);
+                if (d >= bestDist) continue;
+                int room = VillagerHouses.Locate(f.transform.position);
                 // Fires inside a house are skipped.
-                if (pl != 0)
+                if (room != 0)
                 {
                     continue;
                 }
-                bd = d;
+                bestDist = d;
                 best = f;
             }
             return best != null ? best.transform.position : v;

@@ -110,11 +110,11 @@ namespace MELVINEX.Village.Villagers
             Vector3 bed = Zdo.GetVec3(KeyBed, Vector3.zero);
             // Vector3.zero marks "no bed" throughout this class.
             if (bed == Vector3.zero) return;
-            Vector3 now = transform.position;
+            Vector3 here = transform.position;
             // They must be within 2.5 m across and 2 m in height of the stored bed spot; otherwise
             // nothing happens here and the caller keeps walking them there.
-            if (VillageRules.DistanceXZ(now.x, now.z, bed.x, bed.z) > 2.5f ||
-                Mathf.Abs(now.y - bed.y) > 2f)
+            if (VillageRules.DistanceXZ(here.x, here.z, bed.x, bed.z) > 2.5f ||
+                Mathf.Abs(here.y - bed.y) > 2f)
                 return;                              // not at their bed: walk there first
             Bed bedComp = null;
             foreach (Collider c in Physics.OverlapSphere(bed + Vector3.up * 0.3f, 0.8f))
@@ -529,8 +529,8 @@ namespace MELVINEX.Village.Villagers
             CloseDoorBehind();
             // Keep pace with the leader; speed comes from how they are fed.
             if (Following && Time.time >= _paceAt) { _paceAt = Time.time + .5f; ApplySpeed(_speedFactor); }
-            var now = Working;
-            bool working = now != null && now.Active;
+            var task = Working;
+            bool working = task != null && task.Active;
             // A task just finished: think again soon rather than waiting out the two seconds.
             if (_wasWorking && !working) ThinkSoon();
             _wasWorking = working;
@@ -1158,7 +1158,7 @@ namespace MELVINEX.Village.Villagers
             if (_nview != null && _nview.IsValid()) _nview.InvokeRPC("TXCV_Follow", playerId);
         }
 
-        private Vector3 _followCheckAt;
+        private Vector3 _followCheckPos;
         private float _followStillSince;
 
         private void UpdateFollow(string role)
@@ -1179,12 +1179,12 @@ namespace MELVINEX.Village.Villagers
             CancelWork("following");
             if (_ai.GetFollowTarget() != Leader.gameObject) _ai.SetFollowTarget(Leader.gameObject);
             float distLeader = Vector3.Distance(transform.position, Leader.transform.position);
-            Vector3 still = transform.position - _followCheckAt;
+            Vector3 moved = transform.position - _followCheckPos;
             // The stillness timer starts again whenever they move 0.5 m or more, or stay within 8
             // m of the leader.
-            if (still.sqrMagnitude > 0.25f || distLeader < 8f)
+            if (moved.sqrMagnitude > 0.25f || distLeader < 8f)
             {
-                _followCheckAt = transform.position;
+                _followCheckPos = transform.position;
                 _followStillSince = Time.time;
             }
             else if (Time.time - _followStillSince > 10f && !Leader.IsTeleporting() &&
@@ -1204,7 +1204,7 @@ namespace MELVINEX.Village.Villagers
                         Leader.GetPlayerName() + " for 10 s; moved beside them.");
                     Placed("moved beside the player they follow (stuck)");
                     MoveTo(beside);
-                    _followCheckAt = beside;
+                    _followCheckPos = beside;
                     _followStillSince = Time.time;
                     return;
                 }
@@ -1268,7 +1268,7 @@ namespace MELVINEX.Village.Villagers
         {
             Character best = null;
             float bestD = range;
-            bool travelling = Ranching.AnimalLead.IsLeading(this);
+            bool leading = Ranching.AnimalLead.IsLeading(this);
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == null) continue;
@@ -1276,7 +1276,7 @@ namespace MELVINEX.Village.Villagers
                 // Candidates only ever come closer than the current best, so the nearest hostile
                 // wins; one exactly at range is left out.
                 if (d >= bestD) continue;
-                if (!VillageDefense.IsHostile(c, this, travelling)) continue;
+                if (!VillageDefense.IsHostile(c, this, leading)) continue;
                 bestD = d;
                 best = c;
             }
@@ -1287,11 +1287,11 @@ namespace MELVINEX.Village.Villagers
         public System.Collections.Generic.List<Character> EnemiesNear(Vector3 around, float range)
         {
             var found = new System.Collections.Generic.List<Character>();
-            bool travelling = Ranching.AnimalLead.IsLeading(this);
+            bool leading = Ranching.AnimalLead.IsLeading(this);
             foreach (var c in Character.GetAllCharacters())
             {
                 if (c == null || Vector3.Distance(c.transform.position, around) >= range) continue;
-                if (VillageDefense.IsHostile(c, this, travelling)) found.Add(c);
+                if (VillageDefense.IsHostile(c, this, leading)) found.Add(c);
             }
             return found;
         }
@@ -1304,12 +1304,12 @@ namespace MELVINEX.Village.Villagers
             var enemy = Threat;
             // They walk when there is no enemy and run when there is one.
             _humanoid.SetWalk(enemy == null);
-            Vector3 home = Zdo.GetVec3(KeyBed, Vector3.zero);
+            Vector3 bed = Zdo.GetVec3(KeyBed, Vector3.zero);
             // A child with no bed of their own uses their mother's bed instead.
-            if (home == Vector3.zero && IsChild) home = MotherBed();   // no bed of their own
-            if (home != Vector3.zero)
+            if (bed == Vector3.zero && IsChild) bed = MotherBed();   // no bed of their own
+            if (bed != Vector3.zero)
             {
-                var spot = VillageHome.SleepSpot(home);
+                var spot = VillageHome.SleepSpot(bed);
                 // The door route comes first; a true result means this frame's movement is already
                 // handled.
                 if (SteerThroughDoor(ai, spot))
@@ -1478,8 +1478,8 @@ namespace MELVINEX.Village.Villagers
                 _bestHomeDist = -1f;
                 return;
             }
-            Vector3 now = transform.position;
-            float dist = VillageRules.DistanceXZ(now.x, now.z, home.x, home.z);
+            Vector3 here = transform.position;
+            float dist = VillageRules.DistanceXZ(here.x, here.z, home.x, home.z);
             // Close enough to home is 1.2 m at bed time or rest; otherwise it is twice the wander
             // range plus 1, and at least 4 m. For example, a range of 6 gives 13 m.
             float near = (BedTimeMine && !IsSoldier) || BedRest ? 1.2f : Mathf.Max(4f, _ai.m_randomMoveRange * 2f + 1f);
@@ -1489,10 +1489,10 @@ namespace MELVINEX.Village.Villagers
                 _noProgressFor = 0f;
                 _lastHomeDist = dist;
                 _bestHomeDist = dist;
-                _lastPos = now;
+                _lastPos = here;
                 return;
             }
-            bool stillHere = _lastPos != Vector3.zero && Vector3.Distance(now, _lastPos) < 0.5f;
+            bool stillHere = _lastPos != Vector3.zero && Vector3.Distance(here, _lastPos) < 0.5f;
             _stuckFor = stillHere ? _stuckFor + 2f : 0f;
             // Progress has to beat the best distance so far by more than 0.5 m, or the no-progress
             // timer keeps running.
@@ -1503,13 +1503,13 @@ namespace MELVINEX.Village.Villagers
             }
             else _noProgressFor += 2f;
             _lastHomeDist = dist;
-            _lastPos = now;
+            _lastPos = here;
             // They are moved home after 12 s standing still or 45 s with no progress.
             if (_stuckFor < 12f && _noProgressFor < 45f) return;
             MoveHome(home);
             Unstucks++;
             VillagePlugin.Log.LogInfo(string.Format("[unstuck] {0} at ({1:0.0}, {2:0.0}) was stuck {3:0} m from home ({4}); moved home. {5}",
-                VillagerName, now.x, now.z, dist,
+                VillagerName, here.x, here.z, dist,
                 _stuckFor >= 12f ? string.Format("still for {0:0} s", _stuckFor) : string.Format("no closer for {0:0} s", _noProgressFor), Diag()));
             _stuckFor = 0f;
             _noProgressFor = 0f;
@@ -1878,7 +1878,7 @@ namespace MELVINEX.Village.Villagers
             return DoorLeg(ai, target, false);
         }
 
-        internal bool SteerThroughDoor(BaseAI ai, Vector3 home, VillagerDoors.Route route = null, bool steerInside = true)
+        internal bool SteerThroughDoor(BaseAI ai, Vector3 target, VillagerDoors.Route route = null, bool steerInside = true)
         {
             // Let go of a cart before heading in for the night or a raid.
             if (_crossUntil < 0f && (VillageHome.BedTime || Hiding || BedRest) && PullsCart() && (Helper == null || !Helper.PullingCart))
@@ -1892,7 +1892,7 @@ namespace MELVINEX.Village.Villagers
                 // Resetting this makes PullsCart look again on the next call.
                 _cartCheckAt = 0f;
             }
-            return DoorLeg(ai, home, steerInside);
+            return DoorLeg(ai, target, steerInside);
         }
 
         /// <summary>Spend the evening at the feast or by the village fire; once a day this becomes a memory.</summary>

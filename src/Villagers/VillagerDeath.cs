@@ -69,18 +69,18 @@ namespace MELVINEX.Village.Villagers
                 where.x, where.z, attacker != null ? attacker.m_name
                 : hit != null ? hit.m_hitType.ToString() : "?"));
             // Load then save gives a normalised pack string; empty means nothing to drop.
-            string belly = VillagerPack.Save(VillagerPack.Load(body.PackData));
+            string pack = VillagerPack.Save(VillagerPack.Load(body.PackData));
             // Under permadeath with a non-empty pack, the pack is dropped here and sent as empty.
-            bool lost = VillageConfig.Permadeath.Value && belly.Length > 0;
+            bool lost = VillageConfig.Permadeath.Value && pack.Length > 0;
             // Skills are flushed before the fall message so earned progress survives the body.
             body.FlushSkills();
             VillagerRemote.Send(body.VillageId, body.VillagerId, "fell",
-                lost ? "" : belly, where);
+                lost ? "" : pack, where);
             sent = true;
             if (lost)
             {
                 body.SetPackData("");
-                try { VillagerPack.DropAll(belly, where); }
+                try { VillagerPack.DropAll(pack, where); }
                 catch (Exception e) { Fault.Log("VillagerDeath drop", e, __instance); }
             }
             if (VillageConfig.Permadeath.Value)

@@ -156,13 +156,13 @@ namespace MELVINEX.Village.Villagers
 
                 // The sight line runs from one unit above the sleep spot to one unit above the
                 // door's flat centre, and the nearest unblocked door wins.
-                Vector3 outsideOfDoor = DoorCentre(d) + Vector3.up;
-                if (Blocked(spot, outsideOfDoor, d))
+                Vector3 aboveDoorCentre = DoorCentre(d) + Vector3.up;
+                if (Blocked(spot, aboveDoorCentre, d))
                 {
                     continue;
                 }
 
-                float dist = Vector3.Distance(spot, outsideOfDoor);
+                float dist = Vector3.Distance(spot, aboveDoorCentre);
                 if (dist < bestDist)
                 {
                     bestDist = dist;
@@ -269,7 +269,7 @@ namespace MELVINEX.Village.Villagers
             return found;
         }
 
-        private static bool Geometry(Door d, Vector3 bed, out Vector3 centre, out Vector3 normal)
+        private static bool Geometry(Door d, Vector3 toward, out Vector3 centre, out Vector3 normal)
         {
             if (Shapes.TryGetValue(d, out KeyValuePair<Vector3, Vector3> known))
             {
@@ -324,7 +324,7 @@ namespace MELVINEX.Village.Villagers
             // axis points more toward the given point. This result is not cached, so a later call
             // while the door is shut can still measure it.
             centre = d.transform.position;
-            Vector3 to = new Vector3(bed.x - centre.x, 0f, bed.z - centre.z);
+            Vector3 to = new Vector3(toward.x - centre.x, 0f, toward.z - centre.z);
             normal = Mathf.Abs(Vector3.Dot(to, frontW)) >= Mathf.Abs(Vector3.Dot(to, leafW)) ? frontW : leafW;
             return false;
         }
@@ -466,7 +466,7 @@ namespace MELVINEX.Village.Villagers
                 return 0;
             }
 
-            float worst = 0f;
+            float farthest = 0f;
             int side = 0;
             foreach (Collider c in r.Door.GetComponentsInChildren<Collider>())
             {
@@ -476,16 +476,16 @@ namespace MELVINEX.Village.Villagers
                 }
 
                 float dist = r.Distance(c.bounds.center);
-                if (Mathf.Abs(dist) > Mathf.Abs(worst))
+                if (Mathf.Abs(dist) > Mathf.Abs(farthest))
                 {
-                    worst = dist;
+                    farthest = dist;
                     side = dist >= 0f ? 1 : -1;
                 }
             }
 
             // Only the collider centre lying farthest from the door plane decides the side. An
             // offset of 0.3 units or less counts as barely open and returns 0.
-            return Mathf.Abs(worst) > 0.3f ? side : 0;
+            return Mathf.Abs(farthest) > 0.3f ? side : 0;
         }
 
         public static void Reserve(Door d, VillagerBody b)

@@ -285,13 +285,13 @@ namespace MELVINEX.Village.Villagers
         {
             var body = __instance.GetComponentInParent<VillagerBody>();
             if (body == null || body.Pack != __instance) return;
-            var zdo = body.GetComponent<ZNetView>();
+            var nview = body.GetComponent<ZNetView>();
             // A server with no local player sees requests but has no villager of its own to lend
             // from.
             if (ZNet.instance != null && ZNet.instance.IsServer() && Player.m_localPlayer == null) return;
             // Only the owning machine notes it, and only when the request comes from another
             // session.
-            if (zdo != null && zdo.IsValid() && zdo.IsOwner() && uid != ZDOMan.GetSessionID()) body.LendForPack();
+            if (nview != null && nview.IsValid() && nview.IsOwner() && uid != ZDOMan.GetSessionID()) body.LendForPack();
         }
     }
 }

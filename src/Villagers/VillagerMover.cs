@@ -232,13 +232,13 @@ namespace MELVINEX.Village.Villagers
             // INSIDE the pen.
             if (_gatePhase == 2)
             {
-                var gpen = _gatePen != null && _gatePen.IsValid ? _gatePen.Current : null;
-                var beyond = gpen != null ? gpen.Outside : p;
+                var gateShape = _gatePen != null && _gatePen.IsValid ? _gatePen.Current : null;
+                var beyond = gateShape != null ? gateShape.Outside : p;
                 // Leave the gate-through when she has ARRIVED at the point beyond the wall OR
                 // has been at this for a few seconds: a gate-through that loses her must
                 // end - closing the gate and handing back to the pathfinder - rather than
                 // spinning there through her whole mission.
-                if (gpen == null
+                if (gateShape == null
                     || VillageRules.DistanceXZ(p.x, p.z, beyond.x, beyond.z) < 0.6f
                     || Time.time - _gateAt > 6f)
                 {
@@ -376,11 +376,11 @@ namespace MELVINEX.Village.Villagers
                 // Depending on the try: back up the crumb trail, or go round to one side
                 // or the other, always leaning away from the goal.
                 int phase = MoveRules.WedgeTry(_tries++);
-                var careful = BackPoint(p) - p; careful.y = 0f;
+                var toBack = BackPoint(p) - p; toBack.y = 0f;
                 // Backing up is used only when the back crumb is over half a metre away; otherwise
                 // she goes to a side.
-                if (phase == 1 && careful.sqrMagnitude > 0.25f)
-                    _detour = careful.normalized;                       // back up the trail
+                if (phase == 1 && toBack.sqrMagnitude > 0.25f)
+                    _detour = toBack.normalized;                       // back up the trail
                 else
                     _detour = ((phase == 2 ? -side : side) - dir.normalized * 0.5f).normalized;
                 // The chosen way is tested 1.8 m out; if it crosses fire the mirror side, then the
@@ -389,7 +389,7 @@ namespace MELVINEX.Village.Villagers
                 {
                     var other = ((phase == 2 ? side : -side) - dir.normalized * 0.5f).normalized;
                     _detour = !ThroughFire(p, p + other * 1.8f) ? other
-                              : careful.sqrMagnitude > .25f ? careful.normalized
+                              : toBack.sqrMagnitude > .25f ? toBack.normalized
                               : -dir.normalized;   // into no one's path is still a move
                 }
                 // Each time a detour fails to free her, the next one lasts longer than

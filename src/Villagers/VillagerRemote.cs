@@ -434,16 +434,16 @@ internal static class VillagerRemote
             return null;
         }
         VillageTier t = VillageTiers.Of(banner.GetInt("txcv_level", 1));
-        string bannerName2 = banner.GetString("txcv_name", "that village").Replace("|", "");
+        string nameForArg = banner.GetString("txcv_name", "that village").Replace("|", "");
         if (VillageHome.Alive(list) >= t.MaxVillagers)
         {
-            VillageNet.Notice("Can't move there. " + bannerName2 + " is full ("
+            VillageNet.Notice("Can't move there. " + nameForArg + " is full ("
                 + t.MaxVillagers + " villagers for a " + t.Name.ToLowerInvariant() + ").", where);
             return null;
         }
         var inv = System.Globalization.CultureInfo.InvariantCulture;
         Vector3 o = banner.GetPosition();
-        return destId + "|" + o.x.ToString("R", inv) + "|" + o.z.ToString("R", inv) + "|" + bannerName2;
+        return destId + "|" + o.x.ToString("R", inv) + "|" + o.z.ToString("R", inv) + "|" + nameForArg;
     }
 
     /// <summary>

@@ -203,16 +203,16 @@ namespace MELVINEX.Village.Villagers
             if (NextScan.TryGetValue(me, out due) && Time.time < due) return;
             NextScan[me] = Time.time + 1f;
 
-            var fv = MELVINEX.Village.Village.VillageBanner.ById(body.VillageId);
-            if (fv == null) return;
-            Character best = null; float bd = float.MaxValue;
-            foreach (var c in body.EnemiesNear(fv.Position, fv.Radius + 5f))
+            var village = MELVINEX.Village.Village.VillageBanner.ById(body.VillageId);
+            if (village == null) return;
+            Character best = null; float bestDist = float.MaxValue;
+            foreach (var c in body.EnemiesNear(village.Position, village.Radius + 5f))
             {
                 // Enemies searched within the village radius plus five, then each checked against
                 // the chase rules.
                 if (Ignore(body, c)) continue;
                 float d = Vector3.Distance(c.transform.position, body.transform.position);
-                if (d < bd) { bd = d; best = c; }
+                if (d < bestDist) { bestDist = d; best = c; }
             }
             if (best == null) { if (__instance.IsAlerted()) Clear(__instance); return; }
             Target(__instance) = best;

@@ -16,7 +16,7 @@ namespace MELVINEX.Village.Villagers
         public readonly string Label;
         private readonly Vector3 _from;
         private readonly float _start;
-        private readonly int _detours0;
+        private readonly int _detoursAtStart;
         private Vector3 _last;
         private float _walked;
         private bool _steered;
@@ -36,7 +36,7 @@ namespace MELVINEX.Village.Villagers
             _start = Time.time;
             // Detours accumulate on the mover for her lifetime; only the rise since this walk
             // began is reported.
-            _detours0 = body.Mover.Detours;
+            _detoursAtStart = body.Mover.Detours;
         }
 
         /// <summary>False once the walk has ended - arrived, timed out, or given up.</summary>
@@ -60,7 +60,7 @@ namespace MELVINEX.Village.Villagers
                 VillagePlugin.Log.LogInfo(
                     $"[walk] {_body.VillagerName} {(arrived ? "arrived" : "FAILED")} {Label}: {took:0.0}s, " +
                     $"walked {_walked:0.0} m for {straight:0.0} m straight (x{(straight > 0.1f ? _walked / straight : 1f):0.00}), " +
-                    $"{_body.Mover.Detours - _detours0} step-asides" +
+                    $"{_body.Mover.Detours - _detoursAtStart} step-asides" +
                     (arrived ? "" : $", {left:0.0} m short at ({p.x:0.0}, {p.z:0.0})") + ".");
                 return false;
             }
