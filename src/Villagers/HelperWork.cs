@@ -250,7 +250,7 @@ namespace MELVINEX.Village.Villagers
             /// </summary>
             private void ThinkHome()
             {
-                // Home work waits for daytime and no danger. Line 239 only looks again every 5 s.
+                // Home work waits for daytime and no danger. It looks again every 5 s at most.
                 if (_step != Step.None || EnvMan.IsNight() || _body.Hiding || _body.Threat != null) return;
                 if (Time.time < _lookAt) return;
                 _lookAt = Time.time + 5f;
