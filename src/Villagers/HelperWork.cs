@@ -546,8 +546,7 @@ namespace MELVINEX.Village.Villagers
                 if (distHome > giveUpDist && leaderDist > 70f)
                 {
                     Carts.Detach(_cart);
-                    var spot = _target;
-                    Carts.Relocate(_cart, spot + Vector3.up * 0.3f, _body.VillagerId);
+                    Carts.Relocate(_cart, _target + Vector3.up * 0.3f, _body.VillagerId);
                     _cart = null;
                     VillagePlugin.Log.LogInfo($"[helper] {_body.VillagerName}: out of sight {distHome:0} m from home; the cart goes on to the village, {_body.VillagerName} walks home.");
                     Cancel();

@@ -286,7 +286,7 @@ namespace MELVINEX.Village.Villagers
                     : foe != null ? Quaternion.Euler(0f, L.Yaw, 0f) * Vector3.back
                     : -p.transform.forward;
                 // A ring with nobody to face is laid out unturned; anything else faces the line's way.
-                float layYaw = ((int)L.Formation == (int)Formation.Ring && foe == null) ? 0f : L.Yaw;
+                float layYaw = (L.Formation == Formation.Ring && foe == null) ? 0f : L.Yaw;
 
                 for (int i = 0; i < squad.Count; i++)
                 {
@@ -294,7 +294,7 @@ namespace MELVINEX.Village.Villagers
                     // returns null for it.
                     if (slots[i] == null) continue;
                     float wx, wz;
-                    if ((int)L.Formation == (int)Formation.Column)
+                    if (L.Formation == Formation.Column)
                         // Nose to tail along the path, measured backwards from its front.
                         CoreRules.PointAlong(tx, tz, -slots[i].Value.Forward,
                             moveDir.x, moveDir.z, out wx, out wz);
@@ -494,9 +494,8 @@ namespace MELVINEX.Village.Villagers
             }
             AtSlot.Remove(id);
 
-            float pace2 = pace;
             // Runs when far from the slot or when the leader is running.
-            bool run = fromSlot > 3f || pace2 > 5f;
+            bool run = fromSlot > 3f || pace > 5f;
             Vector3 toSlot = slot - pos;
             toSlot.y = 0f;
             // Within 8 m and with nothing between him and the slot he walks straight at it;
@@ -505,7 +504,7 @@ namespace MELVINEX.Village.Villagers
             {
                 // He walks slowly only in the last 1.5 m when not running and the leader is nearly
                 // standing still (pace under 1).
-                self.SetWalk(!run && fromSlot < 1.5f && pace2 < 1f);
+                self.SetWalk(!run && fromSlot < 1.5f && pace < 1f);
                 ai.MoveTowards(toSlot.normalized, run);
                 b.Branch = branch + "-go";
             }

@@ -484,7 +484,7 @@ namespace MELVINEX.Village.Villagers
                         changed = true;
                     }
                 }
-                List<VillagerRecord> single = living.Where(x => (int)x.State == 0 && x.PartnerState == 0).ToList();
+                List<VillagerRecord> single = living.Where(x => x.State == VillagerState.Home && x.PartnerState == 0).ToList();
                 // Women go in random order, so no one gets first pick every day. Each takes the
                 // suitable man she is closest to, with a 50% chance of starting.
                 foreach (VillagerRecord w in single.Where(x => x.Female).OrderBy(x => Rng.Next()))
@@ -514,7 +514,7 @@ namespace MELVINEX.Village.Villagers
                     VillagerRecord m = Rec(living, w.Partner);
                     // Both must be in state 0, following no one and not downed. A couple that
                     // fails is tried again on a later evening tick.
-                    if (SocialRules.ReadyToWed(w, m, now, day) && (int)w.State == 0 && (int)m.State == 0
+                    if (SocialRules.ReadyToWed(w, m, now, day) && w.State == VillagerState.Home && m.State == VillagerState.Home
                         && w.Following == 0 && m.Following == 0
                         // Nobody who is downed.
                         && !bodies.Any(x => x.VillagerId == w.Id && x.Downed)
@@ -680,7 +680,7 @@ namespace MELVINEX.Village.Villagers
             bool changed = false;
             ZDO o = b.Zdo;
             HashSet<string> keys = new HashSet<string>(o.GetString(KeyBossKeys, "").Split(',').Where(x => x.Length > 0));
-            if ((UnityEngine.Object)ZoneSystem.instance != null)
+            if (ZoneSystem.instance != null)
             {
                 // A world with bosses already beaten when this village is
                 // first feasted does not feast them all at once: the

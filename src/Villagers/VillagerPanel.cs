@@ -219,8 +219,8 @@ namespace MELVINEX.Village.Villagers
             _info.text = (traits.Length > 0 ? traits + "\n" : "")
                 + (h != null ? string.Format("Health {0}/{1} · {2}\n",
                     Mathf.CeilToInt(h.GetHealth()), Mathf.CeilToInt(h.GetMaxHealth()),
-                    Food.MealTask.Describe((FedLevel)(Current.Meal != null
-                        ? Current.Meal.Level : FedLevel.Fair))) : "")
+                    Food.MealTask.Describe(Current.Meal != null
+                        ? Current.Meal.Level : FedLevel.Fair)) : "")
                 + "In the pack, " + Current.PackSummary()
                 + string.Format("\nSkills {0} · home comfort {1}",
                     Core.SkillRules.Describe(Current.Skills, VillagerBody.SkillName)

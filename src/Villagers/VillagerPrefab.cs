@@ -83,22 +83,22 @@ internal static class VillagerPrefab
         CopyFields(source, mai, typeof(BaseAI));
         CopyFields(source, mai, typeof(MonsterAI));
         mai.m_attackPlayerObjects = false;
-        ((BaseAI)mai).m_aggravatable = false;
+        mai.m_aggravatable = false;
         mai.m_enableHuntPlayer = false;
         mai.m_sleeping = false;
         mai.m_fallAsleepDistance = 0f;
         mai.m_wakeupRange = 0f;
         mai.m_consumeItems = new System.Collections.Generic.List<ItemDrop>();
-        ((BaseAI)mai).m_randomMoveRange = 6f;
-        ((BaseAI)mai).m_randomMoveInterval = 9f;
-        ((BaseAI)mai).m_viewRange = 25f;
+        mai.m_randomMoveRange = 6f;
+        mai.m_randomMoveInterval = 9f;
+        mai.m_viewRange = 25f;
         mai.m_alertRange = 12f;
         mai.m_fleeIfLowHealth = 0.25f;
-        ((BaseAI)mai).m_avoidWater = true;
-        ((BaseAI)mai).m_avoidFire = false;
-        ((BaseAI)mai).m_spawnMessage = "";
-        ((BaseAI)mai).m_deathMessage = "";
-        ((BaseAI)mai).m_alertedMessage = "";
+        mai.m_avoidWater = true;
+        mai.m_avoidFire = false;
+        mai.m_spawnMessage = "";
+        mai.m_deathMessage = "";
+        mai.m_alertedMessage = "";
 
         // The player's own parts go; the villager is not a Player.
         foreach (Type t in new Type[] { typeof(PlayerController), typeof(Talker), typeof(Skills) })
