@@ -201,7 +201,7 @@ namespace MELVINEX.Village.Villagers
             // Running instead of walking though the target is close and there's
             // no threat.
             if (!b.Humanoid.GetWalk() && !alerted && vel > 0.5f
-                && tDist < 14f && chasing && b.Threat == null)
+                && tDist < VillagerMover.WalkUnder && chasing && b.Threat == null)
             { tr.JogNear++; flags.Add("jognear"); }
 
             // Height above ground at the villager's own point, not at the target.

@@ -146,10 +146,10 @@ namespace MELVINEX.Village.Villagers
             }
             List<Character> souls = new List<Character>();
             foreach (Player p in Player.GetAllPlayers())
-                if (p != null && !p.IsDead() && !p.InGodMode() && Vector3.Distance(p.transform.position, here) < 25f) souls.Add(p);
+                if (p != null && !p.IsDead() && !p.InGodMode() && Vector3.Distance(p.transform.position, here) < SoldierRules.HealSearch) souls.Add(p);
             foreach (VillagerBody o in VillagerBody.All)
                 if (o != null && o != b && o.Humanoid != null && !o.Humanoid.IsDead() && !o.Downed
-                    && Vector3.Distance(o.transform.position, here) < 25f) souls.Add(o.Humanoid);
+                    && Vector3.Distance(o.transform.position, here) < SoldierRules.HealSearch) souls.Add(o.Humanoid);
             // The healer counts itself only when hurt, so a healthy healer never picks itself.
             if (h.GetHealth() < h.GetMaxHealth()) souls.Add(h);
 
@@ -167,7 +167,7 @@ namespace MELVINEX.Village.Villagers
             float d = Vector3.Distance(patient.transform.position, here);
 
             // Close the distance only as far as a cast needs.
-            if (patient != h && d > 6f)
+            if (patient != h && d > SoldierRules.HealReach)
             {
                 b.Mover.Toward(ai, patient.transform.position);
                 b.Branch = "heal-go";
@@ -190,7 +190,7 @@ namespace MELVINEX.Village.Villagers
                 // The heal itself is applied directly, scaled by their skill.
                 patient.Heal(CombatRules.HealAmount(patient.GetMaxHealth(), b.SkillLevel("BloodMagic")), true);
                 b.RaiseSkill("BloodMagic", 1f);
-                NextHeal[id] = Time.time + 6f;
+                NextHeal[id] = Time.time + SoldierRules.HealEvery;
                 VillagePlugin.Debug(string.Format("[soldier] {0} heals {1} ({2:0}/{3:0}).",
                     b.VillagerName, patient.m_name, patient.GetHealth(), patient.GetMaxHealth()));
             }

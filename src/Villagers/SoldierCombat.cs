@@ -99,12 +99,12 @@ namespace MELVINEX.Village.Villagers
                     Shields[h] = s = new Shield { Since = Time.time };
                 }
                 // Only blocks from the last six seconds count towards tiring.
-                s.Blocks.RemoveAll(t => Time.time - t > 6f);
+                s.Blocks.RemoveAll(t => Time.time - t > CombatRules.BlockWindow);
                 if (CombatRules.Tired(s.Blocks.Count))
                 {
                     // Two seconds with their arm down: long enough to see,
                     // short enough not to matter; and what it cost them is gone.
-                    s.RestUntil = Time.time + 2f;
+                    s.RestUntil = Time.time + CombatRules.BlockRest;
                     s.Blocks.Clear();
                 }
                 Character foe = ai.GetTargetCreature();
@@ -113,10 +113,10 @@ namespace MELVINEX.Village.Villagers
                 {
                     Vector3 to = foe.transform.position - h.transform.position;
                     to.y = 0;
-                    bool near = to.magnitude < 4f && Vector3.Angle(h.transform.forward, to) < 70f;
+                    bool near = to.magnitude < CombatRules.BlockNear && Vector3.Angle(h.transform.forward, to) < CombatRules.BlockFacing;
                     // A close foe swinging keeps the guard up for 0.8 seconds more, so it stays
                     // raised through the blow.
-                    if (near && foe.InAttack()) s.HoldUntil = Time.time + 0.8f;
+                    if (near && foe.InAttack()) s.HoldUntil = Time.time + CombatRules.BlockHold;
                     want = near && Time.time < s.HoldUntil;
                 }
             }
@@ -319,7 +319,7 @@ namespace MELVINEX.Village.Villagers
             away.y = 0;
             Character aim = foe.GetBaseAI() != null ? foe.GetBaseAI().GetTargetCreature() : null;
             // Only when the foe is within five metres and going for this ranger itself.
-            if (away.magnitude >= 5f || aim != b.Humanoid) return false;
+            if (away.magnitude >= SoldierRules.RangerKeepAway || aim != b.Humanoid) return false;
 
             Back step;
             if (!Backing.TryGetValue(b, out step))
@@ -332,7 +332,7 @@ namespace MELVINEX.Village.Villagers
             // A new two-second step starts only after three seconds of rest since the last ended,
             // so a step runs from 0 to 2 seconds and the next may start at 5.
             if (Time.time >= step.Until + 3f) step.Since = Time.time;
-            step.Until = step.Since + 2f;
+            step.Until = step.Since + CombatRules.BackOffFor;
             if (Time.time > step.Until) return false;
 
             Vector3 dir = away.normalized;

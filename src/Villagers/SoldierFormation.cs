@@ -370,7 +370,7 @@ namespace MELVINEX.Village.Villagers
                     return Hold(b, ai, slot, f);
                 default:
                     // Only what is close to the body's own slot.
-                    if (Engage(b, ai, foe, slot, f == Formation.Free ? 10f : 6f))
+                    if (Engage(b, ai, foe, slot, f == Formation.Free ? CoreRules.EngageFree : CoreRules.EngageFromSlot))
                     { b.Branch = hold ? "hold-fight" : "formation-fight"; return false; }
                     break;
             }
@@ -593,7 +593,7 @@ namespace MELVINEX.Village.Villagers
             }
             // Steps toward the goal at a walking pace rather than jumping, so the line
             // moves as a whole instead of snapping onto the new mark.
-            S.Anchor = Vector3.MoveTowards(new Vector3(S.Anchor.x, goal.y, S.Anchor.z), goal, 2.5f * dt);
+            S.Anchor = Vector3.MoveTowards(new Vector3(S.Anchor.x, goal.y, S.Anchor.z), goal, CoreRules.March * dt);
             // The wall turns toward its aim at a rate of 3 per second, eased like the leader's
             // line.
             S.Yaw = Mathf.LerpAngle(S.Yaw, Yaw(aim, S.Yaw), Mathf.Clamp01(dt * 3f));
@@ -641,7 +641,7 @@ namespace MELVINEX.Village.Villagers
                 if (Shoot(b, ai, t, fromSlot)) { b.Branch = "line-shoot"; return false; }
             }
             else if (b.SoldierRole != SoldierRole.Healer
-                     && Engage(b, ai, t, slot, 9f))
+                     && Engage(b, ai, t, slot, CoreRules.EngageInVillage))
             {
                 b.Branch = "line-fight";
                 // A fighter that engages is released from the line for this frame.

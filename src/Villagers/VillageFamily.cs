@@ -47,7 +47,7 @@ internal static class VillageFamily
             VillagerRecord twin = null;
             // About 3% of births are twins. A twin is only born if the village still has room
             // after the first child, and the first child is never held back.
-            if (Rng.NextDouble() < 0.03 && list.Count(x => x.IsAlive) < b.Tier.MaxVillagers)
+            if (Rng.NextDouble() < FamilyRules.TwinChance && list.Count(x => x.IsAlive) < b.Tier.MaxVillagers)
             {
                 twin = FamilyRules.Child(mother, father, Rng.Next(int.MinValue, int.MaxValue), list.Select(x => x.Name).ToList(),
                                          VillagerPrefab.HairCount, VillagerPrefab.BeardCount, now);
@@ -149,9 +149,9 @@ internal static class VillageFamily
             }
             // Only the more comfortable partner's value counts. Comfort 7 and 9 passes, while 7
             // and 7 does not.
-            if (Math.Max(woman.Comfort, man.Comfort) < 8) // a child grows up under a roof, not under a tarp
+            if (Math.Max(woman.Comfort, man.Comfort) < FamilyRules.MinComfort) // a child grows up under a roof, not under a tarp
             {
-                VillagePlugin.Log.LogInfo($"[family] {b.VillageName}: {woman.Name} and {man.Name}'s house is too plain for a child (comfort {Math.Max(woman.Comfort, man.Comfort)}, {8} needed).");
+                VillagePlugin.Log.LogInfo($"[family] {b.VillageName}: {woman.Name} and {man.Name}'s house is too plain for a child (comfort {Math.Max(woman.Comfort, man.Comfort)}, {FamilyRules.MinComfort} needed).");
                 continue;
             }
             if (!FamilyRules.CanConceive(woman, man, now, day, true, alive, b.Tier.MaxVillagers))
@@ -172,18 +172,18 @@ internal static class VillageFamily
             }
             // The chance is 15% scaled by the mood factor, so a factor of 1 gives 0.15 and a
             // factor of 2 gives 0.30. A factor of about 6.7 or more makes conception certain.
-            if (!ForceNext && Rng.NextDouble() >= 0.15 * moodFactor)
+            if (!ForceNext && Rng.NextDouble() >= FamilyRules.ConceiveChance * moodFactor)
             {
                 VillagePlugin.Log.LogInfo($"[family] {b.VillageName}: {woman.Name} and {man.Name} spent the night together; no child this time.");
                 continue;
             }
-            woman.DueAt = now + 3 * day;
+            woman.DueAt = now + FamilyRules.PregnancyDays * day;
             woman.PregnantBy = man.Id;
             // Each new pregnancy raises the count right away, so later couples in the same pass
             // see the cap as it now stands.
             alive++;
             changed = true;
-            VillagePlugin.Log.LogInfo($"[family] {b.VillageName}: {woman.Name} is pregnant by {man.Name} (due in {3d:0} days).");
+            VillagePlugin.Log.LogInfo($"[family] {b.VillageName}: {woman.Name} is pregnant by {man.Name} (due in {FamilyRules.PregnancyDays:0} days).");
             VillageNet.Notice($"{woman.Name} is pregnant! The father is {man.Name}.", b.Position);
             VillageSaga.Add(b, "family", $"{woman.Name} is expecting a child by {man.Name}.");
         }

@@ -117,7 +117,7 @@ namespace MELVINEX.Village.Villagers
             double clockFrom = Math.Max(lastMeal, Math.Max(v.JoinedAt, v.BornAt));
             // A Glutton gets hungry after 0.7 of a day instead of a whole one, e.g. 1680 instead
             // of 2400 when a day is 2400.
-            return clockFrom > 0d && now - clockFrom > day * (v.Traits.Contains("Glutton") ? 0.7 : 1d);
+            return clockFrom > 0d && now - clockFrom > day * (v.Traits.Contains("Glutton") ? FoodRules.GluttonHungry : 1d);
         }
 
         /// <summary>Why someone is hungry, as their body reports it; "injured" when it says nothing and they are.</summary>
@@ -177,8 +177,8 @@ namespace MELVINEX.Village.Villagers
             VillagerRecord partner = living.FirstOrDefault(x => x.Id == v.Partner);
             // Only the first word of the partner's name is passed; PartnerState 2 is married, 1
             // courting.
-            if (partner != null && v.PartnerState == 2) i.Married = partner.Name.Split(' ')[0];
-            else if (partner != null && v.PartnerState == 1) i.Courting = partner.Name.Split(' ')[0];
+            if (partner != null && v.PartnerState == SocialRules.StateMarried) i.Married = partner.Name.Split(' ')[0];
+            else if (partner != null && v.PartnerState == SocialRules.StateCourting) i.Courting = partner.Name.Split(' ')[0];
             return i;
         }
 

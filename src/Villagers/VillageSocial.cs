@@ -162,7 +162,7 @@ namespace MELVINEX.Village.Villagers
             List<VillagerRecord> living = list.Where(x => x.IsAlive).ToList();
             void Marry(VillagerRecord man, VillagerRecord woman, bool parents)
             {
-                if (man == null || woman == null || man.PartnerState != 0 || woman.PartnerState != 0) return;
+                if (man == null || woman == null || man.PartnerState != SocialRules.StateNone || woman.PartnerState != SocialRules.StateNone) return;
                 if (SocialRules.Related(man, woman)) return;
                 // Parents are married as they are; a pair that only shares
                 // a house must also be suited to each other.
@@ -174,7 +174,7 @@ namespace MELVINEX.Village.Villagers
                 }
                 man.Partner = woman.Id;
                 woman.Partner = man.Id;
-                man.PartnerState = woman.PartnerState = 2;
+                man.PartnerState = woman.PartnerState = SocialRules.StateMarried;
                 man.PartnerSince = woman.PartnerSince = now;
                 SocialRules.Grow(man, woman, 60);
                 changed = true;
@@ -197,7 +197,7 @@ namespace MELVINEX.Village.Villagers
         static bool Widows(List<VillagerRecord> list, double now)
         {
             bool changed = false;
-            foreach (VillagerRecord w in list.Where(x => x.IsAlive && x.PartnerState != 0))
+            foreach (VillagerRecord w in list.Where(x => x.IsAlive && x.PartnerState != SocialRules.StateNone))
             {
                 VillagerRecord p = Rec(list, w.Partner);
                 if (p == null || !p.IsAlive || p.Partner != w.Id || p.Female == w.Female)
@@ -208,7 +208,7 @@ namespace MELVINEX.Village.Villagers
                             " and " + p.Name + " were partners but are both " +
                             (w.Female ? "women" : "men") + "; undone.");
                         w.Partner = "";
-                        w.PartnerState = 0;
+                        w.PartnerState = SocialRules.StateNone;
                         changed = true;
                     }
                     else
@@ -317,7 +317,7 @@ namespace MELVINEX.Village.Villagers
             if (!PairGrewAt.TryGetValue(pair, out float seen) || Time.time - seen >= 600f)
             {
                 PairGrewAt[pair] = Time.time;
-                SocialRules.Grow(recA, recB, 4);
+                SocialRules.Grow(recA, recB, SocialRules.TalkPoints);
             }
             if (PairGrewAt.Count > 2000)
             {
@@ -325,8 +325,8 @@ namespace MELVINEX.Village.Villagers
             }
             // A good talk is one feeling among others, remembered like any
             // other mood.
-            VillageMood.Remember(recA, "talk", recB.Id, 2, 0.25, "A good talk with " + First(recB));
-            VillageMood.Remember(recB, "talk", recA.Id, 2, 0.25, "A good talk with " + First(recA));
+            VillageMood.Remember(recA, "talk", recB.Id, SocialRules.TalkMood, SocialRules.TalkDays, "A good talk with " + First(recB));
+            VillageMood.Remember(recB, "talk", recA.Id, SocialRules.TalkMood, SocialRules.TalkDays, "A good talk with " + First(recA));
             VillagePlugin.Debug("[social] " + b.VillageName + ": " + recA.Name + " and " + recB.Name +
                 " talk (" + string.Join(" / ", lines.ToArray()) + ").");
             return true;
@@ -352,7 +352,7 @@ namespace MELVINEX.Village.Villagers
                 .Where(e => now - e.At < 2 * day && e.Kind != "mood")
                 .OrderByDescending(e => e.At).Select(e => e.Text).Take(3).ToList();
             // Gossip about a courting couple who are not the two talking.
-            VillagerRecord g = living.FirstOrDefault(x => x.PartnerState == 1 && x.Female
+            VillagerRecord g = living.FirstOrDefault(x => x.PartnerState == SocialRules.StateCourting && x.Female
                 && x.Id != a.Id && x.Id != c.Id && x.Partner != a.Id && x.Partner != c.Id);
             if (g != null)
             {
@@ -451,7 +451,7 @@ namespace MELVINEX.Village.Villagers
                                 FireBonded.Clear();
                             }
                             SocialRules.Grow(Rec(living, sitting[i].VillagerId),
-                                Rec(living, sitting[j].VillagerId), 3);
+                                Rec(living, sitting[j].VillagerId), SocialRules.FirePoints);
                             changed = true;
                         }
                     }
@@ -484,14 +484,14 @@ namespace MELVINEX.Village.Villagers
                         changed = true;
                     }
                 }
-                List<VillagerRecord> single = living.Where(x => x.State == VillagerState.Home && x.PartnerState == 0).ToList();
+                List<VillagerRecord> single = living.Where(x => x.State == VillagerState.Home && x.PartnerState == SocialRules.StateNone).ToList();
                 // Women go in random order, so no one gets first pick every day. Each takes the
                 // suitable man she is closest to, with a 50% chance of starting.
                 foreach (VillagerRecord w in single.Where(x => x.Female).OrderBy(x => Rng.Next()))
                 {
                     // The man's PartnerState is read fresh, so a man taken earlier in this loop is
                     // skipped.
-                    VillagerRecord m = single.Where(x => !x.Female && x.PartnerState == 0
+                    VillagerRecord m = single.Where(x => !x.Female && x.PartnerState == SocialRules.StateNone
                         && SocialRules.CanCourt(w, x,
                             AgeRules.Age(w.AgeFrom, now, day), AgeRules.Age(x.AgeFrom, now, day),
                             FamilyRules.IsChild(w, now, day), FamilyRules.IsChild(x, now, day), now, day))
@@ -509,7 +509,7 @@ namespace MELVINEX.Village.Villagers
             }
             if (VillageHome.Evening)
             {
-                foreach (VillagerRecord w in living.Where(x => x.Female && x.PartnerState == 1).ToList())
+                foreach (VillagerRecord w in living.Where(x => x.Female && x.PartnerState == SocialRules.StateCourting).ToList())
                 {
                     VillagerRecord m = Rec(living, w.Partner);
                     // Both must be in state 0, following no one and not downed. A couple that
@@ -740,7 +740,7 @@ namespace MELVINEX.Village.Villagers
                     // the event they were there for, over their own.
                     foreach (VillagerRecord v in living.Where(x =>
                         kind == "wedding"
-                            ? (ids.Contains(x.Id) && x.PartnerState == 2)
+                            ? (ids.Contains(x.Id) && x.PartnerState == SocialRules.StateMarried)
                             : list.Any(c => ids.Contains(c.Id) && (c.MotherId == x.Id || c.FatherId == x.Id))))
                     {
                         VillageMood.Remember(v, "feast-special", kind, boon, bonus,
@@ -752,7 +752,7 @@ namespace MELVINEX.Village.Villagers
                 {
                     for (int j = i + 1; j < there.Count; j++)
                     {
-                        SocialRules.Grow(there[i], there[j], 5);
+                        SocialRules.Grow(there[i], there[j], SocialRules.FeastPoints);
                     }
                 }
                 changed = true;

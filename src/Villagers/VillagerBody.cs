@@ -584,7 +584,7 @@ namespace MELVINEX.Village.Villagers
             baseline += FoodRules.HealthBonus(fed, mealHealth);
             if (soldier) baseline += SoldierRules.BossHealth(VillageHome.BossesDefeated());
             // For elders the penalty applies last, to the whole total including the bonuses.
-            if (elder) baseline *= 0.75f;
+            if (elder) baseline *= AgeRules.ElderHealth;
             return baseline;
         }
 
@@ -605,7 +605,7 @@ namespace MELVINEX.Village.Villagers
             FedLevel fed = Meal.Level;
             float maxHealth = MaxHealthFor(Zdo.GetFloat(KeyMaxHealth, 0f), _bornAt, fed, Meal.MealHealth, IsSoldier, Elder);
             // Work speed: food, traits, pregnancy, mood and age.
-            _speedFactor = FoodRules.WorkSpeed(fed, Meal.MealStamina) * TraitRules.WorkFactor((Zdo != null ? Zdo.GetString(KeyTraits, "") : "").Split(',')) * (Pregnant ? 0.75f : 1f) * MoodRules.WorkFactor(Mood) * (Elder ? .85f : 1f) * (HasTrait("Nimble") ? 1.05f : 1f) * (EarlyRiser ? 1.05f : 1f);
+            _speedFactor = FoodRules.WorkSpeed(fed, Meal.MealStamina) * TraitRules.WorkFactor((Zdo != null ? Zdo.GetString(KeyTraits, "") : "").Split(',')) * (Pregnant ? FamilyRules.PregnantWork : 1f) * MoodRules.WorkFactor(Mood) * (Elder ? AgeRules.ElderWork : 1f) * (HasTrait("Nimble") ? 1.05f : 1f) * (EarlyRiser ? 1.05f : 1f);
             // The factors multiply together, so the product is clamped to 0.6 to 1.4. For example,
             // a pregnant (0.75) elder (0.85) comes to about 0.64 before clamping.
             _speedFactor = Mathf.Clamp(_speedFactor, .6f, 1.4f);
@@ -708,7 +708,7 @@ namespace MELVINEX.Village.Villagers
                 else if (role == "alchemist") Job = new Food.CookJob(this, true);
                 else if (role == "lumberjack") Job = new Forestry.LumberjackJob(this);
                 else if (role == "fisher") Job = new Fishing.FisherJob(this);
-                else if (role == "idle" || role == "sorter" || (role == "child" && Growth >= 0.5f)) Job = new Jobs.SorterJob(this);
+                else if (role == "idle" || role == "sorter" || (role == "child" && Growth >= FamilyRules.HelpsFrom)) Job = new Jobs.SorterJob(this);
                 else if (role == "keeper") Job = new Ranching.KeeperJob(this);
             }
 
@@ -741,7 +741,7 @@ namespace MELVINEX.Village.Villagers
                         if (Job.Active) Job.Cancel("too unhappy to work");
                     }
                     else if (VillageHome.Evening && !Job.Active && !(Spare != null && Spare.Active)) { }  // stay home in the evening unless already mid-task
-                    else if (BedRest || (IsChild && Growth < 0.5f))
+                    else if (BedRest || (IsChild && Growth < FamilyRules.HelpsFrom))
                     {
                         if (Job.Active) Job.Cancel(BedRest ? "resting before the birth" : "a child");
                     }
@@ -1090,7 +1090,7 @@ namespace MELVINEX.Village.Villagers
                 _packAt = -10f;
             }
             // The scan is repeated at most every 2 s, unless PackChanged forces it sooner.
-            if (Time.time - _packAt < 2f) return;
+            if (Time.time - _packAt < PackAge) return;
             _packAt = Time.time;
             _packArmed = _packFighting = false;
             if (inv == null) return;
@@ -1724,7 +1724,7 @@ namespace MELVINEX.Village.Villagers
             {
                 var pkg = new ZPackage();
                 // An empty pack is saved as a 5×2 inventory named "Pack".
-                new Inventory("Pack", null, 5, 2).Save(pkg);
+                new Inventory("Pack", null, VillagerPack.Width, VillagerPack.Height).Save(pkg);
                 data = pkg.GetArray();
             }
             else data = Convert.FromBase64String(pack);
@@ -2356,10 +2356,10 @@ namespace MELVINEX.Village.Villagers
         }
 
         /// <summary>A child for their first 30 days.</summary>
-        public bool IsChild { get { ReadFamily(); return _bornAt > 0d && VillageHome.Now < _bornAt + 30d * VillageHome.DayLength; } }
+        public bool IsChild { get { ReadFamily(); return _bornAt > 0d && VillageHome.Now < _bornAt + FamilyRules.GrowDays * VillageHome.DayLength; } }
         public bool Pregnant { get { ReadFamily(); return _dueAt > 0d; } }
         /// <summary>In the last day and a half before the birth.</summary>
-        public bool PregnantRest { get { ReadFamily(); return _dueAt > 0d && VillageHome.Now >= _dueAt - 1.5 * VillageHome.DayLength; } }
+        public bool PregnantRest { get { ReadFamily(); return _dueAt > 0d && VillageHome.Now >= _dueAt - FamilyRules.BedRestDays * VillageHome.DayLength; } }
         public bool BedRest => PregnantRest || (Downed && HasBed);
         public bool HasBed => Zdo != null && Zdo.GetVec3(KeyBed, Vector3.zero) != Vector3.zero;
         public string Talents { get { ReadFamily(); return _talents; } }
@@ -2572,7 +2572,7 @@ namespace MELVINEX.Village.Villagers
                 : Downed ? (!HasBed ? "Down, recovering where they fell (no bed)" : Lying ? "Down, recovering in bed" : "Down. Going to bed to recover")
                 : PregnantRest ? (Lying ? "Resting in bed. The baby is due soon" : "Going to bed. The baby is due soon")
                 : Lying ? "Asleep in bed"
-                : IsChild && (Job == null || !Job.Active) ? (Growth < 0.5f ? "Playing near home" : "Helping to tidy")
+                : IsChild && (Job == null || !Job.Active) ? (Growth < FamilyRules.HelpsFrom ? "Playing near home" : "Helping to tidy")
                 : Outfit != null && Outfit.Active ? Outfit.Status
                 : Mustering ? (Threat != null ? "Keeping away from a monster (alarm bell)" : "At the banner. The alarm bell rings")
                 : Meal != null && Meal.Showing ? Meal.Status
@@ -2662,7 +2662,7 @@ namespace MELVINEX.Village.Villagers
                 if (_dueAt > 0d)
                     return string.Format(" · <color=#e8a33d>pregnant</color> (due in {0:0.0} days)", Mathf.Max(0f, (float)((_dueAt - now) / day)));
                 if (IsChild)
-                    return string.Format(" · grows up in {0:0.0} days", Mathf.Max(0f, (float)((_bornAt + 30d * day - now) / day)));
+                    return string.Format(" · grows up in {0:0.0} days", Mathf.Max(0f, (float)((_bornAt + FamilyRules.GrowDays * day - now) / day)));
                 return "";
             }
         }

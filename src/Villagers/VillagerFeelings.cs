@@ -148,7 +148,7 @@ namespace MELVINEX.Village.Villagers
                 Mood = v.Mood,
                 Elder = AgeRules.IsElder(AgeRules.Age(v.AgeFrom, now, day)),
                 Child = FamilyRules.IsChild(v, now, day),
-                Partner = v.PartnerState == 2
+                Partner = v.PartnerState == SocialRules.StateMarried
                     ? list.Find(x => x.Id == v.Partner)?.Name.Split(' ')[0] ?? "" : "",
                 Kids = list.Where(x => x.IsAlive && (x.MotherId == v.Id || x.FatherId == v.Id)
                                        && FamilyRules.IsChild(x, now, day))

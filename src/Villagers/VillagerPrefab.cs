@@ -122,8 +122,8 @@ internal static class VillagerPrefab
         Container cont = go.AddComponent<Container>();
         if (src != null) CopyFields(src, cont, typeof(Container));
         cont.m_name = "Pack";
-        cont.m_width = 5;
-        cont.m_height = 2;
+        cont.m_width = VillagerPack.Width;
+        cont.m_height = VillagerPack.Height;
         cont.m_privacy = Container.PrivacySetting.Public;
         cont.m_checkGuardStone = false;
         cont.m_autoDestroyEmpty = false;

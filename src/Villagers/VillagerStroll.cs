@@ -240,7 +240,7 @@ namespace MELVINEX.Village.Villagers
                 {
                     // Back to the bed: the mover first, else the plain walk.
                     if (body.Mover != null) body.Mover.Toward(__instance, centerPoint);
-                    else { self.SetWalk(dist < 14f); MoveTo(__instance, dt, centerPoint, 0.4f, false); }
+                    else { self.SetWalk(dist < VillagerMover.WalkUnder); MoveTo(__instance, dt, centerPoint, 0.4f, false); }
                 }
                 else
                 {
@@ -255,7 +255,7 @@ namespace MELVINEX.Village.Villagers
             if (dist > __instance.m_randomMoveRange * 2f)
             {
                 if (body.Mover != null) body.Mover.Toward(__instance, centerPoint); // walk home, mover-driven
-                else { self.SetWalk(dist < 14f); MoveTo(__instance, dt, centerPoint, 0.4f, false); }
+                else { self.SetWalk(dist < VillagerMover.WalkUnder); MoveTo(__instance, dt, centerPoint, 0.4f, false); }
                 body.Branch = "home";
                 return false;
             }

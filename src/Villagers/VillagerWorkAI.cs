@@ -206,7 +206,7 @@ namespace MELVINEX.Village.Villagers
             var village = MELVINEX.Village.Village.VillageBanner.ById(body.VillageId);
             if (village == null) return;
             Character best = null; float bestDist = float.MaxValue;
-            foreach (var c in body.EnemiesNear(village.Position, village.Radius + 5f))
+            foreach (var c in body.EnemiesNear(village.Position, village.Radius + Core.DefenseRules.ChaseMargin))
             {
                 // Enemies searched within the village radius plus five, then each checked against
                 // the chase rules.
