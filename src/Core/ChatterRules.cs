@@ -136,8 +136,8 @@ if (no.Success)
             // non-empty kinds.
             if (say.Count == 0) return Clean(plain); // unlisted status passes through
             // A missing-item line keeps to its own pool; every other kind may also show the plain status.
-            bool extra = no.Success && NoItem.IsMatch(s);
-            if (!extra) say.Add(plain);
+            bool missingItemLine = no.Success && NoItem.IsMatch(s);
+            if (!missingItemLine) say.Add(plain);
             return Clean(say[rng.Next(say.Count)]);
         }
         static readonly Regex NoItem = new Regex(

@@ -90,17 +90,17 @@ namespace MELVINEX.Village.Core
         /// The first ingredient line the village cannot meet, and how many
         /// short.
         public static string Missing(IList<KeyValuePair<string, int>> inputs,
-                                     Func<string, int> have, out int short1)
+                                     Func<string, int> have, out int shortBy)
         {
-            short1 = 0;
+            shortBy = 0;
             if (inputs == null) return null;
             foreach (var kv in inputs)
             {
                 var h = have(kv.Key);
-                // The lines are checked in list order, so short1 tells only about the first
+                // The lines are checked in list order, so shortBy tells only about the first
                 // shortfall, not the total.
                 if (h >= kv.Value) continue;
-                short1 = kv.Value - h;
+                shortBy = kv.Value - h;
                 return kv.Key;
             }
             return null;

@@ -328,7 +328,7 @@ namespace MELVINEX.Village.Core
             // An unknown biome key falls back to the first entry, Meadows.
             ExpeditionBiome biome = Biome(e.Biome) ?? Biomes[0];
             Func<string, float> gearOf = e.GearOf;
-            int drowned = 0;
+            int hurt = 0;
             foreach (VillagerRecord v in team)
             {
                 if (rng.NextDouble() < HurtChance(v, biome, e.Length, gearOf(v.Id), e.FoodOf(v.Id),
@@ -337,18 +337,18 @@ namespace MELVINEX.Village.Core
                 {
                     if (rng.NextDouble() < FallChance(v, biome, gearOf(v.Id))) result.Fallen.Add(v.Id);
                     else result.Injured.Add(v.Id);
-                    // Counts everyone who came back hurt or fallen, not only the drowned; safe
-                    // below is the rest of the team.
-                    ++drowned;
+                    // Counts everyone who came back hurt or fallen; safe below is the rest of the
+                    // team.
+                    ++hurt;
                 }
                 else rng.NextDouble();
             }
-            int safe = team.Count - drowned;
+            int safe = team.Count - hurt;
             // An empty team is a disaster, so the disaster wanderer chance of zero and quality 0.2
             // apply. A team that all came back hurt, with nobody fallen, is Poor, not Disaster.
             if (team.Count == 0) result.Outcome = ExpeditionOutcome.Disaster;
             else if (result.Fallen.Count > 0 && safe == 0) result.Outcome = ExpeditionOutcome.Disaster;
-            else if (drowned == 0) result.Outcome = ExpeditionOutcome.Great;
+            else if (hurt == 0) result.Outcome = ExpeditionOutcome.Great;
             else if (safe * 2 >= team.Count) result.Outcome = ExpeditionOutcome.Good;
             else result.Outcome = ExpeditionOutcome.Poor;
 
@@ -374,20 +374,20 @@ namespace MELVINEX.Village.Core
                 double tail = 0.04 +
                               (v.Traits.Contains("Keen-eyed") ? 0.06 : 0) +
                               (e.Length == ExpeditionLength.Long ? 0.05 : 0);
-                var mine = Usable(biome.Loot, v, canGather);
-                var yours = Usable(biome.Rare, v, canGather);
+                var common = Usable(biome.Loot, v, canGather);
+                var rare = Usable(biome.Rare, v, canGather);
                 // Great-only finds are dropped from the rare table before any pull, so a lesser
                 // trip can never bring them; when nothing rare is left, the pull falls back to the
                 // common table.
-                if (result.Outcome != ExpeditionOutcome.Great) yours = Array.FindAll(yours,
+                if (result.Outcome != ExpeditionOutcome.Great) rare = Array.FindAll(rare,
                     delegate(LootEntry x) { return !OnlyOnGreat(x.Prefab); });
                 // Without a bait source, fishing is not capped: int.MaxValue worms never run out.
                 int worms = bait != null ? Math.Max(0, bait(v)) : int.MaxValue;
                 int wormUse = 0;
                 for (int i = 0; i < rolls; i++)
                 {
-                    LootEntry find = rng.NextDouble() < tail ? (Pick(yours, rng) ?? Pick(mine, rng))
-                                                             : Pick(mine, rng);
+                    LootEntry find = rng.NextDouble() < tail ? (Pick(rare, rng) ?? Pick(common, rng))
+                                                             : Pick(common, rng);
                     if (find == null) continue;
                     // Next's upper bound is exclusive, so Max + 1 makes Max itself reachable.
                     int amount = rng.Next(find.Min, find.Max + 1);
@@ -445,8 +445,8 @@ namespace MELVINEX.Village.Core
                 return names.TryGetValue(id, out name) ? name : "someone";
             };
             foreach (VillagerRecord v in team) names[v.Id] = v.Name;
-            var names_ = new List<string>(); foreach (VillagerRecord v in team) names_.Add(v.Name);
-            string who = JoinNames(names_);
+            var teamNames = new List<string>(); foreach (VillagerRecord v in team) teamNames.Add(v.Name);
+            string who = JoinNames(teamNames);
             result.Report.Add(who + " came back from the " + biome.Name + " after " + TripText(e.Length)
                 + ". It was " + OutcomeText(result.Outcome) + ".");
             // The team's mean food ratio; with no team, the expedition's own.

@@ -179,13 +179,13 @@ namespace MELVINEX.Village.Core
             c.Name = forename + " " + fatherName + (c.Female ? "sdóttir" : "sson");
             // The id is the seed as eight hex digits plus four random hex digits.
             c.Id = seed.ToString("x8", CultureInfo.InvariantCulture) + r.Next(65536).ToString("x4", CultureInfo.InvariantCulture);
-            VillagerRecord hp = r.Next(2) == 0 ? mother : father;
-            VillagerRecord tp = r.Next(2) == 0 ? mother : father;
+            VillagerRecord hairParent = r.Next(2) == 0 ? mother : father;
+            VillagerRecord colourParent = r.Next(2) == 0 ? mother : father;
             // A hair index of 0 from the chosen parent means a random one from 1 to hairCount, or
             // 0 if there are none.
-            c.HairIndex = hp.HairIndex > 0 ? hp.HairIndex
+            c.HairIndex = hairParent.HairIndex > 0 ? hairParent.HairIndex
                 : hairLen > 0 ? 1 + r.Next(hairLen) : 0;
-            c.HairColorIndex = tp.HairColorIndex;
+            c.HairColorIndex = colourParent.HairColorIndex;
             // The skin tone is the parents' mean moved by at most 0.05 either way, kept within 0
             // to 1.
             c.SkinTone = Clamp01((mother.SkinTone + father.SkinTone) / 2f + (float)(r.NextDouble() - 0.5) * 0.10f);

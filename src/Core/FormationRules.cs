@@ -109,17 +109,17 @@ namespace MELVINEX.Village.Core
             if (f == Formation.ShieldWall)
             {
                 // Tanks in one row with the healers added at either end in turn; the others in the other row.
-                var rear = new List<int>();
-                rear.AddRange(tanks);
+                var front = new List<int>();
+                front.AddRange(tanks);
                 for (int i = 0; i < healers.Count; i++)
                 {
                     // Healers go on the right end, then the left, and so on, so the row stays
                     // roughly centred.
-                    if (i % 2 == 0) rear.Add(healers[i]);
-                    else rear.Insert(0, healers[i]);
+                    if (i % 2 == 0) front.Add(healers[i]);
+                    else front.Insert(0, healers[i]);
                 }
                 // Tanks and healers stand ahead of the leader and the fighters behind.
-                Line(slots, rear, BackRow);
+                Line(slots, front, BackRow);
                 Line(slots, fighters, -BackRow);
                 return slots;
             }

@@ -229,10 +229,10 @@ namespace MELVINEX.Village.Core
                 Capped = CapFrom(simAt, now, dayLength) > simAt
             };
 
-            var most = new Dictionary<string, PantryFood>();
+            var byPrefab = new Dictionary<string, PantryFood>();
             // If a prefab appears twice, the last entry is used to look up food values.
             foreach (var f in pantry ?? new List<PantryFood>())
-                if (f != null) most[f.Prefab] = f;
+                if (f != null) byPrefab[f.Prefab] = f;
 
             var outcome = new Dictionary<string, KeyValuePair<MealEater, EaterOutcome>>();
             var all = new List<OfflineMeal>();
@@ -274,11 +274,11 @@ namespace MELVINEX.Village.Core
                 }
 
                 // Served meals have at least one food.
-                PantryFood f = most[x.Foods[0]];
+                PantryFood f = byPrefab[x.Foods[0]];
                 o.Value = f.Value;
                 o.Stamina = f.Stamina;
                 o.Eitr = f.Eitr;
-                o.Health = FoodRules.MealHealth(x.Foods.Select(pp => most[pp].Health), x.Foods.Count > 1);
+                o.Health = FoodRules.MealHealth(x.Foods.Select(pp => byPrefab[pp].Health), x.Foods.Count > 1);
             }
 
             foreach (EaterOutcome i in p.Eaters)

@@ -17,10 +17,10 @@ namespace MELVINEX.Village.Core
         {
             // Seeds held and seeds already growing both cover the need before anything is
             // reserved.
-            int product = Math.Max(0, growing - seedsHave - seedsGrowing);
-            if (product == 0) return 0;
+            int missing = Math.Max(0, growing - seedsHave - seedsGrowing);
+            if (missing == 0) return 0;
             // Ceiling division: 7 short with yield 3 gives 3 plantings, times cost 2 gives 6.
-            return ((product + Math.Max(1, seedYield) - 1) / Math.Max(1, seedYield))
+            return ((missing + Math.Max(1, seedYield) - 1) / Math.Max(1, seedYield))
                    * Math.Max(1, costPerPlant);
         }
 

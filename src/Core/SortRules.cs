@@ -302,8 +302,8 @@ namespace MELVINEX.Village.Core
                 // A max stack under 1 is read as 1.
                 int max = Math.Max(1, maxStacks[i]), total = stacks[i];
                 int there; room.TryGetValue(prefabs[i], out there);
-                int partService = Math.Min(there, total);
-                int rest = total - partService;
+                int intoPartial = Math.Min(there, total);
+                int rest = total - intoPartial;
                 // Slots by ceiling: 25 left with stacks of 10 needs 3 slots.
                 int slots = (rest + max - 1) / max;
                 // A stack that does not fit is skipped and later, smaller ones may still fit.
@@ -312,7 +312,7 @@ namespace MELVINEX.Village.Core
                     freeSlots -= slots;
                     // Leftover room becomes partial room for later stacks of the same item: in
                     // that example 3 slots of 10 hold 25, leaving 5.
-                    room[prefabs[i]] = there - partService + slots * max - rest;
+                    room[prefabs[i]] = there - intoPartial + slots * max - rest;
                     fits[i] = true;
                 }
             }

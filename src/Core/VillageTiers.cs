@@ -96,8 +96,7 @@ namespace MELVINEX.Village.Core
                     Radius(level + 1, baseRadius) + nearestOtherRadius);
             }
 
-            // The trailing underscore keeps the name clear of the C# keyword "short".
-            List<string> short_ = new List<string>();
+            List<string> lacking = new List<string>();
             foreach (KeyValuePair<string, int> part in next.Cost)
             {
                 // Chests and pack are added, so a cost of 80 Stone with 30 in chests and 12
@@ -107,10 +106,10 @@ namespace MELVINEX.Village.Core
                 if (have < part.Value)
                 {
                     string name = itemName == null ? part.Key : itemName(part.Key);
-                    short_.Add((part.Value - have) + " " + name);
+                    lacking.Add((part.Value - have) + " " + name);
                 }
             }
-            return short_.Count == 0 ? "" : "short of " + string.Join(", ", short_.ToArray());
+            return lacking.Count == 0 ? "" : "short of " + string.Join(", ", lacking.ToArray());
         }
 
         /// <summary>
