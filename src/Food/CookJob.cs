@@ -1431,9 +1431,9 @@ internal class CookJob : IVillagerJob
     {
         why = "";
         var input = d.Inputs[0].Key;
-        var mine = d.Kind == CookKind.Oven;
-        var match = mine ? "oven" : "cooking station";
-        var able = _stations.Where(s => IsOven(s) == mine && Accepts(s, input)).ToList();
+        var oven = d.Kind == CookKind.Oven;
+        var match = oven ? "oven" : "cooking station";
+        var able = _stations.Where(s => IsOven(s) == oven && Accepts(s, input)).ToList();
         if (able.Count == 0)
         {
             why = $"no {match} in the village takes {Stations.ItemName(input)}";
@@ -1441,7 +1441,7 @@ internal class CookJob : IVillagerJob
         }
 
         // An oven burns its own fuel; a cooking station needs its fire.
-        var lit = mine ? able : able.Where(Lit).ToList();
+        var lit = oven ? able : able.Where(Lit).ToList();
         if (lit.Count == 0)
         {
             why = "the cooking station has no fire";
@@ -1527,17 +1527,17 @@ internal class CookJob : IVillagerJob
             }
 
             // Sends only what the pantry has room for as the pantry is now.
-            var go1 = TenderJob.Fits(inv, drop.m_itemData, kv.Value);
-            if (go1 <= 0)
+            var fits = TenderJob.Fits(inv, drop.m_itemData, kv.Value);
+            if (fits <= 0)
             {
                 continue;
             }
 
-            var mine = TenderJob.RemoveExact(pack, kv.Key, go1, Plain);
-            if (mine > 0)
+            var removed = TenderJob.RemoveExact(pack, kv.Key, fits, Plain);
+            if (removed > 0)
             {
-                AddMine(kv.Key, -mine);
-                sent.Add($"{kv.Key}:{mine}");
+                AddMine(kv.Key, -removed);
+                sent.Add($"{kv.Key}:{removed}");
             }
         }
 
@@ -1682,19 +1682,19 @@ internal class CookJob : IVillagerJob
             return true;
         }
 
-        bool done;
+        bool more;
         try
         {
             // A throw from Do ends the step instead of stopping the villager.
-            done = Do();
+            more = Do();
         }
         catch (Exception e)
         {
             VillagePlugin.Log.LogWarning($"{Tag} {_body.VillagerName}: {_step} failed: {e.Message}");
-            done = false;
+            more = false;
         }
 
-        if (done)
+        if (more)
         {
             // Not finished yet: the step is tried again a little later.
             _arrivedAt = Time.time;
@@ -2002,16 +2002,16 @@ internal class CookJob : IVillagerJob
                 continue;
             }
 
-            var four = item.m_itemData.Clone();
-            if (four.m_dropPrefab == null)
+            var copy = item.m_itemData.Clone();
+            if (copy.m_dropPrefab == null)
             {
-                four.m_dropPrefab = ObjectDB.instance.GetItemPrefab(_item);
+                copy.m_dropPrefab = ObjectDB.instance.GetItemPrefab(_item);
             }
 
-            if (TenderJob.AddExact(pack, four))
+            if (TenderJob.AddExact(pack, copy))
             {
-                AddMine(_item, four.m_stack);
-                taken += four.m_stack;
+                AddMine(_item, copy.m_stack);
+                taken += copy.m_stack;
                 ZNetScene.instance.Destroy(item.gameObject);
             }
         }

@@ -246,11 +246,11 @@ internal class MealTask
             if (FoodRules.MealsToEat(_body.IsSoldier) > 1)
             {
                 // A second meal of another kind comes out of the pack too.
-                var two = pack.GetAllItems().Where(i => Foods.IsFood(i) && Stations.PrefabOf(i) != prefab).OrderByDescending(Foods.Value).FirstOrDefault();
-                if (two != null && TenderJob.RemoveExact(pack, Stations.PrefabOf(two), 1, i => i == two) >= 1)
+                var second = pack.GetAllItems().Where(i => Foods.IsFood(i) && Stations.PrefabOf(i) != prefab).OrderByDescending(Foods.Value).FirstOrDefault();
+                if (second != null && TenderJob.RemoveExact(pack, Stations.PrefabOf(second), 1, i => i == second) >= 1)
                 {
-                    extra = two;
-                    Unpack(Stations.PrefabOf(two), pack);
+                    extra = second;
+                    Unpack(Stations.PrefabOf(second), pack);
                 }
             }
             Eat(prefab, own, "from my pack", extra);
@@ -327,11 +327,11 @@ internal class MealTask
         // a single meal is eaten.
         if (FoodRules.MealsToEat(_body.IsSoldier) > 1)
         {
-            var two = pack.GetAllItems().Where(i => Foods.IsFood(i) && Stations.PrefabOf(i) != prefab && Packed(Stations.PrefabOf(i), pack) > 0).OrderByDescending(Foods.Value).FirstOrDefault();
-            if (two != null && TenderJob.RemoveExact(pack, Stations.PrefabOf(two), 1, i => i == two) >= 1)
+            var second = pack.GetAllItems().Where(i => Foods.IsFood(i) && Stations.PrefabOf(i) != prefab && Packed(Stations.PrefabOf(i), pack) > 0).OrderByDescending(Foods.Value).FirstOrDefault();
+            if (second != null && TenderJob.RemoveExact(pack, Stations.PrefabOf(second), 1, i => i == second) >= 1)
             {
-                Unpack(Stations.PrefabOf(two), pack);
-                Eat(prefab, left, "from my pack (left from a trip)", two);
+                Unpack(Stations.PrefabOf(second), pack);
+                Eat(prefab, left, "from my pack (left from a trip)", second);
                 return true;
             }
         }
@@ -510,12 +510,12 @@ internal class MealTask
         bool busy = false;
         var map = PackedMap();
         // The kind packed last, so a soldier's next meal can be of another kind.
-        string pickedFor = null;
+        string lastPacked = null;
         foreach (var pantry in Pantry.In(banner))
         {
-            var stower = pantry.Container;
-            if (stower == null || pantry.BestMeal(null) == null) continue;
-            if (Stations.ChestBusy(stower)) { busy = true; continue; }
+            var chest = pantry.Container;
+            if (chest == null || pantry.BestMeal(null) == null) continue;
+            if (Stations.ChestBusy(chest)) { busy = true; continue; }
             var view = pantry.View;
             if (view == null || !view.IsValid()) continue;
             if (!view.IsOwner())
@@ -536,20 +536,20 @@ internal class MealTask
             while (kept < 2 * FoodRules.MealsToEat(_body.IsSoldier))
             {
                 // A soldier's next meal is of another kind whenever the chest has one.
-                var food = (_body.IsSoldier && pickedFor != null ? pantry.BestMeal(pickedFor) : null) ?? pantry.BestMeal(null);
+                var food = (_body.IsSoldier && lastPacked != null ? pantry.BestMeal(lastPacked) : null) ?? pantry.BestMeal(null);
                 if (food == null) break;
                 var item = food.Clone();
                 item.m_stack = 1;
                 // CanAddItem is checked before removing from the chest, so a full pack leaves the
                 // chest untouched.
-                if (!pack.CanAddItem(item, 1) || TenderJob.RemoveExact(stower.GetInventory(), Stations.PrefabOf(food), 1, i => i == food) < 1) break;
+                if (!pack.CanAddItem(item, 1) || TenderJob.RemoveExact(chest.GetInventory(), Stations.PrefabOf(food), 1, i => i == food) < 1) break;
                 // When the add fails after the removal, the item goes back into the chest so no
                 // meal is lost.
-                if (!TenderJob.AddExact(pack, item)) { TenderJob.AddExact(stower.GetInventory(), item); break; }
+                if (!TenderJob.AddExact(pack, item)) { TenderJob.AddExact(chest.GetInventory(), item); break; }
                 var p = Stations.PrefabOf(item);
                 map[p] = map.TryGetValue(p, out var n) ? n + 1 : 1;
                 kept++;
-                pickedFor = p;
+                lastPacked = p;
             }
             if (kept >= 2 * FoodRules.MealsToEat(_body.IsSoldier)) break;
         }
@@ -611,8 +611,8 @@ internal class MealTask
     /// chest, otherwise its owner is asked.</summary>
     bool TakeAndEat()
     {
-        var stower = _pantry.Container;
-        if (stower == null || Stations.ChestBusy(stower)) { Fail(PantryBusy, false); return false; }
+        var chest = _pantry.Container;
+        if (chest == null || Stations.ChestBusy(chest)) { Fail(PantryBusy, false); return false; }
         if (_pantry.BestMeal(null) == null) { Fail(PantryEmpty); return false; }
         return TakeFrom(_pantry, "at the pantry");
     }

@@ -118,17 +118,17 @@ namespace MELVINEX.Village.Food
                     v.MealStamina = o.Stamina;
                     v.MealEitr = o.Eitr;
                 }
-                string gap = o.Missed > 0 ? "the pantry ran out while nobody was near" : "";
+                string why = o.Missed > 0 ? "the pantry ran out while nobody was near" : "";
                 string foods = string.Join(",", o.LastFoods.ToArray());
                 VillagerBody body = BodyOf(b, v);
                 if (body == null) continue;
                 ZNetView mv = body.GetComponent<ZNetView>();
                 if (mv == null || !mv.IsValid()) continue;
                 if (mv.IsOwner())
-                    body.Meal?.CaughtUp(o.LastMeal, foods, gap);
+                    body.Meal?.CaughtUp(o.LastMeal, foods, why);
                 else
                     mv.InvokeRPC("TXCV_Served", Pantry.TakeCaughtUp,
-                        foods, MealTask.CaughtUpArg(o.LastMeal, gap));
+                        foods, MealTask.CaughtUpArg(o.LastMeal, why));
             }
             VillagePlugin.Log.LogInfo("[meal] " + OfflineMealRules.Summary(plan, Stations.ItemName));
             foreach (EaterOutcome o in plan.Eaters.Where(x => x.Skip.Length == 0 && x.Planned > 0))

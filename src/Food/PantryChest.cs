@@ -9,9 +9,9 @@ namespace MELVINEX.Village.Food
 
         public static void AddTo(GameObject banner)
         {
-            var vase = PrefabManager.Instance.GetPrefab("piece_chest_wood");
+            var chestPrefab = PrefabManager.Instance.GetPrefab("piece_chest_wood");
             var nview = banner.GetComponent<ZNetView>();
-            if (vase == null || nview == null)
+            if (chestPrefab == null || nview == null)
             {
                 VillagePlugin.Log.LogError("No wood chest prefab: the banner has no pantry.");
                 return;
@@ -21,7 +21,7 @@ namespace MELVINEX.Village.Food
             // they are stripped.
             var tmp = new GameObject("TXCV_tmp");
             tmp.SetActive(false);
-            var go = Object.Instantiate(vase, tmp.transform);
+            var go = Object.Instantiate(chestPrefab, tmp.transform);
             go.name = "TXCV_Pantry";
 
             var wnt = go.GetComponent<WearNTear>();

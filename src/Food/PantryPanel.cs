@@ -334,8 +334,8 @@ namespace MELVINEX.Village.Food
             _dish = items[((i + step) % items.Count + items.Count) % items.Count];
             // If this item is already ordered, its mode and target are loaded, so pressing the
             // button edits that order (it then reads "Change").
-            var exists = Current.Orders.FirstOrDefault(o => o.Output == _dish);
-            if (exists != null) { _mode = exists.Mode; _n = exists.Target; }
+            var existing = Current.Orders.FirstOrDefault(o => o.Output == _dish);
+            if (existing != null) { _mode = existing.Mode; _n = existing.Target; }
             // Only cooked outputs can be made to a count, so an ingredient is always kept in
             // stock. This overrides a loaded Make mode.
             if (!IsDish(_dish)) _mode = OrderMode.Keep; // ingredients are kept, not cooked
