@@ -264,11 +264,11 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
         if (!tools.Any(Usable))
         {
             if (tools.Count == 0) { Status = "I need a cultivator (put one in my pack or in the armory)"; return; }
-            var worn = Mendable(v, tools, out var station, out var grumble);
+            var worn = Mendable(v, tools, out var station, out var need);
             if (worn == null)
             {
                 Status = tools.Any(t => t.m_shared.m_canBeReparied)
-                    ? "my cultivator is worn out; I need " + (grumble.Length > 0 ? grumble : "a workbench")
+                    ? "my cultivator is worn out; I need " + (need.Length > 0 ? need : "a workbench")
                       + " in the village to repair it"
                     : "my cultivator is worn out and can't be repaired; I need another one";
                 return;
@@ -470,12 +470,12 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
         // stopped and turned.
         if (_arrivedAt < 0f) { _arrivedAt = Time.time; return true; }
         if (Time.time - _arrivedAt < 0.8f) return true;
-        var done = false;
-        try { done = Do(); }
+        var more = false;
+        try { more = Do(); }
         catch (Exception e) { VillagePlugin.Log.LogWarning($"[farmer] {_body.VillagerName}: {_step} failed: {e.Message}"); }
         // true continues the step, with the 0.8 s wait measured afresh; false or an exception ends
         // it without closing the place off.
-        if (done) _arrivedAt = Time.time;
+        if (more) _arrivedAt = Time.time;
         else Cancel();
         return true;
     }
@@ -602,10 +602,10 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
             case Step.Gather:
             {
                 var got = new Dictionary<string, int>();
-                var takeDrop = _object != null ? _object.GetComponent<ItemDrop>() : null;
+                var drop = _object != null ? _object.GetComponent<ItemDrop>() : null;
                 // Same retry rule as the harvest: at most four ticks of waiting for ownership,
                 // then the step is dropped.
-                if (TakeDrop(takeDrop, pack, got) == 0) return ++_amount < 4;
+                if (TakeDrop(drop, pack, got) == 0) return ++_amount < 4;
                 if (got.Count > 0)
                     VillagePlugin.Debug("[farmer] " + _body.VillagerName + ": picked up "
                         + string.Join(", ", got.Select(kv => kv.Value + " " + kv.Key)) + ".");
@@ -628,10 +628,10 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
                 if (!still) { _tried[Key(_target)] = Time.time; return false; }
                 // Placed on the ground as the zone system reads it, owned by
                 // the banner's creator.
-                var y = _target;
+                var spot = _target;
                 // Without a zone system the bed goes at the target's own height.
-                if (ZoneSystem.instance != null) y.y = ZoneSystem.instance.GetGroundHeight(_target);
-                var go = UnityEngine.Object.Instantiate(_crop.Prefab, y,
+                if (ZoneSystem.instance != null) spot.y = ZoneSystem.instance.GetGroundHeight(_target);
+                var go = UnityEngine.Object.Instantiate(_crop.Prefab, spot,
                     Quaternion.Euler(0, UnityEngine.Random.Range(0f, 360f), 0));
                 var piece = go.GetComponent<Piece>();
                 // Creator 0 means no banner creator is known, and the piece then keeps whatever
@@ -660,7 +660,7 @@ internal class FarmerJob : MELVINEX.Village.Jobs.IVillagerJob
                 _body.RaiseSkill("Farming", 0.5f); // planting works too
                 FieldWork.Invalidate(_field); // the bed is real now
                 VillagePlugin.Debug("[farmer] " + _body.VillagerName + ": planted " + _crop.Plan.Key + " at "
-                    + y.x.ToString("0.0") + " " + y.z.ToString("0.0") + " (cultivator "
+                    + spot.x.ToString("0.0") + " " + spot.z.ToString("0.0") + " (cultivator "
                     + tool.m_durability.ToString("0") + "/" + tool.GetMaxDurability().ToString("0") + ").");
                 return false;
             }
