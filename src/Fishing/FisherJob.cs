@@ -323,12 +323,12 @@ namespace MELVINEX.Village.Fishing
                 }
                 // All her rods are worn out: repair one at a station in the village that can.
                 ItemDrop.ItemData broken = rods.FirstOrDefault(t => t.m_shared.m_canBeReparied);
-                string station = "";
-                CraftingStation workbench = broken != null ? Farming.FarmerJob.RepairStation(v, broken, out station) : null;
+                string need = "";
+                CraftingStation workbench = broken != null ? Farming.FarmerJob.RepairStation(v, broken, out need) : null;
                 if (workbench == null)
                 {
                     Status = broken == null ? "my rod is worn out and can't be repaired"
-                                            : "my rod is worn out; I need " + (string.IsNullOrEmpty(station) ? "a workbench" : station) + " in the village to repair it";
+                                            : "my rod is worn out; I need " + (string.IsNullOrEmpty(need) ? "a workbench" : need) + " in the village to repair it";
                     return;
                 }
                 Begin(Step.Repair, Jobs.TenderJob.ApproachPoint(workbench.gameObject, me), workbench.gameObject, "repairing my rod");
@@ -365,10 +365,8 @@ namespace MELVINEX.Village.Fishing
             // later.
             if (spots.Count == 0) {Status = ShoreSpots(v).Count == 0 ? "no shore near the village" : "no fish biting along the shore; trying again soon";return;}
 
-            // The names say the reverse: badBait is the bait in her pack, goodBait is the bait in
-            // the chests.
-            var badBait = pack.GetAllItems().Select(Stations.PrefabOf).Where(IsBait).Distinct().ToList();
-            var goodBait = chests.Select(c => c.GetInventory()).SelectMany(x => x.GetAllItems()).Select(Stations.PrefabOf).Where(IsBait).Distinct().ToList();
+            var packBait = pack.GetAllItems().Select(Stations.PrefabOf).Where(IsBait).Distinct().ToList();
+            var chestBait = chests.Select(c => c.GetInventory()).SelectMany(x => x.GetAllItems()).Select(Stations.PrefabOf).Where(IsBait).Distinct().ToList();
 
             KeyValuePair<UnityEngine.Vector3, UnityEngine.Vector3> best = new KeyValuePair<UnityEngine.Vector3, UnityEngine.Vector3>();
             string bestBait = null;
@@ -379,17 +377,17 @@ namespace MELVINEX.Village.Fishing
                 var here = FishNear(spot.Value, 18f);
                 if (here.Count == 0) continue;
                 // bait already in her pack beats bait in the chests; then more fish that take it, then the nearer spot
-                foreach (string bait in badBait.Concat(goodBait).Distinct())
+                foreach (string bait in packBait.Concat(chestBait).Distinct())
                 {
                     int n = here.Count(f => BaitChance(f, bait) > 0f);
                     float dist = (spot.Key - me).sqrMagnitude;
-                    bool inHandBait = badBait.Contains(bait);
+                    bool inHandBait = packBait.Contains(bait);
                     if (n <= 0) continue;
                     // Bait already in her pack wins over bait she would have to fetch; between
                     // equals, more fish that take it wins, then the nearer spot by squared
                     // distance.
-                    if (bestBait == null || (inHandBait && !badBait.Contains(bestBait))
-                        || (inHandBait == badBait.Contains(bestBait) && (n > bestFish || (n == bestFish && dist < bestDist))))
+                    if (bestBait == null || (inHandBait && !packBait.Contains(bestBait))
+                        || (inHandBait == packBait.Contains(bestBait) && (n > bestFish || (n == bestFish && dist < bestDist))))
                     {
                         best = spot;
                         bestBait = bait;
@@ -401,10 +399,10 @@ namespace MELVINEX.Village.Fishing
             if (bestBait == null)
             {
                 bool anyFish = spots.Any(s => FishNear(s.Value, 18f).Count > 0);
-                Status = !anyFish ? "no fish near the shore right now" : (badBait.Count + goodBait.Count == 0 ? "I need bait (pack or village chests)" : "the fish here don't take the bait we have");
+                Status = !anyFish ? "no fish near the shore right now" : (packBait.Count + chestBait.Count == 0 ? "I need bait (pack or village chests)" : "the fish here don't take the bait we have");
                 return;
             }
-            if (!badBait.Contains(bestBait))
+            if (!packBait.Contains(bestBait))
             {
                 // fetch bait from a chest first
                 Container cb = chests.Where(c => !Stations.ChestBusy(c) && !Avoided(c.transform.position, 120f) && Stations.Count(c.GetInventory(), bestBait) > 0)
@@ -430,10 +428,10 @@ namespace MELVINEX.Village.Fishing
         /// <summary>Heads for a chest that takes the fish she carries; false if she has none or no chest takes them.</summary>
         private bool StoreStep(List<Container> chests, Inventory pack, UnityEngine.Vector3 me)
         {
-            var arms = pack.GetAllItems().Where(i => FishItems.Contains(Stations.PrefabOf(i))).Select(Stations.PrefabOf).ToList();
-            if (arms.Count == 0) return false;
+            var fish = pack.GetAllItems().Where(i => FishItems.Contains(Stations.PrefabOf(i))).Select(Stations.PrefabOf).ToList();
+            if (fish.Count == 0) return false;
             Container best = Jobs.TenderJob.ChestForAny(chests
-                                                            .Where(x => !Avoided(x.transform.position, 120f)).ToList(), arms, me, Jobs.ChestAccess.AnyArmory(chests), out string which, out string reason);
+                                                            .Where(x => !Avoided(x.transform.position, 120f)).ToList(), fish, me, Jobs.ChestAccess.AnyArmory(chests), out string which, out string reason);
             if (best == null) {Status = reason;return false;}
             _chest = best;
             Begin(Step.Store, Jobs.TenderJob.ApproachPoint(best.gameObject, me), best.gameObject, "storing " + Stations.ItemName(which));
@@ -464,12 +462,12 @@ namespace MELVINEX.Village.Fishing
             // On arrival she waits 0.8 s before acting, so the action doesn't fire mid-stride.
             if (_arrivedAt < 0) {_arrivedAt = UnityEngine.Time.time;return true;}
             if (UnityEngine.Time.time - _arrivedAt < 0.8f) return true;
-            bool done = false;
-            try {done = Do();}
+            bool more = false;
+            try {more = Do();}
             catch (Exception e) {VillagePlugin.Log.LogWarning("[fisher] " + _body.VillagerName + ": " + _step + " failed: " + e.Message);}
             // A step that returns true, so far only a chest not yet open to her, waits another 0.8
             // s and tries again, up to 4 tries. Anything else ends the step.
-            if (done) _arrivedAt = UnityEngine.Time.time;
+            if (more) _arrivedAt = UnityEngine.Time.time;
             else Cancel();
             return true;
         }
@@ -646,12 +644,12 @@ namespace MELVINEX.Village.Fishing
                     if (_chest == null || Stations.ChestBusy(_chest)) return false;
                     if (!MELVINEX.Village.Jobs.ChestAccess.Owned(_chest)) return ++_tries < 4;
                     var taken = new List<string>();
-                    List<Container> arms = v != null ? Stations.Chests(v) : new List<Container>();
+                    List<Container> chests = v != null ? Stations.Chests(v) : new List<Container>();
                     foreach (ItemDrop.ItemData i in pack.GetAllItems().Where(i => FishItems.Contains(Stations.PrefabOf(i))).ToList())
                     {
                         string prefab = Stations.PrefabOf(i);
                         // only into a chest that takes this prefab
-                        if (!Jobs.ChestAccess.TakesFn(arms, prefab)(_chest)) continue;
+                        if (!Jobs.ChestAccess.TakesFn(chests, prefab)(_chest)) continue;
                         int n = TenderJob.Move(pack, _chest.GetInventory(), prefab, i.m_stack);
                         if (n > 0) taken.Add(n + " " + prefab);
                     }
@@ -662,7 +660,7 @@ namespace MELVINEX.Village.Fishing
                 case Step.Repair:
                     if (_object == null) return false;
                     var station = _object.GetComponent<CraftingStation>();
-                    int done = 0;
+                    int repaired = 0;
                     foreach (ItemDrop.ItemData r in pack.GetAllItems().Where(IsRod))
                     {
                         if (!r.m_shared.m_canBeReparied || r.m_durability >= r.GetMaxDurability()) continue;
@@ -672,9 +670,9 @@ namespace MELVINEX.Village.Fishing
                         // it has the same name as this one.
                         if (canDo == null || station == null || canDo.m_name != station.m_name) continue;
                         r.m_durability = r.GetMaxDurability();
-                        done++;
+                        repaired++;
                     }
-                    if (done > 0) Farming.FarmerJob.InventoryChanged(pack);
+                    if (repaired > 0) Farming.FarmerJob.InventoryChanged(pack);
                     return false;
             }
             return false;
