@@ -453,8 +453,8 @@ namespace MELVINEX.Village.Forestry
         }
         private bool Avoided(Vector3 p)
         {
-            float until;
-            return _avoid.TryGetValue(Key(p), out until) && Time.time - until < 120f;
+            float at;
+            return _avoid.TryGetValue(Key(p), out at) && Time.time - at < 120f;
         }
 
         // Whether a sapling of the kind can grow at a spot: its biome, and room free of anything solid.
@@ -794,15 +794,15 @@ namespace MELVINEX.Village.Forestry
             }
 
             // Planting new trees of a zone's chosen kinds, the kind it has fewest of first.
-            foreach (var pz in zones.Where(q => q.PlantTrees.Count > 0).OrderBy(q => (q.Position - me).sqrMagnitude))
+            foreach (var plantZone in zones.Where(q => q.PlantTrees.Count > 0).OrderBy(q => (q.Position - me).sqrMagnitude))
             {
-                var scan = Trees.ScanOf(pz);
+                var scan = Trees.ScanOf(plantZone);
                 if (pack.GetAllItems().FirstOrDefault(CultivatorOk) == null)
                 {
                     if (lack.Length == 0) { lack = "I need a cultivator to plant trees"; }
                     break;
                 }
-                var counts = Trees.KindsIn(pz);
+                var counts = Trees.KindsIn(plantZone);
                 // Saplings count toward their kind, so the kind with the fewest trees plus
                 // saplings comes first.
                 foreach (var sapling in scan.Saplings)
@@ -814,8 +814,8 @@ namespace MELVINEX.Village.Forestry
                 }
                 var sources = CartOk && _cart.m_container != null && !_cart.InUse()
                     ? chests.Concat(new[] { _cart.m_container }).ToList() : chests;
-                var kinds = pz.PlantTrees.Select(key => Trees.Of(key))
-                    .Where(k => k != null && k.Sapling != null && Trees.GrowsAt(k, pz.Position)
+                var kinds = plantZone.PlantTrees.Select(key => Trees.Of(key))
+                    .Where(k => k != null && k.Sapling != null && Trees.GrowsAt(k, plantZone.Position)
                         && (Stations.Count(pack, k.Seed) > 0 || sources.Any(c => Stations.Count(c.GetInventory(), k.Seed) > 0)))
                     .OrderBy(k => { int n; return counts.TryGetValue(k.Key, out n) ? n : 0; })
                     .ToList();
@@ -823,16 +823,16 @@ namespace MELVINEX.Village.Forestry
                 {
                     // The status names only the first chosen kind's seed, even when several kinds
                     // are missing.
-                    var first = Trees.Of(pz.PlantTrees[0]);
+                    var first = Trees.Of(plantZone.PlantTrees[0]);
                     if (lack.Length == 0 && first != null) { lack = "no " + Stations.ItemName(first.Seed) + " to plant"; }
                     continue;
                 }
                 var pick = kinds[0];
-                var free = FreeSpot(pz, pick, scan, me);
+                var free = FreeSpot(plantZone, pick, scan, me);
                 if (!free.HasValue) { continue; }
                 if (Stations.Count(pack, pick.Seed) > 0)
                 {
-                    _zone = pz; _spot = ""; _kind = pick.Key;
+                    _zone = plantZone; _spot = ""; _kind = pick.Key;
                     Begin(Step.Plant, free.Value, null, "planting a " + pick.Name.ToLowerInvariant());
                     return;
                 }
@@ -1009,12 +1009,12 @@ namespace MELVINEX.Village.Forestry
 
             // Chop uses Reach. Gather, Plant and the other steps use their own stand-off
             // distances.
-            float near_ = _step == Step.Gather ? 1.4f : _step == Step.Plant ? 1.3f
+            float standOff = _step == Step.Gather ? 1.4f : _step == Step.Plant ? 1.3f
                 : _step == Step.Chop ? Reach : 1.3f;
             float dist = _step == Step.Gather || _step == Step.Plant || _object == null
                 ? VillageRules.DistanceXZ(p.x, p.z, _target.x, _target.z)
                 : _step == Step.Chop ? ChopDistance(p) : TenderJob.EdgeDistance(_object, p);
-            if (dist > near_)
+            if (dist > standOff)
             {
                 _body.Mover.Toward(ai, _target);
                 if (_body.Mover.GaveUp) { Cancel("stuck"); return false; }
@@ -1043,11 +1043,11 @@ namespace MELVINEX.Village.Forestry
             // One Do per pause. If Do returns true it waits another 0.8 seconds and runs again; if
             // false the step ends.
             if (Time.time - _arrivedAt < 0.8f) { return true; } // a short pause before the work
-            bool done = false;
+            bool more = false;
             // An exception counts as a failed step, so one broken action does not stop the loop.
-            try { done = Do(); }
+            try { more = Do(); }
             catch (System.Exception e) { VillagePlugin.Log.LogWarning("[lumberjack] " + _body.VillagerName + ": " + _step + " failed: " + e.Message); }
-            if (done) { _arrivedAt = Time.time; }
+            if (more) { _arrivedAt = Time.time; }
             else { Cancel(""); }
             return true;
         }
@@ -1299,8 +1299,8 @@ namespace MELVINEX.Village.Forestry
                 case Step.Load:
                 {
                     // What he can store goes from his pack into the cart.
-                    var chests = CartInv;
-                    if (chests == null || _cart.InUse()) { return false; }
+                    var cartInv = CartInv;
+                    if (cartInv == null || _cart.InUse()) { return false; }
                     var view = ViewOf(_cart);
                     if (!view.IsOwner()) { view.ClaimOwnership(); return ++_tries < 4; } // a frame, then it is his to do
                     var loaded = new List<string>();
@@ -1308,7 +1308,7 @@ namespace MELVINEX.Village.Forestry
                     foreach (var i in pack.GetAllItems().Where(Storable).ToList())
                     {
                         string name = Stations.PrefabOf(i);
-                        int moved = TenderJob.Move(pack, chests, name, i.m_stack);
+                        int moved = TenderJob.Move(pack, cartInv, name, i.m_stack);
                         if (moved > 0) { loaded.Add(moved + " " + name); }
                         Count(counted, name, moved);
                     }
@@ -1316,27 +1316,27 @@ namespace MELVINEX.Village.Forestry
                     // while unloading, so nothing is counted twice.
                     if (counted.Count > 0) { Learn(counted); }
                     VillagePlugin.Debug(string.Format("[lumberjack] {0}: loaded {1} into the cart ({2} stacks).", _body.VillagerName,
-                        string.Join(", ", loaded.ToArray()), chests.GetAllItems().Count));
+                        string.Join(", ", loaded.ToArray()), cartInv.GetAllItems().Count));
                     return false;
                 }
                 case Step.Unload:
                 {
                     // What the cart holds goes into his pack while it has room, to be stored from there.
-                    var chests = CartInv;
-                    if (chests == null || _cart.InUse()) { return false; }
+                    var cartInv = CartInv;
+                    if (cartInv == null || _cart.InUse()) { return false; }
                     var view = ViewOf(_cart);
                     if (!view.IsOwner()) { view.ClaimOwnership(); return ++_tries < 4; } // a frame, then it is his to do
                     var taken = new List<string>();
-                    foreach (var i in chests.GetAllItems().ToList())
+                    foreach (var i in cartInv.GetAllItems().ToList())
                     {
                         // Stops with one free slot left, the same margin Think uses.
                         if (TenderJob.FreeSlots(pack) <= 1) { break; } // his pack is full
                         string name = Stations.PrefabOf(i);
-                        int moved = TenderJob.Move(chests, pack, name, i.m_stack);
+                        int moved = TenderJob.Move(cartInv, pack, name, i.m_stack);
                         if (moved > 0) { taken.Add(moved + " " + name); }
                     }
                     VillagePlugin.Debug(string.Format("[lumberjack] {0}: took {1} off the cart ({2} stacks left).", _body.VillagerName,
-                        string.Join(", ", taken.ToArray()), chests.GetAllItems().Count));
+                        string.Join(", ", taken.ToArray()), cartInv.GetAllItems().Count));
                     return false;
                 }
                 case Step.Take:
@@ -1365,8 +1365,8 @@ namespace MELVINEX.Village.Forestry
                     // The sapling belongs to whoever built the village banner.
                     var piece = go.GetComponent<Piece>();
                     // A missing banner or creator leaves the sapling's creator as spawned.
-                    long zoneCreator = v != null ? v.GetComponent<Piece>()?.GetCreator() ?? 0 : 0;
-                    if (piece != null && zoneCreator != 0) { piece.SetCreator(zoneCreator, default(Splatform.PlatformUserID)); }
+                    long bannerCreator = v != null ? v.GetComponent<Piece>()?.GetCreator() ?? 0 : 0;
+                    if (piece != null && bannerCreator != 0) { piece.SetCreator(bannerCreator, default(Splatform.PlatformUserID)); }
                     TenderJob.RemoveExact(pack, kind.Seed, 1);
                     if (cultivator.m_shared.m_useDurability)
                     {
