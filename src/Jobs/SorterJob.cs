@@ -869,14 +869,14 @@ namespace MELVINEX.Village.Jobs
             if (DamagedLists.TryGetValue(v.Id, out c) && Time.time >= c.Key && Time.time - c.Key < DamagedEvery)
                 return c.Value;
             var since = Perf.Now;
-            var outHere = new List<WearNTear>();
+            var damaged = new List<WearNTear>();
             // A piece is only listed if the station it needs stands in the village.
             var stations = SceneCache.All<CraftingStation>(5f);
             foreach (var w in SceneCache.All<WearNTear>(5f))
             {
                 if (w == null) continue;
-                var zone = w.transform.position;
-                if (VillageRules.DistanceXZ(zone.x, zone.z, v.Position.x, v.Position.z) > v.Radius) continue;
+                var at = w.transform.position;
+                if (VillageRules.DistanceXZ(at.x, at.z, v.Position.x, v.Position.z) > v.Radius) continue;
                 if (!NeedsRepair(w)) continue;
                 if (w.GetComponentInParent<Ship>() != null
                     || w.GetComponentInParent<Vagon>() != null) continue;
@@ -886,11 +886,11 @@ namespace MELVINEX.Village.Jobs
                 if (need != null && !stations.Any(s => s != null && s.m_name == need.m_name
                     && VillageRules.DistanceXZ(s.transform.position.x, s.transform.position.z,
                         v.Position.x, v.Position.z) <= v.Radius)) continue;
-                outHere.Add(w);
+                damaged.Add(w);
             }
-            DamagedLists[v.Id] = new KeyValuePair<float, List<WearNTear>>(Time.time, outHere);
+            DamagedLists[v.Id] = new KeyValuePair<float, List<WearNTear>>(Time.time, damaged);
             Perf.Add("scan/damaged", since);
-            return outHere;
+            return damaged;
         }
 
         private bool TryRepairPiece(VillageBanner v, Vector3 me)

@@ -138,10 +138,10 @@ namespace MELVINEX.Village.Jobs
             _output = outs[((at + step) % outs.Count + outs.Count) % outs.Count];
 
             // Show what this machine has on the books.
-            StationOrder have = Stations.Orders(Current).FirstOrDefault(o => o.Output == _output);
+            StationOrder existing = Stations.Orders(Current).FirstOrDefault(o => o.Output == _output);
             // Loading an existing order's mode and count makes the form edit that order; an output
             // with no order keeps the last values typed.
-            if (have != null) { _mode = have.Mode; _n = have.Target; }
+            if (existing != null) { _mode = existing.Mode; _n = existing.Target; }
             Refresh();
         }
 
@@ -226,11 +226,11 @@ namespace MELVINEX.Village.Jobs
             bool editing = orders.Any(o => o.Output == _output);
             Village.Ui.SetText(_add, editing ? "Change" : "Add order");
 
-            string input_ = Stations.InputFor(Current, _output), fuel = Stations.FuelName(Current);
+            string chosenInput = Stations.InputFor(Current, _output), fuel = Stations.FuelName(Current);
             // Without a village no chests can be found, so the stock line is left empty.
             _stock.text = v != null
                 ? "In the village chests " + Stations.CountInChests(chests, _output) + " " + Stations.ItemName(_output)
-                  + ", " + Stations.CountInChests(chests, input_) + " " + Stations.ItemName(input_)
+                  + ", " + Stations.CountInChests(chests, chosenInput) + " " + Stations.ItemName(chosenInput)
                   + (fuel.Length > 0 ? ", " + Stations.CountInChests(chests, fuel) + " " + Stations.ItemName(fuel) : "")
                 : "";
 

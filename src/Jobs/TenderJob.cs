@@ -224,8 +224,8 @@ namespace MELVINEX.Village.Jobs
             // or removed since the last one.
             Stations.Prune();
             Survey(v);
-            List<Smelter> village = Stations.In(v).ToList();
-            List<Smelter> active = village.Where(Stations.HasOrders).ToList();
+            List<Smelter> stations = Stations.In(v).ToList();
+            List<Smelter> active = stations.Where(Stations.HasOrders).ToList();
             // Chests that gave nothing a moment ago are skipped.
             List<Container> chests = _chests.Where(c => !Avoided(c)).ToList();
             bool anyArmory = ChestAccess.AnyArmory(_chests);
@@ -234,7 +234,7 @@ namespace MELVINEX.Village.Jobs
             string stuck = "";
             // Putting away comes before any other work; the first spare item that has a chest
             // begins a store step. A reason is kept only for the first item with nowhere to go.
-            foreach (KeyValuePair<string, int> k in Spare(active, village,
+            foreach (KeyValuePair<string, int> k in Spare(active, stations,
                                                           pack))
             {
                 Container c = BestChestFor(chests, k.Key, me, anyArmory);
@@ -355,7 +355,7 @@ namespace MELVINEX.Village.Jobs
             // what it wants.
             Smelter run = null;
             StationOrder o = null;
-            string short_ = "";
+            string lacking = "";
             List<Smelter> round = near.OrderBy(
                 s => s.GetInstanceID()).ToList();
             for (int r = 0; r < round.Count && run == null; r++)
@@ -389,7 +389,7 @@ namespace MELVINEX.Village.Jobs
                                          && Stations.Count(
                                              c.GetInventory(), orderInput) > 0))
                     {
-                        short_ = Stations.ItemName(orderInput);
+                        lacking = Stations.ItemName(orderInput);
                         continue;
                     }
 
@@ -407,8 +407,8 @@ namespace MELVINEX.Village.Jobs
             {
                 if (stuck.Length == 0)
                 {
-                    Status = short_.Length > 0
-                        ? $"no {short_} in the village chests"
+                    Status = lacking.Length > 0
+                        ? $"no {lacking} in the village chests"
                         : "all orders are on their way";
                 }
 
@@ -422,19 +422,19 @@ namespace MELVINEX.Village.Jobs
             int want = Want(run, o, pack);
             // First() cannot throw here: the order was chosen only when some chest that is not
             // busy and not avoided held its input, and nothing in between changes the chests.
-            Container c2 = chests
+            Container inputChest = chests
                 .Where(c => !Stations.ChestBusy(c)
                             && Stations.Count(c.GetInventory(), input) > 0)
                 .OrderBy(c => (c.transform.position - me).sqrMagnitude)
                 .First();
             _toTake.Clear();
-            int by = Mathf.Min(want, Stations.Count(c2.GetInventory(),
+            int fetch = Mathf.Min(want, Stations.Count(inputChest.GetInventory(),
                                                    input));
-            by = Mathf.Min(by, Mathf.Max(0, FreeSlots(pack))
+            fetch = Mathf.Min(fetch, Mathf.Max(0, FreeSlots(pack))
                                * StackSize(input));
-            if (by > 0)
+            if (fetch > 0)
             {
-                _toTake[input] = by;
+                _toTake[input] = fetch;
             }
 
             if (fuelName.Length > 0)
@@ -442,11 +442,11 @@ namespace MELVINEX.Village.Jobs
                 // Fuel is worked out for the queue plus what is about to be fetched, less the fuel
                 // already in the pack, and comes only from the same chest so one walk serves both.
                 int need = StationOrders.FuelToAdd(
-                               run.m_fuelPerProduct, Stations.Queued(run) + by,
+                               run.m_fuelPerProduct, Stations.Queued(run) + fetch,
                                Stations.Fuel(run), run.m_maxFuel)
                            - Stations.Count(pack, fuelName);
-                Container cf = Stations.Count(c2.GetInventory(), fuelName) > 0
-                    ? c2 : null;
+                Container cf = Stations.Count(inputChest.GetInventory(), fuelName) > 0
+                    ? inputChest : null;
                 if (need > 0 && cf != null)
                 {
                     _toTake[fuelName] = Mathf.Min(need, Stations.Count(
@@ -462,7 +462,7 @@ namespace MELVINEX.Village.Jobs
                 return;
             }
 
-            Begin(Step.Take, run, c2,
+            Begin(Step.Take, run, inputChest,
                   $"fetching {Stations.ItemName(input)} " +
                   $"for the {Stations.Name(run)} " +
                   $"({StationOrderList.Describe(o, Stations.ItemName)})");
@@ -526,7 +526,7 @@ namespace MELVINEX.Village.Jobs
                 new Dictionary<string, int>();
             int free = Mathf.Max(0,
                 s.m_maxOre - Stations.Queued(s));
-            int subbing = 0;
+            int goingIn = 0;
             foreach (StationOrder o in Stations.Orders(s))
             {
                 string input = Stations.InputFor(s, o.Output);
@@ -547,7 +547,7 @@ namespace MELVINEX.Village.Jobs
                     want[input] = (want.TryGetValue(input, out int c)
                         ? c : 0) + n;
                     free -= n;
-                    subbing += n;
+                    goingIn += n;
                 }
             }
 
@@ -559,7 +559,7 @@ namespace MELVINEX.Village.Jobs
                 // give up.
                 int n = Mathf.Min(StationOrders.FuelToAdd(
                                       s.m_fuelPerProduct, Stations.Queued(s)
-                                      + subbing, Stations.Fuel(s),
+                                      + goingIn, Stations.Fuel(s),
                                       s.m_maxFuel),
                                   Movable(pack, fuel));
                 if (n > 0)
@@ -590,7 +590,7 @@ namespace MELVINEX.Village.Jobs
             foreach (Smelter s in stations)
             {
                 int free = Mathf.Max(0, s.m_maxOre - Stations.Queued(s));
-                int subbing = 0;
+                int goingIn = 0;
                 foreach (StationOrder o in Stations.Orders(s))
                 {
                     string input = Stations.InputFor(s, o.Output);
@@ -605,7 +605,7 @@ namespace MELVINEX.Village.Jobs
                         Mathf.Max(0, Deficit(s, o, pack, false, true)),
                         InChests(input) + Stations.Count(pack, input));
                     Add(input, n);
-                    subbing += n;
+                    goingIn += n;
                 }
 
                 // Fuel stays covered for what its station will burn.
@@ -616,7 +616,7 @@ namespace MELVINEX.Village.Jobs
                     // its free room and what the orders would add.
                     Add(fuel, StationOrders.FuelToAdd(
                         s.m_fuelPerProduct, Stations.Queued(s)
-                        + Mathf.Min(free, subbing), Stations.Fuel(s),
+                        + Mathf.Min(free, goingIn), Stations.Fuel(s),
                         s.m_maxFuel));
                 }
             }
@@ -653,11 +653,11 @@ namespace MELVINEX.Village.Jobs
         }
 
         private static int CountStationItems(Inventory pack, string prefab,
-                                             List<Smelter> village)
+                                             List<Smelter> stations)
         {
             return pack.GetAllItems().Where(
                        i => Stations.PrefabOf(i) == prefab
-                            && StationItem(i, village))
+                            && StationItem(i, stations))
                 .Sum(i => i.m_stack);
         }
 
@@ -966,18 +966,18 @@ namespace MELVINEX.Village.Jobs
 
                     // Measure again: another tender may have made these
                     // items wanted since the step began.
-                    VillageBanner vv = VillageBanner.ById(_body.VillageId);
-                    if (vv == null)
+                    VillageBanner village = VillageBanner.ById(_body.VillageId);
+                    if (village == null)
                     {
                         return false;
                     }
 
-                    Survey(vv);
-                    List<Smelter> now = Stations.In(vv).ToList();
+                    Survey(village);
+                    List<Smelter> stations = Stations.In(village).ToList();
                     // Spare is worked out again at the chest with fresh counts, so something that
                     // became wanted since the step began stays in the pack.
                     Dictionary<string, int> spare =
-                        Spare(now.Where(Stations.HasOrders).ToList(), now,
+                        Spare(stations.Where(Stations.HasOrders).ToList(), stations,
                               pack);
                     // This comes after the spare count so that a retry still measures afresh.
                     if (!ChestAccess.Owned(_chest))
@@ -1139,12 +1139,12 @@ namespace MELVINEX.Village.Jobs
             Vector3 surface = b.ClosestPoint(top);
             // For a switch the nearer of its own position and the piece's bounds is used, so
             // reaching either side counts.
-            float lid = go.GetComponent<Switch>()
+            float toSwitch = go.GetComponent<Switch>()
                         ? VillageRules.DistanceXZ(p.x, p.z,
                             go.transform.position.x, go.transform.position.z)
                         : float.MaxValue;
             return Mathf.Min(VillageRules.DistanceXZ(p.x, p.z,
-                                surface.x, surface.z), lid);
+                                surface.x, surface.z), toSwitch);
         }
 
         // A step off a side of a box, XZ, at the thing's height: where
@@ -1312,24 +1312,24 @@ namespace MELVINEX.Village.Jobs
         internal static int RemoveExact(Inventory inv, string prefab, int n,
                                         Func<ItemDrop.ItemData, bool> which = null)
         {
-            int n_ = 0;
+            int removed = 0;
             foreach (ItemDrop.ItemData it in inv.GetAllItems().Where(
                 i => Stations.PrefabOf(i) == prefab
                      && (which == null || which(i))).ToList())
             {
-                if (n_ >= n)
+                if (removed >= n)
                 {
                     break;
                 }
 
-                int take = Mathf.Min(n - n_, it.m_stack);
+                int take = Mathf.Min(n - removed, it.m_stack);
                 if (inv.RemoveItem(it, take))
                 {
-                    n_ += take;
+                    removed += take;
                 }
             }
 
-            return n_;
+            return removed;
         }
 
         // How much of an item fits in an inventory, at most want.
