@@ -401,16 +401,16 @@ namespace MELVINEX.Village.Ranching
                 // Crossing a gate with the keeper: once the keeper is past the outer end, the animal heads for a point
                 // beyond the inner end (or first to the outer end if it is behind and off to the side), until it is well
                 // clear on the other side.
-                if (l.GateIn is Vector3 g2 && l.GateOut is Vector3 g1)
+                if (l.GateIn is Vector3 gateIn && l.GateOut is Vector3 gateOut)
                 {
-                    Vector3 axis = g2 - g1;
+                    Vector3 axis = gateIn - gateOut;
                     axis.y = 0f;
                     float gateLen = axis.magnitude;
                     if (gateLen > 0.05f)
                     {
                         axis /= gateLen;
-                        Vector3 cp = c.transform.position - g1;
-                        Vector3 kp = keeper.transform.position - g1;
+                        Vector3 cp = c.transform.position - gateOut;
+                        Vector3 kp = keeper.transform.position - gateOut;
                         cp.y = 0f;
                         kp.y = 0f;
                         float cAlong = Vector3.Dot(cp, axis);
@@ -425,7 +425,7 @@ namespace MELVINEX.Village.Ranching
                             // An animal more than 0.6 m behind the outer end and more than 0.7 m
                             // off the axis first lines up at the outer end; otherwise it aims 2 m
                             // beyond the inner end.
-                            Vector3 point = (cAlong < -0.6f && across > 0.7f) ? g1 : g2 + axis * 2f;
+                            Vector3 point = (cAlong < -0.6f && across > 0.7f) ? gateOut : gateIn + axis * 2f;
                             if (Vector3.Distance(c.transform.position, point) > 4f) { VillagerStroll.RunToPoint(__instance, point, 0.5f); }
                             else { VillagerStroll.MoveToPoint(__instance, point, 0.5f); }
 
@@ -455,9 +455,9 @@ namespace MELVINEX.Village.Ranching
                 if (!__result || a == null || b == null) { return; }
                 // The Taming lookups only run while the set has entries.
                 if (Taming.Count > 0 && (Taming.Contains(a) || Taming.Contains(b))) { __result = false; return; }
-                bool aKeeper = VillagerBody.Of(a) != null;
-                bool bKeeper = VillagerBody.Of(b) != null;
-                if ((aKeeper && BeingTamed(b)) || (bKeeper && BeingTamed(a))) { __result = false; }
+                bool aVillager = VillagerBody.Of(a) != null;
+                bool bVillager = VillagerBody.Of(b) != null;
+                if ((aVillager && BeingTamed(b)) || (bVillager && BeingTamed(a))) { __result = false; }
             }
         }
     }

@@ -421,22 +421,22 @@ namespace MELVINEX.Village.Ranching
                     var honey = h.m_honeyItem != null ? h.m_honeyItem.name : "Honey";
                     // Loose honey within 3.5 m of a hive, not held by anything, is collected
                     // before a hive is emptied.
-                    var swarm = SceneCache.All<ItemDrop>(1f).FirstOrDefault(d => d != null && d.transform.parent == null && Utils.GetPrefabName(d.gameObject) == honey && !Avoided(d) && !ClaimedByOther(d) && Vector3.Distance(d.transform.position, h.transform.position) < 3.5f);
-                    if (swarm != null) { Begin(Step.Pick, swarm.transform.position, swarm.gameObject, null, "picking up honey"); return; }
+                    var looseHoney = SceneCache.All<ItemDrop>(1f).FirstOrDefault(d => d != null && d.transform.parent == null && Utils.GetPrefabName(d.gameObject) == honey && !Avoided(d) && !ClaimedByOther(d) && Vector3.Distance(d.transform.position, h.transform.position) < 3.5f);
+                    if (looseHoney != null) { Begin(Step.Pick, looseHoney.transform.position, looseHoney.gameObject, null, "picking up honey"); return; }
                 }
                 var hive = hives.Where(h => !Avoided(h) && !ClaimedByOther(h) && PastureRules.HiveReady(Honey(h), h.m_maxHoney)).OrderBy(h => (h.transform.position - me).sqrMagnitude).FirstOrDefault();
                 if (hive != null) { Begin(Step.Hive, TenderJob.ApproachPoint(hive.gameObject, me), hive.gameObject, null, $"taking honey from a beehive ({Honey(hive)})"); return; }
             }
 
             // 3) Stow what we are carrying; food just taken for a pasture is kept a while.
-            var toArmoury = ChestAccess.AnyArmory(chests);
+            var anyArmory = ChestAccess.AnyArmory(chests);
             foreach (var kv in _carry)
             {
                 // Pasture food taken less than StepTimeout ago stays carried so the next scan can
                 // feed it.
                 if (pastures.Any(p => p.Kind.Foods.Contains(kv.Key)) && Time.time - _fetchedAt < StepTimeout) continue;
-                var chest = TenderJob.BestChestFor(chests.Where(x => !Avoided(x)).ToList(), kv.Key, me, toArmoury);
-                if (chest == null) { problems.Add(TenderJob.NoRoomFor(chests, kv.Key, toArmoury)); continue; }
+                var chest = TenderJob.BestChestFor(chests.Where(x => !Avoided(x)).ToList(), kv.Key, me, anyArmory);
+                if (chest == null) { problems.Add(TenderJob.NoRoomFor(chests, kv.Key, anyArmory)); continue; }
                 _chest = chest; _item = kv.Key;
                 Begin(Step.Store, TenderJob.ApproachPoint(chest.gameObject, me), chest.gameObject, null, $"storing {Stations.ItemName(kv.Key)}");
                 return;
@@ -703,10 +703,10 @@ namespace MELVINEX.Village.Ranching
                         _tries++;
                         return true;
                     }
-                    var tame = !ward.IsTamed();
+                    var wasWild = !ward.IsTamed();
                     AnimalLead.ReleaseInPen(ward);
                     Fetches.Delivered(IdOf(ward), Now);
-                    if (tame) AnimalLead.Taming.Add(ward);
+                    if (wasWild) AnimalLead.Taming.Add(ward);
                     // Only a fresh fetch, not a stray brought back, counts against a fetch asked
                     // for.
                     if (!_escaped && Pasture.FetchAsked > 0) Pasture.RequestFetch(-1);
@@ -715,7 +715,7 @@ namespace MELVINEX.Village.Ranching
                     MELVINEX.Village.Village.VillageNet.NoticeSmall(_escaped
                         ? _body.VillagerName + " brought a " + came + " back into the pasture."
                         : _body.VillagerName + " brought a wild " + came + " into the pasture. Taming it" + (clock > 0f ? $" (about {Mathf.CeilToInt(clock / TamingSpeed(_body.SkillLevel("Ranching")) / 60f)} min, fed)" : "") + ".", Pasture.Position);
-                    VillagePlugin.Log.LogInfo($"[keeper] {_body.VillagerName}: the {came} is in the pasture ({(tame ? "taming" : "back")}).");
+                    VillagePlugin.Log.LogInfo($"[keeper] {_body.VillagerName}: the {came} is in the pasture ({(wasWild ? "taming" : "back")}).");
                     _object = null; _nextScan = 0f;
                     return false;
                 case Step.Store:
