@@ -230,14 +230,14 @@ internal static class ExpeditionHome
         trips.Add(t);
         SaveTrips(b, trips);
 
-        var nm = Expeditions.JoinNames(team.Select(v => v.Name).ToList());
+        var teamNames = Expeditions.JoinNames(team.Select(v => v.Name).ToList());
         var days = (t.Until - now) / VillageHome.DayLength;
         VillagePlugin.Debug($"{b.VillageName}: expedition {t.Id} to {target.Name} ({length}), " +
-            $"team {nm}, gear {gear2:0.0}, food {food2:P0}, back at {t.Until:0}.");
-        VillageNet.Notice($"{nm} set off for the {target.Name}"
+            $"team {teamNames}, gear {gear2:0.0}, food {food2:P0}, back at {t.Until:0}.");
+        VillageNet.Notice($"{teamNames} set off for the {target.Name}"
             + (boatName.Length > 0 ? " in the " + boatName : "")
             + ". Back in " + Expeditions.AboutDays(days) + ".", b.Position);
-        VillageSaga.Add(b, "expedition", $"{nm} set off for the {target.Name}"
+        VillageSaga.Add(b, "expedition", $"{teamNames} set off for the {target.Name}"
             + (boatName.Length > 0 ? " in the " + boatName : "") + ".");
     }
 
@@ -287,9 +287,9 @@ internal static class ExpeditionHome
                         // encoded back either way.
                         if (SkillRules.Raise(skills, kv.Key, kv.Value))
                         {
-                            var now2 = SkillRules.Level(skills, kv.Key);
-                            better.Add($"{SkillLabel(kv.Key)} {was:0} -> {now2:0}");
-                            VillagePlugin.Log.LogInfo($"[skill] {v.Name}: {kv.Key} {now2:0} (expedition).");
+                            var after = SkillRules.Level(skills, kv.Key);
+                            better.Add($"{SkillLabel(kv.Key)} {was:0} -> {after:0}");
+                            VillagePlugin.Log.LogInfo($"[skill] {v.Name}: {kv.Key} {after:0} (expedition).");
                         }
                     }
                     v.Skills = SkillRules.Encode(skills);
@@ -540,11 +540,11 @@ internal static class ExpeditionHome
             Role = v.Role, Skills = v.Skills, Pack = v.Pack, MaxHealth = v.MaxHealth
         }).ToList();
         var loot = new Dictionary<string, List<int>>();
-        var tool = new Dictionary<string, GatherTool>();
+        var toolOf = new Dictionary<string, GatherTool>();
         // When a prefab is listed more than once, the first entry's tool is the one used for its
         // label.
         foreach (var e in biome.Loot.Concat(biome.Rare))
-            if (!tool.ContainsKey(e.Prefab)) tool[e.Prefab] = e.Tool;
+            if (!toolOf.ContainsKey(e.Prefab)) toolOf[e.Prefab] = e.Tool;
 
         int good = 0, hurt = 0;
         // Gathering skill changes what the board promises, so the preview reads the
@@ -554,11 +554,11 @@ internal static class ExpeditionHome
         foreach (var v in team)
         {
             var skills = SkillRules.Decode(v.Skills);
-            foreach (GatherTool tool2 in Enum.GetValues(typeof(GatherTool)))
+            foreach (GatherTool tool in Enum.GetValues(typeof(GatherTool)))
             {
-                var skill = tool2 == GatherTool.Hunt
-                    ? hunt[v.Id] : Expeditions.SkillOf(tool2);
-                skillLv[v.Id + "|" + (int)tool2] = skill == null ? 0 : SkillRules.Level(skills, skill);
+                var skill = tool == GatherTool.Hunt
+                    ? hunt[v.Id] : Expeditions.SkillOf(tool);
+                skillLv[v.Id + "|" + (int)tool] = skill == null ? 0 : SkillRules.Level(skills, skill);
             }
         }
         // Bait is worked out once.
@@ -572,7 +572,7 @@ internal static class ExpeditionHome
             var r = Expeditions.Resolve(t, sim, false, null,
                 (v, en) => ExpeditionGear.CanGather(kits[v.Id], en),
                 v => bait[v.Id],
-                (v, tool2) => skillLv.TryGetValue(v.Id + "|" + (int)tool2, out var lv) ? lv : 0,
+                (v, tool) => skillLv.TryGetValue(v.Id + "|" + (int)tool, out var lv) ? lv : 0,
                 v => hunt[v.Id]);
             if (r.Outcome is ExpeditionOutcome.Great or ExpeditionOutcome.Good) good++;
             // A run counts as hurt when anyone is hurt or falls, so Hurt is the share of runs in
@@ -604,7 +604,7 @@ internal static class ExpeditionHome
             // list.
             var low = s[(int)(s.Count * 0.1)];
             var high = s[Math.Min(s.Count - 1, (int)(s.Count * 0.9))];
-            tool.TryGetValue(kv.Key, out var how);
+            toolOf.TryGetValue(kv.Key, out var how);
             f.Loot.Add(new LootRange { Prefab = kv.Key, Name = ItemName(kv.Key),
                 Source = how switch { GatherTool.Hunt => "hunting", GatherTool.Rod => "fishing",
                     GatherTool.Axe => "felling", GatherTool.Pickaxe => "mining", _ => "picking" },

@@ -227,16 +227,16 @@ namespace MELVINEX.Village.Expeditions
 
             // Everyone alive is listed, including those away, so the player sees why they cannot
             // be picked. Past eight, nobody is shown.
-            var home = people.Where(p => p.IsAlive).Take(MaxShown).ToList();
+            var living = people.Where(p => p.IsAlive).Take(MaxShown).ToList();
             for (int i = 0; i < MaxShown; i++)
             {
-                if (i >= home.Count)
+                if (i >= living.Count)
                 {
                     _memberIds[i] = null;
                     _memberButtons[i].SetActive(false);
                     continue;
                 }
-                var p = home[i];
+                var p = living[i];
                 _memberButtons[i].SetActive(true);
                 bool available = p.State == VillagerState.Home && p.Following == 0;
                 // A null id marks the slot as not pickable for Toggle.
@@ -314,8 +314,8 @@ namespace MELVINEX.Village.Expeditions
             var biome = Core.Expeditions.Biomes[_biomeIndex];
             // The state is checked again at send time because a picked villager may have left
             // since the last refresh.
-            var ids = VillageHome.Load(banner).Where(p => _picked.Contains(p.Id) && p.State == VillagerState.Home && p.Following == 0).ToList();
-            if (ids.Count == 0) { player.Message(MessageHud.MessageType.Center, "Pick who goes first."); return; }
+            var team = VillageHome.Load(banner).Where(p => _picked.Contains(p.Id) && p.State == VillagerState.Home && p.Following == 0).ToList();
+            if (team.Count == 0) { player.Message(MessageHud.MessageType.Center, "Pick who goes first."); return; }
             // The unlock is checked here as well as in the display, so a send made while the panel
             // was stale is still refused.
             if (!ExpeditionHome.Unlocked(biome))
@@ -323,8 +323,8 @@ namespace MELVINEX.Village.Expeditions
                 player.Message(MessageHud.MessageType.Center, "The " + biome.Name + " is too dangerous until " + ExpeditionHome.BossFor(biome) + " is defeated.");
                 return;
             }
-            ExpeditionHome.RequestStart(banner, Current.Key, biome.Key, _len, ids.Select(p => p.Id).ToList());
-            player.Message(MessageHud.MessageType.Center, Core.Expeditions.JoinNames(ids.Select(p => p.Name).ToList()) + " set off for the " + biome.Name + ".");
+            ExpeditionHome.RequestStart(banner, Current.Key, biome.Key, _len, team.Select(p => p.Id).ToList());
+            player.Message(MessageHud.MessageType.Center, Core.Expeditions.JoinNames(team.Select(p => p.Name).ToList()) + " set off for the " + biome.Name + ".");
             _picked.Clear();
             // Waits half a second before the next refresh, so the started trip can appear in the
             // lists.
