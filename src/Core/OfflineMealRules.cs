@@ -95,8 +95,8 @@ namespace MELVINEX.Village.Core
         /// <summary>
         /// Fractions of a day. Midday is used only by gluttons.
         /// </summary>
-        static readonly double[] WindowFrom = { 0.25, 0.47, 0.6 };
-        static readonly double[] WindowTo = { 0.45, 0.57, 0.75 };
+        static readonly double[] WindowFrom = { FoodRules.MorningFrom, FoodRules.MiddayFrom, FoodRules.EveningFrom };
+        static readonly double[] WindowTo = { FoodRules.MorningTo, FoodRules.MiddayTo, FoodRules.EveningTo };
 
         // Why someone does not eat from the pantry, or empty if they do.
         public static string Eats(VillagerState state, long following)
@@ -150,9 +150,9 @@ namespace MELVINEX.Village.Core
         /// Gluttons get hungry after 0.7 of a day and may eat again after 0.1 of a day, instead of
         /// 1 and 0.25.
         /// </summary>
-        public static double HungerSpan(bool glutton, double dayLength) => Day(dayLength) * (glutton ? 0.7 : 1);
+        public static double HungerSpan(bool glutton, double dayLength) => Day(dayLength) * (glutton ? FoodRules.GluttonHungry : 1);
 
-        public static double MinGap(bool glutton, double dayLength) => Day(dayLength) * (glutton ? 0.1 : 0.25);
+        public static double MinGap(bool glutton, double dayLength) => Day(dayLength) * (glutton ? FoodRules.GluttonMinMealGap : FoodRules.MinMealGap);
 
         // The meals one villager would have sat down to between from and to:
         // the next meal window after the gap since the last meal, or sooner

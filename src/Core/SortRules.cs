@@ -266,7 +266,7 @@ namespace MELVINEX.Village.Core
                     if (d > tidiers[t].Reach * tidiers[t].Reach) continue;
                     // A carrier must be within CarrierNear, 15 m, of a pile that is mostly one
                     // named item and carry that item.
-                    bool carrier = piles[p].Mostly && piles[p].Main.Length > 0 && d <= 15f * 15f
+                    bool carrier = piles[p].Mostly && piles[p].Main.Length > 0 && d <= CarrierNear * CarrierNear
                                    && tidiers[t].Carries(piles[p].Main);
                     edges.Add(Tuple.Create(carrier ? 0 : 1, d, t, p));
                 }
