@@ -360,7 +360,7 @@ internal class MealTask
         if (me == null || !me.IsValid()) return false;
         // The reply arrives through Served. Until AnswerWait runs out, Think and ThinkInBed ask no
         // one else, so one meal is not requested twice.
-        p.RequestTake(me.GetZDO().m_uid, _body.VillagerId, _body.IsSoldier ? pantryKindSoldier : 0);
+        p.RequestTake(me.GetZDO().m_uid, _body.VillagerId, _body.IsSoldier ? Pantry.TakeSoldier : 0);
         _awaitUntil = Time.time + AnswerWait;
         _nextTry = Time.time + RetryAfter;
         // A request that went out counts as reaching the pantry, so the unreachable count starts
@@ -371,9 +371,6 @@ internal class MealTask
         return false;
     }
 
-    /// <summary>Mode bits of a meal request and its answer: packing for the trip, a soldier's second
-    /// meal, and a catch-up report from a spell nobody was near.</summary>
-    const int pantryKindTrip = 1, pantryKindSoldier = 2, pantryKindCaughtUp = 8;
     /// <summary>The catch-up answer: the time of the last meal, then why the villager went without.</summary>
     public static string CaughtUpArg(double at, string why) => ((long)Math.Max(0, at)).ToString(CultureInfo.InvariantCulture) + ";" + why;
     static void ReadCaughtUpArg(string arg, out double at, out string why)
@@ -393,12 +390,12 @@ internal class MealTask
         if (_body.Zdo == null) return;
         // A catch-up report carries its time and reason packed into why as "time;reason". It skips
         // the request bookkeeping below, because it answers no request.
-        if ((mode & pantryKindCaughtUp) != 0) { ReadCaughtUpArg(why, out var at, out var w); CaughtUp(at, foods, w); return; }
+        if ((mode & Pantry.TakeCaughtUp) != 0) { ReadCaughtUpArg(why, out var at, out var w); CaughtUp(at, foods, w); return; }
         _awaitUntil = 0;
         // Names the game does not know are dropped, so a malformed list gives no meal rather than
         // an exception.
         var list = (foods ?? "").Split(',').Where(x => x.Length > 0 && Foods.DataOf(x) != null).ToList();
-        if ((mode & pantryKindTrip) != 0)
+        if ((mode & Pantry.TakePack) != 0)
         {
             // Packing for the trip: whatever the chest gave goes into his pack. An answer with
             // nothing in it only counts as 'tried' when the pantry was not busy.
@@ -527,7 +524,7 @@ internal class MealTask
                 // well, because its reply would pack a second load.
                 if (kept > 0 || me == null || !me.IsValid()) continue;
                 // The chest's owner packs the meals and sends them back.
-                pantry.RequestTake(me.GetZDO().m_uid, _body.VillagerId, pantryKindTrip | (_body.IsSoldier ? pantryKindSoldier : 0));
+                pantry.RequestTake(me.GetZDO().m_uid, _body.VillagerId, Pantry.TakePack | (_body.IsSoldier ? Pantry.TakeSoldier : 0));
                 _awaitUntil = Time.time + AnswerWait;
                 return;
             }

@@ -65,7 +65,7 @@ namespace MELVINEX.Village.Food
             {
                 VillagerBody body = BodyOf(b, v);
                 double meal = v.LastMeal;
-                if (body != null) meal = Math.Max(meal, body.Zdo.GetLong("txcv_meal", 0L));
+                if (body != null) meal = Math.Max(meal, body.Zdo.GetLong(MealTask.KeyMeal, 0L));
                 double saw = -1;
                 double sv;
                 if (noted != null && noted.TryGetValue(v.Id, out sv)) saw = sv;
@@ -127,7 +127,7 @@ namespace MELVINEX.Village.Food
                 if (mv.IsOwner())
                     body.Meal?.CaughtUp(o.LastMeal, foods, why);
                 else
-                    mv.InvokeRPC("TXCV_Served", Pantry.TakeCaughtUp,
+                    mv.InvokeRPC(Pantry.RpcServed, Pantry.TakeCaughtUp,
                         foods, MealTask.CaughtUpArg(o.LastMeal, why));
             }
             VillagePlugin.Log.LogInfo("[meal] " + OfflineMealRules.Summary(plan, Stations.ItemName));
