@@ -133,7 +133,7 @@ namespace MELVINEX.Village.Fishing
                 foreach (string b in bait)   // the nearest spot with fish that take one of her baits
                 {
                     // Fish are counted within 18 m of the float point, not of where she stands.
-                    int n = FishNear(spot.Value, 18f).Count(f => BaitChance(f, b) > 0f);
+                    int n = FishNear(spot.Value, Core.FishRules.Reach).Count(f => BaitChance(f, b) > 0f);
                     if (n == 0) continue;
                     _bait = b;
                     _water = spot.Value;
@@ -374,7 +374,7 @@ namespace MELVINEX.Village.Fishing
             float bestDist = float.MaxValue;
             foreach (KeyValuePair<UnityEngine.Vector3, UnityEngine.Vector3> spot in spots)
             {
-                var here = FishNear(spot.Value, 18f);
+                var here = FishNear(spot.Value, Core.FishRules.Reach);
                 if (here.Count == 0) continue;
                 // bait already in her pack beats bait in the chests; then more fish that take it, then the nearer spot
                 foreach (string bait in packBait.Concat(chestBait).Distinct())
@@ -398,7 +398,7 @@ namespace MELVINEX.Village.Fishing
             }
             if (bestBait == null)
             {
-                bool anyFish = spots.Any(s => FishNear(s.Value, 18f).Count > 0);
+                bool anyFish = spots.Any(s => FishNear(s.Value, Core.FishRules.Reach).Count > 0);
                 Status = !anyFish ? "no fish near the shore right now" : (packBait.Count + chestBait.Count == 0 ? "I need bait (pack or village chests)" : "the fish here don't take the bait we have");
                 return;
             }
@@ -497,16 +497,16 @@ namespace MELVINEX.Village.Fishing
             // more rod wear.
             if (_castAt < 0f || UnityEngine.Time.time - _castAt > StepTimeout)
             {
-                var near = FishNear(_water, 18f).Where(f => BaitChance(f, _bait) > 0f).ToList();
+                var near = FishNear(_water, Core.FishRules.Reach).Where(f => BaitChance(f, _bait) > 0f).ToList();
                 if (near.Count == 0 || Stations.Count(pack, _bait) < 1)
                 {
                     // No fish here for what she has: a spot without a bite for two minutes is given up on.
-                    if (UnityEngine.Time.time - _lastBite > 120f) _avoid[Key(_target)] = UnityEngine.Time.time;
+                    if (UnityEngine.Time.time - _lastBite > Core.FishRules.GiveUpSpotAfter) _avoid[Key(_target)] = UnityEngine.Time.time;
                     Cancel();
                     return false;
                 }
                 // Fish near but no bite for 120 s: the spot is given up on for 180 s.
-                if (UnityEngine.Time.time - _lastBite > 120f)
+                if (UnityEngine.Time.time - _lastBite > Core.FishRules.GiveUpSpotAfter)
                 {
                     _avoid[Key(_target)] = UnityEngine.Time.time;
                     Status = "nothing bites here";
@@ -552,10 +552,10 @@ namespace MELVINEX.Village.Fishing
             }
             if (UnityEngine.Time.time < _nextCheck) return true;
             // Between checks she waits 2.5 s, with one chance to bite per check.
-            _nextCheck = UnityEngine.Time.time + 2.5f;
+            _nextCheck = UnityEngine.Time.time + Core.FishRules.CheckEvery;
 
             // The nearest fish that takes the bait may bite.
-            Fish here = FishNear(_water, 18f).Where(f => BaitChance(f, _bait) > 0f)
+            Fish here = FishNear(_water, Core.FishRules.Reach).Where(f => BaitChance(f, _bait) > 0f)
                                              .OrderBy(f => (f.transform.position - _water).sqrMagnitude).FirstOrDefault();
             if (here == null) return true;
             float chance = MELVINEX.Village.Core.FishRules.Bite(BaitChance(here, _bait), skill);
