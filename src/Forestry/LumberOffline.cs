@@ -185,7 +185,7 @@ namespace MELVINEX.Village.Forestry
                 bool live = body != null && body.Pack != null && body.Pack.GetInventory() != null;
                 // The rates saved on the live body win when they are non-empty. Otherwise the copy
                 // in the villager record is used.
-                string learnt = live && body.Zdo.GetString("txcv_lumber", "").Length > 0 ? body.Zdo.GetString("txcv_lumber", "") : v.Lumber;
+                string learnt = live && body.Zdo.GetString(LumberjackJob.KeyLearn, "").Length > 0 ? body.Zdo.GetString(LumberjackJob.KeyLearn, "") : v.Lumber;
                 // A live body's pack is changed in place. Otherwise the saved pack is loaded, and
                 // it has to be saved back into v.Pack after the axe wears.
                 Inventory pack = live ? body.Pack.GetInventory() : VillagerPack.Load(v.Pack);
