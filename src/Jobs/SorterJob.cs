@@ -557,7 +557,7 @@ namespace MELVINEX.Village.Jobs
             // Drops within 3 m of each other go into one pile. The pile indices line up with the
             // placed list, and the highest index plus one gives the pile count.
             var piles = SortRules.Piles(placed.Select(x => x.Drop.transform.position.x).ToList(),
-                placed.Select(x => x.Drop.transform.position.z).ToList(), 3f);
+                placed.Select(x => x.Drop.transform.position.z).ToList(), SortRules.PileLink);
             t.Piles = 0;
             for (int i = 0; i < placed.Count; i++)
             {
@@ -934,7 +934,7 @@ namespace MELVINEX.Village.Jobs
             // Older than the longest hold a claim is measured against, so an
             // entry never outlives the job it stands for.
             StaticSweep.DropWhere(Claims, (k, c) => c.Key == null || Time.time < c.Value
-                || Time.time - c.Value > 95d);
+                || Time.time - c.Value > SortRules.ClaimFor);
             // A dead body's registration, or an id a relog left behind.
             StaticSweep.DropWhere(Here, (id, b) => b == null);
         }
@@ -947,15 +947,15 @@ namespace MELVINEX.Village.Jobs
         private static readonly Dictionary<string, VillageTidy> Tidies
             = new Dictionary<string, VillageTidy>();
 
-        private static readonly int HashFor = "txcv_for".GetStableHashCode();
-        private static readonly int HashForAt = "txcv_forat".GetStableHashCode();
+        private static readonly int HashFor = KeyFor.GetStableHashCode();
+        private static readonly int HashForAt = KeyForAt.GetStableHashCode();
 
         // A drop being picked up, or a chest being emptied, is marked on the
         // object itself, so villagers on other machines leave it alone too.
-        private static readonly int HashPick = "txcv_pick".GetStableHashCode();
-        private static readonly int HashPickAt = "txcv_pickat".GetStableHashCode();
-        private static readonly int HashMove = "txcv_move".GetStableHashCode();
-        private static readonly int HashMoveAt = "txcv_moveat".GetStableHashCode();
+        private static readonly int HashPick = KeyPick.GetStableHashCode();
+        private static readonly int HashPickAt = KeyPickAt.GetStableHashCode();
+        private static readonly int HashMove = KeyMove.GetStableHashCode();
+        private static readonly int HashMoveAt = KeyMoveAt.GetStableHashCode();
 
         private string _id = "";
 

@@ -486,7 +486,7 @@ namespace MELVINEX.Village.Jobs
             // waiting in it or carried by any tender counts toward the target as well.
             if (o.Mode == OrderMode.Keep)
             {
-                int done = Stations.Spilled(s, 2.5f)
+                int done = Stations.Spilled(s, OutputRadius)
                            .Where(d => Utils.GetPrefabName(d.gameObject)
                                        == o.Output)
                            .Sum(d => d.m_itemData.m_stack)
