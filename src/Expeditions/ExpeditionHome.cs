@@ -138,8 +138,8 @@ internal static class ExpeditionHome
             problem = "the " + target.Name + " is too dangerous until " + BossFor(target) + " is defeated";
         // The checks run in a fixed order and only the first problem found is reported; target is
         // known to be non-null here because the checks above would have set a problem otherwise.
-        if (problem == null && (team.Count == 0 || team.Count > (target.Sea ? 6 : 4)))
-            problem = $"a team needs 1 to {(target.Sea ? 6 : 4)} villagers";
+        if (problem == null && (team.Count == 0 || team.Count > (target.Sea ? Expeditions.MaxBoatTeam : Expeditions.MaxTeam)))
+            problem = $"a team needs 1 to {(target.Sea ? Expeditions.MaxBoatTeam : Expeditions.MaxTeam)} villagers";
         if (problem == null && team.Any(v => v == null || v.State != VillagerState.Home || v.Following != 0))
             problem = "someone in the team is not at home";
         if (problem == null && team.Any(v => FamilyRules.IsPregnant(v)

@@ -112,7 +112,7 @@ namespace MELVINEX.Village.Expeditions
             _length = Label(t, "", 40, 215, 230, 30, 18, Orange, TextAnchor.MiddleCenter);
             Button(t, "Length >", 190, 215, 44, () => { _len = (ExpeditionLength)(((int)_len + 1) % 3); Refresh(); }, ">");
 
-            _teamTitle = Label(t, "Team (up to " + 4 + "; only villagers at home)",
+            _teamTitle = Label(t, "Team (up to " + Core.Expeditions.MaxTeam + "; only villagers at home)",
                 0, 175, 560, 26, 17, Orange, TextAnchor.MiddleLeft);
             // Two columns of four. Even slots go left at x -140 and odd slots right at x 140. Row
             // i/2 drops 42 from y 135, so slot 7 sits at y 9.
@@ -162,7 +162,7 @@ namespace MELVINEX.Village.Expeditions
             // Land trips cap at four. Sea trips take the first boat's capacity, and no boat means
             // a limit of 0, so nobody can be picked.
             if (!Core.Expeditions.Biomes[_biomeIndex].Sea)
-                return 4;
+                return Core.Expeditions.MaxTeam;
             var boats = Current != null ? ExpeditionGear.Boats(Current.Village) : null;
             return boats != null && boats.Count != 0 ? boats[0].Value : 0;
         }
@@ -214,7 +214,7 @@ namespace MELVINEX.Village.Expeditions
 
             _teamTitle.text = biome.Sea
                 ? (limit == 0 ? "Team (no boat at the village)" : "Team (the boat takes " + limit + "; only villagers at home)")
-                : "Team (up to " + 4 + "; only villagers at home)";
+                : "Team (up to " + Core.Expeditions.MaxTeam + "; only villagers at home)";
             // A smaller boat moved someone out. Do not leave them on the list to be quietly included.
             while (_picked.Count > limit && _picked.Count > 0)
                 _picked.Remove(_picked.Last());
