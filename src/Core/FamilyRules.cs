@@ -158,7 +158,6 @@ namespace MELVINEX.Village.Core
             // Everything about the child comes from the seed, so the same seed and parents give
             // the same child.
             Random r = new Random(seed);
-            int hairLen = hairCount;
             VillagerRecord c = new VillagerRecord { Female = r.Next(2) == 0 };
             string[] names = c.Female ? VillagerGen.FemaleNames : VillagerGen.MaleNames;
             int nameStart = r.Next(names.Length);
@@ -184,7 +183,7 @@ namespace MELVINEX.Village.Core
             // A hair index of 0 from the chosen parent means a random one from 1 to hairCount, or
             // 0 if there are none.
             c.HairIndex = hairParent.HairIndex > 0 ? hairParent.HairIndex
-                : hairLen > 0 ? 1 + r.Next(hairLen) : 0;
+                : hairCount > 0 ? 1 + r.Next(hairCount) : 0;
             c.HairColorIndex = colourParent.HairColorIndex;
             // The skin tone is the parents' mean moved by at most 0.05 either way, kept within 0
             // to 1.
