@@ -1173,10 +1173,9 @@ namespace MELVINEX.Village.Forestry
 
             var target = _object.GetComponent<IDestructible>() ?? _object.GetComponentInParent<IDestructible>();
             if (target == null) { Cancel("not a tree"); return; }
-            var ray = me.transform;
 
             // The hit lands on the closest point of its collider, about chest high.
-            var at = ray.position;
+            var at = me.transform.position;
             var col = _object.GetComponentInChildren<Collider>();
             var point = col != null ? col.ClosestPoint(at + Vector3.up * 1f) : _object.transform.position;
             if (_isTree)
