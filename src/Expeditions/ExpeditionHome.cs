@@ -203,8 +203,6 @@ internal static class ExpeditionHome
         // team.Count is at least 1 here, since the size check refused an empty team.
         t.GearTier = g / team.Count;
         t.FoodRatio = f / team.Count;
-        var gear2 = t.GearTier;
-        var food2 = t.FoodRatio;
 
         // The boat, once the party has been fed: its name for the notice, and its gear
         // held until it is back.
@@ -233,7 +231,7 @@ internal static class ExpeditionHome
         var teamNames = Expeditions.JoinNames(team.Select(v => v.Name).ToList());
         var days = (t.Until - now) / VillageHome.DayLength;
         VillagePlugin.Debug($"{b.VillageName}: expedition {t.Id} to {target.Name} ({length}), " +
-            $"team {teamNames}, gear {gear2:0.0}, food {food2:P0}, back at {t.Until:0}.");
+            $"team {teamNames}, gear {t.GearTier:0.0}, food {t.FoodRatio:P0}, back at {t.Until:0}.");
         VillageNet.Notice($"{teamNames} set off for the {target.Name}"
             + (boatName.Length > 0 ? " in the " + boatName : "")
             + ". Back in " + Expeditions.AboutDays(days) + ".", b.Position);
