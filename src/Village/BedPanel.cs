@@ -174,7 +174,7 @@ namespace MELVINEX.Village.Village
             VillagerRecord v = candidates[_index];
             _who!.text = v.Name;
 
-            IReadOnlyList<VillagerRecord> village = VillageHome.Peek(_village);
+            IReadOnlyList<VillagerRecord> villagers = VillageHome.Peek(_village);
             string where = v.BedId == _bedId
                 ? "Sleeps here."
                 : v.BedId.Length == 0
@@ -184,7 +184,7 @@ namespace MELVINEX.Village.Village
                         : "Has a bed.";
 
             VillagerRecord? spouse = v.PartnerState == SocialRules.StateMarried
-                ? village.FirstOrDefault(x => x.Id == v.Partner && x.IsAlive) : null;
+                ? villagers.FirstOrDefault(x => x.Id == v.Partner && x.IsAlive) : null;
             string who = (v.Female ? "A woman" : "A man")
                          + (spouse != null ? $", married to {spouse.Name.Split(' ')[0]} (comes along if there is a free bed in this room)" : "")
                          + ".";

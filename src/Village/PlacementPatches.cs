@@ -42,11 +42,11 @@ namespace MELVINEX.Village.Village
                         spot.x, spot.z, other.Position.x, other.Position.z);
                     // The room needed is the standing banner's radius plus the configured village
                     // radius.
-                    float half = other.Radius + VillageConfig.VillageRadius.Value;
-                    if (dist < half)
+                    float room = other.Radius + VillageConfig.VillageRadius.Value;
+                    if (dist < room)
                     {
                         __instance.Message(MessageHud.MessageType.Center,
-                            $"Too close to {other.VillageName} ({dist:0} m). A {other.Tier.Name.ToLowerInvariant()} needs {half:0} m of room.", 0);
+                            $"Too close to {other.VillageName} ({dist:0} m). A {other.Tier.Name.ToLowerInvariant()} needs {room:0} m of room.", 0);
                         // __result false with a false return skips the original and reports the
                         // placement as failed.
                         __result = false;
@@ -57,10 +57,10 @@ namespace MELVINEX.Village.Village
                 return true;
             }
 
-            float dist2 = MELVINEX.Village.Core.VillageRules.DistanceXZ(
+            float clashDist = MELVINEX.Village.Core.VillageRules.DistanceXZ(
                 spot.x, spot.z, others[clash][0], others[clash][1]);
             __instance.Message(MessageHud.MessageType.Center,
-                $"Too close to {names[clash]} ({dist2:0} m). Villages must be {min:0} m apart.", 0);
+                $"Too close to {names[clash]} ({clashDist:0} m). Villages must be {min:0} m apart.", 0);
             __result = false;
             return false;
         }

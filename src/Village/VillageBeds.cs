@@ -193,12 +193,12 @@ namespace MELVINEX.Village.Village
                     string claim = Localization.instance.Localize("$piece_bed_claim");
                     string unclaimed = Localization.instance.Localize("$piece_bed_unclaimed");
                     string id = MELVINEX.Village.Villagers.VillageHome.IdOf(__instance);
-                    VillagerRecord user = VillageHome.Peek(village).FirstOrDefault(
+                    VillagerRecord sleeper = VillageHome.Peek(village).FirstOrDefault(
                         v => v.IsAlive && v.BedId == id);
-                    string free = user != null ? user.Name + "'s bed" : "Free villager bed";
+                    string bedLabel = sleeper != null ? sleeper.Name + "'s bed" : "Free villager bed";
                     var lines = new List<string>();
                     foreach (string l in __result.Split('\n'))
-                        if (!l.Contains(claim)) lines.Add(unclaimed.Length > 0 && l.Contains(unclaimed) ? l.Replace(unclaimed, free) : l);
+                        if (!l.Contains(claim)) lines.Add(unclaimed.Length > 0 && l.Contains(unclaimed) ? l.Replace(unclaimed, bedLabel) : l);
                     __result = string.Join("\n", lines);
                 }
                 string tone = status == MELVINEX.Village.Core.BedStatus.Ready ? "#9fdf7f"

@@ -250,8 +250,8 @@ namespace MELVINEX.Village.Village
                 // Pruning only runs past 200 entries and drops creatures with no blow for 20
                 // seconds; live entries stay, so the dictionary may still grow.
                 if (Blows.Count > 200)
-                    foreach (Character dead in Blows.Where(e => e.Key == null || now - e.Value.LastBlow >= 20f).Select(e => e.Key).ToList())
-                        Blows.Remove(dead);
+                    foreach (Character stale in Blows.Where(e => e.Key == null || now - e.Value.LastBlow >= 20f).Select(e => e.Key).ToList())
+                        Blows.Remove(stale);
                 Blows[creature] = f = new Fight();
             }
             // LastBlow is passed before it is updated, so Strike sees the gap since the previous

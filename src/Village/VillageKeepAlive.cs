@@ -232,8 +232,8 @@ namespace MELVINEX.Village.Village
                     // time and not on the game's network time.
                     float t = Time.realtimeSinceStartup;
 
-                    MELVINEX.Village.Core.KeepAliveRules.Verdict mine_v = MELVINEX.Village.Core.KeepAliveRules.Judge(mine, _visitStart, now, Load.Heavy(t));
-                    if (mine_v == MELVINEX.Village.Core.KeepAliveRules.Verdict.Stay)
+                    MELVINEX.Village.Core.KeepAliveRules.Verdict verdict = MELVINEX.Village.Core.KeepAliveRules.Judge(mine, _visitStart, now, Load.Heavy(t));
+                    if (verdict == MELVINEX.Village.Core.KeepAliveRules.Verdict.Stay)
                     {
                         // The reference position is set again on a stay, in case something else
                         // moved it between the frames of the fixed update.
@@ -248,7 +248,7 @@ namespace MELVINEX.Village.Village
                     // not picked again right after it was left.
                     promised = mine.Id;
                     MELVINEX.Village.Core.KeepAliveVillage next;
-                    if (mine_v == MELVINEX.Village.Core.KeepAliveRules.Verdict.Heavy)
+                    if (verdict == MELVINEX.Village.Core.KeepAliveRules.Verdict.Heavy)
                     {
                         // The reason text is built before RestHeavy and Leave change the state, so
                         // it shows the numbers that led to the rest.
@@ -260,7 +260,7 @@ namespace MELVINEX.Village.Village
                     }
 
                     // An idle village has its current work and score marked as already answered.
-                    if (mine_v == MELVINEX.Village.Core.KeepAliveRules.Verdict.Idle)
+                    if (verdict == MELVINEX.Village.Core.KeepAliveRules.Verdict.Idle)
                     {
                         // Copying WorkAt and ScoreAt into the idle marks means the same work and
                         // score do not make this village want a turn again until the village
@@ -273,20 +273,20 @@ namespace MELVINEX.Village.Village
                     next = Load.BaselineTooLow ? null : MELVINEX.Village.Core.KeepAliveRules.Next(all, promised, now, checkEvery);
                     // The move back to idle is skipped only when another village follows, since
                     // Run moves the reference position straight there and one move is enough.
-                    Leave(net, MELVINEX.Village.Core.KeepAliveRules.Why(mine_v), next == null);
+                    Leave(net, MELVINEX.Village.Core.KeepAliveRules.Why(verdict), next == null);
                 }
             }
 
             if (Load.BaselineTooLow)
             {
-                string quiet = "the server runs at " + Load.Baseline.ToString("0")
+                string blockedWhy = "the server runs at " + Load.Baseline.ToString("0")
                     + " FPS with no village, under the " + VillageConfig.KeepAliveMinFps.Value.ToString("0") + " FPS limit";
                 if (_blocked.Length == 0)
                 {
-                    VillagePlugin.Log.LogInfo("[keepalive] Running no village (" + quiet + ").");
+                    VillagePlugin.Log.LogInfo("[keepalive] Running no village (" + blockedWhy + ").");
                 }
 
-                _blocked = quiet;
+                _blocked = blockedWhy;
                 return;
             }
             _blocked = "";
@@ -629,7 +629,7 @@ namespace MELVINEX.Village.Village
         {
             float now = Time.realtimeSinceStartup;
             float min = VillageConfig.KeepAliveMinFps.Value;
-            string one = Load.LastMinute(out float fps, out float low, out _) ? "Server " + fps.ToString("0") + " FPS (lowest " + low.ToString("0") + ") over the last minute" : "Server FPS not measured yet";
+            string fpsLine = Load.LastMinute(out float fps, out float low, out _) ? "Server " + fps.ToString("0") + " FPS (lowest " + low.ToString("0") + ") over the last minute" : "Server FPS not measured yet";
             string limit = min > 0f ? "limit " + Load.EffectiveLimit.ToString("0") + " FPS while running a village (at least " + min.ToString("0") + ", at most " + VillageConfig.KeepAliveMaxDrop.Value.ToString("0") + "% below idle)" : "no FPS limit";
             string running = "";
             if (_current != null)
@@ -643,7 +643,7 @@ namespace MELVINEX.Village.Village
                 }
             }
             string fake = _fakeRun > 0f || _fakeIdle > 0f ? ". Pretending " + (_fakeRun > 0f ? _fakeRun.ToString("0") : "real") + " FPS running and " + (_fakeIdle > 0f ? _fakeIdle.ToString("0") : "real") + " when idle" : "";
-            return one + ", " + IdleFps() + " when idle, " + limit + running + fake + ".";
+            return fpsLine + ", " + IdleFps() + " when idle, " + limit + running + fake + ".";
         }
 
         /// <summary>The measured state of the server, without the list of every village.</summary>
@@ -700,16 +700,16 @@ namespace MELVINEX.Village.Village
             {
                 lines.Add("Running no village" + (_off.Length > 0 ? " (" + _off + ")" : _blocked.Length > 0 ? " (" + _blocked + ")" : "") + ".");
             }
-            int shedding = 0;
+            int resting = 0;
             foreach (MELVINEX.Village.Core.KeepAliveVillage v in Mem.Values)
             {
                 if (MELVINEX.Village.Core.KeepAliveRules.Resting(v, now))
                 {
-                    shedding++;
+                    resting++;
                     lines.Add("  " + v.Name + " rests after being too heavy, " + Minutes(v.RestUntil - now) + " left.");
                 }
             }
-            if (shedding == 0)
+            if (resting == 0)
             {
                 lines.Add("No village on a rest.");
             }

@@ -57,9 +57,9 @@ namespace MELVINEX.Village.Village
         // Registers the ZDO RPC; the request is handled on the banner's owner.
         public static void Register(ZNetView nview, VillageBanner b)
         {
-            nview.Register<string>(RpcUpgrade, (_, pack) =>
+            nview.Register<string>(RpcUpgrade, (sender, pack) =>
             {
-                if (nview.IsOwner()) OnRequest(b, _, pack, false);
+                if (nview.IsOwner()) OnRequest(b, sender, pack, false);
             });
         }
 
@@ -135,11 +135,11 @@ namespace MELVINEX.Village.Village
         {
             List<Container> chests = Stations.Chests(b);
             // Only living villagers count toward the tier's minimum.
-            int brothers = VillageHome.Alive(VillageHome.Load(b));
+            int living = VillageHome.Alive(VillageHome.Load(b));
             float dist;
             float radius;
             Nearest(b, out dist, out radius);
-            return VillageTiers.CannotUpgrade(b.Level, brothers,
+            return VillageTiers.CannotUpgrade(b.Level, living,
                 p => Stations.CountInChests(chests, p), VillageConfig.VillageRadius.Value,
                 dist, radius,
                 Stations.ItemName,
@@ -260,10 +260,10 @@ namespace MELVINEX.Village.Village
             {
                 // The result is what was actually removed; a shortfall here is only logged, as the
                 // counts were checked just above.
-                int left = TenderJob.RemoveExact(inv, item.Key, item.Value);
-                if (left < item.Value)
+                int removed = TenderJob.RemoveExact(inv, item.Key, item.Value);
+                if (removed < item.Value)
                     VillagePlugin.Log.LogWarning(
-                        $"[level] took {left} of {item.Value} {item.Key} from the inventory.");
+                        $"[level] took {removed} of {item.Value} {item.Key} from the inventory.");
             }
             return true;
         }
@@ -296,7 +296,7 @@ namespace MELVINEX.Village.Village
                 // The chests are counted again here because they may have been emptied while the
                 // player's part was on its way.
                 List<KeyValuePair<string, int>> lack = VillageTiers.ChestShort(VillageTiers.Of(b.Level + 1).Cost, pack,
-                    p2 => Stations.CountInChests(chests, p2));
+                    prefab => Stations.CountInChests(chests, prefab));
                 if (lack.Count == 0)
                 {
                     LevelUp(b, pack);

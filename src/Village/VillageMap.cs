@@ -86,13 +86,13 @@ namespace MELVINEX.Village.Village
         // Debug readout: are the pins in place, and do they have a UI element?
         public static string DebugState()
         {
-            int rows = 0;
+            int withUi = 0;
             foreach (PinEntry e in Pins.Values)
             {
-                if (e.Pin != null && e.Pin.m_uiElement != null) rows++;
+                if (e.Pin != null && e.Pin.m_uiElement != null) withUi++;
             }
             List<string> names = new List<string>(PinNames());
-            return $"minimap={Minimap.instance != null} pins={Pins.Count} withIcon={rows} " +
+            return $"minimap={Minimap.instance != null} pins={Pins.Count} withIcon={withUi} " +
                    $"showPins={VillageConfig.ShowMapPins.Value} names=[{string.Join(", ", names)}]";
         }
 
