@@ -115,7 +115,7 @@ namespace MELVINEX.Village.Village
             _name = gui.CreateInputField(t, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f),
                 new Vector2(10f, 225f), InputField.ContentType.Standard, "Village name", 18, 250f, 34f)
                 .GetComponent<InputField>();
-            _name.characterLimit = 24;
+            _name.characterLimit = VillageRules.MaxNameLength;
             // The name is sent as typed; the banner decides whether to take it.
             Button(t, "Rename", 200f, 225f, 110f, () => Current?.RequestRename(_name.text));
 
@@ -127,7 +127,7 @@ namespace MELVINEX.Village.Village
                 d => Current?.RequestColors(Current.Color1, Current.Color2 + d));
 
             // ---------------------------------------------------- Growth
-            _level = Label(t, "", -70f, 78f, 370f, 46f, 12, new Color(0.85f, 0.85f, 0.85f),
+            _level = Label(t, "", -70f, 78f, 370f, 46f, 12, Ui.Soft,
                 anchor: TextAnchor.MiddleLeft);
             Button(t, "Upgrade", 190f, 80f, 130f, () =>
             {
@@ -138,7 +138,7 @@ namespace MELVINEX.Village.Village
             _bedSummary = Label(t, "", 0f, 12f, 500f, 26f, 17, Orange);
 
             Label(t, "Mark a free bed inside the circle with Shift + E. Each villager needs one ready bed.",
-                0f, -20f, 500f, 36f, 14, new Color(0.85f, 0.85f, 0.85f));
+                0f, -20f, 500f, 36f, 14, Ui.Soft);
 
             _bedList = Label(t, "", 0f, -85f, 500f, 90f, 14, Color.white,
                 anchor: TextAnchor.UpperLeft);
