@@ -1001,9 +1001,7 @@ namespace MELVINEX.Village.Village
             string text;
             try
             {
-                List<string> lines = Act(what, IsAdmin(sender));
-                string joined = string.Join("\n", lines.ToArray());
-                text = joined;
+                text = string.Join("\n", Act(what, IsAdmin(sender)).ToArray());
             }
             catch (Exception ex)
             {

@@ -91,9 +91,8 @@ namespace MELVINEX.Village.Village
             {
                 if (e.Pin != null && e.Pin.m_uiElement != null) withUi++;
             }
-            List<string> names = new List<string>(PinNames());
             return $"minimap={Minimap.instance != null} pins={Pins.Count} withIcon={withUi} " +
-                   $"showPins={VillageConfig.ShowMapPins.Value} names=[{string.Join(", ", names)}]";
+                   $"showPins={VillageConfig.ShowMapPins.Value} names=[{string.Join(", ", PinNames())}]";
         }
 
         private static IEnumerable<string> PinNames()
