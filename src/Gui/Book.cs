@@ -109,12 +109,12 @@ namespace MELVINEX.Village.Gui
             {
                 b._next = 2f;
                 long t1 = Perf.Now;
-                long now = b.Signature();
+                long sig = b.Signature();
                 Perf.Add("ui/signature", t1);
                 // Either a changed signature or the ten-second deadline set in Redraw forces a
                 // redraw. The signature itself is taken only once every two seconds, because
                 // building it walks every chest, oven, pasture, field and villager.
-                if (now != b._sig || Time.unscaledTime >= b._forceAt) b.Redraw();
+                if (sig != b._sig || Time.unscaledTime >= b._forceAt) b.Redraw();
             }
         }
 
@@ -145,7 +145,7 @@ namespace MELVINEX.Village.Gui
         {
             Kit.LoadFonts();
             if (_root == null) BuildFrame();
-            bool was = _root.activeSelf;
+            bool wasOpen = _root.activeSelf;
             Banner = banner;
             Player p = Player.m_localPlayer;
             // The range check measures from where the player stood, not from the banner. If there
@@ -163,7 +163,7 @@ namespace MELVINEX.Village.Gui
             // BlockInput is raised only on the transition from closed to open. That keeps it
             // paired with the single release in DoClose when Open is called again on an already
             // open book.
-            if (!was) GUIManager.BlockInput(true);    // the world underneath stops taking input
+            if (!wasOpen) GUIManager.BlockInput(true);    // the world underneath stops taking input
             Show(page, select);
         }
 
@@ -497,21 +497,21 @@ namespace MELVINEX.Village.Gui
         private static Sprite TabSprite(Color fill)
         {
             if (TabSprites.TryGetValue(fill, out Sprite hit)) return hit;
-            const int W = 80, H = 132;
-            Texture2D tex = new Texture2D(W, H, TextureFormat.RGBA32, false)
+            const int TexW = 80, TexH = 132;
+            Texture2D tex = new Texture2D(TexW, TexH, TextureFormat.RGBA32, false)
             {
                 filterMode = FilterMode.Bilinear, wrapMode = TextureWrapMode.Clamp,
             };
             Color edge = Kit.Brown;
-            for (int y = 0; y < H; y++) for (int x = 0; x < W; x++)
+            for (int y = 0; y < TexH; y++) for (int x = 0; x < TexW; x++)
             {
                 float px = x + .5f, py = y + .5f;
-                float r = Mathf.Max(20 - px, 0), b = Mathf.Max(20 - py, py - (H - 20), 0);
+                float r = Mathf.Max(20 - px, 0), b = Mathf.Max(20 - py, py - (TexH - 20), 0);
                 // Inside the top-left and bottom-left 20-pixel corners, dist is 20 minus the
                 // distance to the corner centre. Elsewhere it is the distance to the left, bottom
                 // or top edge. The right side has no border, which is where the tab joins the
                 // page.
-                float dist = r > 0 && b > 0 ? (20 - Mathf.Sqrt(r * r + b * b)) : Mathf.Min(px, Mathf.Min(py, H - py));
+                float dist = r > 0 && b > 0 ? (20 - Mathf.Sqrt(r * r + b * b)) : Mathf.Min(px, Mathf.Min(py, TexH - py));
                 // Roughly the first 4 pixels of dist are the edge colour, then the colour blends
                 // into the fill. The alpha rises over the outermost pixel to give a smooth edge.
                 Color c = Color.Lerp(edge, fill, Mathf.Clamp01(dist - 4 + 0.5f));
@@ -521,7 +521,7 @@ namespace MELVINEX.Village.Gui
             tex.Apply();
             // The 9-slice borders are 22 on the left, bottom and top but only 4 on the right, so
             // stretching the tab keeps its rounded corners.
-            hit = Sprite.Create(tex, new Rect(0, 0, W, H), new Vector2(0.5f, 0.5f), 200f, 0, SpriteMeshType.FullRect,
+            hit = Sprite.Create(tex, new Rect(0, 0, TexW, TexH), new Vector2(0.5f, 0.5f), 200f, 0, SpriteMeshType.FullRect,
                 new Vector4(22, 22, 4, 22));
             TabSprites[fill] = hit;
             return hit;

@@ -143,7 +143,7 @@ namespace MELVINEX.Village.Gui
             // When the content overflows, the area narrows by 12 to make room for the scrollbar,
             // and each card loses 4 of its width to match.
             ScrollArea team = ScrollArea.Make(c, "team", tx, y, tw - (inner > teamH ? 12 : 0), teamH, inner,
-                () => _teamScroll, v2 => _teamScroll = v2);
+                () => _teamScroll, s => _teamScroll = s);
             if (people.Count == 0) Kit.Text(team.Content, "none", "Nobody lives here yet.", 0, 10, 400, 30, 17, Kit.Muted, Kit.Medium);
             for (int k = 0; k < people.Count; k++)
                 Card(team.Content, people[k], (k % 3) * (cardW + 12), (k / 3) * 120, cardW - (inner > teamH ? 4 : 0), limit);
@@ -158,11 +158,11 @@ namespace MELVINEX.Village.Gui
             Kit.Text(c, "tg", Kit.Spaced("TEAM GEAR"), tx + 14, y + 12, 190, 18, 13, Kit.BrownMid, Kit.Bold);
 
             string gv = chosen.Count > 0 ? f.TeamGear.ToString("0.0", CultureInfo.InvariantCulture) : "–";
-            float gowidth = Kit.Measure(gv, Kit.Bold, 34);
+            float gearW = Kit.Measure(gv, Kit.Bold, 34);
             // The gear figure turns red when it is more than half a point below the biome's
             // danger.
-            Kit.Text(c, "tgv", gv, tx + 14, y + 30, gowidth + 4, 40, 34, chosen.Count > 0 && f.TeamGear < biome.Danger - 0.5f ? Kit.Red : Kit.Ink, Kit.Bold);
-            Kit.Text(c, "tgr", biome.Sea ? "by boat" : "vs " + Kit.F(biome.Danger, "0.0") + " recommended", tx + 14 + gowidth + 10, y + 38, 160, 26, 15, Kit.Hex("3e2a1a", 1f), Kit.Medium);
+            Kit.Text(c, "tgv", gv, tx + 14, y + 30, gearW + 4, 40, 34, chosen.Count > 0 && f.TeamGear < biome.Danger - 0.5f ? Kit.Red : Kit.Ink, Kit.Bold);
+            Kit.Text(c, "tgr", biome.Sea ? "by boat" : "vs " + Kit.F(biome.Danger, "0.0") + " recommended", tx + 14 + gearW + 10, y + 38, 160, 26, 15, Kit.Hex("3e2a1a", 1f), Kit.Medium);
 
             // With no team, the forecast may be the empty one, so its numbers are ignored and 0 is
             // shown instead.
@@ -217,7 +217,7 @@ namespace MELVINEX.Village.Gui
             // rows of 56.
             int lootRows = (f.Loot.Count + 3) / 4;
             ScrollArea loot = ScrollArea.Make(c, "loot", tx, lootTop, tw - 10, lootH,
-                lootRows * 56, () => _lootScroll, v2 => _lootScroll = v2);
+                lootRows * 56, () => _lootScroll, s => _lootScroll = s);
             for (int k = 0; k < f.Loot.Count; k++)
             {
                 ExpeditionHome.LootRange lr = f.Loot[k];
@@ -241,13 +241,13 @@ namespace MELVINEX.Village.Gui
             IReadOnlyList<Expedition> trips = ExpeditionHome.Trips(v);
             // Shows at most the two trips that return soonest. A member id that no longer matches
             // a living villager is shown as "?".
-            string out_ = trips.Count == 0 ? "Nobody is out." : string.Join("; ", trips.OrderBy(t => t.Until).Take(2).Select(t =>
+            string outNow = trips.Count == 0 ? "Nobody is out." : string.Join("; ", trips.OrderBy(t => t.Until).Take(2).Select(t =>
             {
                 var names = t.Members.Select(id => people.FirstOrDefault(p => p.Id == id)?.Name ?? "?").ToList();
                 return Core.Expeditions.JoinNames(names) + ", " + (Core.Expeditions.Biome(t.Biome)?.Name ?? t.Biome) + ", back " + Back(t.Until);
             }).ToArray());
             W.Lozenge(c, 0, redY + 18, Kit.Blue);
-            Kit.Text(c, "out", "<b><color=" + Kit.Rich(Kit.Blue) + ">Out now.</color></b> " + out_, 22, redY, 560, 52, 18, Kit.Ink, Kit.Medium);
+            Kit.Text(c, "out", "<b><color=" + Kit.Rich(Kit.Blue) + ">Out now.</color></b> " + outNow, 22, redY, 560, 52, 18, Kit.Ink, Kit.Medium);
 
             string sendText = "Send the expedition";
             ExpeditionBoard board = BoardOf(v);
@@ -459,7 +459,7 @@ namespace MELVINEX.Village.Gui
             // Keeps the selected report in range when the list shrinks. With no reports it stays
             // 0, and the detail pane is skipped.
             _report = Mathf.Clamp(_report, 0, Mathf.Max(0, reps.Count - 1));
-            const float top2 = 56, lw_ = 296;
+            const float listTop = 56, listW = 296;
             RectTransform list = null;
             float lh = 0;
             // The total height must use the same per-row heights as the loop below, which are 80
@@ -468,8 +468,8 @@ namespace MELVINEX.Village.Gui
 
             if (reps.Count > 0)
             {
-                ScrollArea area = ScrollArea.Make(ins, "list", 0, top2, lw_, innerH - top2 - 4, lh,
-                    () => _listScroll, v2 => _listScroll = v2);
+                ScrollArea area = ScrollArea.Make(ins, "list", 0, listTop, listW, innerH - listTop - 4, lh,
+                    () => _listScroll, s => _listScroll = s);
                 list = area.Content;
                 float ry = 0;
                 for (int j = 0; j < reps.Count; j++)
@@ -478,7 +478,7 @@ namespace MELVINEX.Village.Gui
                     bool sel = j == _report;
                     float rh = rv.HasMeta ? 80 : 60;
                     int idx = j;
-                    Image row = Kit.Img(list, "TXCV_report_" + j, 0, ry, lw_ - 6, rh,
+                    Image row = Kit.Img(list, "TXCV_report_" + j, 0, ry, listW - 6, rh,
                         sel ? Kit.Box(Kit.A(Kit.Red, 0.09f), Kit.Red, 1.5f, 3f) : Kit.Box(Kit.Clear, Kit.Line, 1, 3f));
                     Kit.Text(row.transform, "d", rv.Day.Length > 0 ? rv.Day : "Earlier", 14, 8, 160, 22, 18, Kit.Ink, Kit.Bold);
                     // Reports without metadata count as good, so they never get the red styling.
@@ -487,8 +487,8 @@ namespace MELVINEX.Village.Gui
                     {
                         string tag = rv.Outcome == ExpeditionOutcome.Great ? "Great trip" : rv.Outcome == ExpeditionOutcome.Good ? "Good trip" :
                             rv.Outcome == ExpeditionOutcome.Poor ? "Poor trip" : "Disaster";
-                        float tw2 = Kit.Measure(Kit.Spaced(tag.ToUpperInvariant()), Kit.Bold, 12) + 12;
-                        W.Tag(row.transform, tag, lw_ - 20 - tw2, 10, good ? Kit.Blue : Kit.Red, !good);
+                        float tagW = Kit.Measure(Kit.Spaced(tag.ToUpperInvariant()), Kit.Bold, 12) + 12;
+                        W.Tag(row.transform, tag, listW - 20 - tagW, 10, good ? Kit.Blue : Kit.Red, !good);
                         Kit.Text(row.transform, "p", Core.Expeditions.Biome(rv.Biome)?.Name ?? rv.Biome, 14, 32, 260, 20, 16, Kit.Hex("3e2a1a", 1f), Kit.Bold);
                         Kit.Text(row.transform, "tm", rv.Names, 14, 52, 260, 20, 15, Kit.Hex("3e2a1a", 1f), Kit.Medium);
                     }
@@ -504,10 +504,10 @@ namespace MELVINEX.Village.Gui
                 var r = reps[_report];
                 const float px = 324;
                 float pw = innerW - px;
-                Kit.Img(ins, "sep", px - 24, top2, 1f, innerH - top2 - 4, null, Kit.Faint, false);
+                Kit.Img(ins, "sep", px - 24, listTop, 1f, innerH - listTop - 4, null, Kit.Faint, false);
                 string head = (r.Day.Length > 0 ? r.Day : "Report") + (r.HasMeta ? " · " + (Core.Expeditions.Biome(r.Biome)?.Name ?? r.Biome) : "");
-                Kit.Text(ins, "dt", head, px, top2, pw, 32, 24, Kit.Ink, Kit.Bold);
-                float iy = top2 + 46;
+                Kit.Text(ins, "dt", head, px, listTop, pw, 32, 24, Kit.Ink, Kit.Bold);
+                float iy = listTop + 46;
                 if (r.HasMeta)
                 {
                     iy = InfoRow(ins, "Team", r.Names, px, iy, pw);
@@ -525,19 +525,18 @@ namespace MELVINEX.Village.Gui
                     iy += 24;
                     // The number of slots per row that fit at a 58 pitch, and never fewer than 1.
                     // The extra 8 allows for the last slot needing only its 50 width.
-                    int sw = Mathf.Max(1, Mathf.FloorToInt((pw + 8) / 58));
+                    int perRow = Mathf.Max(1, Mathf.FloorToInt((pw + 8) / 58));
                     for (int k = 0; k < r.Loot.Count; k++)
                     {
                         KeyValuePair<string, int> kv = r.Loot[k];
-                        // iw is the vertical offset of the slot's row, not a width.
-                        float ix = px + (k % sw) * 58, iw = (k / sw) * 58;
-                        var slot = W.Slot(ins, "rl_" + kv.Key, ix, iy + iw, 50, ItemIcon(kv.Key), "ore", Kit.Ink);
+                        float ix = px + (k % perRow) * 58, rowY = (k / perRow) * 58;
+                        var slot = W.Slot(ins, "rl_" + kv.Key, ix, iy + rowY, 50, ItemIcon(kv.Key), "ore", Kit.Ink);
                         Kit.Text(slot.transform, "rn", kv.Value.ToString(), 0, 30, 46, 18, 14, Kit.Ink, Kit.Bold, TextAnchor.MiddleRight);
                         // kv is a new variable on each loop pass, so each tip captures its own
                         // item.
                         Tip.On(slot.gameObject, delegate(RectTransform host) { NameTip(host, kv.Key, kv.Value); });
                     }
-                    iy += Mathf.CeilToInt(r.Loot.Count / (float)sw) * 58 + 10;
+                    iy += Mathf.CeilToInt(r.Loot.Count / (float)perRow) * 58 + 10;
                 }
                 // When loot is drawn as slots, lines that list the loot again are dropped from the
                 // text.

@@ -147,7 +147,7 @@ namespace MELVINEX.Village.Gui
             // A food is listed if it is allowed, held anywhere, or could be cooked now, meaning a
             // final recipe whose every input is in some chest. The second Where then applies the
             // Allowed/All toggle.
-            List<string> whole = all.Where(f => allowed.Contains(f) || Pantry(f) > 0 || Chests(f) > 0
+            List<string> listed = all.Where(f => allowed.Contains(f) || Pantry(f) > 0 || Chests(f) > 0
                 || Cooking.All.Any(x => x.Output == f && !x.Intermediate && x.Inputs.All(i => Chests(i.Key) > 0))).ToList()
                 .Where(f => _allFoods || allowed.Contains(f)).ToList();
             W.Button(d, "allowall", "Allow all", 0, y, 120, 30, W.Style.Paper, () => { pantry.RequestFoods(all); Book.Dirty(); }, 14);
@@ -172,7 +172,7 @@ namespace MELVINEX.Village.Gui
                 y += 36;
             }
 
-            if (whole.Count == 0)
+            if (listed.Count == 0)
             {
                 Kit.Text(d, "nf", _allFoods ? "No food in the pantry or the chests yet."
                     : "No food allowed. Click Allow all, or show all foods and pick some.",
@@ -180,8 +180,8 @@ namespace MELVINEX.Village.Gui
                 return y + 40;
             }
 
-            y = Group(d, y, "Cooked", whole.Where(cooked.Contains).ToList(), pantry, allowed, Pantry, Chests);
-            y = Group(d, y, "Raw", whole.Where(f => !cooked.Contains(f)).ToList(), pantry, allowed, Pantry, Chests);
+            y = Group(d, y, "Cooked", listed.Where(cooked.Contains).ToList(), pantry, allowed, Pantry, Chests);
+            y = Group(d, y, "Raw", listed.Where(f => !cooked.Contains(f)).ToList(), pantry, allowed, Pantry, Chests);
             return y;
         }
 
@@ -209,21 +209,21 @@ namespace MELVINEX.Village.Gui
                 float x = (i % cols) * CW, cy = y + (i / cols) * (CH + 4);
                 // A food is dimmed when it is not allowed, or when the pantry holds none of it,
                 // since in either case nobody can eat it now.
-                bool out30 = !on || q == 0;
+                bool dimmed = !on || q == 0;
                 Image cell = Kit.Img(d, "TXCV_food_" + f, x, cy, CW - 4, CH, null, Kit.Clear, true);
-                W.Slot(cell.transform, "s", (CW - 4 - 44f) / 2, 2, 44f, ExpeditionsPage.ItemIcon(f), "bowl", Kit.Ink, false, out30);
+                W.Slot(cell.transform, "s", (CW - 4 - 44f) / 2, 2, 44f, ExpeditionsPage.ItemIcon(f), "bowl", Kit.Ink, false, dimmed);
                 if (on) // the tick marks an allowed food
                 {
                     Kit.Panel(cell.transform, "ck", (CW - 4) / 2 + 14, 0, 14, 14, Kit.Red, Kit.RedDark, 1, 2);
                     Kit.Text(cell.transform, "ckt", "✓", (CW - 4) / 2 + 14, 0, 14, 14, 11, Kit.Cream, Kit.Bold, TextAnchor.MiddleCenter);
                 }
                 Kit.Text(cell.transform, "n", Stations.ItemName(f), 0, 48, CW - 4, 30, 13,
-                    out30 ? Kit.Muted : Kit.Ink, Kit.Medium, TextAnchor.UpperCenter, true);
+                    dimmed ? Kit.Muted : Kit.Ink, Kit.Medium, TextAnchor.UpperCenter, true);
                 Kit.Text(cell.transform, "c",  $"in pantry {q}", 0, 76, CW - 4, 14, 12,
-                    out30 ? Kit.Muted : Kit.Ink, Kit.Bold, TextAnchor.MiddleCenter);
+                    dimmed ? Kit.Muted : Kit.Ink, Kit.Bold, TextAnchor.MiddleCenter);
                 if (h > 0)
                     Kit.Text(cell.transform, "ch", $"chests {h}", 0, 90, CW - 4, 14, 11,
-                        Kit.A(Kit.Muted, out30 ? 0.7f : 1f), Kit.Medium, TextAnchor.MiddleCenter);
+                        Kit.A(Kit.Muted, dimmed ? 0.7f : 1f), Kit.Medium, TextAnchor.MiddleCenter);
 
                 // The click captures this cell's food and the value of on as it was drawn. A click
                 // therefore flips the state shown, and Book.Dirty rebuilds the page so the next

@@ -25,7 +25,7 @@ namespace MELVINEX.Village.Gui
         private static CanvasGroup _group;
         private static Text _title;
         private static Text _name;
-        private static readonly List<Image> Hot = new List<Image>();
+        private static readonly List<Image> Fills = new List<Image>();
         private static readonly List<Image> Outline = new List<Image>();
         private static readonly List<RectTransform> Segs = new List<RectTransform>();
         private static int _hover = -1;
@@ -233,7 +233,7 @@ namespace MELVINEX.Village.Gui
             for (int i = 0; i < Segs.Count; i++)
             {
                 bool on = i == _hover;
-                Hot[i].color = on ? SegHot : SegFill;
+                Fills[i].color = on ? SegHot : SegFill;
                 Outline[i].enabled = on;
                 Segs[i].localScale = on ? new Vector3(1.04f, 1.04f, 1f) : Vector3.one;
             }
@@ -281,7 +281,7 @@ namespace MELVINEX.Village.Gui
             {
                 Object.Destroy(_root.transform.GetChild(i).gameObject);
             }
-            Hot.Clear();
+            Fills.Clear();
             Outline.Clear();
             Segs.Clear();
 
@@ -313,7 +313,7 @@ namespace MELVINEX.Village.Gui
                 Image fill = Kit.Img(seg, "fill", 0f, 0f, Size, Size, Sector(n, i, start, end, false), SegFill);
                 Image edge = Kit.Img(seg, "edge", 0f, 0f, Size, Size, Sector(n, i, start, end, true), Orange);
                 edge.enabled = false;
-                Hot.Add(fill);
+                Fills.Add(fill);
                 Outline.Add(edge);
                 Segs.Add(seg);
 
@@ -445,12 +445,12 @@ namespace MELVINEX.Village.Gui
                     // the hit test. Texture y grows upward, which matches screen y.
                     float b = Mathf.Repeat(Mathf.Atan2(dx, dy) * Mathf.Rad2Deg, 360f);
                     float mid = (a0 + a1) / 2f;
-                    float half1 = (a1 - a0) / 2f;
+                    float halfSpan = (a1 - a0) / 2f;
                     float da = Mathf.Abs(Mathf.DeltaAngle(b, mid));
                     // Converts the angular distance inside the sector's edge into pixels at this
                     // radius (arc length = angle in radians * d), so the soft edge is about one
                     // pixel wide at any radius.
-                    float edge = (half1 - da) * Mathf.Deg2Rad * d;
+                    float edge = (halfSpan - da) * Mathf.Deg2Rad * d;
                     float cap = Mathf.Min(d - inner, outer - d);
                     float raw = Mathf.Min(edge, cap);
                     // Adds 0.5 and clamps to give roughly one pixel of antialiasing: full alpha

@@ -173,15 +173,15 @@ namespace MELVINEX.Village.Gui
             // middle.
             int dia = Mathf.RoundToInt(h * 2f), radius = dia / 2, px = dia * 2 + 2;
             Texture2D tex = NewTex(px, dia);
-            Color hi = Hex("8a6040"), mid = Hex("4a2f1b"), lo = Hex("2e1c10"), void_ = Hex("1e120a");
+            Color hi = Hex("8a6040"), mid = Hex("4a2f1b"), lo = Hex("2e1c10"), rim = Hex("1e120a");
 
             for (int y = 0; y < dia; y++)
             {
                 // 0 at the top row and near 1 at the bottom, because texture rows count upward
                 // from the bottom.
-                float height = 1f - (y + 0.5f) / dia;
+                float depth = 1f - (y + 0.5f) / dia;
                 // The first 60% blends light to middle, the rest middle to dark.
-                Color unlit = height < 0.6f ? Color.Lerp(hi, mid, height / 0.6f) : Color.Lerp(mid, lo, (height - 0.6f) / 0.4f);
+                Color unlit = depth < 0.6f ? Color.Lerp(hi, mid, depth / 0.6f) : Color.Lerp(mid, lo, (depth - 0.6f) / 0.4f);
 
                 for (int x = 0; x < px; x++)
                 {
@@ -192,7 +192,7 @@ namespace MELVINEX.Village.Gui
                     float d = radius - (float)Math.Sqrt(capped * capped + yc * yc);   // >0 inside
 
                     // The outer two pixels fade into the dark rim colour before the ramp shows.
-                    Color c = Color.Lerp(void_, unlit, Mathf.Clamp01(d - 2f + 0.5f));
+                    Color c = Color.Lerp(rim, unlit, Mathf.Clamp01(d - 2f + 0.5f));
                     c.a = Mathf.Clamp01(d + 0.5f);
                     tex.SetPixel(x, y, c);
                 }

@@ -98,12 +98,12 @@ namespace MELVINEX.Village.Gui
             Header(c, book, banner, living.Count);
 
             // Top of the notice band, just under the header's 62-unit-tall name.
-            float state = 74f;
+            float bandY = 74f;
             List<KeyValuePair<string, Color>> notices = Notices(living);
             // One band for the whole village: everything worth telling, in colour, on one line.
-            Kit.Img(c, "band", 0f, state, 1012f, 44f, null, Kit.A(Kit.Brown, 0.06f), false);
-            Kit.Img(c, "bandT", 0f, state, 1012f, 1f, null, Kit.Faint, false);
-            Kit.Img(c, "bandB", 0f, state + 43f, 1012f, 1f, null, Kit.Faint, false);
+            Kit.Img(c, "band", 0f, bandY, 1012f, 44f, null, Kit.A(Kit.Brown, 0.06f), false);
+            Kit.Img(c, "bandT", 0f, bandY, 1012f, 1f, null, Kit.Faint, false);
+            Kit.Img(c, "bandB", 0f, bandY + 43f, 1012f, 1f, null, Kit.Faint, false);
             float nx = 14f;
             // An empty notice list gets one line, so the band never stands blank. This runs before
             // the wanderer line is added, so "All is well" can still sit beside a wanderer notice.
@@ -128,7 +128,7 @@ namespace MELVINEX.Village.Gui
                     List<string> rest = notices.Skip(i).Select(n => n.Key).ToList();
                     string more = string.Format("+{0} more", rest.Count);
                     float mw = Kit.Measure(more, Kit.Bold, 16);
-                    Image chip = Kit.Img(c, "TXCV_more", nx + 6f, state + 8f, mw + 20f, 28f,
+                    Image chip = Kit.Img(c, "TXCV_more", nx + 6f, bandY + 8f, mw + 20f, 28f,
                         Kit.Box(Kit.A(Kit.PaperLight, 0.6f), Kit.Brown, 1.5f, 3f), Color.white, true);
                     Kit.Text(chip.transform, "t", more, 0f, 0f, mw + 20f, 28f, 16, Kit.Ink, Kit.Bold, TextAnchor.MiddleCenter);
                     // If any folded notice is a hunger line, the whole chip leads to the food tab
@@ -146,11 +146,11 @@ namespace MELVINEX.Village.Gui
                 {
                     // A separator before every notice but the first. The 21 covers the rule plus
                     // its spacing.
-                    Kit.Img(c, "nsep", nx, state + 12f, 1f, 20f, null, Kit.Faint, false);
+                    Kit.Img(c, "nsep", nx, bandY + 12f, 1f, 20f, null, Kit.Faint, false);
                     nx += 21f;
                 }
-                W.Lozenge(c, nx, state + 18f, note.Value);
-                Text noteText = Kit.Text(c, "note", note.Key, nx + 18f, state, nw + 4f, 44f, 18, Kit.Ink, Kit.Medium, TextAnchor.MiddleLeft);
+                W.Lozenge(c, nx, bandY + 18f, note.Value);
+                Text noteText = Kit.Text(c, "note", note.Key, nx + 18f, bandY, nw + 4f, 44f, 18, Kit.Ink, Kit.Medium, TextAnchor.MiddleLeft);
                 if (FoodNotes.Contains(note.Key))
                 {
                     noteText.gameObject.name = "TXCV_note_hungry";
@@ -178,11 +178,9 @@ namespace MELVINEX.Village.Gui
             List<Action<RectTransform, float>> add = new List<Action<RectTransform, float>>();
             List<float> heights = new List<float>();
             float y = 0f;
-            // at and ath are the top and bottom of the open villager's row plus card, in content
-            // units. They stay -1 when the open villager is not listed, for example after they
-            // died.
-            float at = -1f;
-            float ath = -1f;
+            // Both stay -1 when the open villager is not listed, for example after they died.
+            float openTop = -1f;
+            float openBottom = -1f;
 
             // Groups also fills _listedAs for villagers not yet listed, so it must run before any
             // row reads a villager's group.
@@ -200,9 +198,9 @@ namespace MELVINEX.Village.Gui
                     VillagerBody body = BodyOf(x.Id);
                     add.Add((r, ry) => Row(r, book, banner, person, body, ry));
                     heights.Add(62f);
-                    // at is taken before adding the row's height, so it marks the top of the row
-                    // rather than the card.
-                    if (person.Id == _expanded) at = y;
+                    // openTop is taken before adding the row's height, so it marks the top of the
+                    // row rather than the card.
+                    if (person.Id == _expanded) openTop = y;
                     y += 62f;
                     if (person.Id == _expanded)
                     {
@@ -211,7 +209,7 @@ namespace MELVINEX.Village.Gui
                         float cardH = 446f;
                         add.Add((r, ry) => Card(r, book, banner, person, body, ry));
                         heights.Add(cardH); y += cardH;
-                        ath = y;
+                        openBottom = y;
                     }
                 }
             }
@@ -233,7 +231,7 @@ namespace MELVINEX.Village.Gui
             for (int i = 0; i < add.Count; i++) { add[i](area.Content, pos); pos += heights[i]; }
             // Reveal only when asked and the target row exists; otherwise keep the stored scroll
             // position.
-            if (_reveal && at >= 0) area.Reveal(at, ath);
+            if (_reveal && openTop >= 0) area.Reveal(openTop, openBottom);
             else area.Apply();
             // Reveal is one-shot: cleared after the build, so later rebuilds do not snap the list
             // back.
@@ -316,16 +314,16 @@ namespace MELVINEX.Village.Gui
             Kit.Text(btn, "rc", coins, lx + 32f, 0f, 60f, 40f, 16, Kit.Cream, Kit.Bold);
 
             string bell = v.Alarm ? "All clear" : "Ring the bell";
-            float bw2 = 40f + Kit.Measure(Kit.Spaced(bell.ToUpperInvariant()), Kit.Bold, 15) + 14f;
-            float bx = rx - 14f - bw2;
-            RectTransform bbtn = W.Button(c, "bell", "", bx, 11f, bw2, 40f, v.Alarm ? W.Style.Gold : W.Style.Outline,
+            float bellW = 40f + Kit.Measure(Kit.Spaced(bell.ToUpperInvariant()), Kit.Bold, 15) + 14f;
+            float bx = rx - 14f - bellW;
+            RectTransform bbtn = W.Button(c, "bell", "", bx, 11f, bellW, 40f, v.Alarm ? W.Style.Gold : W.Style.Outline,
                 () => { v.RequestAlarm(!v.Alarm); Book.Dirty(); });
             Bell(bbtn, 14f, 11f);
             string bellTip = v.Alarm
                 ? "Ends the alarm. Everyone goes back to work."
                 : "Calls the village to arms. Soldiers and villagers with a weapon fight. Everyone else hides at home until the all clear.";
             Tip.On(bbtn.gameObject, h => Describe(h, bellTip, -160f));
-            Kit.Text(bbtn, "bl", Kit.Spaced(bell.ToUpperInvariant()), 40f, 0f, bw2 - 40, 40, 15, v.Alarm ? Kit.GoldText : Kit.Ink, Kit.Bold);
+            Kit.Text(bbtn, "bl", Kit.Spaced(bell.ToUpperInvariant()), 40f, 0f, bellW - 40, 40, 15, v.Alarm ? Kit.GoldText : Kit.Ink, Kit.Bold);
 
             // The count is living villagers.
             string count = "<b><color=" + Kit.Rich(Kit.Red) + ">" + living + " / " + v.Tier.MaxVillagers + "</color></b> villagers";
@@ -582,9 +580,9 @@ namespace MELVINEX.Village.Gui
             Kit.TextFit(r, "tr", sex + (p.Traits.Count > 0 ? "   " + string.Join("   ", p.Traits) : ""),
                 CName, y + 34f, 220f, 22, 17, 13, Kit.Hex("3e2a1a"), Kit.Medium);
 
-            bool probIll = body != null && ProblemRules.IsProblem(body.DoingNow);
+            bool hasProblem = body != null && ProblemRules.IsProblem(body.DoingNow);
             Kit.Text(r, "doing", Doing(p, body), CDoing, y + 4f, CDoingW, 54f, 17,
-                probIll ? Kit.Red : Kit.Ink, probIll ? Kit.Bold : Kit.Medium, TextAnchor.MiddleLeft, true);
+                hasProblem ? Kit.Red : Kit.Ink, hasProblem ? Kit.Bold : Kit.Medium, TextAnchor.MiddleLeft, true);
 
             string listedRole = p.Role == "sorter" ? "idle" : p.Role;
             string pid = p.Id;
@@ -600,10 +598,10 @@ namespace MELVINEX.Village.Gui
             // button is disabled and says why on hover.
             bool canFollow = body != null && p.State == VillagerState.Home && !child && !FamilyRules.IsPregnant(p);
             // Following is taken from either the record or the body, since either can know first.
-            bool followedBy = p.Following != 0 || (body != null && body.Following);
-            RectTransform btnFollow = W.Button(r, "follow_" + p.Name, followedBy ? "Home" : "Follow", CFollow, y + 12f, 84f, 38f,
-                followedBy ? W.Style.Green : W.Style.Red, () => ToggleFollow(body), 14, true, canFollow || followedBy);
-            if (!canFollow && !followedBy)
+            bool following = p.Following != 0 || (body != null && body.Following);
+            RectTransform btnFollow = W.Button(r, "follow_" + p.Name, following ? "Home" : "Follow", CFollow, y + 12f, 84f, 38f,
+                following ? W.Style.Green : W.Style.Red, () => ToggleFollow(body), 14, true, canFollow || following);
+            if (!canFollow && !following)
             {
                 string noFollow = CantGo(p, body, child, "follow you");
                 Tip.On(btnFollow.gameObject, h => Describe(h, noFollow, -330f));
@@ -805,10 +803,10 @@ namespace MELVINEX.Village.Gui
             book.Popup(host =>
             {
                 List<VillagerRecord> living = VillageHome.Load(v).Where(x => x.IsAlive).ToList();
-                VillagerRecord me = living.FirstOrDefault(x => x.Id == villagerId);
+                VillagerRecord villager = living.FirstOrDefault(x => x.Id == villagerId);
                 // If the villager is gone, the name is null and the anchor lookup fails to the
                 // fixed spot.
-                Transform anchor = FindDeep(book, "TXCV_job_" + (me?.Name));
+                Transform anchor = FindDeep(book, "TXCV_job_" + (villager?.Name));
                 Vector2 pos = anchor != null ? book.BookPos((RectTransform)anchor, true) : new Vector2(800, 300);
                 // One 34-unit row per role, plus 8 padding and 26 for the SKILL header.
                 float listH = Roles.All.Length * 34 + 8 + 26;
@@ -824,7 +822,7 @@ namespace MELVINEX.Village.Gui
                 Kit.Text(list, "hs", Kit.Spaced("SKILL"), 0, 6, 256, 18, 11, Kit.BrownMid, Kit.Bold, TextAnchor.MiddleRight, false);
 
                 float cy = 26f;
-                bool elder = me != null && AgeRules.IsElder(AgeRules.Age(me.AgeFrom, VillageHome.Now, VillageHome.DayLength));
+                bool elder = villager != null && AgeRules.IsElder(AgeRules.Age(villager.AgeFrom, VillageHome.Now, VillageHome.DayLength));
                 foreach (string role in Roles.All)
                 {
                     string rr = role;
@@ -836,7 +834,7 @@ namespace MELVINEX.Village.Gui
                         Icons.Draw(heavy.transform, Icons.ForJob(role), 8, 6, 20f, Kit.Muted);
                         Kit.Text(heavy.transform, "t", Roles.Name(role), 36, 0, 150, 32, 16, Kit.Muted, Kit.Medium, TextAnchor.MiddleLeft);
                         Kit.Text(heavy.transform, "lv", "too old", 0, 0, 248, 32, 13, Kit.Muted, Kit.Medium, TextAnchor.MiddleRight);
-                        Tip.On(heavy.gameObject, h => Describe(h, me.Name + " is an elder. Lumberjacks and soldiers do heavy work, so elders leave it to younger villagers.", 280f));
+                        Tip.On(heavy.gameObject, h => Describe(h, villager.Name + " is an elder. Lumberjacks and soldiers do heavy work, so elders leave it to younger villagers.", 280f));
                         cy += 34f;
                         continue;
                     }
@@ -845,7 +843,7 @@ namespace MELVINEX.Village.Gui
                     Icons.Draw(item.transform, Icons.ForJob(role), 8, 6, 20f, Kit.Ink);
                     Kit.Text(item.transform, "t", Roles.Name(role), 36, 0, 150, 32, 16, on ? Kit.Red : Kit.Ink,
                         on ? Kit.Bold : Kit.Medium, TextAnchor.MiddleLeft);
-                    int level = JobLevel(me, role);
+                    int level = JobLevel(villager, role);
                     if (level >= 0)
                     {
                         // Levels go down this column, and the best at this job in the village is
@@ -909,13 +907,13 @@ namespace MELVINEX.Village.Gui
             Player p = Player.m_localPlayer;
             if (b == null || p == null) return;
             // Going home sends 0 as the id; following sends the local player's id.
-            long now = b.FollowId != 0 ? 0 : p.GetPlayerID();
+            long followId = b.FollowId != 0 ? 0 : p.GetPlayerID();
             // Going home also drops the cart.
-            if (now == 0) b.RequestWantCart(false);
-            b.RequestFollow(now);
+            if (followId == 0) b.RequestWantCart(false);
+            b.RequestFollow(followId);
             // The change also goes to the village the villager belongs to.
-            VillagerRemote.Send(b.VillageId, b.VillagerId, "follow", now.ToString(System.Globalization.CultureInfo.InvariantCulture), b.transform.position);
-            p.Message(MessageHud.MessageType.Center, now != 0 ? b.VillagerName + " follows you." : b.VillagerName + " goes back home.");
+            VillagerRemote.Send(b.VillageId, b.VillagerId, "follow", followId.ToString(System.Globalization.CultureInfo.InvariantCulture), b.transform.position);
+            p.Message(MessageHud.MessageType.Center, followId != 0 ? b.VillagerName + " follows you." : b.VillagerName + " goes back home.");
             Book.Dirty();
         }
 
@@ -1008,10 +1006,10 @@ namespace MELVINEX.Village.Gui
             // the same text AllSkills used as its key.
             List<KeyValuePair<string, int>> have = AllSkills(p).Where(x => x.Value > 0 || (jobSkill != null && x.Key == VillagerBody.SkillName(jobSkill))).ToList();
             if (have.Count == 0) Kit.Text(r, "skn", "Nothing trained yet. They learn by working.", sk, y + 14f + 24, skW, 24f, 14, Kit.Muted, Kit.Medium);
-            float skW2 = (skW - 36f) / 3f;
+            float colW = (skW - 36f) / 3f;
             // Up to three columns of eight.
             for (int i = 0; i < have.Count && i < 24; i++)
-                Skill(r, have[i].Key, have[i].Value, sk + (i / 8) * (skW2 + 18f), y + 14 + 24 + (i % 8) * 24, skW2);
+                Skill(r, have[i].Key, have[i].Value, sk + (i / 8) * (colW + 18f), y + 14 + 24 + (i % 8) * 24, colW);
 
             float gear = y + 14f + 236;
             W.Dashed(r, left, gear, 966f, Kit.Faint);
@@ -1051,8 +1049,8 @@ namespace MELVINEX.Village.Gui
             string Name(string id) => all.FirstOrDefault(x => x.Id == id)?.Name.Split(' ')[0] ?? "?";
             List<string> life = new List<string>();
             double age = AgeRules.Age(p.AgeFrom, VillageHome.Now, VillageHome.DayLength);
-            bool grownKid = FamilyRules.IsChild(p, VillageHome.Now, VillageHome.DayLength);
-            life.Add(p.Female ? (grownKid ? "a girl" : "a woman") : (grownKid ? "a boy" : "a man"));
+            bool isChild = FamilyRules.IsChild(p, VillageHome.Now, VillageHome.DayLength);
+            life.Add(p.Female ? (isChild ? "a girl" : "a woman") : (isChild ? "a boy" : "a man"));
             if (age >= 0) life.Add((int)age + " days old" + (AgeRules.IsElder(age) ? " (an elder)" : ""));
             // PartnerState 2 reads as married and 1 as courting; any other value adds nothing.
             if (p.Partner.Length > 0 && p.PartnerState == 2) life.Add("married to " + Name(p.Partner));

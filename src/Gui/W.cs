@@ -504,13 +504,13 @@ namespace MELVINEX.Village.Gui
             SetOffset(Mathf.Clamp(o, 0f, Mathf.Max(0f, ContentHeight - ViewHeight))); Apply();
         }
         public void Apply() { Apply(true); }
-        public void Apply(bool keep)
+        public void Apply(bool writeBack)
         {
             var max = Mathf.Max(0f, ContentHeight - ViewHeight);
             var off = Mathf.Clamp(GetOffset(), 0f, max);
-            // Only the keeping path writes the clamped value back, so the stored offset always
+            // Only the write-back path writes the clamped value back, so the stored offset always
             // ends up within [0, max].
-            if (keep && off != GetOffset()) SetOffset(off);
+            if (writeBack && off != GetOffset()) SetOffset(off);
             Content.anchoredPosition = new Vector2(0f, off);
             if (Thumb != null)
             {

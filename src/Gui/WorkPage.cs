@@ -96,25 +96,25 @@ namespace MELVINEX.Village.Gui
             // Left, the places.
             // Every row is 44 tall so the whole column can be measured first and
             // scrolled if there are many of them.
-            var listH = 0f; string mg = null;
+            var listH = 0f; string lastGroup = null;
             foreach (var p in places)
             {
                 // A caption is counted only when the group changes, so places of a group must come
                 // out of Places next to each other, as they do.
-                if (p.Group != mg) { listH += 22; mg = p.Group; }
+                if (p.Group != lastGroup) { listH += 22; lastGroup = p.Group; }
                 listH += 44;
             }
             var list = ScrollArea.Make(card, "places", 0, 0, 292, 620, listH, () => _listScroll, s => _listScroll = s);
-            float y = 0; mg = null;
+            float y = 0; lastGroup = null;
             foreach (var p in places)
             {
-                if (p.Group != mg)
+                if (p.Group != lastGroup)
                 {
                     var cap = Kit.Spaced(p.Group.ToUpperInvariant());
                     var cw = Kit.Measure(cap, Kit.Bold, 12);
                     Kit.Text(list.Content, "g", cap, 10, y + 2, cw + 4, 18, 12, Kit.Red, Kit.Bold);
                     Kit.Img(list.Content, "gl", 10 + cw + 10, y + 13, 262 - cw, 1, null, Kit.Line);
-                    y += 22; mg = p.Group;
+                    y += 22; lastGroup = p.Group;
                 }
                 bool on = p.Key == _sel;
                 var row = Kit.Img(list.Content, "TXCV_place_" + p.Key, 0, y, 288, 42, on ? Kit.Box(Kit.A(Kit.Red, 0.09f), Kit.Red, 1.5f, 3) : Kit.Box(Kit.Clear, Kit.Clear, 0, 3));
@@ -187,7 +187,7 @@ namespace MELVINEX.Village.Gui
             // the same snapshot.
             List<string> Alive(string role) =>
                 people.Where(x => x.Role == role).Select(x => x.Name).ToList();
-            Place Eaters(string key, string name, string icon, string role, string verb, string nobody, Action<RectTransform, Book> detail)
+            Place FoodPlace(string key, string name, string icon, string role, string verb, string nobody, Action<RectTransform, Book> detail)
             {
                 var names = Alive(role);
                 bool busy = Busy(v, role);
@@ -217,15 +217,15 @@ namespace MELVINEX.Village.Gui
             var pantry = Pantry.In(v).FirstOrDefault();
             if (pantry != null)
             {
-                ps.Add(Eaters("kitchen", "Kitchen", "pantry", "cook", "Cooked", "no cook", (d, b) => Kitchen(d, b, pantry)));
-                ps.Add(Eaters("brewing", "Brewing", "bottle", "alchemist", "Brewed", "no alchemist", (d, b) => Brewing(d, b, pantry)));
+                ps.Add(FoodPlace("kitchen", "Kitchen", "pantry", "cook", "Cooked", "no cook", (d, b) => Kitchen(d, b, pantry)));
+                ps.Add(FoodPlace("brewing", "Brewing", "bottle", "alchemist", "Brewed", "no alchemist", (d, b) => Brewing(d, b, pantry)));
             }
 
             // Fishing, always: its page says when a pantry is missing.
             {
                 // The fishing row is added even without a pantry. The fishing page then says a
                 // pantry is missing, instead of the row vanishing.
-                ps.Add(Eaters("fishing", "Fishing", "fish", "fisher", "Fished", "no fisher", (d, b) => Fishing(d, b, v)));
+                ps.Add(FoodPlace("fishing", "Fishing", "fish", "fisher", "Fished", "no fisher", (d, b) => Fishing(d, b, v)));
             }
 
             var farm = Farm.Of(v);
@@ -250,15 +250,15 @@ namespace MELVINEX.Village.Gui
             }
 
             var keepers = Alive("keeper");
-            foreach (var past in Pasture.In(v))
+            foreach (var pasture in Pasture.In(v))
             {
-                var kind = past.Kind;
-                ps.Add(new Place { Key = "pasture:" + Id(past), Group = "Pastures",
+                var kind = pasture.Kind;
+                ps.Add(new Place { Key = "pasture:" + Id(pasture), Group = "Pastures",
                     Name = (kind?.Name ?? "Empty") + " pasture", Icon = PastureIcon(kind),
                     Sub = keepers.Count > 0 ? string.Join(", ", keepers.ToArray()) : "no keeper",
                     State = keepers.Count == 0 ? "No worker" : "Working",
                     StateColor = keepers.Count == 0 ? Kit.Red : Kit.Green,
-                    Detail = (d, b) => PastureDetail(d, b, v, past) });
+                    Detail = (d, b) => PastureDetail(d, b, v, pasture) });
             }
 
             // Beehives are not a pasture, but the keeper tends them and they are
@@ -480,11 +480,11 @@ namespace MELVINEX.Village.Gui
             {
                 bool on = o == n.Output;
                 int stock = Jobs.Stations.CountInChests(chests, o);
-                var cap = Kit.Img(d, "TXCV_out_" + o, nx, y, 80, 94, on ? Kit.Box(Kit.A(Kit.Red, 0.1f), Kit.Red, 2f, 3) : Kit.Box(Kit.Clear, Kit.Clear, 0, 3));
-                W.Slot(cap.transform, "ic", 18, 6, 44, ExpeditionsPage.ItemIcon(o), "ingot");
-                Kit.Text(cap.transform, "n", Jobs.Stations.ItemName(o), 0, 52, 80, 18, 14, Kit.Ink, Kit.Medium, TextAnchor.MiddleCenter);
-                Kit.Text(cap.transform, "s", stock.ToString(), 0, 70, 80, 18, 14, stock > 0 ? Kit.Ink : Kit.Muted, Kit.Bold, TextAnchor.MiddleCenter);
-                if (!on) Kit.Clickable(cap.gameObject, () =>
+                var cell = Kit.Img(d, "TXCV_out_" + o, nx, y, 80, 94, on ? Kit.Box(Kit.A(Kit.Red, 0.1f), Kit.Red, 2f, 3) : Kit.Box(Kit.Clear, Kit.Clear, 0, 3));
+                W.Slot(cell.transform, "ic", 18, 6, 44, ExpeditionsPage.ItemIcon(o), "ingot");
+                Kit.Text(cell.transform, "n", Jobs.Stations.ItemName(o), 0, 52, 80, 18, 14, Kit.Ink, Kit.Medium, TextAnchor.MiddleCenter);
+                Kit.Text(cell.transform, "s", stock.ToString(), 0, 70, 80, 18, 14, stock > 0 ? Kit.Ink : Kit.Muted, Kit.Bold, TextAnchor.MiddleCenter);
+                if (!on) Kit.Clickable(cell.gameObject, () =>
                 {
                     n.Output = o;
                     // Picking an order that is already running loads its numbers too,
@@ -494,7 +494,7 @@ namespace MELVINEX.Village.Gui
                     // target, so the controls edit the existing order instead of starting fresh.
                     if (existing != null) { n.Mode = existing.Mode; n.N = existing.Target; }
                     Book.Dirty();
-                }, cap);
+                }, cell);
                 nx += 90;
             }
             y += 104;
@@ -647,13 +647,13 @@ namespace MELVINEX.Village.Gui
                 // A mead's row counts its base and the fermenters working on it.
                 if (alch && dish != null && dish.Kind == CookKind.Fermenter)
                 {
-                    string bas = dish.Inputs.Count > 0 ? dish.Inputs[0].Key : "";
+                    string baseItem = dish.Inputs.Count > 0 ? dish.Inputs[0].Key : "";
                     // ferm is filled whenever alch is true, so this line only runs when it is not
                     // null.
-                    int fermenting = ferm.Count(f => f.Content == bas && !f.Ready);
+                    int fermenting = ferm.Count(f => f.Content == baseItem && !f.Ready);
                     // For a Keep order "Ready" counts stock. For a Make order it counts what was
                     // made, which matches the row's own progress.
-                    extra = $"Base {Have(bas)} · Fermenting {fermenting} · Ready {(o.Mode == OrderMode.Keep ? Have(o.Output) : o.Made)}/{o.Target}";
+                    extra = $"Base {Have(baseItem)} · Fermenting {fermenting} · Ready {(o.Mode == OrderMode.Keep ? Have(o.Output) : o.Made)}/{o.Target}";
                 }
                 OrderRow(d, y, i, orders.Count, o, Have(o.Output),
                     () => pantry.RequestMove(o.Output, -1),
@@ -716,11 +716,11 @@ namespace MELVINEX.Village.Gui
                 W.Slot(cell.transform, "s", (cw - 6 - 34) / 2, 3, 34, ExpeditionsPage.ItemIcon(opt.o), "bottle", Kit.Ink, false, lacking);
                 FitIn(Kit.Text(cell.transform, "n", Jobs.Stations.ItemName(opt.o), 2, 38, cw - 10, 18, 12, lacking ? Kit.Muted : Kit.Ink, Kit.Medium, TextAnchor.MiddleCenter), 9);
                 FitIn(Kit.Text(cell.transform, "c", lacking ? "No " + Jobs.Stations.ItemName(opt.miss).ToLowerInvariant() : Have(opt.o).ToString(), 2, 56, cw - 10, 26, 11, lacking ? Kit.Red : Kit.Ink, Kit.Bold, TextAnchor.MiddleCenter), 8);
-                var oo = opt.o;
+                var output = opt.o;
                 Kit.Clickable(cell.gameObject, () =>
                 {
-                    n.Output = oo;
-                    var existing = pantry.Orders.FirstOrDefault(z => z.Output == oo);
+                    n.Output = output;
+                    var existing = pantry.Orders.FirstOrDefault(z => z.Output == output);
                     if (existing != null) { n.Mode = existing.Mode; n.N = existing.Target; }
                     Book.Dirty();
                 }, cell);
@@ -972,7 +972,7 @@ namespace MELVINEX.Village.Gui
                 y += 30;
                 foreach (var c in crops)
                 {
-                    int v10 = farm.Reinvest(c);
+                    int share = farm.Reinvest(c);
                     var icon = ExpeditionsPage.ItemIcon(c);
                     if (icon != null) { var im = Kit.Img(d, "ri", 0, y + 5, 20, 20, icon); im.preserveAspect = true; }
                     Kit.Text(d, "rn", Jobs.Stations.ItemName(c), 26, y, 130, 30, 14, Kit.Ink, Kit.Medium);
@@ -984,15 +984,15 @@ namespace MELVINEX.Village.Gui
                         // least that.
                         int set = k * 10;
                         var pan = Kit.Img(d, "TXCV_reinvest_" + c + "_" + set, 160 + (k - 1) * 28, y + 6, 26, 18,
-                            Kit.Box(v10 >= set ? Kit.A(Kit.Green, 0.55f) : Kit.A(Kit.Brown, 0.08f), Kit.Brown, 1f, 2));
+                            Kit.Box(share >= set ? Kit.A(Kit.Green, 0.55f) : Kit.A(Kit.Brown, 0.08f), Kit.Brown, 1f, 2));
                         // Clicking the 10% pan while the share is exactly 10 sets it to 0. That is
                         // the only way back to nothing.
-                        int s = set == 10 && v10 == 10 ? 0 : set;
+                        int s = set == 10 && share == 10 ? 0 : set;
                         Kit.Clickable(pan.gameObject, () => { farm.RequestReinvest(c, s); Book.Dirty(); }, pan);
                     }
                     int budget = farm.SeedBudget(c);
                     // The share turns red at 0%. The kept budget is shown only when above zero.
-                    Kit.Text(d, "rv", $"<b>{v10}%</b>{(budget > 0 ? $"   <color={Kit.Rich(Kit.Muted)}>{budget} kept</color>" : "")}", 448, y, 160, 30, 14, v10 == 0 ? Kit.Red : Kit.Ink, Kit.Medium);
+                    Kit.Text(d, "rv", $"<b>{share}%</b>{(budget > 0 ? $"   <color={Kit.Rich(Kit.Muted)}>{budget} kept</color>" : "")}", 448, y, 160, 30, 14, share == 0 ? Kit.Red : Kit.Ink, Kit.Medium);
                     y += 32;
                 }
                 y += 10;
@@ -1058,8 +1058,8 @@ namespace MELVINEX.Village.Gui
             }
             y += 68 + 36;
             // Who is in the field now, and which farmer is down.
-            var now = WorkingAt(v.Position, v.Radius, "farmer");
-            WorkersLine(d, y, now, farmers.Any(f => f.State == VillagerState.Injured) ? farmers.First(f => f.State == VillagerState.Injured).Name + " is down" : null);
+            var working = WorkingAt(v.Position, v.Radius, "farmer");
+            WorkersLine(d, y, working, farmers.Any(f => f.State == VillagerState.Injured) ? farmers.First(f => f.State == VillagerState.Injured).Name + " is down" : null);
         }
 
         /// <summary>The biomes in a set, written out: "the Meadows, the Swamp or the Plains".</summary>
@@ -1086,16 +1086,16 @@ namespace MELVINEX.Village.Gui
 
         void Forest(RectTransform d, Book book, Village.VillageBanner v, FieldMarker zone)
         {
-            var farmers = VillageHome.Load(v).Where(p => p.IsAlive && p.Role == "lumberjack").ToList();
+            var lumberjacks = VillageHome.Load(v).Where(p => p.IsAlive && p.Role == "lumberjack").ToList();
             // Lumberjacks are looked for up to 4 m beyond the zone, so one on its edge still
             // counts.
             List<string> here = WorkingAt(zone.Position, zone.Radius + 4, "lumberjack");
             // What a lumberjack out there is doing right now.
             string doing = VillagerBody.All.Where(b => b != null && b.Role == "lumberjack" && here.Contains(b.VillagerName))
                 .Select(b => b.DoingNow.ToLowerInvariant()).FirstOrDefault(s => s.Length > 0);
-            float y = Header(d, ForestName(v, zone), farmers.Count == 0 ? "No worker" : here.Count > 0 ? "Working" : "Idle",
-                farmers.Count == 0 ? Kit.Red : here.Count > 0 ? Kit.Green : Kit.Hex("6b5a44"),
-                (farmers.Count > 0 ? "Worked by " + string.Join(", ", farmers.Select(f => f.Name).ToArray()) : "No lumberjack yet")
+            float y = Header(d, ForestName(v, zone), lumberjacks.Count == 0 ? "No worker" : here.Count > 0 ? "Working" : "Idle",
+                lumberjacks.Count == 0 ? Kit.Red : here.Count > 0 ? Kit.Green : Kit.Hex("6b5a44"),
+                (lumberjacks.Count > 0 ? "Worked by " + string.Join(", ", lumberjacks.Select(f => f.Name).ToArray()) : "No lumberjack yet")
                     + (doing != null ? " · " + doing : ""));
 
             // The zone's radius, where the lumberjack looks for trees.
@@ -1221,10 +1221,10 @@ namespace MELVINEX.Village.Gui
             foreach (var cart in Jobs.SceneCache.All<Vagon>(2f))
             {
                 if (cart == null) continue;
-                var v2 = cart.GetComponent<ZNetView>();
+                var view = cart.GetComponent<ZNetView>();
                 // Only a cart marked with "txcv_cartby" counts, and the first one found is
                 // reported.
-                if (v2 == null || !v2.IsValid() || v2.GetZDO().GetString("txcv_cartby", "").Length == 0) continue;
+                if (view == null || !view.IsValid() || view.GetZDO().GetString("txcv_cartby", "").Length == 0) continue;
                 var c = cart.m_container;
                 if (c == null || c.GetInventory() == null) continue;
                 var inv = c.GetInventory();
@@ -1387,26 +1387,26 @@ namespace MELVINEX.Village.Gui
 
             // The young, counted apart from the adults, beside what the pasture
             // gave lately.
-            const float ccw = 54;
-            float ccw2 = 48;
-            float chalk = 200, ccol = 323;
-            Kit.Text(d, "yh", Kit.Spaced("YOUNG"), 0, y, chalk, 18, 13, Kit.BrownMid, Kit.Bold);
-            Kit.Text(d, "yc", $"{young.Count}", 0, y, ccol, 18, 13, Kit.Muted, Kit.Bold, TextAnchor.MiddleRight);
-            Kit.Img(d, "yr", 0, y + 20, ccol, 1, null, Kit.Brown);
+            const float youngPitch = 54;
+            float youngW = 48;
+            float labelW = 200, colW = 323;
+            Kit.Text(d, "yh", Kit.Spaced("YOUNG"), 0, y, labelW, 18, 13, Kit.BrownMid, Kit.Bold);
+            Kit.Text(d, "yc", $"{young.Count}", 0, y, colW, 18, 13, Kit.Muted, Kit.Bold, TextAnchor.MiddleRight);
+            Kit.Img(d, "yr", 0, y + 20, colW, 1, null, Kit.Brown);
             // At most six young are drawn. The count above them gives the full number.
             for (int i = 0; i < young.Count && i < 6; i++)
             {
-                Kit.Panel(d, "yb", i * ccw, y + 28, ccw2, 50, Kit.A(Kit.PaperLight, 0.5f), Kit.Faint, 1.5f, 3);
-                Icons.Draw(d, PastureIcon(kind), i * ccw + 12, y + 31f, 24, Kit.Ink);
-                Kit.Text(d, "yn", "Young", i * ccw, y + 58, ccw2, 16, 11, Kit.Ink, Kit.Medium, TextAnchor.MiddleCenter);
+                Kit.Panel(d, "yb", i * youngPitch, y + 28, youngW, 50, Kit.A(Kit.PaperLight, 0.5f), Kit.Faint, 1.5f, 3);
+                Icons.Draw(d, PastureIcon(kind), i * youngPitch + 12, y + 31f, 24, Kit.Ink);
+                Kit.Text(d, "yn", "Young", i * youngPitch, y + 58, youngW, 16, 11, Kit.Ink, Kit.Medium, TextAnchor.MiddleCenter);
             }
-            if (young.Count == 0) Kit.Text(d, "ny", "None yet.", 0, y + 28, ccol, 22, 14, Kit.Muted, Kit.Medium);
+            if (young.Count == 0) Kit.Text(d, "ny", "None yet.", 0, y + 28, colW, 22, 14, Kit.Muted, Kit.Medium);
 
             // What came out of it lately.
-            float rx = ccol + 24;
+            float rx = colW + 24;
             Kit.Text(d, "rh", Kit.Spaced("RECENTLY COLLECTED"), rx, y, 260, 18, 13, Kit.BrownMid, Kit.Bold);
-            Kit.Text(d, "rd", Kit.Spaced("LAST 3 DAYS"), rx, y, ccol, 18, 11, Kit.Muted, Kit.Bold, TextAnchor.MiddleRight);
-            Kit.Img(d, "rr", rx, y + 20, ccol, 1, null, Kit.Brown);
+            Kit.Text(d, "rd", Kit.Spaced("LAST 3 DAYS"), rx, y, colW, 18, 11, Kit.Muted, Kit.Bold, TextAnchor.MiddleRight);
+            Kit.Img(d, "rr", rx, y + 20, colW, 1, null, Kit.Brown);
             var got = p.CollectedLately;
             int gi = 0;
             // The three items collected most lately are shown, largest count first, 106 apart.
@@ -1417,7 +1417,7 @@ namespace MELVINEX.Village.Gui
                 Kit.Text(d, "gc", g.Value.ToString(), rx + gi * 106 + 38, y + 44, 66, 18, 14, Kit.Ink, Kit.Bold);
                 gi++;
             }
-            if (got.Count == 0) Kit.Text(d, "ng", "Nothing yet.", rx, y + 28, ccol, 22, 14, Kit.Muted, Kit.Medium);
+            if (got.Count == 0) Kit.Text(d, "ng", "Nothing yet.", rx, y + 28, colW, 22, 14, Kit.Muted, Kit.Medium);
             y += 88;
 
             // Houses inside the fence: each can be taken out of the pasture or
@@ -1461,9 +1461,9 @@ namespace MELVINEX.Village.Gui
             // every hive's item.
             int chest = hives.Count > 0 && hives[0].m_honeyItem != null ? Jobs.Stations.CountInChests(v, hives[0].m_honeyItem.name) : 0;
             // The keeper counts as here when within 30 m of the first hive.
-            var man = hives.Count > 0 ? WorkingAt(hives[0].transform.position, 30, "keeper") : new List<string>();
-            float y = Header(d, "Beehives", man.Count > 0 ? "Working" : "Idle",
-                man.Count > 0 ? Kit.Green : Kit.Hex("6b5a44"),
+            var keepersHere = hives.Count > 0 ? WorkingAt(hives[0].transform.position, 30, "keeper") : new List<string>();
+            float y = Header(d, "Beehives", keepersHere.Count > 0 ? "Working" : "Idle",
+                keepersHere.Count > 0 ? Kit.Green : Kit.Hex("6b5a44"),
                 honey > 0 ? "Honey ready to collect" : "Waiting for the bees");
             Kit.Img(d, "band", 0, y, DW, 30, null, Kit.A(Kit.Brown, 0.06f));
             W.Lozenge(d, 10, y + 11f, Kit.Green);
@@ -1473,21 +1473,21 @@ namespace MELVINEX.Village.Gui
             {
                 var h = hives[i];
                 // The cap is at least 1, so a hive holding none is never "full" by 0 ≥ 0.
-                int s = KeeperJob.Honey(h), cap1 = Mathf.Max(1, h.m_maxHoney);
+                int s = KeeperJob.Honey(h), cap = Mathf.Max(1, h.m_maxHoney);
                 float x = i % 4 * 170, yy = y + (i / 4) * 66;
-                bool full = s >= cap1;
+                bool full = s >= cap;
                 Kit.Panel(d, "hb", x, yy, 162, 56, full ? Kit.Hex("f3e3b4") : Kit.A(Kit.PaperLight, 0.5f), full ? Kit.GoldBorder : Kit.Faint, 1.5f, 3);
                 W.Slot(d, "hi", x + 8, yy + 8, 40, null, "hive");
                 Kit.Text(d, "hn", $"Hive {i + 1}", x + 56, yy + 4, 100, 20, 15, Kit.Ink, Kit.Bold);
                 // At most six pips are drawn. The text beside them carries the true count and cap.
-                for (int k = 0; k < cap1 && k < 6; k++)
+                for (int k = 0; k < cap && k < 6; k++)
                     Kit.Panel(d, "hl", x + 56 + k * 12, yy + 28, 10, 10, k < s ? Kit.GoldBorder : Kit.Clear, Kit.GoldBorder, 1, 1);
-                Kit.Text(d, "hv", $"{s} / {cap1}", x + 56 + Mathf.Min(cap1, 6) * 12 + 6, yy + 24, 60, 18, 13, Kit.Ink, Kit.Bold);
+                Kit.Text(d, "hv", $"{s} / {cap}", x + 56 + Mathf.Min(cap, 6) * 12 + 6, yy + 24, 60, 18, 13, Kit.Ink, Kit.Bold);
                 Kit.Text(d, "hs", full ? "Full · ready to collect" : s > 0 ? "Ready to collect" : "Filling", x + 56, yy + 38, 104, 16, 11, Kit.Muted, Kit.Medium);
             }
             // Hives take rows of four, eight at most: five hives take 2 rows of 66.
             y += Mathf.CeilToInt(Mathf.Min(8, hives.Count) / 4f) * 66 + 10;
-            WorkersLine(d, y, man, null);
+            WorkersLine(d, y, keepersHere, null);
         }
     }
 }
