@@ -107,9 +107,9 @@ namespace MELVINEX.Village.Gui
 
             // A ring border needs the sprite to be more than two corners wide, whatever
             // radius was asked for — otherwise the 9-slice seams show through.
-            float s = Mathf.Max(radius, bw) * 2f;
+            float s = Mathf.Max(radius, bw) * S;
             // Border width is doubled for the same 2x drawing scale as s.
-            float bwPx = bw * 2f;
+            float bwPx = bw * S;
             // Slice edge sits two pixels past the corner curve. For s = 6, edge = 8 and px = 18,
             // leaving a 2 px middle strip to stretch.
             int edge = Mathf.CeilToInt(s) + 2;
@@ -171,7 +171,7 @@ namespace MELVINEX.Village.Gui
 
             // h = 10 gives dia = 20, radius = 10, px = 42: two full caps plus a 2 px stretchable
             // middle.
-            int dia = Mathf.RoundToInt(h * 2f), radius = dia / 2, px = dia * 2 + 2;
+            int dia = Mathf.RoundToInt(h * S), radius = dia / 2, px = dia * 2 + 2;
             Texture2D tex = NewTex(px, dia);
             Color hi = Hex("8a6040"), mid = Hex("4a2f1b"), lo = Hex("2e1c10"), rim = Hex("1e120a");
 
@@ -238,7 +238,7 @@ namespace MELVINEX.Village.Gui
             string key = $"seal{light}{dark}{d}";
             if (Sprites.TryGetValue(key, out Sprite hit)) return hit;
             // Diameter d in logical px, drawn at 2x like the other sprites.
-            int px = Mathf.RoundToInt(d * 2f);
+            int px = Mathf.RoundToInt(d * S);
             Texture2D tex = NewTex(px, px);
             float r = px / 2f;
             Vector2 lightAt = new Vector2(px * 0.38f, px * 0.65f);

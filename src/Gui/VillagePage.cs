@@ -255,7 +255,7 @@ namespace MELVINEX.Village.Gui
                     string clean = VillageRules.SanitizeName(s);
                     if (!string.IsNullOrEmpty(clean) && clean != v.VillageName) v.RequestRename(clean);
                     Book.Dirty();
-                }, Kit.Red, 24, false, TextAnchor.MiddleLeft);
+                }, Kit.Red, VillageRules.MaxNameLength, false, TextAnchor.MiddleLeft);
                 f.ActivateInputField();
                 f.Select();
                 // Escape leaves the edit. Enter submits, Escape cancels.
@@ -590,7 +590,7 @@ namespace MELVINEX.Village.Gui
             bool child = FamilyRules.IsChild(p, now, day);
             if (child)
                 // Children have no job to pick; the column says when they grow up.
-                Kit.Text(r, "grow", "Grows up " + DueText(p.BornAt + 30 * day - now, day), CJob, y + 12f, 170f, 38f, 15, Kit.Muted, Kit.Medium);
+                Kit.Text(r, "grow", "Grows up " + DueText(p.BornAt + FamilyRules.GrowDays * day - now, day), CJob, y + 12f, 170f, 38f, 15, Kit.Muted, Kit.Medium);
             else W.Select(r, "job_" + p.Name, Roles.Name(listedRole), CJob, y + 12f, 152f, 38f,
                 () => JobPicker(book, v, pid, listedRole, body));
 
@@ -979,7 +979,7 @@ namespace MELVINEX.Village.Gui
 
             // Work speed from food, traits, mood, pregnancy and age, kept within 60% to 140%.
             float speed = FoodRules.WorkSpeed(level, p.MealStamina) * TraitRules.WorkFactor(p.Traits) * MoodRules.WorkFactor(p.Mood)
-                * (FamilyRules.IsPregnant(p) ? 0.75f : 1) * (elder ? 0.85f : 1f) * (p.Traits.Contains("Nimble") ? 1.05f : 1) * (p.Traits.Contains("Early riser") ? 1.05f : 1);
+                * (FamilyRules.IsPregnant(p) ? FamilyRules.PregnantWork : 1) * (elder ? AgeRules.ElderWork : 1f) * (p.Traits.Contains("Nimble") ? 1.05f : 1) * (p.Traits.Contains("Early riser") ? 1.05f : 1);
             // Example: fed at 1.0, an elder at 0.85 and pregnant at 0.75 gives 0.64, shown as 64%.
             // Anything under 0.6 shows as 60%.
             speed = Mathf.Clamp(speed, 0.6f, 1.4f);
@@ -1052,16 +1052,16 @@ namespace MELVINEX.Village.Gui
             bool isChild = FamilyRules.IsChild(p, VillageHome.Now, VillageHome.DayLength);
             life.Add(p.Female ? (isChild ? "a girl" : "a woman") : (isChild ? "a boy" : "a man"));
             if (age >= 0) life.Add((int)age + " days old" + (AgeRules.IsElder(age) ? " (an elder)" : ""));
-            // PartnerState 2 reads as married and 1 as courting; any other value adds nothing.
-            if (p.Partner.Length > 0 && p.PartnerState == 2) life.Add("married to " + Name(p.Partner));
-            else if (p.Partner.Length > 0 && p.PartnerState == 1) life.Add("courting " + Name(p.Partner));
+            // Any other partner state adds nothing.
+            if (p.Partner.Length > 0 && p.PartnerState == SocialRules.StateMarried) life.Add("married to " + Name(p.Partner));
+            else if (p.Partner.Length > 0 && p.PartnerState == SocialRules.StateCourting) life.Add("courting " + Name(p.Partner));
             if (p.MotherId.Length > 0 || p.FatherId.Length > 0)
                 life.Add((p.Female ? "daughter" : "son") + " of " + Name(p.MotherId) + " and " + Name(p.FatherId));
             List<string> children = all.Where(x => x.MotherId == p.Id || x.FatherId == p.Id).Select(x => x.Name.Split(' ')[0]).ToList();
             if (children.Count > 0) life.Add("parent of " + string.Join(", ", children));
             if (FamilyRules.IsPregnant(p)) life.Add("pregnant by " + Name(p.PregnantBy) + ", due " + DueText(p.DueAt - VillageHome.Now, VillageHome.DayLength));
-            if (!FamilyRules.IsChild(p, VillageHome.Now, VillageHome.DayLength) && p.Comfort < 8)
-                life.Add("home comfort " + p.Comfort + " (" + 8 + " needed to have a child)");
+            if (!FamilyRules.IsChild(p, VillageHome.Now, VillageHome.DayLength) && p.Comfort < FamilyRules.MinComfort)
+                life.Add("home comfort " + p.Comfort + " (" + FamilyRules.MinComfort + " needed to have a child)");
             // Talents, by skill name.
             if (p.Talents.Length > 0) life.Add("a talent for " + string.Join(", ", p.Talents.Split(';').Select(t => VillagerBody.SkillName(t.Split('=')[0]))));
             if (life.Count > 0)
@@ -1146,7 +1146,7 @@ namespace MELVINEX.Village.Gui
                 W.Dashed(pnl, 24f, 100f, 572f, Kit.Faint);
 
                 float ly = 112f;
-                Kit.Text(pnl, "b", "Starts at " + 40, 24f, ly, 400f, 28f, 16, Kit.Muted, Kit.Medium);
+                Kit.Text(pnl, "b", "Starts at " + MoodRules.Base, 24f, ly, 400f, 28f, 16, Kit.Muted, Kit.Medium);
                 ly += 32;
                 if (m.Reasons.Count == 0) Kit.Text(pnl, "n", "Nothing good or bad going on.", 24f, ly, 400f, 28f, 16, Kit.Muted, Kit.Medium);
                 foreach (KeyValuePair<int, string> r in m.Reasons)

@@ -372,7 +372,7 @@ namespace MELVINEX.Village.Gui
         }
 
         /// <summary>The double rule under a caption, in the kit's colour.</summary>
-        internal static void DoubleRule(Transform d, float y, float w = 670)
+        internal static void DoubleRule(Transform d, float y, float w = DW)
         {
             Kit.Img(d, "d1", 0, y, w, 1, null, Kit.Brown);
             Kit.Img(d, "d2", 0, y + 2, w, 1, null, Kit.Brown);
@@ -1104,13 +1104,13 @@ namespace MELVINEX.Village.Gui
             var rm = Kit.Img(d, "TXCV_zr_minus", 120, y, 30, 34, Kit.Box(Kit.Paper, Kit.Brown));
             Kit.Text(rm.transform, "m", "−", 0, 0, 30, 34, 18, Kit.Ink, Kit.Bold, TextAnchor.MiddleCenter);
             // Each click changes the radius by 2 m and keeps it between 2 m and 30 m.
-            Kit.Clickable(rm.gameObject, () => { zone.RequestRadius(Mathf.Max(2f, r - 2f)); Book.Dirty(); }, rm);
+            Kit.Clickable(rm.gameObject, () => { zone.RequestRadius(Mathf.Max(FieldMarker.MinRadius, r - 2f)); Book.Dirty(); }, rm);
             Kit.Panel(d, "zrv", 152, y, 60, 34, Kit.PaperLight, Kit.Brown, 1.5f, 3);
             Kit.Text(d, "zrt", $"{r:0} m", 152, y, 60, 34, 16, Kit.Ink, Kit.Bold, TextAnchor.MiddleCenter);
             var rp = Kit.Img(d, "TXCV_zr_plus", 214, y, 30, 34, Kit.Box(Kit.Paper, Kit.Brown));
             Kit.Text(rp.transform, "p", "+", 0, 0, 30, 34, 18, Kit.Ink, Kit.Bold, TextAnchor.MiddleCenter);
-            Kit.Clickable(rp.gameObject, () => { zone.RequestRadius(Mathf.Min(30f, r + 2)); Book.Dirty(); }, rp);
-            Kit.Text(d, "zrn", $"up to {30f:0} m", 256, y, 120, 34, 14, Kit.Muted, Kit.Medium);
+            Kit.Clickable(rp.gameObject, () => { zone.RequestRadius(Mathf.Min(FieldMarker.MaxForestRadius, r + 2)); Book.Dirty(); }, rp);
+            Kit.Text(d, "zrn", $"up to {FieldMarker.MaxForestRadius:0} m", 256, y, 120, 34, 14, Kit.Muted, Kit.Medium);
             y += 46;
 
             // Which village the work goes to, with a button to hand it to the next one.
