@@ -394,7 +394,7 @@ namespace MELVINEX.Village.Gui
                 // When the limit is 0 the player is told there is no boat.
                 if (_picked.Contains(id)) _picked.Remove(id);
                 else if (_picked.Count < limit) _picked.Add(id);
-                else ((Character)Player.m_localPlayer)?.Message(MessageHud.MessageType.Center, limit == 0 ? "No boat for this trip." : string.Format("At most {0} go.", limit));
+                else Player.m_localPlayer?.Message(MessageHud.MessageType.Center, limit == 0 ? "No boat for this trip." : string.Format("At most {0} go.", limit));
                 Book.Dirty();
             }, card);
         }
@@ -408,7 +408,7 @@ namespace MELVINEX.Village.Gui
             // The pick is sent as a request through ExpeditionHome. The message and the cleared
             // picks below follow right away, without waiting for any answer.
             ExpeditionHome.RequestStart(v, board.Key, biome.Key, _len, team.Select(p => p.Id).ToList());
-            ((Character)pl).Message(MessageHud.MessageType.Center, Core.Expeditions.JoinNames(team.Select(p => p.Name).ToList()) + " set off for the " + biome.Name + ".");
+            pl.Message(MessageHud.MessageType.Center, Core.Expeditions.JoinNames(team.Select(p => p.Name).ToList()) + " set off for the " + biome.Name + ".");
             _picked.Clear();
             Book.Dirty();
         }

@@ -17,7 +17,7 @@ namespace MELVINEX.Village.Gui
 
         public static void On(GameObject go, Action<RectTransform> build)
         {
-            ((Tip)go.GetComponent<Tip>() ?? go.AddComponent<Tip>()).BuildTip = build;
+            (go.GetComponent<Tip>() ?? go.AddComponent<Tip>()).BuildTip = build;
             Graphic g = go.GetComponent<Graphic>();
             if (g != null) g.raycastTarget = true;
         }
