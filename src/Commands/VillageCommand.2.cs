@@ -464,7 +464,7 @@ internal partial class VillageCommand : ConsoleCommand
     /// </summary>
     private static VillagerRecord Named(Console c, VillageBanner b, string[] args, out VillagerBody body)
     {
-        var z = new Z { list = VillageHome.LoadWork(b) };
+        var z = new Roster { list = VillageHome.LoadWork(b) };
         var rec = args.Length > 1 ? Villager(args[1], ref z) : null;
         body = rec != null ? BodyOf(rec) : null;
         if (rec == null) c.Print(args.Length > 1 ? "No villager '" + args[1] + "' here." : "Usage. melvinex_village " + args[0] + " <villager> ...");
@@ -556,13 +556,13 @@ internal partial class VillageCommand : ConsoleCommand
     }
 
     /// <summary>The command's hold on a village's roster list, passed to the lookups.</summary>
-    private struct Z { public List<VillagerRecord> list; }
+    private struct Roster { public List<VillagerRecord> list; }
 
     /// <summary>
     /// Returns the first villager whose name starts with the given text, ignoring case, so a short
     /// prefix can match several and list order decides.
     /// </summary>
-    private static VillagerRecord Villager(string name, ref Z z) => z.list.FirstOrDefault(x => x.Name.StartsWith(name, StringComparison.OrdinalIgnoreCase));
+    private static VillagerRecord Villager(string name, ref Roster z) => z.list.FirstOrDefault(x => x.Name.StartsWith(name, StringComparison.OrdinalIgnoreCase));
 
     private static void LumberSetup(Console c, Player p, string[] args)
     {
@@ -622,10 +622,10 @@ internal partial class VillageCommand : ConsoleCommand
         if (v == null) { c.Print("No villager '" + args[2] + "' here."); return; }
         var pack = v.GetComponent<Container>()?.GetInventory();
         if (pack == null) { c.Print("No pack."); return; }
-        var z0 = v.GetComponent<ZNetView>();
+        var nview = v.GetComponent<ZNetView>();
         // Takes ownership of the villager before editing the pack, so the changes are made by the
         // owning machine.
-        if (z0 != null && !z0.IsOwner()) z0.ClaimOwnership();
+        if (nview != null && !nview.IsOwner()) nview.ClaimOwnership();
         // Copies the axe list before removing, since removing while walking the live item list
         // would change it mid-loop.
         foreach (var it in pack.GetAllItems().Where(i => i.m_shared.m_skillType == Skills.SkillType.Axes).ToList())
@@ -688,10 +688,10 @@ internal partial class VillageCommand : ConsoleCommand
             if (args.Length < 4)
             { c.Print("Usage. melvinex_village lumber rate <name> <prefab> <perHour>|clear  or  rate <name> clear"); return; }
             if (!owner) { c.Print("Only the machine running the village can do this (you are not the banner's owner)."); return; }
-            var werk = VillageHome.LoadWork(banner);
+            var records = VillageHome.LoadWork(banner);
             // Matches by name prefix, so the first record in saved order wins when several share
             // it.
-            var rec = werk.FirstOrDefault(x => x.Name.ToLowerInvariant().StartsWith(args[2].ToLowerInvariant()));
+            var rec = records.FirstOrDefault(x => x.Name.ToLowerInvariant().StartsWith(args[2].ToLowerInvariant()));
             if (rec == null) { c.Print("No such villager."); return; }
             var wb = VillagerBody.All.FirstOrDefault(x => x != null && x.Zdo != null && x.VillagerId == rec.Id);
             // The copy on the villager's body wins when it is non-empty; otherwise the saved work
@@ -722,11 +722,11 @@ internal partial class VillageCommand : ConsoleCommand
 
         // A pending value below zero means no gap is waiting, and an "at" of zero or less means no
         // simulated time was noted yet.
-        double now = VillageHome.Now, at = Forestry.LumberOffline.SimAt(banner), day1 = VillageHome.DayLength,
+        double now = VillageHome.Now, at = Forestry.LumberOffline.SimAt(banner), day = VillageHome.DayLength,
             pending = Forestry.LumberOffline.PendingFrom(banner);
         c.Print($"{banner.VillageName} · {(owner ? "you run it" : "run by another machine")} · last simulated "
-            + (at > 0 ? LumberRules.GameHours(now - at, day1).ToString("0.##", inv) + " game hours ago" : "never noted")
-            + (pending >= 0 ? $" · a gap of {LumberRules.GameHours(now - pending, day1):0.#} h waits to be caught up on" : ""));
+            + (at > 0 ? LumberRules.GameHours(now - at, day).ToString("0.##", inv) + " game hours ago" : "never noted")
+            + (pending >= 0 ? $" · a gap of {LumberRules.GameHours(now - pending, day):0.#} h waits to be caught up on" : ""));
         var trees = Forestry.LumberOffline.TreesOf(banner);
         c.Print("Forest zones " + Farming.FieldWork.Forests(banner).Count + " · standing trees "
             + LumberRules.Standing(trees) + " (" + (trees.Count > 0
@@ -739,7 +739,7 @@ internal partial class VillageCommand : ConsoleCommand
         var list = owner ? VillageHome.LoadWork(banner) : VillageHome.Load(banner);
         // A dry run over the last game day; the false flag keeps this report from applying its
         // results, while "away" is the one that delivers wood.
-        var results = Forestry.LumberOffline.Run(banner, list, now - day1, now, false);
+        var results = Forestry.LumberOffline.Run(banner, list, now - day, now, false);
         if (results.Count == 0) c.Print("No lumberjacks in this village.");
         c.Print("What a catch-up of 1 day would give each (chest room shared in this order)");
         foreach (var r in results)
