@@ -122,11 +122,11 @@ namespace MELVINEX.Village.Gui
             int total = all.Where(allowed.Contains).Sum(Pantry);
             double now = VillageHome.Now;
             double dayLength = VillageHome.DayLength;
-            List<VillagerRecord> adults = people.Where(x => x.State != VillagerState.Away && x.State != VillagerState.Travelling).ToList();
+            List<VillagerRecord> present = people.Where(x => x.State != VillagerState.Away && x.State != VillagerState.Travelling).ToList();
             // Each counted villager needs MealsToEat times 2 portions, or times 3 for a Glutton,
             // who also eats at midday. For example, if MealsToEat gives 1 for two ordinary
             // villagers and 2 for one glutton soldier, need is 1*2 + 1*2 + 2*3 = 10 per day.
-            int need = adults.Sum(x => FoodRules.MealsToEat(x.Role == "soldier") * (x.Traits.Contains("Glutton") ? 3 : 2));
+            int need = present.Sum(x => FoodRules.MealsToEat(x.Role == "soldier") * (x.Traits.Contains("Glutton") ? 3 : 2));
             // With no need the division is skipped, which avoids dividing by zero. For example, 25
             // allowed meals against a need of 10 gives 2.5 days.
             float days = need > 0 ? (float)total / need : 0f;
@@ -137,9 +137,9 @@ namespace MELVINEX.Village.Gui
             W.Lozenge(d, 10, y + 13, total == 0 ? Kit.Red : days < 1 ? Kit.Orange : Kit.Green);
             string summary = total == 0
                 ? "<b>The pantry has no allowed food.</b> Villagers will go hungry."
-                : adults.Count == 0
+                : present.Count == 0
                 ? $"The pantry holds <b>{total} meals</b>."
-                : $"The pantry holds <b>{total} meals</b>, about <b>{(days < 1 ? "less than a day" : Kit.F(days, "0.#") + " days")}</b> for {adults.Count} villager{(adults.Count == 1 ? "" : "s")}.";
+                : $"The pantry holds <b>{total} meals</b>, about <b>{(days < 1 ? "less than a day" : Kit.F(days, "0.#") + " days")}</b> for {present.Count} villager{(present.Count == 1 ? "" : "s")}.";
             Kit.Text(d, "sum", summary, 28, y, DW - 30, 34, 16, Kit.Ink, Kit.Medium, TextAnchor.MiddleLeft);
             y += 46;
 
