@@ -287,6 +287,17 @@ namespace MELVINEX.Village.Tests
             Assert.Contains("Food & cook · Bramblewick", Screen());
             Play.Do("click Close");
             Assert.Empty(Screen().Trim());
+
+            // A hamlet at its six villagers, with a bed still free, refuses a recruit before any coins are taken.
+            foreach (string spot in new[] { "309 14899", "311 14899", "311 14901", "309 14901", "310 14898.5", "310 14901.5" })
+                Play.Do("build bed " + spot, "at " + spot, "look bed", "altuse");
+            Play.Do("at 302 14902", "wait 25");
+            for (int i = 0; i < 6; i++) Play.Do("melvinex_village arrive");
+            Play.Do("give Coins 500", "melvinex_village panel");
+            int coins = Me.GetInventory().CountItems("$item_coins");
+            Assert.Contains(b.VillageName + " is full.", Play.Do("click Recruit", "wait 1"));
+            Assert.Equal(coins, Me.GetInventory().CountItems("$item_coins"));
+            Play.Do("click Close");
         }
 
         [Fact]
@@ -327,6 +338,11 @@ namespace MELVINEX.Village.Tests
             int allowed = b.Pantry.Allowed.Count;
             Play.Do("click Don't allow", "wait 1");
             Assert.Equal(allowed - 1, b.Pantry.Allowed.Count);
+            // The food picker stays on the fisher's tab and shows the food that Allow acts on.
+            Play.Do("click Tab", "click Tab", "click Food >");
+            Assert.Contains("Don't allow", Screen());
+            Play.Do("click Food allow", "wait 1");
+            Assert.Equal(allowed - 2, b.Pantry.Allowed.Count);
             Play.Do("click Close");
         }
 

@@ -441,9 +441,6 @@ namespace MELVINEX.Village.Food
             Village.Ui.SetText(_tab, _fish ? "< Cook" : _alch ? "Fisher >" : "Alchemist >");
             _ordersGroup.SetActive(!_fish);
             _fishGroup.SetActive(_fish);
-            // The fisher page fills its own labels and stops here, before the food and order
-            // widgets are touched.
-            if (_fish) { RefreshFish(v, people); return; }
             _addTitle.text = _alch ? "Add a mead" : "Add a dish";
             var inv = Current.Container?.GetInventory();
             var list = Current.Allowed;
@@ -452,6 +449,10 @@ namespace MELVINEX.Village.Food
                 : string.Join(", ", list.Select(a => $"{FoodLabel(a)} <color=#b0b0b0>×{(inv != null ? Stations.Count(inv, a) : 0)}</color>").ToArray());
             _food.text = string.IsNullOrEmpty(_foodPick) ? "(no foods)" : FoodLabel(_foodPick);
             Village.Ui.SetText(_toggle, list.Contains(_foodPick) ? "<color=#ff9060>Don't allow</color>" : "Allow");
+            // The food widgets sit on the root and are shown on every tab, so they are drawn
+            // above; the fisher page fills its own labels and stops here, before the order
+            // widgets are touched.
+            if (_fish) { RefreshFish(v, people); return; }
 
             var shown = TabOrders;
             // At most Lines orders are shown; later orders in the tab's list get no row.

@@ -378,7 +378,13 @@ namespace MELVINEX.Village.Village
             if (Current == null || player == null) return;
 
             var villagers = VillageHome.Load(Current);
-            // A free bed is checked before any coins are taken, so a refusal costs nothing.
+            // The tier's limit and a free bed are checked before any coins are taken, so a
+            // refusal costs nothing.
+            if (VillageHome.Alive(villagers) >= Current.Tier.MaxVillagers)
+            {
+                player.Message(MessageHud.MessageType.Center, Current.VillageName + " is full. Upgrade the village first.");
+                return;
+            }
             if (VillageHome.FreeBeds(Current, villagers).Count == 0)
             {
                 player.Message(MessageHud.MessageType.Center, "No free villager bed. Mark a bed with a roof first.");
